@@ -1,0 +1,9 @@
+namespace BraroLio.Core.Models;
+
+/// <summary>
+/// Single analysis warning message.
+/// </summary>
+public sealed class AnalysisWarning
+{
+    public string Message { get; set; } = "";
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace BraroLio.App.Controls;
+
+public partial class DataImportConfirmView : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML; the panel holds no logic of its own.
+    /// </summary>
+    public DataImportConfirmView()
+    {
+        InitializeComponent();
+    }
+}

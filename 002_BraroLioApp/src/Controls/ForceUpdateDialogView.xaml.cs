@@ -1,0 +1,18 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace BraroLio.App.Controls;
+
+/// <summary>
+/// 强制更新对话框内容。
+/// </summary>
+public partial class ForceUpdateDialogView : UserControl
+{
+    /// <summary>
+    /// The layout is an empty Grid. The constructor only loads it.
+    /// </summary>
+    public ForceUpdateDialogView()
+    {
+        InitializeComponent();
+    }
+}

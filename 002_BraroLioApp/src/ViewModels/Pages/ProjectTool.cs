@@ -1,0 +1,11 @@
+namespace BraroLio.App.ViewModels.Pages
+{
+    /// <summary>
+    /// RepairMaterials is 0, so default(ProjectTool) is RepairMaterials.
+    /// </summary>
+    public enum ProjectTool
+    {
+        RepairMaterials,
+        SwitchPipeline
+    }
+}
