@@ -13,7 +13,7 @@ namespace BraroLio.App.Controls;
 /// </summary>
 public static class AttentionHighlight
 {
-    public static void ScrollToTop(DependencyObject? element)
+    public static void ScrollToTop(this DependencyObject? element)
     {
         if (element == null) return;
         if (FindScrollableAncestor(element) is { } scrollViewer)
@@ -22,7 +22,7 @@ public static class AttentionHighlight
         }
     }
 
-    public static void ScrollAndPulse(DependencyObject scrollAnchor, params FrameworkElement?[] targets)
+    public static void ScrollAndPulse(this DependencyObject scrollAnchor, params FrameworkElement?[] targets)
     {
         // Deferred to Loaded priority so targets shown in the same pass have been laid out and
         // have real sizes before they are checked.

@@ -23,7 +23,7 @@ public static class ActiveWorkGuard
     {
         // Checks run in this order and only the first busy source's reason is returned. Scoped
         // tasks take precedence over everything below.
-        if (ActiveTaskScope.ActiveCount > 0)
+        if (ProjectWorkReservation.ActiveCount > 0)
             return mr.alz.Jq();
 
         var busy = TryGet<ImportCheckViewModel>();

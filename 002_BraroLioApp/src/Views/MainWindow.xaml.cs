@@ -540,7 +540,7 @@ public partial class MainWindow : FluentWindow
         var completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         foreach (var s in observed)
             s.PropertyChanged += OnBusySignal;
-        WriteTracker.Released += OnBusySignal;
+        ProjectWorkReservation.Released += OnBusySignal;
         using var pollCts = new CancellationTokenSource();
         // 保险：万一漏掉一个事件，后台每半秒自己看一次。
         var poll = Task.Run(PollAsync);
@@ -558,7 +558,7 @@ public partial class MainWindow : FluentWindow
             // The handlers are removed on every exit. The caller's retry loop subscribes again
             // each round, so skipping this would stack handlers.
             pollCts.Cancel();
-            WriteTracker.Released -= OnBusySignal;
+            ProjectWorkReservation.Released -= OnBusySignal;
             foreach (var s in observed)
                 s.PropertyChanged -= OnBusySignal;
             try { await poll; }

@@ -451,7 +451,7 @@ public sealed partial class CacheCleanupViewModel : ObservableObject, INavigatio
         // Only project groups have paths; the shared group has no project. A null guard means the
         // work cannot start. The outer finally disposes the guard on every exit, including a
         // declined dialog.
-        var projectWrite = await ActiveWorkGuard.EnterAsync(requests.Where(r => r.Project is not null).Select(r => r.Project!.Path));
+        var projectWrite = await ProjectWorkReservation.TryHoldAsync(requests.Where(r => r.Project is not null).Select(r => r.Project!.Path));
         try
         {
             if (projectWrite is null) return;
@@ -468,7 +468,7 @@ public sealed partial class CacheCleanupViewModel : ObservableObject, INavigatio
             // Measuring stops before any folder is moved, so no pass keeps walking folders while
             // they go to the recycle bin.
             _measureCts?.Cancel();
-            projectWrite.Lock();
+            projectWrite.Activate();
             // Only the WindowsRecycleBin implementation gets an owner window; any other
             // IRecycleBin gets none.
             if (_recycleBin is not null && WpfApplication.Current?.MainWindow is { } owner)

@@ -272,7 +272,7 @@ public sealed partial class ImportCheckViewModel : ObservableObject, INavigation
 
     /// <summary>
     /// Project revision that belongs to the report on screen; import passes it to
-    /// ProjectLiveGuard.EnterWriteAsync.
+    /// ProjectWorkReservation.TryHoldAsync.
     /// </summary>
     private long _projectPreviewRevision;
 
@@ -1063,7 +1063,7 @@ public sealed partial class ImportCheckViewModel : ObservableObject, INavigation
         {
             // The revision is taken before the checker reads the project. It is stored only when
             // the report is actually shown, and import hands it to EnterWriteAsync.
-            var previewRevision = await ProjectLiveGuard.PreviewRevisionAsync(choice.Project.Path);
+            var previewRevision = await ProjectWorkReservation.RevisionAsync(choice.Project.Path);
             // The checker is chosen by the project's engine. The Unreal checker takes the whole
             // project, the Unity one only its path.
             IImportCheckReport report = choice.Project.Engine == "unreal"
@@ -1265,7 +1265,7 @@ public sealed partial class ImportCheckViewModel : ObservableObject, INavigation
         }
 
         var project = choice.Project;
-        using var projectWrite = await ProjectLiveGuard.EnterWriteAsync(project.Path, _projectPreviewRevision);
+        using var projectWrite = await ProjectWorkReservation.TryHoldAsync(project.Path, _projectPreviewRevision);
         if (projectWrite == null)
         {
             return;
@@ -1336,7 +1336,7 @@ public sealed partial class ImportCheckViewModel : ObservableObject, INavigation
         {
             return;
         }
-        projectWrite.Write();
+        projectWrite.Activate();
         IsBusy = true;
         BusyText = backUpChanged && plan.ChangedCount > 0 ? $"正在备份 {plan.ChangedCount} 个文件" : "正在准备";
 
@@ -1616,7 +1616,7 @@ public sealed partial class ImportCheckViewModel : ObservableObject, INavigation
         }
 
         var project = choice.Project;
-        using var projectWrite = await ProjectLiveGuard.EnterWriteAsync(project.Path, _projectPreviewRevision);
+        using var projectWrite = await ProjectWorkReservation.TryHoldAsync(project.Path, _projectPreviewRevision);
         if (projectWrite == null)
         {
             return;
@@ -1688,7 +1688,7 @@ public sealed partial class ImportCheckViewModel : ObservableObject, INavigation
         try
         {
             _importCts = cts;
-            projectWrite.Write();
+            projectWrite.Activate();
             IsBusy = true;
             BusyText = "正在准备";
 

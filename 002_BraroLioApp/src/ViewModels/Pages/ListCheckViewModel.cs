@@ -118,7 +118,7 @@ public sealed partial class ListCheckViewModel : ObservableObject, INavigationAw
     /// <summary>
     /// This is the project write revision the current reports were made against. RunAsync resets
     /// reports when it no longer matches, and ImportAsync passes it to
-    /// ProjectWriteGate.TryEnterAsync.
+    /// ProjectWorkReservation.TryHoldAsync.
     /// </summary>
     private long _projectPreviewRevision;
     /// <summary>
@@ -462,7 +462,7 @@ public sealed partial class ListCheckViewModel : ObservableObject, INavigationAw
 
         try
         {
-            var projectWrite = await ProjectWriteGate.GetRevisionAsync(project.Path);
+            var projectWrite = await ProjectWorkReservation.RevisionAsync(project.Path);
             token.ThrowIfCancellationRequested();
 
             // If the project was written since these reports were made, or the revision is
@@ -894,7 +894,7 @@ public sealed partial class ListCheckViewModel : ObservableObject, INavigationAw
 
         // A null from TryEnterAsync means the gate was not entered, and the import stops without a
         // message. A Write that was entered is always disposed in the outer finally block.
-        var projectWrite = await ProjectWriteGate.TryEnterAsync(project.Path, _projectPreviewRevision);
+        var projectWrite = await ProjectWorkReservation.TryHoldAsync(project.Path, _projectPreviewRevision);
         try
         {
             if (projectWrite is null)
@@ -956,7 +956,7 @@ public sealed partial class ListCheckViewModel : ObservableObject, INavigationAw
 
     // ---------- Unity ----------
 
-    private async Task ImportUnityAsync(GameProject project, List<ListCheckItem> chosen, ListCheckStage before, ProjectWriteGate.Write projectWrite)
+    private async Task ImportUnityAsync(GameProject project, List<ListCheckItem> chosen, ListCheckStage before, ProjectWorkReservation.Session projectWrite)
     {
         var reports = chosen.Select(i => i.Report).OfType<ImportCheckReport>().ToList();
         // Every chosen item must carry a Unity report. If the engine reports are mixed, nothing is
@@ -1073,7 +1073,7 @@ public sealed partial class ListCheckViewModel : ObservableObject, INavigationAw
         }
         // BeginWrite comes only after the last point where the import could back out without
         // touching disk.
-        projectWrite.BeginWrite();
+        projectWrite.Activate();
 
         using var cts = new CancellationTokenSource();
         var packagePath = packagePaths[0];
@@ -1413,7 +1413,7 @@ public sealed partial class ListCheckViewModel : ObservableObject, INavigationAw
 
     // ---------- UE ----------
 
-    private async Task ImportUnrealAsync(GameProject project, List<ListCheckItem> chosen, ListCheckStage before, ProjectWriteGate.Write projectWrite)
+    private async Task ImportUnrealAsync(GameProject project, List<ListCheckItem> chosen, ListCheckStage before, ProjectWorkReservation.Session projectWrite)
     {
         var reports = chosen.Select(i => i.Report).OfType<UeImportCheckReport>().ToList();
         if (reports.Count != chosen.Count)
@@ -1490,7 +1490,7 @@ public sealed partial class ListCheckViewModel : ObservableObject, INavigationAw
         }
         // As with Unity, BeginWrite comes after the last dialog and guard that could still back
         // out.
-        projectWrite.BeginWrite();
+        projectWrite.Activate();
 
         using var cts = new CancellationTokenSource();
         StartImporting("正在准备", false, cts, "按列表里的顺序一个个复制。停下以后，已经导入的可以一起还原。");

@@ -559,9 +559,9 @@ public sealed partial class MaterialRepairViewModel(
         {
             string root = project.Path;
             // The revision is read before the scan starts and kept only if the scan is still
-            // current. The file changes at 993 hand it to ProjectWriteGate, so writes made to the
+            // current. The file changes at 993 hand it to ProjectWorkReservation, so writes made to the
             // project after this point are caught before anything is changed.
-            long previewRevision = await ProjectWriteGate.GetRevisionAsync(root);
+            long previewRevision = await ProjectWorkReservation.RevisionAsync(root);
             (PinkMaterialReport report, SupplementReport supplements, MaterialFixPlan plan, IReadOnlyList<ImportBackupRecord> records)
                 = await Task.Run(() =>
                 {
@@ -1069,7 +1069,7 @@ public sealed partial class MaterialRepairViewModel(
 
         // A null lease means the write cannot go ahead, and the method leaves without touching the
         // project or the status bar.
-        ProjectWriteGate.Lease? projectWrite = await ProjectWriteGate.EnterAsync(project.Path, _projectPreviewRevision);
+        ProjectWorkReservation.Session? projectWrite = await ProjectWorkReservation.TryHoldAsync(project.Path, _projectPreviewRevision);
         // Every exit path, early returns included, releases the lease in finally.
         try
         {
@@ -1119,7 +1119,7 @@ public sealed partial class MaterialRepairViewModel(
             }
             // The confirm dialog can stay open for a long time, so the revision is checked again
             // after the user answers and before any file is touched.
-            projectWrite.EnsureCurrent();
+            projectWrite.Activate();
 
             IsBusy = true;
             using IDisposable busyToast = AppNotification.BeginBusy("正在将脚本移入回收站…", "请稍候，处理完成前请不要进行其他操作或关闭软件。");

@@ -424,7 +424,7 @@ public sealed partial class PipelineSwitchViewModel : ObservableObject, INavigat
         {
             var root = project.Path;
             // 记下预览时项目的写入版本，切换时据此判断项目有没有被别处改过
-            var previewRevision = await ProjectWriteLocks.CurrentRevisionAsync(root);
+            var previewRevision = await ProjectWorkReservation.RevisionAsync(root);
             var (current, why, preview, record) = await Task.Run(() =>
             {
                 var profile = UnityProjectProfile.Read(root);
@@ -721,7 +721,7 @@ public sealed partial class PipelineSwitchViewModel : ObservableObject, INavigat
     {
         if (Project is not { } project || _preview is not { } preview) return;
         // A null lock ends the command silently before any status, Unity check or file access.
-        using var projectWrite = await ProjectWriteLocks.TryAcquireAsync(project.Path, _projectPreviewRevision);
+        using var projectWrite = await ProjectWorkReservation.TryHoldAsync(project.Path, _projectPreviewRevision);
         if (projectWrite is null) return;
         CloseStatus();
         if (await IsUnityOpenAsync(project, "切换")) return;
@@ -836,7 +836,7 @@ public sealed partial class PipelineSwitchViewModel : ObservableObject, INavigat
     {
         if (Project is not { } project || LastSwitch is not { } record) return;
         // Restore takes the lock without a preview revision, since it does not depend on a scan.
-        using var projectWrite = await ProjectWriteLocks.TryAcquireAsync(record.ProjectPath);
+        using var projectWrite = await ProjectWorkReservation.TryHoldAsync(record.ProjectPath);
         if (projectWrite is null) return;
         // A null resolve, or a window already closing, abandons the restore before anything is
         // shown or changed. The resolved record replaces the stored one from here on.

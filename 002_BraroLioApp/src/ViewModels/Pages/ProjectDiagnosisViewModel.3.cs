@@ -271,7 +271,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, Wpf.Ui
 
         // A null gate means something else is already writing this project. The method returns
         // without a message, and the gate is released when the method exits.
-        using var projectWrite = await ProjectWriteGate.TryAcquireAsync(project.Path, null);
+        using var projectWrite = await ProjectWorkReservation.TryHoldAsync(project.Path, null);
         if (projectWrite is null)
         {
             return;
@@ -309,7 +309,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, Wpf.Ui
 
             // Only set once every precondition has passed. An early return never marks the project
             // as written or shows the busy overlay.
-            projectWrite.MarkWriting();
+            projectWrite.Activate();
             IsFixing = true;
             using (AppNotification.BeginBusy("正在备份并应用修复…", "请稍候，处理完成前请不要进行其他操作或关闭软件。"))
             {

@@ -33,7 +33,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
 
         // The lock is keyed by the record's project path, and `using` holds it through the
         // re-diagnosis. If another fix holds it, this returns without any message.
-        using var fixLock = await ProjectFixLock.TryAcquireAsync(row.Record.ProjectPath, null);
+        using var fixLock = await ProjectWorkReservation.TryHoldAsync(row.Record.ProjectPath, null);
         if (fixLock == null) return;
 
         // The open-editor check runs off the UI thread. A non-empty reason blocks the restore.
@@ -57,7 +57,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
 
         // The lock is marked in use only once files are about to change. Every earlier return
         // leaves it unmarked.
-        fixLock.MarkInUse();
+        fixLock.Activate();
         IsFixing = true;
         using var busy = AppNotification.BeginBusy("正在还原上次修复的文件…", "请稍候，处理完成前请不要进行其他操作或关闭软件。");
         try

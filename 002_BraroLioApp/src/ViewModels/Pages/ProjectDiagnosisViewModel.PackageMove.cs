@@ -335,7 +335,7 @@ public sealed partial class ProjectDiagnosisViewModel
         }
 
         // The cache is released only after confirmation, right before files change.
-        projectWrite.ReleaseCacheForWrite();
+        projectWrite.Activate();
         IsFixing = true;
         using var busyToast = AppNotification.BeginBusy($"正在把「{item.OwnerName}」移出项目并备份…", "请稍候，处理完成前请不要进行其他操作或关闭软件。");
         try
@@ -370,7 +370,7 @@ public sealed partial class ProjectDiagnosisViewModel
     /// per-file checklist, checks again, then applies. Every early exit leaves the files untouched.
     /// </summary>
     private async Task RunFallbackScriptMoveAsync(
-        ProjectWriteSession projectWrite,
+        ProjectWorkReservation.Session projectWrite,
         GameProject project,
         string dialogTitle,
         string fixRecordTitle,
@@ -459,7 +459,7 @@ public sealed partial class ProjectDiagnosisViewModel
             return;
         }
 
-        projectWrite.ReleaseCacheForWrite();
+        projectWrite.Activate();
         IsFixing = true;
         using var busyToast = AppNotification.BeginBusy("正在备份并移出代码文件…", "请稍候，处理完成前请不要进行其他操作或关闭软件。");
         try

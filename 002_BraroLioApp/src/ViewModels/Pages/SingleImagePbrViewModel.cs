@@ -682,13 +682,13 @@ public sealed partial class SingleImagePbrViewModel : ToolStepViewModelBase, INa
 
         // The write guard is held for the whole export and released by the using. A null guard or
         // a cancellation sends the wizard back to step 2 without writing anything.
-        using var projectWrite = await ProjectWriteGuard.TryEnterAsync(exportOptions.OutputDirectory, null);
+        using var projectWrite = await ProjectWorkReservation.TryHoldAsync(exportOptions.OutputDirectory, null);
         if (projectWrite == null || ct.IsCancellationRequested)
         {
             CurrentStep = ToolWizardStep.ConfigureAndPreview;
             return;
         }
-        projectWrite.MarkWriting();
+        projectWrite.Activate();
 
         var progress = new Progress<ImageBatchProgress>(p => ReportProgress(p.Completed, p.Total, p.CurrentFileName));
         var result = await SingleImagePbrProcessor.ExportAsync(_images, SourceImagePath, genOptions, exportOptions, progress, ct);
