@@ -55,7 +55,7 @@ public enum ImageFileFormat
 
 public enum ImageResampleFilter
 {
-    Nearest,
+    NearestNeighbor,
     Bilinear,
     HighQuality,
 }

@@ -65,6 +65,54 @@ public static class TgaCodec
     }
 
     /// <summary>
+    /// Writes a true-color TGA (type 2, or 10 with RLE): 32-bit with 8 alpha bits when the image has
+    /// alpha, else 24-bit; rows top to bottom; ends with the TGA 2.0 footer. 16-bit input is narrowed
+    /// to 8 bits. RLE packets never cross a row.
+    /// </summary>
+    public static void Encode(ImageBuffer image, Stream stream, bool useRle)
+    {
+        ArgumentNullException.ThrowIfNull(image);
+        ArgumentNullException.ThrowIfNull(stream);
+        if (image.Width > ushort.MaxValue || image.Height > ushort.MaxValue)
+            throw new NotSupportedException($"TGA 宽高不能超过 {ushort.MaxValue}（当前 {image.Width}×{image.Height}）。");
+
+        var source = image.Is16Bit ? image.To8Bit() : image;
+        var hasAlpha = source.HasAlpha;
+        var bytesPerPixel = hasAlpha ? 4 : 3;
+
+        Span<byte> header = stackalloc byte[HeaderSize];
+        header.Clear();
+        header[2] = (byte)(useRle ? 10 : 2);
+        BinaryPrimitives.WriteUInt16LittleEndian(header.Slice(12, 2), (ushort)source.Width);
+        BinaryPrimitives.WriteUInt16LittleEndian(header.Slice(14, 2), (ushort)source.Height);
+        header[16] = (byte)(bytesPerPixel * 8);
+        header[17] = (byte)((hasAlpha ? 8 : 0) | 0x20);
+        stream.Write(header);
+
+        var decoded = source.GetReadOnlyBytes8();
+        var row = new byte[source.Width * bytesPerPixel];
+        var packets = useRle ? new List<byte>(row.Length + row.Length / 128 + 1) : null;
+        for (var y = 0; y < source.Height; y++)
+        {
+            PrepareForOutput(decoded, y, source.Width, hasAlpha, row);
+            if (packets is null)
+            {
+                stream.Write(row);
+                continue;
+            }
+            packets.Clear();
+            EncodeRle(row, source.Width, bytesPerPixel, packets);
+            stream.Write(System.Runtime.InteropServices.CollectionsMarshal.AsSpan(packets));
+        }
+
+        // Footer: no extension area and no developer directory, then the signature.
+        Span<byte> offsets = stackalloc byte[8];
+        offsets.Clear();
+        stream.Write(offsets);
+        stream.Write(FooterSignature);
+    }
+
+    /// <summary>
     /// Copies one row, swapping bytes 0 and 2 of each 4-byte source pixel. The 4th byte is kept
     /// only when hasAlpha is set.
     /// </summary>

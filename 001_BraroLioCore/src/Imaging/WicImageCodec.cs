@@ -190,14 +190,14 @@ public static class WicImageCodec
         // 16-bit images go to the managed resizer. The WIC path below handles only 8-bit buffers.
         if (source.Is16Bit)
         {
-            return BraroLio.Core.Imaging.Processing.ImageResizer.Resize(source, newWidth, newHeight, filter);
+            return ImageResampler.ResampleRgba16(source, newWidth, newHeight, filter);
         }
 
         // The default filter uses Fant only when both sides shrink. Enlarging either side selects
         // high-quality cubic.
         var interpolation = filter switch
         {
-            ImageResampleFilter.Nearest => WICBitmapInterpolationModeNearestNeighbor,
+            ImageResampleFilter.NearestNeighbor => WICBitmapInterpolationModeNearestNeighbor,
             ImageResampleFilter.Bilinear => WICBitmapInterpolationModeLinear,
             _ => newWidth < source.Width && newHeight < source.Height
                 ? WICBitmapInterpolationModeFant
