@@ -742,8 +742,8 @@ public sealed partial class MaterialRepairViewModel(
         Issues.Add(new FindingViewModel(PinkMaterialFindings.NotCovered()));
         ShowChooser(report);
 
-        int mismatch = Pink(PinkReason.WrongPipeline);
-        int unsupported = Pink(PinkReason.UnsupportedShader);
+        int mismatch = Pink(PinkReason.PipelineMismatch);
+        int unsupported = Pink(PinkReason.ShaderWrongPipeline);
         int missingShader = Pink(PinkReason.ShaderMissing);
         int uncertain = report.UncertainMaterials.Count;
         int lostReferences = report.MissingMaterials.ObjectCount;
@@ -845,7 +845,7 @@ public sealed partial class MaterialRepairViewModel(
         {
             Stats.Add(new CleanupStat($"缺着色器 {missingShader:N0}", "warn"));
         }
-        int missingPacks = Pink(PinkReason.GraphPackageMissing);
+        int missingPacks = Pink(PinkReason.NeedsShaderGraph);
         if (missingPacks > 0)
         {
             Stats.Add(new CleanupStat($"没装 Shader Graph {missingPacks:N0}", "warn"));
@@ -1024,7 +1024,7 @@ public sealed partial class MaterialRepairViewModel(
         {
             notes.Add($"{_unsureObjects:N0} 个挂了脚本的物体材质槽位空着、没法确认是不是丢了，这次不改，列在下面");
         }
-        notes.AddRange(plan.NotCarried.Select(n => $"{n.Number:N0} 个材质的{n.What}没法搬，换完要在 Unity 里重新指定"));
+        notes.AddRange(plan.NotCarried.Select(n => $"{n.Count:N0} 个材质的{n.Keyword}没法搬，换完要在 Unity 里重新指定"));
         if (plan.Skipped.Count > 0)
         {
             // Only the most frequent skip reason is named. Ties go to whichever group comes first.
