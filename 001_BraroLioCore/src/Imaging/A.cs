@@ -40,10 +40,10 @@ namespace BraroLio.Core.Imaging
             ArgumentNullException.ThrowIfNull(sources);
             ArgumentNullException.ThrowIfNull(options);
 
-            var outputCommonRoot = options.OutputMode == ToolOutputMode.NewDirectory &&
+            var outputCommonRoot = options.OutputMode == ToolOutputMode.SaveAsNewFile &&
                                    !string.IsNullOrWhiteSpace(options.OutputDirectory) &&
                                    options.PreserveFolderStructure
-                ? IOPathUtility.GetDeepestSharedDirectory(sources.Select(static x => x.FilePath))
+                ? TextureConversionSupport.GetCommonParentDirectory(sources.Select(static x => x.FilePath))
                 : null;
             // One set is shared by every BuildOutputPath call in this batch and compared
             // case-insensitively, matching file-system path rules.
@@ -63,7 +63,7 @@ namespace BraroLio.Core.Imaging
                 var sourceFormat = metadata.Format == ImageFileFormat.Unknown
                     ? ImageFormatHelper.FromExtension(source.FilePath)
                     : metadata.Format;
-                var targetFormat = IOPathUtility.ResolveEffectiveFormat(sourceFormat, options.TargetFormat);
+                var targetFormat = TextureConversionSupport.ResolveOutputFormat(sourceFormat, options.TargetFormat);
                 var is16BitSource = metadata.BitsPerChannel > 8;
                 // A 16-bit source is downgraded if preservation is off or the target format cannot
                 // store 16 bits. The two counters are exclusive, so together they equal the number
@@ -88,7 +88,7 @@ namespace BraroLio.Core.Imaging
                     lossyJpgCount++;
                 }
 
-                var outputPath = IOPathUtility.BuildOutputPath(
+                var outputPath = TextureConversionSupport.GetOutputPath(
                     source.FilePath,
                     options.OutputMode,
                     options.OutputDirectory,
@@ -291,7 +291,7 @@ namespace BraroLio.Core.Imaging
             var sourceFormat = source.Metadata.Format == ImageFileFormat.Unknown
                 ? ImageFormatHelper.FromExtension(source.FilePath)
                 : source.Metadata.Format;
-            var targetFormat = IOPathUtility.ResolveEffectiveFormat(sourceFormat, options.TargetFormat);
+            var targetFormat = TextureConversionSupport.ResolveOutputFormat(sourceFormat, options.TargetFormat);
             var (looksLikeNormalMap, healthHint) = InspectLooksLikeNormalMap(previewBase);
             // The clone keeps previewBase unchanged so it can still serve as the "before" image.
             var flipped = previewBase.Clone();

@@ -103,7 +103,7 @@ public sealed class IconGeneratorProcessor
 
     /// <summary>从源图采样一个建议的背景底色。</summary>
     public static RgbColor SampleSuggestedBackgroundColor(ImageBuffer source)
-        => ImagingHelpers.SampleSuggestedBackground(source);
+        => TextureIoUtilities.GetBackgroundTone(source);
 
     // ---------------------------------------------------------------- 预览
 
@@ -160,7 +160,7 @@ public sealed class IconGeneratorProcessor
 
         // Probes the suffixes _2 through _9999 and takes the first folder that is missing or
         // empty. If every probe is taken, the base folder is kept.
-        if (options.ConflictMode == IconExistingConflictMode.CreateNewFolder && Directory.Exists(safeFolder) &&
+        if (options.ConflictMode == IconExistingConflictMode.CreateUniqueSubfolder && Directory.Exists(safeFolder) &&
             Directory.EnumerateFileSystemEntries(safeFolder).Any())
         {
             // 输出目录已存在且非空时，改用带序号的新目录。
@@ -819,10 +819,10 @@ public sealed class IconGeneratorProcessor
     }
 
     private static void BlendPixel(Span<byte> span, int index, byte r, byte g, byte b, double alpha)
-        => ImagingHelpers.BlendPixel(span, index, r, g, b, alpha);
+        => TextureIoUtilities.BlendPixel(span, index, r, g, b, alpha);
 
     private static bool HasTransparency(ImageBuffer source)
-        => ImagingHelpers.HasTransparency(source);
+        => TextureIoUtilities.HasMeaningfulTransparency(source);
 
     private static int[] FilterIcoSizes(IReadOnlyList<int>? sizes)
     {
@@ -845,7 +845,7 @@ public sealed class IconGeneratorProcessor
     }
 
     private static string SanitizeFileName(string? input, string fallback)
-        => ImagingHelpers.SanitizeFileName(input, fallback, "AppIcon");
+        => TextureIoUtilities.ToSafePathSegment(input, fallback, "AppIcon");
 
     private static void BackupSessionExistingFile(
         string outputPath,

@@ -116,6 +116,22 @@ public sealed class ImageBuffer
         for (int i = 0; i < count; i++) destination[i] = _bytes8![i * 4 + channel] / 255f;
     }
 
+    /// <summary>把 0..1 的浮点值按像素顺序写回一个通道（先夹到 0..1 再四舍五入）。</summary>
+    public void ApplyChannelNormalized(int channel, ReadOnlySpan<float> values)
+    {
+        ArgumentOutOfRangeException.ThrowIfNegative(channel);
+        ArgumentOutOfRangeException.ThrowIfGreaterThan(channel, 3);
+        int count = PixelCount;
+        if (values.Length < count)
+            throw new ArgumentException($"数据长度不足，需要 {count}。", nameof(values));
+        if (_shorts16 is not null)
+        {
+            for (int i = 0; i < count; i++) _shorts16[i * 4 + channel] = ToUShort(values[i]);
+            return;
+        }
+        for (int i = 0; i < count; i++) _bytes8![i * 4 + channel] = ToByte(values[i]);
+    }
+
     public (float R, float G, float B, float A) GetPixelNormalized(int x, int y)
     {
         int offset = PixelOffset(x, y);

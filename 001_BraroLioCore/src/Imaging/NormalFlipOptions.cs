@@ -1,5 +1,3 @@
-using BraroLio.Core.Toolbox;
-
 namespace BraroLio.Core.Imaging;
 
 /// <summary>为什么要翻转 Y：G 通道在 DirectX / OpenGL / Unreal / Godot 中方向相反。</summary>

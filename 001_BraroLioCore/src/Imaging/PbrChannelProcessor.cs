@@ -104,110 +104,110 @@ public static class PbrChannelProcessor
                 "UE ORM → Unity HDRP Mask Map",
                 "把 UE 的 ORM（AO/粗糙/金属）重排为 Unity HDRP Mask Map，并自动把粗糙度反转为光滑度。",
                 "_MaskMap",
-                requiresSourceAlpha: false,
-                producesAlpha: true,
-                channelRules: new[]
+                RequiresSourceAlpha: false,
+                ProducesAlpha: true,
+                MappingLines: new[]
                 {
                     "原 B（金属度）→ 新 R（金属度）",
                     "原 R（AO）→ 新 G（AO）",
                     "新 B（细节遮罩）← 填充 0",
                     "原 G（粗糙度）→ 反转 (1 - 值) → 新 A（光滑度）",
                 },
-                outputSummary: "R=金属度 · G=AO · B=细节(0) · A=光滑度"),
+                ChannelLegend: "R=金属度 · G=AO · B=细节(0) · A=光滑度"),
 
             PbrConvertPresetKind.UeOrmToUnityStandard => new PbrConvertPresetInfo(
                 preset,
                 "UE ORM → Unity 标准 / URP（金属度 + 光滑度）",
                 "把 UE ORM 的金属度放到 R、粗糙度反转为光滑度放到 A（注：Unity 标准图不含 AO，需单独挂 AO 槽）。",
                 "_MetallicSmoothness",
-                requiresSourceAlpha: false,
-                producesAlpha: true,
-                channelRules: new[]
+                RequiresSourceAlpha: false,
+                ProducesAlpha: true,
+                MappingLines: new[]
                 {
                     "原 B（金属度）→ 新 R（金属度）",
                     "新 G / B ← 填充 0（或勾选同步金属度）",
                     "原 G（粗糙度）→ 反转 (1 - 值) → 新 A（光滑度）",
                 },
-                outputSummary: "R=金属度 · A=光滑度"),
+                ChannelLegend: "R=金属度 · A=光滑度"),
 
             PbrConvertPresetKind.UnityHdrpMaskToUeOrm => new PbrConvertPresetInfo(
                 preset,
                 "Unity HDRP Mask Map → UE ORM",
                 "把 Unity HDRP Mask Map 重排为 UE ORM，自动把 A 通道光滑度反转为 G 通道粗糙度。",
                 "_ORM",
-                requiresSourceAlpha: true,
-                producesAlpha: false,
-                channelRules: new[]
+                RequiresSourceAlpha: true,
+                ProducesAlpha: false,
+                MappingLines: new[]
                 {
                     "原 G（AO）→ 新 R（AO）",
                     "原 A（光滑度）→ 反转 (1 - 值) → 新 G（粗糙度）",
                     "原 R（金属度）→ 新 B（金属度）",
                     "不输出透明通道（A 固定 255）",
                 },
-                outputSummary: "R=AO · G=粗糙度 · B=金属度"),
+                ChannelLegend: "R=AO · G=粗糙度 · B=金属度"),
 
             PbrConvertPresetKind.UnityStandardToUeOrm => new PbrConvertPresetInfo(
                 preset,
                 "Unity 标准 / URP → UE ORM",
                 "把 Unity 金属度/光滑度图转为 UE ORM；标准图本身不含 AO，R 通道将填充全白 1.0（无遮蔽）。",
                 "_ORM",
-                requiresSourceAlpha: true,
-                producesAlpha: false,
-                channelRules: new[]
+                RequiresSourceAlpha: true,
+                ProducesAlpha: false,
+                MappingLines: new[]
                 {
                     "新 R（AO）← 填充 1.0（标准图不含 AO）",
                     "原 A（光滑度）→ 反转 (1 - 值) → 新 G（粗糙度）",
                     "原 R（金属度）→ 新 B（金属度）",
                     "不输出透明通道（A 固定 255）",
                 },
-                outputSummary: "R=AO(白) · G=粗糙度 · B=金属度"),
+                ChannelLegend: "R=AO(白) · G=粗糙度 · B=金属度"),
 
             PbrConvertPresetKind.UnityStandardToHdrpMask => new PbrConvertPresetInfo(
                 preset,
                 "Unity 标准 / URP → Unity HDRP Mask Map",
                 "将标准金属度/光滑度图升级为 HDRP Mask Map（补全 AO=1.0 白、Detail=0 黑）。",
                 "_MaskMap",
-                requiresSourceAlpha: true,
-                producesAlpha: true,
-                channelRules: new[]
+                RequiresSourceAlpha: true,
+                ProducesAlpha: true,
+                MappingLines: new[]
                 {
                     "原 R（金属度）→ 新 R（金属度）",
                     "新 G（AO）← 填充 1.0（全白）",
                     "新 B（细节遮罩）← 填充 0",
                     "原 A（光滑度）→ 新 A（光滑度）",
                 },
-                outputSummary: "R=金属度 · G=AO(白) · B=细节(0) · A=光滑度"),
+                ChannelLegend: "R=金属度 · G=AO(白) · B=细节(0) · A=光滑度"),
 
             PbrConvertPresetKind.UnityHdrpMaskToStandard => new PbrConvertPresetInfo(
                 preset,
                 "Unity HDRP Mask Map → Unity 标准 / URP",
                 "从 HDRP Mask Map 提取金属度与光滑度转为标准/URP 贴图。",
                 "_MetallicSmoothness",
-                requiresSourceAlpha: true,
-                producesAlpha: true,
-                channelRules: new[]
+                RequiresSourceAlpha: true,
+                ProducesAlpha: true,
+                MappingLines: new[]
                 {
                     "原 R（金属度）→ 新 R（金属度）",
                     "新 G / B ← 填充 0（或勾选同步金属度）",
                     "原 A（光滑度）→ 新 A（光滑度）",
                 },
-                outputSummary: "R=金属度 · A=光滑度"),
+                ChannelLegend: "R=金属度 · A=光滑度"),
 
             _ => new PbrConvertPresetInfo(
                 preset,
                 "粗糙度 ↔ 光滑度互转（1 - 值）",
                 "把单张贴图的 RGB 通道整体反转（1 - 值），在 Roughness 与 Smoothness 贴图间互转，透明通道原样保留。",
                 "_inverted",
-                requiresSourceAlpha: false,
-                producesAlpha: false,
-                channelRules: new[]
+                RequiresSourceAlpha: false,
+                ProducesAlpha: false,
+                MappingLines: new[]
                 {
                     "新 R = 1 - 原 R",
                     "新 G = 1 - 原 G",
                     "新 B = 1 - 原 B",
                     "原 A 通道原样保留",
                 },
-                outputSummary: "RGB 已反转（1 - 值）"),
+                ChannelLegend: "RGB 已反转（1 - 值）"),
         };
     }
 
@@ -688,12 +688,12 @@ public static class PbrChannelProcessor
                 return new PbrPackResult(
                     Succeeded: true,
                     OutputPath: resolvedPath,
-                    OutputSizeBytes: outputSize,
-                    FinalWidth: composed.Width,
-                    FinalHeight: composed.Height,
-                    FinalBitsPerChannel: composed.BitsPerChannel,
+                    OutputBytes: outputSize,
+                    Width: composed.Width,
+                    Height: composed.Height,
+                    BitsPerChannel: composed.BitsPerChannel,
                     BackupBatch: backupBatch,
-                    Message: null);
+                    ErrorMessage: null);
             }
             catch (OperationCanceledException)
             {
@@ -725,7 +725,7 @@ public static class PbrChannelProcessor
         var sourcesRootForLayout = options.OutputMode == ToolOutputMode.SaveAsNewFile
                                     && !string.IsNullOrWhiteSpace(options.OutputDirectory)
                                     && options.PreserveFolderStructure
-            ? ImageOutputPathHelper.DetectCommonFolder(sources.Select(s => s.FilePath))
+            ? TextureConversionSupport.GetCommonParentDirectory(sources.Select(s => s.FilePath))
             : null;
 
         // One set serves the whole batch and is passed to every BuildOutputPath call, so paths
@@ -747,7 +747,7 @@ public static class PbrChannelProcessor
             var srcFormat = meta.Format == ImageFileFormat.Unknown
                 ? ImageFormatHelper.FromExtension(source.FilePath)
                 : meta.Format;
-            var targetFormat = ImageOutputPathHelper.ResolveOutputFormatForInput(srcFormat, options.TargetFormat);
+            var targetFormat = TextureConversionSupport.ResolveOutputFormat(srcFormat, options.TargetFormat);
 
             // Only sources above 8 bits are counted. An 8-bit source adds to neither preserveCount
             // nor downgradeCount.
@@ -777,7 +777,7 @@ public static class PbrChannelProcessor
                 alphaLossCount++;
             }
 
-            var outputPath = ImageOutputPathHelper.BuildOutputPath(
+            var outputPath = TextureConversionSupport.GetOutputPath(
                 source.FilePath,
                 options.OutputMode,
                 options.OutputDirectory,
@@ -802,20 +802,20 @@ public static class PbrChannelProcessor
                 OutputPath: outputPath,
                 SourceFormat: srcFormat,
                 TargetFormat: targetFormat,
-                SourceIs16Bit: srcHigh,
-                WillDowngrade16To8: willDowngrade,
-                MissingSourceAlpha: missingAlpha,
-                WillLoseOutputAlpha: alphaLoss));
+                Is16BitSource: srcHigh,
+                WillDowngrade16Bit: willDowngrade,
+                MissingExpectedAlpha: missingAlpha,
+                TargetDropsAlpha: alphaLoss));
         }
 
         return new PbrConvertPlan(
             itemPlans,
-            TotalSources: sources.Count,
-            PreserveCount16Bit: preserveCount,
-            DowngradeCount16To8: downgradeCount,
-            AlphaMissingCount: alphaMissingCount,
-            AlphaLossCount: alphaLossCount,
-            BackupTargets: backupTargets);
+            TotalCount: sources.Count,
+            SixteenBitPreservedCount: preserveCount,
+            Downgrade16BitCount: downgradeCount,
+            MissingAlphaCount: alphaMissingCount,
+            TargetDropsAlphaCount: alphaLossCount,
+            FilesToOverwrite: backupTargets);
     }
 
     /// <summary>对单份缓冲区执行互转（返回新缓冲区；16bit 保留精度）。</summary>
@@ -965,11 +965,11 @@ public static class PbrChannelProcessor
 
         return imageService.RunBatchAsync(
             sourcePaths,
-            operationId: "pbr-convert",
-            operationName: "PBR 通道互转",
+            toolId: "pbr-convert",
+            toolDisplayName: "PBR 通道互转",
             outputMode: options.OutputMode,
             resolveOutputPath: sourcePath => planBySource[sourcePath].OutputPath,
-            prepare: (image, sourcePath) =>
+            processItem: (image, sourcePath) =>
             {
                 var plannedItem = planBySource[sourcePath];
                 var converted = ConvertBuffer(image, options);
@@ -986,8 +986,8 @@ public static class PbrChannelProcessor
                 return (converted, saveOptions, null);
             },
             progress: progress,
-            cancellationToken: ct,
-            preProcess: sourcePath =>
+            ct: ct,
+            preflightBeforeLoad: sourcePath =>
             {
                 // Metadata gathered with the sources is reused, and Inspect runs only for a path
                 // outside that list.
@@ -1018,7 +1018,7 @@ public static class PbrChannelProcessor
         // Splitting always writes new files, so only the directory and the folder flag decide the
         // layout root.
         var sourcesRootForLayout = !string.IsNullOrWhiteSpace(options.OutputDirectory) && options.PreserveFolderStructure
-            ? ImageOutputPathHelper.DetectCommonFolder(sources.Select(s => s.FilePath))
+            ? TextureConversionSupport.GetCommonParentDirectory(sources.Select(s => s.FilePath))
             : null;
 
         var reservedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -1034,7 +1034,7 @@ public static class PbrChannelProcessor
             var srcFormat = meta.Format == ImageFileFormat.Unknown
                 ? ImageFormatHelper.FromExtension(source.FilePath)
                 : meta.Format;
-            var targetFormat = ImageOutputPathHelper.ResolveOutputFormatForInput(srcFormat, options.TargetFormat);
+            var targetFormat = TextureConversionSupport.ResolveOutputFormat(srcFormat, options.TargetFormat);
 
             var srcHigh = meta.BitsPerChannel > 8;
             var willDowngrade = srcHigh && (!options.Preserve16Bit || !ImageFormatHelper.Supports16BitOutput(targetFormat));
@@ -1059,7 +1059,7 @@ public static class PbrChannelProcessor
                 // A blank suffix falls back to the channel index, so channel 3 gives "_ch3". The
                 // same suffix is passed as both the custom suffix and the default suffix.
                 var suffix = string.IsNullOrWhiteSpace(channel.Suffix) ? $"_ch{channel.SourceChannel}" : channel.Suffix.Trim();
-                var outputPath = ImageOutputPathHelper.BuildOutputPath(
+                var outputPath = TextureConversionSupport.GetOutputPath(
                     source.FilePath,
                     ToolOutputMode.SaveAsNewFile,
                     options.OutputDirectory,
@@ -1079,18 +1079,18 @@ public static class PbrChannelProcessor
             itemPlans.Add(new PbrSplitItemPlan(
                 SourcePath: source.FilePath,
                 TargetFormat: targetFormat,
-                SourceIs16Bit: srcHigh,
-                WillDowngrade16To8: willDowngrade,
-                ChannelMissingSourceAlpha: missingAlpha,
+                Is16BitSource: srcHigh,
+                WillDowngrade16Bit: willDowngrade,
+                MissingAlphaSource: missingAlpha,
                 Outputs: outputs));
         }
 
         return new PbrSplitPlan(
             itemPlans,
-            TotalSources: sources.Count,
+            SourceCount: sources.Count,
             TotalOutputCount: totalOutputs,
-            DowngradeCount16To8: downgradeCount,
-            AlphaMissingCount: alphaMissingCount);
+            Downgrade16BitCount: downgradeCount,
+            MissingAlphaCount: alphaMissingCount);
     }
 
     /// <summary>将指定通道分离为单通道灰度 <see cref="ImageBuffer"/>。</summary>
@@ -1268,7 +1268,7 @@ public static class PbrChannelProcessor
         var src = (source.Is16Bit ? source.To8Bit() : source).GetReadOnlyBytes8();
         var dst = destination.GetBytes8();
 
-        if (mode == PbrPreviewViewMode.Rgb)
+        if (mode == PbrPreviewViewMode.OpaqueRgb)
         {
             for (var i = 0; i < pixels; i++)
             {

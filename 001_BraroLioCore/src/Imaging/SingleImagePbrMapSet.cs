@@ -1,5 +1,3 @@
-using BraroLio.Core.Shared;
-
 namespace BraroLio.Core.Imaging;
 
 /// <summary>
@@ -214,8 +212,8 @@ public sealed class SingleImagePbrMapSet
                     {
                         // With radius 8, the samples fall at 2, 4, 6 and 8 px.
                         var d = shadowRadius * (s / (float)shadowSteps);
-                        var sx = FlowMathV3.WrapCoordinate((int)MathF.Round(x + (stepDx * d)), Width, IsSeamless);
-                        var sy = FlowMathV3.WrapCoordinate((int)MathF.Round(row + (stepDy * d)), Height, IsSeamless);
+                        var sx = CameraCorrection.WrapOrClampIndex((int)MathF.Round(x + (stepDx * d)), Width, IsSeamless);
+                        var sy = CameraCorrection.WrapOrClampIndex((int)MathF.Round(row + (stepDy * d)), Height, IsSeamless);
                         var dh = _height[(sy * Width) + sx] - h0;
                         if (dh > 0.01f)
                         {
@@ -256,9 +254,9 @@ public sealed class SingleImagePbrMapSet
                     var geometry = gNdotV * gNdotL;
 
                     // Dielectrics use F0 = 0.04, blended toward albedo as metallic rises.
-                    f0R = FlowMathV3.Lerp(0.04f, r, metallic);
-                    f0G = FlowMathV3.Lerp(0.04f, g, metallic);
-                    f0B = FlowMathV3.Lerp(0.04f, b, metallic);
+                    f0R = CameraCorrection.Lerp(0.04f, r, metallic);
+                    f0G = CameraCorrection.Lerp(0.04f, g, metallic);
+                    f0B = CameraCorrection.Lerp(0.04f, b, metallic);
                     var fresnel = MathF.Pow(1f - vndotn, 5f);
                     var fR = f0R + ((1f - f0R) * fresnel);
                     var fG = f0G + ((1f - f0G) * fresnel);
@@ -321,7 +319,7 @@ public sealed class SingleImagePbrMapSet
             ? ImageFileFormat.Png
             : options.TargetFormat;
 
-        var plans = SingleImagePbrProcessor.BuildOutputPlans(options, format);
+        var plans = SingleImagePbrProcessor.RoleSpecBuilder(options, format);
         var items = new List<PbrGeneratedOutputItem>(plans.Count);
         foreach (var plan in plans)
         {
@@ -331,7 +329,7 @@ public sealed class SingleImagePbrMapSet
         return items;
     }
 
-    internal PbrGeneratedOutputItem BuildOutputItem(SingleImagePbrProcessor.OutputPlan plan, PbrPipelineExportOptions options)
+    internal PbrGeneratedOutputItem BuildOutputItem(SingleImagePbrProcessor.ExportItemSpec plan, PbrPipelineExportOptions options)
     {
         // These role keys must match the ones SingleImagePbrProcessor plans. Any other key throws.
         var buffer = plan.RoleKey switch

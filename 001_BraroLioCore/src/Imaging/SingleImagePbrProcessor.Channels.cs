@@ -38,7 +38,7 @@ public static partial class SingleImagePbrProcessor
         if (opt.LightFlattenStrength > 0.001f)
         {
             // MakeSeamless is passed so the flattening samples across edges in wrap mode.
-            ImageSmoothing.FlattenRgbShading(srcR, srcG, srcB, w, h, opt.LightFlattenStrength, opt.MakeSeamless, ct);
+            CameraCorrection.CorrectLocalBrightness(srcR, srcG, srcB, w, h, opt.LightFlattenStrength, opt.MakeSeamless, ct);
         }
 
         // 阶段 3：需要无缝时，对 RGB 与 Alpha 做边缘融合。
@@ -46,7 +46,7 @@ public static partial class SingleImagePbrProcessor
         {
             // Seamless blending runs after flattening and before luminance, so every derived map
             // inherits tileable edges.
-            ImageSmoothing.MakeSeamlessRgb(srcR, srcG, srcB, srcA, w, h, opt.SeamlessBlendWidth, ct);
+            CameraCorrection.MitigateOverlapWrapSeam(srcR, srcG, srcB, srcA, w, h, opt.SeamlessBlendWidth, ct);
         }
 
         // 阶段 4：基于处理后的 RGB 推导一张亮度图，后续高度、粗糙度、金属度都基于它。
@@ -63,7 +63,7 @@ public static partial class SingleImagePbrProcessor
         float meanLum = (float)(lumSum / Math.Max(1, count));
 
         // 阶段 5：轻度平滑的亮度，去掉单像素噪点。
-        float[] smoothLum = ImageSmoothing.SmoothPlanarFloat(lum, w, h, 1f, opt.MakeSeamless, ct);
+        float[] smoothLum = CameraCorrection.BlurLowFrequency(lum, w, h, 1f, opt.MakeSeamless, ct);
 
         // 阶段 6：多尺度合成高度并归一到 0..1。
         float[] height = InferHeight(lum, smoothLum, meanLum, w, h, opt, ct);
@@ -83,21 +83,21 @@ public static partial class SingleImagePbrProcessor
         // Normal Y is stored in OpenGL orientation, and NormalConvention travels with the set for
         // later output.
         return new SingleImagePbrMapSet(
-            Width: w,
-            Height: h,
-            SourceHasAlpha: hasAlpha,
-            SeamlessReady: opt.MakeSeamless,
-            NormalConvention: opt.NormalConvention,
-            SourceR: srcR,
-            SourceG: srcG,
-            SourceB: srcB,
-            SourceA: srcA,
-            HeightPlanar: height,
-            NormalXPlanar: nx,
-            NormalYPlanarOpenGL: ny,
-            NormalZPlanar: nz,
-            AoPlanar: ao,
-            RoughnessPlanar: roughness,
-            MetallicPlanar: metallic);
+            width: w,
+            height: h,
+            hasAlpha: hasAlpha,
+            isSeamless: opt.MakeSeamless,
+            defaultNormalConvention: opt.NormalConvention,
+            baseR: srcR,
+            baseG: srcG,
+            baseB: srcB,
+            alpha: srcA,
+            height16: height,
+            normalX: nx,
+            normalYOpenGL: ny,
+            normalZ: nz,
+            ao: ao,
+            roughness: roughness,
+            metallic: metallic);
     }
 }

@@ -34,7 +34,7 @@ public static partial class SingleImagePbrProcessor
         var energy = new float[width * height];
         for (int i = 0; i < energy.Length; i++)
             energy[i] = MathF.Abs(lum[i] - smoothLum[i]) * 3.5f + slopeMag[i] * 1.2f;
-        float[] smoothEnergy = ImageSmoothing.SmoothPlanarFloat(energy, width, height, 1.4f, opt.MakeSeamless, ct);
+        float[] smoothEnergy = CameraCorrection.BlurLowFrequency(energy, width, height, 1.4f, opt.MakeSeamless, ct);
 
         // 以能量均值为中心，按细节权重偏移基础粗糙度。
         double meanEnergy = 0;
@@ -84,7 +84,7 @@ public static partial class SingleImagePbrProcessor
                 {
                     // Cancellation is checked once every 4096 pixels to keep the loop cheap.
                     if ((i & 4095) == 0) ct.ThrowIfCancellationRequested();
-                    o[i] = ImageSmoothing.SmoothStep(lo, hi, lum[i]);
+                    o[i] = CameraCorrection.SmoothStep(lo, hi, lum[i]);
                 }
                 break;
         }
@@ -101,8 +101,8 @@ public static partial class SingleImagePbrProcessor
 
         // mid is blurred with the smaller sigma and low with the larger one, so mid minus low
         // isolates the middle band.
-        float[] mid = ImageSmoothing.SmoothPlanarFloat(lum, width, height, sigmaLow, opt.MakeSeamless, ct);
-        float[] low = ImageSmoothing.SmoothPlanarFloat(lum, width, height, sigmaMid, opt.MakeSeamless, ct);
+        float[] mid = CameraCorrection.BlurLowFrequency(lum, width, height, sigmaLow, opt.MakeSeamless, ct);
+        float[] low = CameraCorrection.BlurLowFrequency(lum, width, height, sigmaMid, opt.MakeSeamless, ct);
 
         // 三层成分按权重合成原始高度；权重全为 0 时保持全 0。
         var rawBuf = new float[count];

@@ -15,7 +15,7 @@ public static partial class SingleImagePbrProcessor
     {
         // 可选先平滑高度，减少噪点带来的法线抖动；无缝模式下按环绕采样。
         float[] h = opt.NormalSmoothRadius > 0.05f
-            ? ImageSmoothing.SmoothPlanarFloat(sourceH, width, height, opt.NormalSmoothRadius, opt.MakeSeamless, ct)
+            ? CameraCorrection.BlurLowFrequency(sourceH, width, height, opt.NormalSmoothRadius, opt.MakeSeamless, ct)
             : sourceH;
 
         int count = width * height;
@@ -40,14 +40,14 @@ public static partial class SingleImagePbrProcessor
         Parallel.For(0, height, y =>
         {
             ct.ThrowIfCancellationRequested();
-            int ym1 = ImageSmoothing.Wrap(y - 1, height, wrap) * width;
+            int ym1 = CameraCorrection.WrapOrClampIndex(y - 1, height, wrap) * width;
             int y0 = y * width;
-            int yp1 = ImageSmoothing.Wrap(y + 1, height, wrap) * width;
+            int yp1 = CameraCorrection.WrapOrClampIndex(y + 1, height, wrap) * width;
 
             for (int x = 0; x < width; x++)
             {
-                int xm1 = ImageSmoothing.Wrap(x - 1, width, wrap);
-                int xp1 = ImageSmoothing.Wrap(x + 1, width, wrap);
+                int xm1 = CameraCorrection.WrapOrClampIndex(x - 1, width, wrap);
+                int xp1 = CameraCorrection.WrapOrClampIndex(x + 1, width, wrap);
 
                 float h00 = h[ym1 + xm1];
                 float h10 = h[ym1 + x];
@@ -116,8 +116,8 @@ public static partial class SingleImagePbrProcessor
                         // The 1 px minimum makes even tiny radii sample a neighbour rather than
                         // the centre.
                         float stepDist = Math.Max(1f, radiusPx * AoStepFractions[si]);
-                        int sx = ImageSmoothing.Wrap((int)MathF.Round(x + dx * stepDist), width, wrap);
-                        int sy = ImageSmoothing.Wrap((int)MathF.Round(y + dy * stepDist), height, wrap);
+                        int sx = CameraCorrection.WrapOrClampIndex((int)MathF.Round(x + dx * stepDist), width, wrap);
+                        int sy = CameraCorrection.WrapOrClampIndex((int)MathF.Round(y + dy * stepDist), height, wrap);
                         float sample = heightMap[sy * width + sx];
                         float verticalRise = sample - center;
                         // Only samples higher than the centre occlude.

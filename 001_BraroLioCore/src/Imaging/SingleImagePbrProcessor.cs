@@ -24,10 +24,10 @@ public static partial class SingleImagePbrProcessor
     {
         PbrTargetPipeline.UnityStandardMetallic => new(
             Pipeline: pipeline,
-            DisplayName: "Unity 标准 / URP（金属度 + 光滑度）",
-            ShortTag: "Unity / URP",
-            Summary: "自动打包成 Unity 可直接拖入材质球的格式：Albedo、OpenGL 法线、MetallicSmoothness（带光滑度 Alpha）和 Occlusion。",
-            StandardMapsNormalConvention: PbrNormalConvention.OpenGL,
+            Title: "Unity 标准 / URP（金属度 + 光滑度）",
+            ShortTitle: "Unity / URP",
+            Description: "自动打包成 Unity 可直接拖入材质球的格式：Albedo、OpenGL 法线、MetallicSmoothness（带光滑度 Alpha）和 Occlusion。",
+            DefaultNormalConvention: PbrNormalConvention.OpenGL,
             EngineImportChecklist: new[]
             {
                 "把 _Albedo、_Normal、_MetallicSmoothness、_Occlusion 一起放进 Unity 项目的 Assets 文件夹。",
@@ -36,10 +36,10 @@ public static partial class SingleImagePbrProcessor
             }),
         PbrTargetPipeline.UnityHdrpMaskMap => new(
             Pipeline: pipeline,
-            DisplayName: "Unity HDRP（高清渲染管线 Mask Map）",
-            ShortTag: "Unity HDRP",
-            Summary: "按 HDRP 规范打包四通道 Mask Map（R=金属度，G=AO，B=0，A=光滑度）并配 OpenGL 法线贴图。",
-            StandardMapsNormalConvention: PbrNormalConvention.OpenGL,
+            Title: "Unity HDRP（高清渲染管线 Mask Map）",
+            ShortTitle: "Unity HDRP",
+            Description: "按 HDRP 规范打包四通道 Mask Map（R=金属度，G=AO，B=0，A=光滑度）并配 OpenGL 法线贴图。",
+            DefaultNormalConvention: PbrNormalConvention.OpenGL,
             EngineImportChecklist: new[]
             {
                 "把 _BaseMap、_Normal、_MaskMap（以及可选 _Height）放进 Unity 项目文件夹。",
@@ -48,10 +48,10 @@ public static partial class SingleImagePbrProcessor
             }),
         PbrTargetPipeline.UnrealOrm => new(
             Pipeline: pipeline,
-            DisplayName: "虚幻引擎 UE4 / UE5（ORM 复合贴图 + DirectX 法线）",
-            ShortTag: "Unreal (ORM)",
-            Summary: "按虚幻引擎默认规范生成：DirectX（-Y）法线贴图，并将 AO / 粗糙度 / 金属度合成单张无透明 ORM 贴图省显存。",
-            StandardMapsNormalConvention: PbrNormalConvention.DirectX,
+            Title: "虚幻引擎 UE4 / UE5（ORM 复合贴图 + DirectX 法线）",
+            ShortTitle: "Unreal (ORM)",
+            Description: "按虚幻引擎默认规范生成：DirectX（-Y）法线贴图，并将 AO / 粗糙度 / 金属度合成单张无透明 ORM 贴图省显存。",
+            DefaultNormalConvention: PbrNormalConvention.DirectX,
             EngineImportChecklist: new[]
             {
                 "把 _BaseColor、_Normal、_ORM（以及可选 _Height）导入 UE 项目的 Content 文件夹。",
@@ -60,10 +60,10 @@ public static partial class SingleImagePbrProcessor
             }),
         _ => new(
             Pipeline: pipeline,
-            DisplayName: "通用独立贴图（每张贴图单独输出）",
-            ShortTag: "独立全套",
-            Summary: "分别输出 BaseColor、Height、Normal、AO、Roughness、Metallic 独立图片，方便给 Blender 或任意自定义着色器使用。",
-            StandardMapsNormalConvention: PbrNormalConvention.OpenGL,
+            Title: "通用独立贴图（每张贴图单独输出）",
+            ShortTitle: "独立全套",
+            Description: "分别输出 BaseColor、Height、Normal、AO、Roughness、Metallic 独立图片，方便给 Blender 或任意自定义着色器使用。",
+            DefaultNormalConvention: PbrNormalConvention.OpenGL,
             EngineImportChecklist: new[]
             {
                 "基础色贴图保持 sRGB 色彩空间。",
@@ -130,7 +130,7 @@ public static partial class SingleImagePbrProcessor
                 int total = plan.Items.Count + 2; // +1 读原图，+1 生成高度法线等
                 progress?.Report(new ImageBatchProgress(1, total, "读取原图：" + Path.GetFileName(sourceImagePath)));
 
-                ImageFileInfo sourceInfo = imageService.Inspect(sourceImagePath);
+                ImageMetadata sourceInfo = imageService.Inspect(sourceImagePath);
                 // The budget is checked against inspected file info before Load, so an oversized
                 // source stops before its pixels are decoded. 1536L * 1024 * 1024 is 1,610,612,736
                 // bytes.
@@ -173,7 +173,7 @@ public static partial class SingleImagePbrProcessor
                     // Items are matched by role key rather than by index, so the plan and the spec
                     // list may be ordered independently.
                     if (!specByRole.TryGetValue(item.MapRoleKey, out ExportItemSpec? spec)) continue;
-                    PbrGeneratedOutputItem buffer = set.GetItem(spec, exportOptions);
+                    PbrGeneratedOutputItem buffer = set.BuildOutputItem(spec, exportOptions);
 
                     // Existence is checked again at write time because the plan's overwrite list
                     // was gathered earlier.
@@ -202,7 +202,7 @@ public static partial class SingleImagePbrProcessor
                         MapRoleKey: item.MapRoleKey,
                         DisplayName: item.DisplayName,
                         FilePath: item.FilePath,
-                        FileSizeBytes: fileSize,
+                        OutputBytes: fileSize,
                         EngineUsageHint: item.EngineUsageHint));
                 }
 
@@ -210,9 +210,9 @@ public static partial class SingleImagePbrProcessor
                 batch = session?.Commit();
                 return new PbrPipelineExportResult(
                     Succeeded: true,
-                    Outputs: results,
+                    Files: results,
                     BackupBatch: batch,
-                    Cancelled: false,
+                    WasCancelled: false,
                     ErrorMessage: null);
             }
             catch (OperationCanceledException)
@@ -223,9 +223,9 @@ public static partial class SingleImagePbrProcessor
                 batch ??= session?.Commit();
                 return new PbrPipelineExportResult(
                     Succeeded: false,
-                    Outputs: Array.Empty<PbrExportedFileResult>(),
+                    Files: Array.Empty<PbrExportedFileResult>(),
                     BackupBatch: batch,
-                    Cancelled: true,
+                    WasCancelled: true,
                     ErrorMessage: "已取消生成。");
             }
             catch (Exception ex)
@@ -234,9 +234,9 @@ public static partial class SingleImagePbrProcessor
                 batch ??= session?.Commit();
                 return new PbrPipelineExportResult(
                     Succeeded: false,
-                    Outputs: Array.Empty<PbrExportedFileResult>(),
+                    Files: Array.Empty<PbrExportedFileResult>(),
                     BackupBatch: batch,
-                    Cancelled: false,
+                    WasCancelled: false,
                     ErrorMessage: ex.Message);
             }
         });
@@ -312,7 +312,7 @@ public static partial class SingleImagePbrProcessor
                 FilePath: path,
                 Format: spec.Format,
                 Is16Bit: spec.Is16Bit,
-                WillOverwriteExisting: willOverwrite,
+                WillOverwrite: willOverwrite,
                 EngineUsageHint: spec.EngineUsageHint));
         }
 

@@ -1,6 +1,4 @@
 using System.Text.Json;
-using A;
-using BraroLio.Core.Services;
 
 namespace BraroLio.Core.Imaging;
 
@@ -144,8 +142,8 @@ public sealed class SteamStoreAssetsProcessor
         var parent = string.IsNullOrWhiteSpace(options.OutputDirectory)
             ? Path.GetDirectoryName(fullSource) ?? Environment.CurrentDirectory
             : Path.GetFullPath(options.OutputDirectory!);
-        var folderBase = S.NormalizeFolderPrefix(options.PackagePrefix, Path.GetFileNameWithoutExtension(fullSource), "GameName") + "_SteamAssets";
-        var targetRoot = S.UniqueDirectory(parent, folderBase, options.ConflictMode == SteamExistingConflictMode.CreateUniqueSubfolder);
+        var folderBase = TextureIoUtilities.ToSafePathSegment(options.PackagePrefix, Path.GetFileNameWithoutExtension(fullSource), "GameName") + "_SteamAssets";
+        var targetRoot = TextureIoUtilities.BuildAvailableDirectory(parent, folderBase, options.ConflictMode == SteamExistingConflictMode.CreateUniqueSubfolder);
 
         // The vertical source counts only if the file exists at planning time. ProcessAsync checks
         // again before loading.
@@ -171,7 +169,7 @@ public sealed class SteamStoreAssetsProcessor
                 relativePath,
                 fullPath,
                 effectiveFormat,
-                UseVerticalSource: spec.PrefersVerticalSource && hasVertical,
+                UsesVerticalSource: spec.PrefersVerticalSource && hasVertical,
                 AlreadyExists: File.Exists(fullPath)));
         }
 
@@ -843,7 +841,7 @@ public sealed class SteamStoreAssetsProcessor
                     continue;
                 }
 
-                S.BlendColor(bytes, offset, r, g, b, alpha);
+                TextureIoUtilities.BlendPixel(bytes, offset, r, g, b, alpha);
                 // Alpha is raised to at least 220 so the guide stays visible on the transparent
                 // logo preview.
                 if (bytes[offset + 3] < 220)

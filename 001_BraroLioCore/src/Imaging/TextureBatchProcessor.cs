@@ -19,10 +19,10 @@ public static class TextureBatchProcessor
 
         // A common root is only needed when copying into a non-blank output folder with the folder
         // structure preserved. Otherwise it stays null.
-        var commonRoot = options.OutputMode == ToolOutputMode.CopyToOutputDirectory
+        var commonRoot = options.OutputMode == ToolOutputMode.SaveAsNewFile
             && !string.IsNullOrWhiteSpace(options.OutputDirectory)
             && options.PreserveFolderStructure
-            ? CommonSourceRootResolver.FromPaths(sources.Select(static s => s.FilePath))
+            ? TextureConversionSupport.GetCommonParentDirectory(sources.Select(static s => s.FilePath))
             : null;
 
         // This set is shared across the whole batch and passed to every path resolution, so each
@@ -179,7 +179,7 @@ public static class TextureBatchProcessor
         string? commonSourceRoot = null,
         HashSet<string>? reservedOutputs = null)
     {
-        return OutputPathResolver.Resolve(
+        return TextureConversionSupport.GetOutputPath(
             sourcePath,
             options.OutputMode,
             options.OutputDirectory,
@@ -361,11 +361,11 @@ public static class TextureBatchProcessor
 
         return imageService.RunBatchAsync(
             paths,
-            operationKey: "texture-batch",
-            displayName: "贴图批量处理",
-            mode: options.OutputMode,
-            outputPathResolver: sourcePath => planBySource[sourcePath].OutputPath,
-            processor: (buffer, sourcePath) =>
+            toolId: "texture-batch",
+            toolDisplayName: "贴图批量处理",
+            outputMode: options.OutputMode,
+            resolveOutputPath: sourcePath => planBySource[sourcePath].OutputPath,
+            processItem: (buffer, sourcePath) =>
             {
                 var itemPlan = planBySource[sourcePath];
                 if (itemPlan.WillSkip)
@@ -384,12 +384,12 @@ public static class TextureBatchProcessor
             },
             progress: progress,
             ct: ct,
-            skipReasonResolver: sourcePath =>
+            trySkipBeforeLoad: sourcePath =>
             {
                 var itemPlan = planBySource[sourcePath];
                 return itemPlan.WillSkip ? itemPlan.SkipReason ?? "无需处理" : null;
             },
-            beforeProcess: sourcePath =>
+            preflightBeforeLoad: sourcePath =>
             {
                 var itemPlan = planBySource[sourcePath];
                 ImageMetadata? meta;
