@@ -75,6 +75,7 @@ public static class ImageFormatHelper
         ImageFileFormat.Bmp => "BMP",
         ImageFileFormat.Ico => "ICO",
         ImageFileFormat.Tiff => "TIFF",
+        ImageFileFormat.Dds => "DDS",
         _ => "未知"
     };
 

@@ -51,6 +51,7 @@ public enum ImageFileFormat
     Bmp,
     Ico,
     Tiff,
+    Dds,
 }
 
 public enum ImageResampleFilter

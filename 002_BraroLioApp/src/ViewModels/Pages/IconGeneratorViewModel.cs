@@ -81,7 +81,7 @@ public sealed partial class IconGeneratorViewModel : ToolStepViewModelBase, INav
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsCreateUniqueMode))]
     [NotifyPropertyChangedFor(nameof(IsOverwriteBackupMode))]
-    private IconExistingConflictMode _conflictMode = IconExistingConflictMode.CreateNewUniqueFolder;
+    private IconExistingConflictMode _conflictMode = IconExistingConflictMode.CreateUniqueSubfolder;
     [ObservableProperty] private string _plannedSummaryText = "至少勾选一个要生成的平台。";
     [ObservableProperty] private string _plannedOutputFolderText = string.Empty;
     [ObservableProperty] private string _conflictHintText = string.Empty;
@@ -138,10 +138,10 @@ public sealed partial class IconGeneratorViewModel : ToolStepViewModelBase, INav
 
     public bool IsCreateUniqueMode
     {
-        get => ConflictMode == IconExistingConflictMode.CreateNewUniqueFolder;
+        get => ConflictMode == IconExistingConflictMode.CreateUniqueSubfolder;
         // A false value is ignored so that unchecking the other radio button does not also change
         // the mode.
-        set { if (value) ConflictMode = IconExistingConflictMode.CreateNewUniqueFolder; }
+        set { if (value) ConflictMode = IconExistingConflictMode.CreateUniqueSubfolder; }
     }
 
     public bool IsOverwriteBackupMode
@@ -164,8 +164,8 @@ public sealed partial class IconGeneratorViewModel : ToolStepViewModelBase, INav
 
     public bool IsAndroidRoundedPreview
     {
-        get => PreviewMode == IconPreviewMode.AndroidRounded;
-        set { if (value) PreviewMode = IconPreviewMode.AndroidRounded; }
+        get => PreviewMode == IconPreviewMode.AndroidRoundedSquare;
+        set { if (value) PreviewMode = IconPreviewMode.AndroidRoundedSquare; }
     }
 
     public bool IsAndroidSquirclePreview
@@ -182,14 +182,14 @@ public sealed partial class IconGeneratorViewModel : ToolStepViewModelBase, INav
 
     public bool IsIosPreview
     {
-        get => PreviewMode == IconPreviewMode.IosOpaque;
-        set { if (value) PreviewMode = IconPreviewMode.IosOpaque; }
+        get => PreviewMode == IconPreviewMode.IosRounded;
+        set { if (value) PreviewMode = IconPreviewMode.IosRounded; }
     }
 
     public bool IsWindowsPreview
     {
-        get => PreviewMode == IconPreviewMode.WindowsIco;
-        set { if (value) PreviewMode = IconPreviewMode.WindowsIco; }
+        get => PreviewMode == IconPreviewMode.WindowsDesktop;
+        set { if (value) PreviewMode = IconPreviewMode.WindowsDesktop; }
     }
 
     public bool ShowSafeZoneSwitch => PreviewMode == IconPreviewMode.AndroidSafeZone;
@@ -689,7 +689,7 @@ public sealed partial class IconGeneratorViewModel : ToolStepViewModelBase, INav
             IconPreviewMode.AndroidCircle => (
                 $"安卓圆形图标实际效果（前景 {AndroidForegroundScalePercent}%）",
                 "原生 Pixel / 类原生安卓桌面常见圆形遮罩效果。"),
-            IconPreviewMode.AndroidRounded => (
+            IconPreviewMode.AndroidRoundedSquare => (
                 $"安卓圆角矩形实际效果（前景 {AndroidForegroundScalePercent}%）",
                 "小米、华为、OPPO 等多数国产安卓机默认圆角矩形效果。"),
             IconPreviewMode.AndroidSquircle => (
@@ -698,10 +698,10 @@ public sealed partial class IconGeneratorViewModel : ToolStepViewModelBase, INav
             IconPreviewMode.AndroidTeardrop => (
                 $"安卓水滴形实际效果（前景 {AndroidForegroundScalePercent}%）",
                 "部分厂商主题或启动器使用的水滴裁切，右下角最易切到文字/边角。"),
-            IconPreviewMode.IosOpaque => (
+            IconPreviewMode.IosRounded => (
                 $"苹果 iOS 主屏幕图标效果（前景 {IosForegroundScalePercent}% · 底色 {BackgroundColorHex} · 无透明）",
                 "已自动用底色填充透明区域并移除透明通道，避免 App Store 审核报错 ITMS-90717。"),
-            IconPreviewMode.WindowsIco => (
+            IconPreviewMode.WindowsDesktop => (
                 $"Windows 桌面多尺寸 .ico 效果（16 ~ 256 px 共 7 个尺寸 · {(WindowsKeepAlpha ? "保留透明" : "纯色实底")}）",
                 "打包进 Windows 桌面程序、Unity / UE 可执行文件的多分辨率图标。"),
             _ => (string.Empty, string.Empty)
@@ -722,7 +722,7 @@ public sealed partial class IconGeneratorViewModel : ToolStepViewModelBase, INav
         WindowsKeepAlpha = WindowsKeepAlpha,
         GenerateAndroid = GenerateAndroid,
         AndroidForegroundScalePercent = AndroidForegroundScalePercent,
-        AndroidBackgroundMode = HasAndroidBackgroundImage ? IconBackgroundMode.Image : IconBackgroundMode.SolidColor,
+        AndroidBackgroundMode = HasAndroidBackgroundImage ? IconBackgroundMode.ImageFile : IconBackgroundMode.SolidColor,
         AndroidBackgroundImagePath = AndroidBackgroundImagePath,
         IncludeAndroidStoreAndXml = IncludeAndroidStoreAndXml,
         GenerateIos = GenerateIos,
@@ -738,13 +738,13 @@ public sealed partial class IconGeneratorViewModel : ToolStepViewModelBase, INav
     /// The preview is re-rendered only when the changed option affects the current preview mode.
     /// The platform toggles update the plan summary only.
     /// </summary>
-    partial void OnWindowsKeepAlphaChanged(bool value) => OnConfigChanged(PreviewMode == IconPreviewMode.WindowsIco);
+    partial void OnWindowsKeepAlphaChanged(bool value) => OnConfigChanged(PreviewMode == IconPreviewMode.WindowsDesktop);
     partial void OnGenerateAndroidChanged(bool value) => OnConfigChanged();
     partial void OnAndroidForegroundScalePercentChanged(int value)
     {
         OnPropertyChanged(nameof(AndroidForegroundScaleText));
         // The Android scale shows in all five Android preview modes, so any of them re-renders.
-        OnConfigChanged(PreviewMode is IconPreviewMode.AndroidSafeZone or IconPreviewMode.AndroidCircle or IconPreviewMode.AndroidRounded or IconPreviewMode.AndroidSquircle or IconPreviewMode.AndroidTeardrop);
+        OnConfigChanged(PreviewMode is IconPreviewMode.AndroidSafeZone or IconPreviewMode.AndroidCircle or IconPreviewMode.AndroidRoundedSquare or IconPreviewMode.AndroidSquircle or IconPreviewMode.AndroidTeardrop);
     }
 
     partial void OnIncludeAndroidStoreAndXmlChanged(bool value) => OnConfigChanged();
@@ -752,7 +752,7 @@ public sealed partial class IconGeneratorViewModel : ToolStepViewModelBase, INav
     partial void OnIosForegroundScalePercentChanged(int value)
     {
         OnPropertyChanged(nameof(IosForegroundScaleText));
-        OnConfigChanged(PreviewMode == IconPreviewMode.IosOpaque);
+        OnConfigChanged(PreviewMode == IconPreviewMode.IosRounded);
     }
 
     /// <summary>

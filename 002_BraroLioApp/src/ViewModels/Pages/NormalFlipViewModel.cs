@@ -27,7 +27,7 @@ public sealed partial class NormalFlipViewModel : ToolStepViewModelBase, INaviga
     /// <summary>输出格式下拉可选项。</summary>
     public IReadOnlyList<TargetFormatOptionItem> TargetFormatOptions { get; } =
     [
-        new(TextureTargetFormat.AutoKeepOriginal, "保持原格式（推荐）"),
+        new(TextureTargetFormat.KeepOriginal, "保持原格式（推荐）"),
         new(TextureTargetFormat.Png, "PNG（无损 / 支持 16 位）"),
         new(TextureTargetFormat.Tga, "TGA（引擎常用 / 无损）"),
         new(TextureTargetFormat.Bmp, "BMP（无压缩 / 体积大）")
@@ -178,13 +178,13 @@ public sealed partial class NormalFlipViewModel : ToolStepViewModelBase, INaviga
     /// <summary>仅输出含 TGA 时显示压缩选项。</summary>
     public bool ShowTgaCompressionOption =>
         SelectedTargetFormatOption.Format == TextureTargetFormat.Tga ||
-        (SelectedTargetFormatOption.Format == TextureTargetFormat.AutoKeepOriginal
+        (SelectedTargetFormatOption.Format == TextureTargetFormat.KeepOriginal
          && Files.Any(f => f.Source.Metadata.Format == ImageFileFormat.Tga));
 
     /// <summary>16 位保留选项：列表里有 16 位文件且输出格式允许保留（保持原格式 / PNG）时显示。</summary>
     public bool Show16BitOption =>
         Files.Any(f => f.Source.Metadata.BitsPerChannel > 8) &&
-        SelectedTargetFormatOption.Format is TextureTargetFormat.AutoKeepOriginal or TextureTargetFormat.Png;
+        SelectedTargetFormatOption.Format is TextureTargetFormat.KeepOriginal or TextureTargetFormat.Png;
 
     // ============================================================
     // OutputMode RadioButton 的桥接属性（二选一，写回真正的布尔属性）
@@ -598,7 +598,7 @@ public sealed partial class NormalFlipViewModel : ToolStepViewModelBase, INaviga
         else
         {
             string? firstOutput = result.Items
-                .FirstOrDefault(i => i.Status == BatchItemStatus.Success
+                .FirstOrDefault(i => i.Status == BatchItemStatus.Succeeded
                                      && !string.IsNullOrWhiteSpace(i.OutputPath))?.OutputPath;
             if (!string.IsNullOrWhiteSpace(firstOutput))
             {
@@ -656,7 +656,7 @@ public sealed partial class NormalFlipViewModel : ToolStepViewModelBase, INaviga
         TargetFormat = SelectedTargetFormatOption.Format,
         TgaUseRle = TgaUseRle,
         Preserve16Bit = Preserve16Bit,
-        OutputMode = IsOverwriteMode ? ToolOutputMode.OverwriteWithBackup : ToolOutputMode.SaveAsNew,
+        OutputMode = IsOverwriteMode ? ToolOutputMode.OverwriteOriginalWithBackup : ToolOutputMode.SaveAsNewFile,
         OutputDirectory = !IsOverwriteMode && UseCustomOutputDirectory ? CustomOutputDirectory : null,
         FileNameSuffix = FileNameSuffix,
         PreserveFolderStructure = PreserveFolderStructure

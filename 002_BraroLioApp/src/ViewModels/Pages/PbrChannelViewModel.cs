@@ -135,7 +135,7 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
 
         SourceChannelOptions = new[]
         {
-            new PbrSourceChannelOptionItem(PbrChannelSourceKind.GrayscaleAuto, "默认提取（黑白图 / 红 R 层）"),
+            new PbrSourceChannelOptionItem(PbrChannelSourceKind.Red, "默认提取（黑白图 / 红 R 层）"),
             new PbrSourceChannelOptionItem(PbrChannelSourceKind.Green, "仅取绿(G)层"),
             new PbrSourceChannelOptionItem(PbrChannelSourceKind.Blue, "仅取蓝(B)层"),
             new PbrSourceChannelOptionItem(PbrChannelSourceKind.Alpha, "仅取透明(A)层"),
@@ -146,34 +146,34 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
         {
             new PbrPackPresetOptionItem(PbrPackPresetKind.UeOrm, "UE ORM（R=AO, G=粗糙, B=金属）"),
             new PbrPackPresetOptionItem(PbrPackPresetKind.UnityHdrpMaskMap, "Unity HDRP Mask Map（RGBA 四合一）"),
-            new PbrPackPresetOptionItem(PbrPackPresetKind.UnityStandardMap, "Unity 标准 / URP（R=金属, A=光滑）"),
-            new PbrPackPresetOptionItem(PbrPackPresetKind.CustomRgba, "自定义 RGBA 四通道"),
+            new PbrPackPresetOptionItem(PbrPackPresetKind.UnityStandardMetallic, "Unity 标准 / URP（R=金属, A=光滑）"),
+            new PbrPackPresetOptionItem(PbrPackPresetKind.Custom, "自定义 RGBA 四通道"),
         };
 
         ConvertPresetOptions = new[]
         {
-            new PbrConvertPresetOptionItem(PbrConvertPresetKind.UeOrmToUnityHdrp, "UE ORM → Unity HDRP Mask Map"),
+            new PbrConvertPresetOptionItem(PbrConvertPresetKind.UeOrmToUnityHdrpMask, "UE ORM → Unity HDRP Mask Map"),
             new PbrConvertPresetOptionItem(PbrConvertPresetKind.UeOrmToUnityStandard, "UE ORM → Unity 标准 / URP"),
-            new PbrConvertPresetOptionItem(PbrConvertPresetKind.UnityHdrpToUeOrm, "Unity HDRP Mask Map → UE ORM"),
+            new PbrConvertPresetOptionItem(PbrConvertPresetKind.UnityHdrpMaskToUeOrm, "Unity HDRP Mask Map → UE ORM"),
             new PbrConvertPresetOptionItem(PbrConvertPresetKind.UnityStandardToUeOrm, "Unity 标准 / URP → UE ORM"),
-            new PbrConvertPresetOptionItem(PbrConvertPresetKind.UnityStandardToHdrp, "Unity 标准 / URP → Unity HDRP Mask Map"),
-            new PbrConvertPresetOptionItem(PbrConvertPresetKind.UnityHdrpToStandard, "Unity HDRP Mask Map → Unity 标准 / URP"),
-            new PbrConvertPresetOptionItem(PbrConvertPresetKind.RoughnessSmoothnessConvert, "粗糙度 ↔ 光滑度互转（UE ↔ Unity 反光反转）"),
+            new PbrConvertPresetOptionItem(PbrConvertPresetKind.UnityStandardToHdrpMask, "Unity 标准 / URP → Unity HDRP Mask Map"),
+            new PbrConvertPresetOptionItem(PbrConvertPresetKind.UnityHdrpMaskToStandard, "Unity HDRP Mask Map → Unity 标准 / URP"),
+            new PbrConvertPresetOptionItem(PbrConvertPresetKind.InvertRoughnessSmoothness, "粗糙度 ↔ 光滑度互转（UE ↔ Unity 反光反转）"),
         };
 
         SplitPresetOptions = new[]
         {
             new PbrSplitPresetOptionItem(PbrSplitPresetKind.UeOrm, "UE ORM（AO / 粗糙度 / 金属度）"),
             new PbrSplitPresetOptionItem(PbrSplitPresetKind.UnityHdrpMaskMap, "Unity HDRP Mask Map（RGBA）"),
-            new PbrSplitPresetOptionItem(PbrSplitPresetKind.UnityStandardMap, "Unity 标准 / URP（金属度 / 光滑度）"),
-            new PbrSplitPresetOptionItem(PbrSplitPresetKind.CustomRgba, "通用 RGBA 四通道"),
+            new PbrSplitPresetOptionItem(PbrSplitPresetKind.UnityStandardMetallic, "Unity 标准 / URP（金属度 / 光滑度）"),
+            new PbrSplitPresetOptionItem(PbrSplitPresetKind.GenericRgba, "通用 RGBA 四通道"),
         };
 
         SizeAlignmentOptions = new[]
         {
-            new PbrSizeAlignmentOptionItem(PbrSizeAlignment.MaxDimension, "按最大图尺寸对齐（推荐，不丢细节）"),
-            new PbrSizeAlignmentOptionItem(PbrSizeAlignment.MinDimension, "按最小图尺寸对齐"),
-            new PbrSizeAlignmentOptionItem(PbrSizeAlignment.FirstActiveSlot, "按第一张已选贴图尺寸对齐"),
+            new PbrSizeAlignmentOptionItem(PbrSizeAlignment.MatchLargest, "按最大图尺寸对齐（推荐，不丢细节）"),
+            new PbrSizeAlignmentOptionItem(PbrSizeAlignment.MatchSmallest, "按最小图尺寸对齐"),
+            new PbrSizeAlignmentOptionItem(PbrSizeAlignment.MatchFirst, "按第一张已选贴图尺寸对齐"),
         };
 
         PackTargetFormatOptions = new[]
@@ -186,7 +186,7 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
         BatchTargetFormatOptions = new[]
         {
             new TargetFormatOptionItem(TextureTargetFormat.Png, "PNG（无损 / 支持透明和 16 位，推荐）"),
-            new TargetFormatOptionItem(TextureTargetFormat.Keep, "保持原格式"),
+            new TargetFormatOptionItem(TextureTargetFormat.KeepOriginal, "保持原格式"),
             new TargetFormatOptionItem(TextureTargetFormat.Tga, "TGA（引擎常用 / 无损支持透明）"),
             new TargetFormatOptionItem(TextureTargetFormat.Bmp, "BMP（无压缩 / 体积大）"),
         };
@@ -336,10 +336,10 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
         }
     }
 
-    public bool ShowCustomAlphaExportToggle => IsPackMode && SelectedPackPresetOption.Preset == PbrPackPresetKind.CustomRgba;
+    public bool ShowCustomAlphaExportToggle => IsPackMode && SelectedPackPresetOption.Preset == PbrPackPresetKind.Custom;
     public bool ShowUnityStandardMirrorOption =>
-        (IsPackMode && SelectedPackPresetOption.Preset == PbrPackPresetKind.UnityStandardMap)
-        || (IsConvertMode && SelectedConvertPresetOption.Preset is PbrConvertPresetKind.UeOrmToUnityStandard or PbrConvertPresetKind.UnityHdrpToStandard);
+        (IsPackMode && SelectedPackPresetOption.Preset == PbrPackPresetKind.UnityStandardMetallic)
+        || (IsConvertMode && SelectedConvertPresetOption.Preset is PbrConvertPresetKind.UeOrmToUnityStandard or PbrConvertPresetKind.UnityHdrpMaskToStandard);
     public bool IsSaveAsNewMode
     {
         get => !IsOverwriteMode;
@@ -372,7 +372,7 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
         IsPackMode
             ? SelectedPackTargetFormatOption.Format == TextureTargetFormat.Tga
             : SelectedBatchTargetFormatOption.Format == TextureTargetFormat.Tga
-              || (SelectedBatchTargetFormatOption.Format == TextureTargetFormat.Keep
+              || (SelectedBatchTargetFormatOption.Format == TextureTargetFormat.KeepOriginal
                   && Files.Any(f => f.Source.Metadata.Format == ImageFileFormat.Tga));
 
     /// <summary>
@@ -392,7 +392,7 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
             }
 
             return Files.Any(f => f.Source.Metadata.BitsPerChannel > 8)
-                   && SelectedBatchTargetFormatOption.Format is TextureTargetFormat.Keep or TextureTargetFormat.Png;
+                   && SelectedBatchTargetFormatOption.Format is TextureTargetFormat.KeepOriginal or TextureTargetFormat.Png;
         }
     }
 
@@ -415,26 +415,26 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
 
     public bool IsViewR
     {
-        get => PreviewViewMode == PbrPreviewViewMode.R;
-        set { if (value) { PreviewViewMode = PbrPreviewViewMode.R; } }
+        get => PreviewViewMode == PbrPreviewViewMode.ChannelR;
+        set { if (value) { PreviewViewMode = PbrPreviewViewMode.ChannelR; } }
     }
 
     public bool IsViewG
     {
-        get => PreviewViewMode == PbrPreviewViewMode.G;
-        set { if (value) { PreviewViewMode = PbrPreviewViewMode.G; } }
+        get => PreviewViewMode == PbrPreviewViewMode.ChannelG;
+        set { if (value) { PreviewViewMode = PbrPreviewViewMode.ChannelG; } }
     }
 
     public bool IsViewB
     {
-        get => PreviewViewMode == PbrPreviewViewMode.B;
-        set { if (value) { PreviewViewMode = PbrPreviewViewMode.B; } }
+        get => PreviewViewMode == PbrPreviewViewMode.ChannelB;
+        set { if (value) { PreviewViewMode = PbrPreviewViewMode.ChannelB; } }
     }
 
     public bool IsViewA
     {
-        get => PreviewViewMode == PbrPreviewViewMode.A;
-        set { if (value) { PreviewViewMode = PbrPreviewViewMode.A; } }
+        get => PreviewViewMode == PbrPreviewViewMode.ChannelA;
+        set { if (value) { PreviewViewMode = PbrPreviewViewMode.ChannelA; } }
     }
 
     public bool CanSwitchPreviewItem => IsBatchFileMode && Files.Count > 1;
@@ -1076,9 +1076,9 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
                 });
                 files = await Task.Run(() => ImageService.CollectImageFiles(
                     candidatePaths,
-                    recursive: true,
+                    includeSubdirectories: true,
                     ct,
-                    pickedCountProgress: count => ((IProgress<int>)scanProgress).Report(count)), ct);
+                    onFoundCount: count => ((IProgress<int>)scanProgress).Report(count)), ct);
                 // Paths already in the list are skipped before any read, so re-adding a folder
                 // costs only the directory scan.
                 var toInspect = files.Where(p => !_batchPathSet.Contains(p)).ToList();
@@ -1597,7 +1597,7 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
             IncludeAlphaChannel = PackIncludeAlpha,
             UnityStandardMirrorRgbMetallic = UnityStandardMirrorRgbMetallic,
             SizeAlignment = SelectedSizeAlignmentOption.Alignment,
-            ResampleFilter = ImageResampleFilter.Lanczos3,
+            ResampleFilter = ImageResampleFilter.HighQuality,
             TargetFormat = targetFormat,
             TgaUseRle = TgaUseRle,
             Preserve16Bit = Preserve16Bit,
@@ -1630,7 +1630,7 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
             TargetFormat = SelectedBatchTargetFormatOption.Format,
             TgaUseRle = TgaUseRle,
             Preserve16Bit = Preserve16Bit,
-            OutputMode = IsOverwriteMode ? ToolOutputMode.Overwrite : ToolOutputMode.SaveAsNew,
+            OutputMode = IsOverwriteMode ? ToolOutputMode.OverwriteOriginalWithBackup : ToolOutputMode.SaveAsNewFile,
             OutputDirectory = !IsOverwriteMode && UseCustomOutputDirectory ? CustomOutputDirectory : null,
             FileNameSuffix = FileNameSuffix,
             PreserveFolderStructure = PreserveFolderStructure,
@@ -1887,7 +1887,7 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
             {
                 PbrPackPresetKind.UeOrm => "放进虚幻引擎 (UE) 怎么用：双击贴图取消勾选「sRGB」；在材质蓝图里把 R 连 Ambient Occlusion、G 连 Roughness、B 连 Metallic。",
                 PbrPackPresetKind.UnityHdrpMaskMap => "放进 Unity HDRP 怎么用：在贴图导入设置里取消勾选「sRGB (Color Texture)」点 Apply，然后直接拖进材质的 Mask Map 槽。",
-                PbrPackPresetKind.UnityStandardMap => "放进 Unity 标准 / URP 怎么用：在贴图导入设置里取消勾选「sRGB (Color Texture)」点 Apply，直接拖进材质的 Metallic 槽即可（光滑度会自动从透明层读取）。",
+                PbrPackPresetKind.UnityStandardMetallic => "放进 Unity 标准 / URP 怎么用：在贴图导入设置里取消勾选「sRGB (Color Texture)」点 Apply，直接拖进材质的 Metallic 槽即可（光滑度会自动从透明层读取）。",
                 _ => "放进引擎使用时，这类功能数据图记得在贴图设置里取消勾选「sRGB」，以免反光和金属度偏亮或发灰。"
             };
         }
@@ -1896,9 +1896,9 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
         {
             return SelectedConvertPresetOption.Preset switch
             {
-                PbrConvertPresetKind.UeOrmToUnityHdrp or PbrConvertPresetKind.UnityStandardToHdrp => "放进 Unity HDRP 怎么用：导入后取消勾选贴图的「sRGB (Color Texture)」，直接拖进材质球的 Mask Map 槽。",
-                PbrConvertPresetKind.UeOrmToUnityStandard or PbrConvertPresetKind.UnityHdrpToStandard => "放进 Unity 标准 / URP 怎么用：导入后取消勾选贴图的「sRGB (Color Texture)」，拖进 Metallic 槽；如果你还需要 AO 阴影，记得把原图或拆出的 AO 图另行拖进 Occlusion 槽。",
-                PbrConvertPresetKind.UnityHdrpToUeOrm or PbrConvertPresetKind.UnityStandardToUeOrm => "放进虚幻引擎 (UE) 怎么用：双击贴图取消勾选「sRGB」；在材质节点里把 R 连 Ambient Occlusion、G 连 Roughness、B 连 Metallic。",
+                PbrConvertPresetKind.UeOrmToUnityHdrpMask or PbrConvertPresetKind.UnityStandardToHdrpMask => "放进 Unity HDRP 怎么用：导入后取消勾选贴图的「sRGB (Color Texture)」，直接拖进材质球的 Mask Map 槽。",
+                PbrConvertPresetKind.UeOrmToUnityStandard or PbrConvertPresetKind.UnityHdrpMaskToStandard => "放进 Unity 标准 / URP 怎么用：导入后取消勾选贴图的「sRGB (Color Texture)」，拖进 Metallic 槽；如果你还需要 AO 阴影，记得把原图或拆出的 AO 图另行拖进 Occlusion 槽。",
+                PbrConvertPresetKind.UnityHdrpMaskToUeOrm or PbrConvertPresetKind.UnityStandardToUeOrm => "放进虚幻引擎 (UE) 怎么用：双击贴图取消勾选「sRGB」；在材质节点里把 R 连 Ambient Occlusion、G 连 Roughness、B 连 Metallic。",
                 _ => "互转后的贴图放到目标引擎对应材质槽即可，记得在贴图属性里取消勾选「sRGB」。"
             };
         }
@@ -2030,9 +2030,9 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
                 {
                     PbrPreviewViewMode.OpaqueRgb => "RGB 合成预览（不透明）",
                     PbrPreviewViewMode.FullRgba => "完整 RGBA（含透明）",
-                    PbrPreviewViewMode.R => "R 通道：" + PackSlots[0].RoleTitle,
-                    PbrPreviewViewMode.G => "G 通道：" + PackSlots[1].RoleTitle,
-                    PbrPreviewViewMode.B => "B 通道：" + PackSlots[2].RoleTitle,
+                    PbrPreviewViewMode.ChannelR => "R 通道：" + PackSlots[0].RoleTitle,
+                    PbrPreviewViewMode.ChannelG => "G 通道：" + PackSlots[1].RoleTitle,
+                    PbrPreviewViewMode.ChannelB => "B 通道：" + PackSlots[2].RoleTitle,
                     _ => "A 通道：" + PackSlots[3].RoleTitle,
                 };
                 PreviewCaption = $"{packInfo.ShortTitle} · {composed.Width}×{composed.Height} · {viewLabel}";
@@ -2130,8 +2130,8 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
                 }
 
                 var previewBase = await LoadCachedBatchSourcePreviewAsync(source.FilePath, ct);
-                // Gamma is not removed for the preview.
-                var splitGray = await Task.Run(() => PbrChannelProcessor.SplitChannelBuffer(previewBase, channel, removeGamma: false), ct);
+                // The preview split stays 8-bit.
+                var splitGray = await Task.Run(() => PbrChannelProcessor.SplitChannelBuffer(previewBase, channel, preserve16Bit: false), ct);
 
                 var origView = await Task.Run(() => PbrChannelProcessor.RenderPreviewView(previewBase, PbrPreviewViewMode.OpaqueRgb), ct);
                 ct.ThrowIfCancellationRequested();
@@ -2203,9 +2203,9 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
     {
         PbrPreviewViewMode.OpaqueRgb => "RGB 合成",
         PbrPreviewViewMode.FullRgba => "完整 RGBA",
-        PbrPreviewViewMode.R => "R 通道",
-        PbrPreviewViewMode.G => "G 通道",
-        PbrPreviewViewMode.B => "B 通道",
+        PbrPreviewViewMode.ChannelR => "R 通道",
+        PbrPreviewViewMode.ChannelG => "G 通道",
+        PbrPreviewViewMode.ChannelB => "B 通道",
         _ => "A 通道",
     };
 

@@ -67,7 +67,7 @@ public sealed partial class SingleImagePbrViewModel : ToolStepViewModelBase, INa
     {
         new SinglePbrFormatChoice(ImageFileFormat.Png, "PNG（无损 / 支持 16 位高度）"),
         new SinglePbrFormatChoice(ImageFileFormat.Tga, "TGA（引擎常用 / 无损 RLE）"),
-        new SinglePbrFormatChoice(ImageFileFormat.Jpeg, "JPG（体积较小 / 有损）"),
+        new SinglePbrFormatChoice(ImageFileFormat.Jpg, "JPG（体积较小 / 有损）"),
         new SinglePbrFormatChoice(ImageFileFormat.Bmp, "BMP（无压缩位图）")
     };
 
@@ -233,7 +233,7 @@ public sealed partial class SingleImagePbrViewModel : ToolStepViewModelBase, INa
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsLitPreviewMode), nameof(IsBaseColorView), nameof(IsHeightView),
         nameof(IsNormalView), nameof(IsAoView), nameof(IsRoughnessView), nameof(IsSmoothnessView), nameof(IsMetallicView))]
-    private PbrPreviewMapKind _selectedPreviewKind = PbrPreviewMapKind.LitPreview;
+    private PbrPreviewMapKind _selectedPreviewKind = PbrPreviewMapKind.LitSurface;
 
     [ObservableProperty]
     private BitmapSource? _previewOriginalBitmap;
@@ -259,7 +259,7 @@ public sealed partial class SingleImagePbrViewModel : ToolStepViewModelBase, INa
     [NotifyPropertyChangedFor(nameof(IsUnityStandardPipeline), nameof(IsUnityHdrpPipeline),
         nameof(IsUnrealOrmPipeline), nameof(IsStandardMapsPipeline),
         nameof(ShowUnityStandardMirrorOption), nameof(OutputPipelineDescription))]
-    private PbrTargetPipeline _outputPipeline = PbrTargetPipeline.UnityStandard;
+    private PbrTargetPipeline _outputPipeline = PbrTargetPipeline.UnityStandardMetallic;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsSourceDestination), nameof(IsProjectDestination), nameof(IsCustomDestination))]
@@ -362,14 +362,14 @@ public sealed partial class SingleImagePbrViewModel : ToolStepViewModelBase, INa
 
     public bool IsUnityStandardPipeline
     {
-        get => OutputPipeline == PbrTargetPipeline.UnityStandard;
-        set { if (value) OutputPipeline = PbrTargetPipeline.UnityStandard; }
+        get => OutputPipeline == PbrTargetPipeline.UnityStandardMetallic;
+        set { if (value) OutputPipeline = PbrTargetPipeline.UnityStandardMetallic; }
     }
 
     public bool IsUnityHdrpPipeline
     {
-        get => OutputPipeline == PbrTargetPipeline.UnityHdrp;
-        set { if (value) OutputPipeline = PbrTargetPipeline.UnityHdrp; }
+        get => OutputPipeline == PbrTargetPipeline.UnityHdrpMaskMap;
+        set { if (value) OutputPipeline = PbrTargetPipeline.UnityHdrpMaskMap; }
     }
 
     public bool IsUnrealOrmPipeline
@@ -385,7 +385,7 @@ public sealed partial class SingleImagePbrViewModel : ToolStepViewModelBase, INa
     }
 
     /// <summary>镜像开关仅在 Unity Standard 管线下显示。</summary>
-    public bool ShowUnityStandardMirrorOption => OutputPipeline == PbrTargetPipeline.UnityStandard;
+    public bool ShowUnityStandardMirrorOption => OutputPipeline == PbrTargetPipeline.UnityStandardMetallic;
 
     public string OutputPipelineDescription => SingleImagePbrProcessor.GetPipelinePresetInfo(OutputPipeline).Description;
 
@@ -521,8 +521,8 @@ public sealed partial class SingleImagePbrViewModel : ToolStepViewModelBase, INa
     // 预览视图互斥 chip
     public bool IsLitPreviewMode
     {
-        get => SelectedPreviewKind == PbrPreviewMapKind.LitPreview;
-        set { if (value) SelectedPreviewKind = PbrPreviewMapKind.LitPreview; }
+        get => SelectedPreviewKind == PbrPreviewMapKind.LitSurface;
+        set { if (value) SelectedPreviewKind = PbrPreviewMapKind.LitSurface; }
     }
 
     public bool IsBaseColorView
@@ -545,8 +545,8 @@ public sealed partial class SingleImagePbrViewModel : ToolStepViewModelBase, INa
 
     public bool IsAoView
     {
-        get => SelectedPreviewKind == PbrPreviewMapKind.Ao;
-        set { if (value) SelectedPreviewKind = PbrPreviewMapKind.Ao; }
+        get => SelectedPreviewKind == PbrPreviewMapKind.AmbientOcclusion;
+        set { if (value) SelectedPreviewKind = PbrPreviewMapKind.AmbientOcclusion; }
     }
 
     public bool IsRoughnessView
@@ -1243,8 +1243,8 @@ public sealed partial class SingleImagePbrViewModel : ToolStepViewModelBase, INa
         // everything else gets the standard Unity pipeline.
         if (project.Engine == "unreal") return PbrTargetPipeline.UnrealOrm;
         return RenderPipelineCodes.Normalize(project.RenderPipeline) == "hdrp"
-            ? PbrTargetPipeline.UnityHdrp
-            : PbrTargetPipeline.UnityStandard;
+            ? PbrTargetPipeline.UnityHdrpMaskMap
+            : PbrTargetPipeline.UnityStandardMetallic;
     }
 
     /// <summary>
@@ -1547,7 +1547,7 @@ public sealed partial class SingleImagePbrViewModel : ToolStepViewModelBase, INa
     {
         // Only the lit view uses the light settings. Every other view is a direct conversion of
         // one map.
-        if (viewKind == PbrPreviewMapKind.LitPreview)
+        if (viewKind == PbrPreviewMapKind.LitSurface)
             return mapSet.RenderLitPreview(lightSettings, ct);
         return mapSet.ToMapBuffer(viewKind, convention, false);
     }
@@ -1557,13 +1557,13 @@ public sealed partial class SingleImagePbrViewModel : ToolStepViewModelBase, INa
     {
         var heightStr = SelectedPreviewKind switch
         {
-            PbrPreviewMapKind.LitPreview => "按左侧所有贴图实时合成的平面光照效果：拖动圆盘或点快捷方向可旋转光照角度，点右上角「对比原图」比对立体感。",
+            PbrPreviewMapKind.LitSurface => "按左侧所有贴图实时合成的平面光照效果：拖动圆盘或点快捷方向可旋转光照角度，点右上角「对比原图」比对立体感。",
             PbrPreviewMapKind.BaseColor => MakeSeamless ? "处理后的基础色（已应用去明暗不均与四方连续无缝化）。" : "基础色原图（未开启四方连续；如照片有斜坡阴影可拉高「拉平明暗不均」）。",
             PbrPreviewMapKind.Height => "高度 / 置换图：越白越凸起、越黑越凹陷，支持保存为 16 位高精度图。",
             PbrPreviewMapKind.Normal => NormalConvention == PbrNormalConvention.OpenGL
                 ? "法线贴图（Unity / OpenGL 朝向）：凹凸方向已匹配 Unity，导入后将贴图类型设为 Normal map 即可。"
                 : "法线贴图（虚幻 UE / DirectX 朝向）：凹凸方向已匹配 UE，直接连到材质 Normal 接口即可。",
-            PbrPreviewMapKind.Ao => "环境光遮蔽（AO）：凹槽与缝隙里的柔和阴影（越黑阴影越深），平坦表面为纯白。",
+            PbrPreviewMapKind.AmbientOcclusion => "环境光遮蔽（AO）：凹槽与缝隙里的柔和阴影（越黑阴影越深），平坦表面为纯白。",
             PbrPreviewMapKind.Roughness => "粗糙度（UE / Blender 用）：越黑越像镜子反光，越白越磨砂哑光。",
             PbrPreviewMapKind.Smoothness => "光滑度（Unity 用，等于 1 减粗糙度）：越白越光滑反光，越黑越磨砂。",
             PbrPreviewMapKind.Metallic => MetallicMode == PbrMetallicMode.NonMetallic
@@ -1575,11 +1575,11 @@ public sealed partial class SingleImagePbrViewModel : ToolStepViewModelBase, INa
 
         var viewName = SelectedPreviewKind switch
         {
-            PbrPreviewMapKind.LitPreview => "带光平面预览",
+            PbrPreviewMapKind.LitSurface => "带光平面预览",
             PbrPreviewMapKind.BaseColor => "基础色",
             PbrPreviewMapKind.Height => "高度图",
             PbrPreviewMapKind.Normal => NormalConvention == PbrNormalConvention.OpenGL ? "法线图 (OpenGL)" : "法线图 (DirectX)",
-            PbrPreviewMapKind.Ao => "AO 阴影",
+            PbrPreviewMapKind.AmbientOcclusion => "AO 阴影",
             PbrPreviewMapKind.Roughness => "粗糙度",
             PbrPreviewMapKind.Smoothness => "光滑度",
             PbrPreviewMapKind.Metallic => "金属度",
@@ -1756,24 +1756,24 @@ public sealed partial class SingleImagePbrViewModel : ToolStepViewModelBase, INa
     {
         OnPropertyChanged(nameof(LightAzimuthText));
         // Light settings affect only the lit view, so other views skip the render here.
-        if (SelectedPreviewKind == PbrPreviewMapKind.LitPreview) TriggerViewOnlyRender();
+        if (SelectedPreviewKind == PbrPreviewMapKind.LitSurface) TriggerViewOnlyRender();
     }
 
     partial void OnLightElevationDegreesChanged(double value)
     {
         OnPropertyChanged(nameof(LightElevationText));
-        if (SelectedPreviewKind == PbrPreviewMapKind.LitPreview) TriggerViewOnlyRender();
+        if (SelectedPreviewKind == PbrPreviewMapKind.LitSurface) TriggerViewOnlyRender();
     }
 
     partial void OnLightIntensityChanged(double value)
     {
         OnPropertyChanged(nameof(LightIntensityText));
-        if (SelectedPreviewKind == PbrPreviewMapKind.LitPreview) TriggerViewOnlyRender();
+        if (SelectedPreviewKind == PbrPreviewMapKind.LitSurface) TriggerViewOnlyRender();
     }
 
     partial void OnHeightParallaxShadowChanged(bool value)
     {
-        if (SelectedPreviewKind == PbrPreviewMapKind.LitPreview) TriggerViewOnlyRender(immediate: true);
+        if (SelectedPreviewKind == PbrPreviewMapKind.LitSurface) TriggerViewOnlyRender(immediate: true);
     }
 
     /// <summary>
@@ -1783,7 +1783,7 @@ public sealed partial class SingleImagePbrViewModel : ToolStepViewModelBase, INa
     partial void OnOutputPipelineChanged(PbrTargetPipeline value)
     {
         // Unity 管线用 OpenGL 法线，Unreal 管线用 DirectX 法线
-        if (value is PbrTargetPipeline.UnityStandard or PbrTargetPipeline.UnityHdrp)
+        if (value is PbrTargetPipeline.UnityStandardMetallic or PbrTargetPipeline.UnityHdrpMaskMap)
             NormalConvention = PbrNormalConvention.OpenGL;
         else if (value == PbrTargetPipeline.UnrealOrm)
             NormalConvention = PbrNormalConvention.DirectX;

@@ -51,7 +51,7 @@ public sealed partial class SteamStoreAssetsViewModel : ToolStepViewModelBase, I
 
             switch (spec.Group)
             {
-                case SteamAssetGroup.StorePage: StoreSlotItems.Add(item); break;
+                case SteamAssetGroup.Store: StoreSlotItems.Add(item); break;
                 case SteamAssetGroup.Library:   LibrarySlotItems.Add(item); break;
                 // Any group other than store page or library lands in the community list.
                 default:                        CommunitySlotItems.Add(item); break;
@@ -182,22 +182,22 @@ public sealed partial class SteamStoreAssetsViewModel : ToolStepViewModelBase, I
 
     public bool IsCoverCropMode
     {
-        get => CropMode == SteamCropMode.Cover;
+        get => CropMode == SteamCropMode.CoverCrop;
         // These are radio-button pairs. Setters act only on true, so the false a binding writes to
         // the unchecked button changes nothing; its partner's true sets the mode.
-        set { if (value) CropMode = SteamCropMode.Cover; }
+        set { if (value) CropMode = SteamCropMode.CoverCrop; }
     }
 
     public bool IsBlurBackdropMode
     {
-        get => CropMode == SteamCropMode.BlurredBackdrop;
-        set { if (value) CropMode = SteamCropMode.BlurredBackdrop; }
+        get => CropMode == SteamCropMode.BlurBackdropFit;
+        set { if (value) CropMode = SteamCropMode.BlurBackdropFit; }
     }
 
     public bool IsLogoBottomPosition
     {
-        get => LogoPosition == SteamLogoOverlayPosition.Bottom;
-        set { if (value) LogoPosition = SteamLogoOverlayPosition.Bottom; }
+        get => LogoPosition == SteamLogoOverlayPosition.BottomSafe;
+        set { if (value) LogoPosition = SteamLogoOverlayPosition.BottomSafe; }
     }
 
     public bool IsLogoCenterPosition
@@ -220,8 +220,8 @@ public sealed partial class SteamStoreAssetsViewModel : ToolStepViewModelBase, I
 
     public bool IsCreateUniqueMode
     {
-        get => ConflictMode == SteamExistingConflictMode.CreateUnique;
-        set { if (value) ConflictMode = SteamExistingConflictMode.CreateUnique; }
+        get => ConflictMode == SteamExistingConflictMode.CreateUniqueSubfolder;
+        set { if (value) ConflictMode = SteamExistingConflictMode.CreateUniqueSubfolder; }
     }
 
     public bool IsOverwriteBackupMode
@@ -304,7 +304,7 @@ public sealed partial class SteamStoreAssetsViewModel : ToolStepViewModelBase, I
 
         var resultItems = result.Items.Select(i => new ToolResultItem(
             i.DisplayName + "  (" + i.RelativePath + ")",
-            i.Status == BatchItemStatus.Success ? $"{i.SpecDescription} · {SteamStoreAssetsProcessor.GetSpec(i.Slot).SteamworksSection}" : (i.Message ?? "生成失败"),
+            i.Status == BatchItemStatus.Succeeded ? $"{i.SpecDescription} · {SteamStoreAssetsProcessor.GetSpec(i.Slot).SteamworksSection}" : (i.Message ?? "生成失败"),
             i.Status,
             i.OutputBytes > 0 ? ByteSize.Format(i.OutputBytes) : null,
             i.FullPath));
@@ -403,7 +403,7 @@ public sealed partial class SteamStoreAssetsViewModel : ToolStepViewModelBase, I
         {
             // Only the top level of dropped folders is searched, and only the first image found is
             // used.
-            files = await Task.Run(() => ImageService.CollectImageFiles(paths, recursive: false, ct: ct, maxFiles: 1), ct);
+            files = await Task.Run(() => ImageService.CollectImageFiles(paths, includeSubdirectories: false, ct: ct, maxFiles: 1), ct);
         }
         catch (OperationCanceledException) { return; }
         finally { ReleaseCts(ref _loadCts, cts); }
@@ -664,7 +664,7 @@ public sealed partial class SteamStoreAssetsViewModel : ToolStepViewModelBase, I
             // would cut away too much of it. The preview this triggers only runs in step 2.
             if (!inspection.IsLandscape)
             {
-                CropMode = SteamCropMode.BlurredBackdrop;
+                CropMode = SteamCropMode.BlurBackdropFit;
             }
 
             // This suppresses the preview re-render from the colour change below. Plan-summary
@@ -781,7 +781,7 @@ public sealed partial class SteamStoreAssetsViewModel : ToolStepViewModelBase, I
         OnPropertyChanged(nameof(PageBackgroundDarkenText));
         // The page-background darkness only affects the page background slot, so other previews
         // skip the re-render.
-        if (PreviewSlot == SteamAssetSlot.PageBackgroundBar)
+        if (PreviewSlot == SteamAssetSlot.PageBackground)
         {
             TriggerPreviewUpdate(immediate: false);
         }
@@ -850,7 +850,7 @@ public sealed partial class SteamStoreAssetsViewModel : ToolStepViewModelBase, I
         var spec = SteamStoreAssetsProcessor.GetSpec(PreviewSlot);
         // JPG is shown when the spec's effective format resolves to JPEG. Otherwise the label
         // distinguishes opaque PNG from transparent PNG.
-        var formatLabel = SteamStoreAssetsProcessor.ResolveEffectiveFormat(spec, CapsuleFormat) == ImageFileFormat.Jpeg
+        var formatLabel = SteamStoreAssetsProcessor.ResolveEffectiveFormat(spec, CapsuleFormat) == ImageFileFormat.Jpg
             ? "JPG"
             : spec.NeedsOpaque ? "24位无透明 PNG" : "透明 PNG";
 
@@ -893,7 +893,7 @@ public sealed partial class SteamStoreAssetsViewModel : ToolStepViewModelBase, I
 
         var plan = _processor.BuildPlan(SourceImagePath!, BuildOptions());
 
-        var standardCount = plan.Files.Count(f => f.Spec.Group == SteamAssetGroup.StorePage);
+        var standardCount = plan.Files.Count(f => f.Spec.Group == SteamAssetGroup.Store);
         var libCount = plan.Files.Count(f => f.Spec.Group == SteamAssetGroup.Library);
         var otherCount = plan.Files.Count(f => f.Spec.Group == SteamAssetGroup.Community);
 

@@ -75,7 +75,7 @@ public sealed partial class TextureBatchViewModel : ToolStepViewModelBase, INavi
 
     public IReadOnlyList<ResampleFilterOptionItem> ResampleFilterOptions { get; } =
     [
-        new(ImageResampleFilter.LanczosSharp, "清晰锐利（推荐，适合大多数贴图）"),
+        new(ImageResampleFilter.HighQuality, "清晰锐利（推荐，适合大多数贴图）"),
         new(ImageResampleFilter.Bilinear, "柔和过渡（双线性，边缘更柔和）"),
         new(ImageResampleFilter.NearestNeighbor, "保留像素块（最近邻，适合像素画）")
     ];
@@ -207,7 +207,7 @@ public sealed partial class TextureBatchViewModel : ToolStepViewModelBase, INavi
     /// </summary>
     public bool ShowJpgQualityOption => SelectedTargetFormatOption.Format == TextureTargetFormat.Jpg
                                         || (SelectedTargetFormatOption.Format == TextureTargetFormat.KeepOriginal
-                                            && Files.Any(f => f.Source.Metadata.Format == ImageFileFormat.Jpeg));
+                                            && Files.Any(f => f.Source.Metadata.Format == ImageFileFormat.Jpg));
     public bool ShowTgaCompressionOption => SelectedTargetFormatOption.Format == TextureTargetFormat.Tga
                                             || (SelectedTargetFormatOption.Format == TextureTargetFormat.KeepOriginal
                                                 && Files.Any(f => f.Source.Metadata.Format == ImageFileFormat.Tga));
@@ -373,8 +373,8 @@ public sealed partial class TextureBatchViewModel : ToolStepViewModelBase, INavi
             });
             // Progress<T> captures the UI synchronization context when it is created, so the
             // file-count callback raised from the background scan runs on the UI thread.
-            var candidates = await Task.Run(() => ImageService.CollectImageFiles(candidatePaths, recursive: true, ct: ct,
-                onFileFound: count => ((IProgress<int>)scanProgress).Report(count)), ct);
+            var candidates = await Task.Run(() => ImageService.CollectImageFiles(candidatePaths, includeSubdirectories: true, ct: ct,
+                onFoundCount: count => ((IProgress<int>)scanProgress).Report(count)), ct);
 
             // Already-listed files are not inspected again. If every found path is already listed,
             // the status says so instead of reporting that nothing was found.
@@ -604,7 +604,7 @@ public sealed partial class TextureBatchViewModel : ToolStepViewModelBase, INavi
             Preserve16Bit = Preserve16Bit,
             AlphaFill = AlphaFillColor,
             SkipUnchanged = SkipUnchanged,
-            OutputMode = IsOverwriteMode ? ToolOutputMode.Overwrite : ToolOutputMode.SaveAsNew,
+            OutputMode = IsOverwriteMode ? ToolOutputMode.OverwriteOriginalWithBackup : ToolOutputMode.SaveAsNewFile,
             OutputDirectory = !IsOverwriteMode && UseCustomOutputDirectory ? CustomOutputDirectory : null,
             FileNameSuffix = FileNameSuffix,
             PreserveFolderStructure = PreserveFolderStructure

@@ -733,7 +733,7 @@ public sealed partial class TmpCharsetViewModel : ToolStepViewModelBase, INaviga
             new(
                 Path.GetFileName(export.OutputPath),
                 displayName,
-                BatchItemStatus.Success,
+                BatchItemStatus.Succeeded,
                 $"{export.WrittenCharCount:N0} 字 · {ByteSize.Format(export.OutputBytes)}",
                 export.OutputPath),
         };
