@@ -49,31 +49,31 @@ public sealed partial class LocalDatabase
 
     public async Task DeleteAssetImageAsync(string id)
     {
-        await using var connection = await OpenConnectionAsync();
+        await using var connection = await OpenAsync();
         await ExecuteAsync(
             connection,
             null,
-            "DELETE FROM local_asset_images WHERE id = $id;",
+            "DELETE FROM asset_images WHERE id = $id;",
             ("$id", id));
     }
 
     public async Task DeleteIssueAsync(string id)
     {
-        await using var connection = await OpenConnectionAsync();
+        await using var connection = await OpenAsync();
         await ExecuteAsync(
             connection,
             null,
-            "DELETE FROM local_issues WHERE id = $id;",
+            "DELETE FROM asset_issues WHERE id = $id;",
             ("$id", id));
     }
 
     public async Task DeleteVersionTestAsync(string id)
     {
-        await using var connection = await OpenConnectionAsync();
+        await using var connection = await OpenAsync();
         await ExecuteAsync(
             connection,
             null,
-            "DELETE FROM local_version_tests WHERE id = $id;",
+            "DELETE FROM version_tests WHERE id = $id;",
             ("$id", id));
     }
 
@@ -86,22 +86,22 @@ public sealed partial class LocalDatabase
         await ExecuteAsync(
             connection,
             transaction,
-            "DELETE FROM local_asset_items WHERE asset_card_id = $id;",
+            "DELETE FROM asset_items WHERE card_id = $id;",
             ("$id", cardId));
         await ExecuteAsync(
             connection,
             transaction,
-            "DELETE FROM local_asset_images WHERE asset_card_id = $id;",
+            "DELETE FROM asset_images WHERE card_id = $id;",
             ("$id", cardId));
         await ExecuteAsync(
             connection,
             transaction,
-            "DELETE FROM local_version_tests WHERE asset_card_id = $id;",
+            "DELETE FROM version_tests WHERE card_id = $id;",
             ("$id", cardId));
         await ExecuteAsync(
             connection,
             transaction,
-            "DELETE FROM local_issues WHERE asset_card_id = $id;",
+            "DELETE FROM asset_issues WHERE card_id = $id;",
             ("$id", cardId));
     }
 }

@@ -354,7 +354,7 @@ public sealed partial class LocalDatabase
     {
         await using var connection = await OpenAsync();
         card.Images = await LoadImagesAsync(connection, card.Id);
-        card.Tests = await LoadTestsAsync(connection, card.Id);
+        card.VersionTests = await LoadTestsAsync(connection, card.Id);
         // Images and tests replace whatever lists the card held. Fallbacks are applied again in
         // case the card was built outside ReadAssetCard.
         ApplyTagFallbacks(card);
@@ -517,7 +517,7 @@ public sealed partial class LocalDatabase
                 SourcePath = reader.GetString(1),
                 Kind = reader.GetString(2),
                 DisplayName = reader.GetString(3),
-                RecognizedAt = DateTime.TryParse(reader.GetString(4), out var t) ? t : DateTime.Now,
+                CreatedAt = DateTime.TryParse(reader.GetString(4), out var t) ? t : DateTime.Now,
                 Confidence = Convert.ToDouble(reader.GetValue(5)),
                 FileCount = Convert.ToInt32(reader.GetValue(6)),
                 TotalSize = Convert.ToInt64(reader.GetValue(7)),
@@ -565,7 +565,7 @@ public sealed partial class LocalDatabase
                 summary = excluded.summary,
                 cover_image_path = excluded.cover_image_path;
             """,
-            ("$id", row.Id), ("$source_path", row.SourcePath), ("$kind", row.Kind), ("$display_name", row.DisplayName), ("$recognized_at", ToSql(row.RecognizedAt)),
+            ("$id", row.Id), ("$source_path", row.SourcePath), ("$kind", row.Kind), ("$display_name", row.DisplayName), ("$recognized_at", ToSql(row.CreatedAt)),
             ("$confidence", row.Confidence), ("$file_count", row.FileCount), ("$total_size", row.TotalSize),
             ("$main_file_types_json", ToJson(row.MainFileTypes)), ("$main_dirs_json", ToJson(row.MainDirs)),
             ("$zh_tags_json", ToJson(row.ZhTags)), ("$en_tags_json", ToJson(row.EnTags)),
@@ -710,10 +710,10 @@ public sealed partial class LocalDatabase
         var item = new AssetItem
         {
             Id = Read(reader, "id"),
-            CardId = Read(reader, "card_id"),
+            AssetCardId = Read(reader, "card_id"),
             RelativePath = ReadPath(reader, "relative_path"),
-            FileName = ReadPath(reader, "file_name"),
-            Extension = Read(reader, "extension"),
+            OriginalName = ReadPath(reader, "file_name"),
+            FileType = Read(reader, "extension"),
             Size = Convert.ToInt64(reader.GetValue(reader.GetOrdinal("size"))),
             IsFolder = Convert.ToInt32(reader.GetValue(reader.GetOrdinal("is_folder"))) == 1
         };
@@ -750,7 +750,7 @@ public sealed partial class LocalDatabase
             images.Add(new AssetImage
             {
                 Id = reader.GetString(reader.GetOrdinal("id")),
-                CardId = reader.GetString(reader.GetOrdinal("card_id")),
+                AssetCardId = reader.GetString(reader.GetOrdinal("card_id")),
                 ImagePath = ReadPath(reader, "image_path"),
                 ImageType = reader.GetString(reader.GetOrdinal("image_type")),
                 IsCover = Convert.ToInt32(reader.GetValue(reader.GetOrdinal("is_cover"))) == 1,
@@ -776,13 +776,12 @@ public sealed partial class LocalDatabase
             tests.Add(new VersionTest
             {
                 Id = reader.GetString(reader.GetOrdinal("id")),
-                CardId = reader.GetString(reader.GetOrdinal("card_id")),
-                SoftwareName = reader.GetString(reader.GetOrdinal("software_name")),
+                AssetCardId = reader.GetString(reader.GetOrdinal("card_id")),
+                SoftwareType = reader.GetString(reader.GetOrdinal("software_name")),
                 SoftwareVersion = reader.GetString(reader.GetOrdinal("software_version")),
-                TestStatus = reader.GetString(reader.GetOrdinal("test_status")),
-                TestNote = reader.GetString(reader.GetOrdinal("test_note")),
-                IssueDescription = reader.GetString(reader.GetOrdinal("issue_description")),
-                TestDate = ReadDate(reader, "test_date"),
+                Status = reader.GetString(reader.GetOrdinal("test_status")),
+                Solution = reader.GetString(reader.GetOrdinal("test_note")),
+                ProblemDescription = reader.GetString(reader.GetOrdinal("issue_description")),
                 CreatedAt = ReadDate(reader, "created_at"),
                 UpdatedAt = ReadDate(reader, "updated_at")
             });
@@ -806,7 +805,7 @@ public sealed partial class LocalDatabase
             issues.Add(new AssetIssue
             {
                 Id = reader.GetString(reader.GetOrdinal("id")),
-                CardId = reader.GetString(reader.GetOrdinal("card_id")),
+                AssetCardId = reader.GetString(reader.GetOrdinal("card_id")),
                 IssueType = reader.GetString(reader.GetOrdinal("issue_type")),
                 Severity = reader.GetString(reader.GetOrdinal("severity")),
                 Description = reader.GetString(reader.GetOrdinal("description")),
@@ -820,11 +819,11 @@ public sealed partial class LocalDatabase
     }
 
     /// <summary>
-    /// Db.Open runs synchronously; the Task only matches the awaiting callers.
+    /// SqliteConnectionFactory.Open runs synchronously; the Task only matches the awaiting callers.
     /// </summary>
-    private Task<SqliteConnection> OpenAsync()
+    internal Task<SqliteConnection> OpenAsync()
     {
-        return Task.FromResult(Db.Open(ConnectionString));
+        return Task.FromResult(SqliteConnectionFactory.Open(ConnectionString));
     }
 
     private static async Task DeleteByCardIdAsync(SqliteConnection connection, DbTransaction? transaction, string cardId)
@@ -876,45 +875,6 @@ public sealed partial class LocalDatabase
     {
         await using var connection = await OpenAsync();
         await ExecuteAsync(connection, null, "VACUUM;");
-    }
-
-    private static async Task ExecuteAsync(SqliteConnection connection, DbTransaction? transaction, string sql, params (string name, object? value)[] parameters)
-    {
-        await using var cmd = connection.CreateCommand();
-        // Microsoft.Data.Sqlite rejects a command whose Transaction does not match the
-        // connection's active transaction. The cast yields null when no transaction is passed.
-        cmd.Transaction = transaction as SqliteTransaction;
-        cmd.CommandText = sql;
-
-        foreach (var (name, value) in parameters)
-        {
-            // Null values are bound as DBNull so the column stores NULL.
-            cmd.Parameters.AddWithValue(name, value ?? DBNull.Value);
-        }
-
-        await cmd.ExecuteNonQueryAsync();
-    }
-
-    private static async Task EnsureColumnAsync(SqliteConnection connection, string table, string column, string definition)
-    {
-        await using var cmd = connection.CreateCommand();
-        cmd.CommandText = $"PRAGMA table_info({table});";
-
-        await using var reader = await cmd.ExecuteReaderAsync();
-        var exists = false;
-
-        while (await reader.ReadAsync())
-        {
-            if (string.Equals(reader.GetString(1), column, StringComparison.OrdinalIgnoreCase))
-            {
-                exists = true;
-            }
-        }
-
-        if (!exists)
-        {
-            await ExecuteAsync(connection, null, $"ALTER TABLE {table} ADD COLUMN {column} {definition};");
-        }
     }
 
     /// <summary>

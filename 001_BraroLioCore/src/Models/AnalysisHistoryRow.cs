@@ -14,6 +14,19 @@ public sealed class AnalysisHistoryRow
     public string Message { get; set; } = "";
     public string AssetCardId { get; set; } = "";
     public DateTime CreatedAt { get; set; } = DateTime.Now;
+    public string Kind { get; set; } = "";
+    public double Confidence { get; set; }
+    public int FileCount { get; set; }
+    public long TotalSize { get; set; }
+    public Dictionary<string, int> MainFileTypes { get; set; } = new();
+    public List<string> MainDirs { get; set; } = new();
+    public List<string> ZhTags { get; set; } = new();
+    public List<string> EnTags { get; set; } = new();
+    public string SoftwareType { get; set; } = "";
+    public string VersionText { get; set; } = "";
+    public string AssetType { get; set; } = "";
+    public string Summary { get; set; } = "";
+    public string CoverImagePath { get; set; } = "";
     /// <summary>
     /// Short form without the year, for the compact history list.
     /// </summary>

@@ -26,5 +26,11 @@ public sealed class AssetImage
 
     public bool IsCover { get; set; }
 
+    /// <summary>Display order among a card's images, starting at 0.</summary>
+    public int SortOrder { get; set; }
+
+    /// <summary>True when ImagePath is a link to a file the library does not hold.</summary>
+    public bool IsExternalLink { get; set; }
+
     public DateTime CreatedAt { get; set; } = DateTime.Now;
 }

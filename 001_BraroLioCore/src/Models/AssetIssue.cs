@@ -17,6 +17,8 @@ public sealed class AssetIssue
 
     public string IssueType { get; set; } = "";
 
+    public string Severity { get; set; } = "";
+
     public string SoftwareVersion { get; set; } = "";
 
     [JsonIgnore]

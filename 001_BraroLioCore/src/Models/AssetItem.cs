@@ -23,6 +23,9 @@ public sealed class AssetItem
     public List<string> ZhTags { get; set; } = new();
     public List<string> EnTags { get; set; } = new();
 
+    public long Size { get; set; }
+    public bool IsFolder { get; set; }
+
     public bool IsImportant { get; set; }
     public bool IsPossibleMainScene { get; set; }
     public bool IsPossiblePreview { get; set; }

@@ -1,0 +1,11 @@
+namespace A;
+
+/// <summary>
+/// Before an existing data-folder database is opened read-only and copied, its write-ahead log is
+/// folded into the main file, so the copy is complete and the -wal/-shm files can be removed.
+/// </summary>
+internal static class t
+{
+    internal static void A(string databasePath) =>
+        BraroLio.Core.Data.DataRestoreTransaction.CheckpointSqlite(databasePath);
+}

@@ -1,0 +1,147 @@
+using System.Text.Json;
+using BraroLio.Core.Data;
+using BraroLio.Core.Models;
+using Microsoft.Data.Sqlite;
+
+namespace BraroLio.Core.Tests;
+
+public sealed class DataTests : IDisposable
+{
+    private readonly string _temp = Path.Combine(Path.GetTempPath(), "brarolio-data-" + Guid.NewGuid().ToString("N"));
+
+    public DataTests() => Directory.CreateDirectory(_temp);
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        try { Directory.Delete(_temp, true); } catch (IOException) { }
+    }
+
+    private static List<string> Tables(string databasePath)
+    {
+        using var connection = new SqliteConnection($"Data Source={databasePath};Pooling=false");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT name FROM sqlite_master WHERE type = 'table' ORDER BY name;";
+        using var reader = command.ExecuteReader();
+        var names = new List<string>();
+        while (reader.Read()) names.Add(reader.GetString(0));
+        return names;
+    }
+
+    private async Task<LocalDatabase> RootWithAssetAsync(string root, string title)
+    {
+        var database = new LocalDatabase(root);
+        await database.InitializeAsync();
+        Directory.CreateDirectory(Path.Combine(root, "Images"));
+        var cover = Path.Combine(root, "Images", "cover.png");
+        await File.WriteAllBytesAsync(cover, [1, 2, 3, 4]);
+        await database.UpsertAssetCardAsync(new AssetCard { Title = title, LocalPath = Path.Combine(_temp, "pack"), CoverImagePath = cover });
+        return database;
+    }
+
+    [Fact]
+    public async Task InitializeCreatesSchemaAndCanRunAgain()
+    {
+        var root = Path.Combine(_temp, "root");
+        var database = new LocalDatabase(root);
+        await database.InitializeAsync();
+        await database.UpsertAssetCardAsync(new AssetCard { Title = "Forest" });
+        await database.InitializeAsync();
+
+        Assert.Contains("asset_cards", Tables(database.DatabasePath));
+        Assert.Contains("version_tests", Tables(database.DatabasePath));
+        var card = Assert.Single(await database.LoadCardsAsync(false));
+        Assert.Equal("Forest", card.Title);
+    }
+
+    [Fact]
+    public async Task BackupImportsIntoAnotherRootAndUndoRestoresIt()
+    {
+        var source = Path.Combine(_temp, "source");
+        await RootWithAssetAsync(source, "Castle");
+        var target = Path.Combine(_temp, "target");
+        var targetDb = await RootWithAssetAsync(target, "Old");
+        SqliteConnection.ClearAllPools();
+
+        var estimate = DataBackupService.EstimateBackup(source);
+        Assert.Equal(1, estimate.AssetCount);
+        Assert.Equal(1, estimate.ImageFileCount);
+
+        var file = Path.Combine(_temp, "out", "data.brarolio");
+        var created = DataBackupService.CreateBackup(new DataBackupCreateOptions(source, file, "1.0"));
+        Assert.True(File.Exists(created.OutputFilePath));
+        var inspection = DataBackupService.InspectBackup(file, target);
+        Assert.True(inspection.HasDatabase);
+        Assert.Equal(1, inspection.AssetCount);
+
+        var result = DataBackupService.ImportBackup(new DataImportOptions(file, target));
+        Assert.Equal(1, result.AssetCount);
+        Assert.Equal("Castle", Assert.Single(await targetDb.LoadCardsAsync(false)).Title);
+        Assert.True(File.Exists(Path.Combine(target, "Images", "cover.png")));
+
+        var undo = DataBackupService.GetPendingUndo(target);
+        Assert.NotNull(undo);
+        Assert.Equal(1, undo.PreviousAssetCount);
+        DataBackupService.UndoLastImport(target);
+        SqliteConnection.ClearAllPools();
+        Assert.Equal("Old", Assert.Single(await targetDb.LoadCardsAsync(false)).Title);
+        Assert.Null(DataBackupService.GetPendingUndo(target));
+    }
+
+    [Fact]
+    public void InspectRejectsAFileThatIsNotABackup()
+    {
+        var file = Path.Combine(_temp, "notes.zip");
+        System.IO.Compression.ZipFile.Open(file, System.IO.Compression.ZipArchiveMode.Create).Dispose();
+        Assert.Throws<InvalidDataException>(() => DataBackupService.InspectBackup(file, _temp));
+    }
+
+    [Fact]
+    public void RestoreInterruptedAfterItsMarkerIsRolledBackAtStart()
+    {
+        var root = Path.Combine(_temp, "root");
+        Directory.CreateDirectory(Path.Combine(root, "Backups", "before"));
+        var database = Path.Combine(root, AppDataPaths.DatabaseFileName);
+        File.WriteAllText(database, "current");
+        var transaction = new DataRestoreTransaction(root);
+        transaction.PrepareWorkDirectory();
+        // The swap got as far as writing its journal and moving the database away, then stopped.
+        var moved = Path.Combine(root, "Backups", "before", AppDataPaths.DatabaseFileName);
+        File.Move(database, moved);
+        var journal = new DataRestoreTransaction.Journal([new DataRestoreTransaction.MoveEntry(
+            Path.GetRelativePath(root, database), Path.GetRelativePath(root, moved), false)]) { StartedMoves = 1 };
+        File.WriteAllText(Path.Combine(transaction.WorkDirectory, "journal.json"), JsonSerializer.Serialize(journal));
+
+        Assert.Throws<DataRestoreRecoveryException>(() => SqliteConnectionFactory.Open($"Data Source={database}"));
+        DataBackupService.RecoverPendingRestore(root);
+
+        Assert.Equal("current", File.ReadAllText(database));
+        Assert.False(Directory.Exists(transaction.WorkDirectory));
+    }
+
+    [Fact]
+    public void LegacyDatabaseIsDetectedAndBackedUp()
+    {
+        var legacy = Path.Combine(_temp, "legacy");
+        Directory.CreateDirectory(Path.Combine(legacy, "Images"));
+        File.WriteAllBytes(Path.Combine(legacy, "Images", "a.png"), [1]);
+        var databasePath = Path.Combine(legacy, AppDataPaths.DatabaseFileName);
+        using (var connection = new SqliteConnection($"Data Source={databasePath};Pooling=false"))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "CREATE TABLE local_asset_cards (id TEXT PRIMARY KEY); INSERT INTO local_asset_cards VALUES ('a'), ('b');";
+            command.ExecuteNonQuery();
+        }
+
+        var info = LegacyDataService.Detect(legacy);
+        Assert.True(info.Exists);
+        Assert.Equal(2, info.AssetCardCount);
+        Assert.Equal(1, info.ImageFileCount);
+
+        var backup = LegacyDataService.BackupDatabase(databasePath, Path.Combine(_temp, "Backups"), "legacy");
+        Assert.Equal(2, LegacyDataService.Detect(Path.GetDirectoryName(backup)!).AssetCardCount);
+        Assert.False(LegacyDataService.Detect(Path.Combine(_temp, "none")).Exists);
+    }
+}
