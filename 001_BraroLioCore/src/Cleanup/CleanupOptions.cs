@@ -36,4 +36,6 @@ public enum CleanupOutcome
     Skipped,
     Failed,
     Canceled,
+    /// <summary>Nothing was there to clean: the folders are gone or empty.</summary>
+    Nothing,
 }

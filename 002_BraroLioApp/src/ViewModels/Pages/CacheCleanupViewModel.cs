@@ -596,9 +596,9 @@ public sealed partial class CacheCleanupViewModel : ObservableObject, INavigatio
         }
 
         var cleaned = report.Entries.Count(e => e.Outcome == CleanupOutcome.Cleaned);
-        var partial = report.Entries.Count(e => e.Outcome == CleanupOutcome.Partial);
+        var partial = report.Entries.Count(e => e.Outcome == CleanupOutcome.PartlyCleaned);
         // Cancelled entries are reported together with skipped ones.
-        var skipped = report.Entries.Count(e => e.Outcome is CleanupOutcome.Skipped or CleanupOutcome.Cancelled);
+        var skipped = report.Entries.Count(e => e.Outcome is CleanupOutcome.Skipped or CleanupOutcome.Canceled);
         var failed = report.Entries.Count(e => e.Outcome == CleanupOutcome.Failed);
 
         HasFreed = report.FreedBytes > 0;
@@ -619,7 +619,7 @@ public sealed partial class CacheCleanupViewModel : ObservableObject, INavigatio
         // Without this, navigating back would reload and replace the result page.
         _needsReload = false;
 
-        var cancelled = report.Entries.Count(e => e.Outcome == CleanupOutcome.Cancelled);
+        var cancelled = report.Entries.Count(e => e.Outcome == CleanupOutcome.Canceled);
         // Any cleaned or partial entry makes the run "ok". Otherwise a failure outranks a
         // cancellation.
         var status = cleaned + partial > 0 ? "ok" : failed > 0 ? "fail" : cancelled > 0 ? "cancel" : "ok";

@@ -21,8 +21,8 @@ public sealed class CleanupResultViewModel
 
         (Kind, OutcomeText) = entry.Outcome switch
         {
-            CleanupOutcome.Succeeded => ("ok", entry.FreedBytes > 0 ? ByteSize.Format(entry.FreedBytes) : "已清理"),
-            CleanupOutcome.Partial => ("warn", "清理了一部分 · " + ByteSize.Format(entry.FreedBytes)),
+            CleanupOutcome.Cleaned => ("ok", entry.FreedBytes > 0 ? ByteSize.Format(entry.FreedBytes) : "已清理"),
+            CleanupOutcome.PartlyCleaned => ("warn", "清理了一部分 · " + ByteSize.Format(entry.FreedBytes)),
             CleanupOutcome.Skipped => ("warn", "跳过了"),
             CleanupOutcome.Nothing => ("none", "没有动"),
             _ => ("error", "没删掉"),
