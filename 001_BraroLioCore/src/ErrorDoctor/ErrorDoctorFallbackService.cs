@@ -64,7 +64,7 @@ public static class ErrorDoctorFallbackService
             cancellationToken.ThrowIfCancellationRequested();
             // Only imported packages and owned asset folders are examined; other groups are
             // ignored.
-            if (group.OriginKind is AssetOriginKind.ImportedPackage or AssetOriginKind.OwnedAssetFolder)
+            if (group.OriginKind is AssetOriginKind.ImportedPackage or AssetOriginKind.AssetFolder)
             {
                 var option = BuildPackageFallback(project, group, records, metadata, installed, cancellationToken);
                 // A package with neither scripts nor a whole-package move is left out of the
@@ -149,7 +149,7 @@ public static class ErrorDoctorFallbackService
                 // BackedUpFiles are left out here. Overwritten files only count by exact path,
                 // while new and fresh files also claim their whole top folder.
                 var normalized = path.Replace('\\', '/').TrimStart('/');
-                var ownerFolder = AssetPackageAttribution.NormalizeAssetRelativeFolder(normalized);
+                var ownerFolder = AssetPackageAttribution.GetAssetFolder(normalized);
                 if (!string.IsNullOrWhiteSpace(ownerFolder)
                     && !ownerFolder.Equals("Assets", StringComparison.OrdinalIgnoreCase))
                 {
@@ -200,7 +200,7 @@ public static class ErrorDoctorFallbackService
             var rel = Path.GetRelativePath(project.Path, absolutePath).Replace('\\', '/');
 
             // 3. 排除项目自有脚本：Assets 根与 Scripts/Code 等常见自写代码目录，绝不纳入一键移出。
-            var ownerFolder = AssetPackageAttribution.NormalizeAssetRelativeFolder(rel);
+            var ownerFolder = AssetPackageAttribution.GetAssetFolder(rel);
             // This check runs before the import-record match on purpose. A .cs file in Assets root
             // or a listed script folder counts as the user's own even when an import record claims
             // it, so it blocks the whole-project option instead of being offered for removal.
@@ -687,7 +687,7 @@ public static class ErrorDoctorFallbackService
             {
                 // The owner shown is the top folder taken from the path itself, or Assets when
                 // none is found.
-                var owner = AssetPackageAttribution.NormalizeAssetRelativeFolder(rel) ?? "Assets";
+                var owner = AssetPackageAttribution.GetAssetFolder(rel) ?? "Assets";
                 return new ScriptRemovalCandidate
                 {
                     RelativePath = rel,

@@ -1115,11 +1115,11 @@ public static class ErrorDoctorFixService
                     var installedMatch = editors.FindUnreal(currentAssoc);
                     return installedMatch != null
                         ? new ErrorDoctorActionResolution(
-                            Resolved: true,
-                            ShortLabel: "已在工程中修复（已关联 UE " + currentAssoc + "）",
-                            ResultText: "已将 .uproject 的引擎版本切换为本机已安装的 UE " + currentAssoc + "；用 UE 打开一次项目后旧日志报错即会消除。",
-                            BeforeHintOverride: "已切换为 UE " + currentAssoc + "（重选）",
-                            AlreadySatisfyNow: true)
+                            IsResolvedInProject: true,
+                            BadgeText: "已在工程中修复（已关联 UE " + currentAssoc + "）",
+                            DetailText: "已将 .uproject 的引擎版本切换为本机已安装的 UE " + currentAssoc + "；用 UE 打开一次项目后旧日志报错即会消除。",
+                            ButtonText: "已切换为 UE " + currentAssoc + "（重选）",
+                            CanStillInvoke: true)
                         : Unresolved();
                 }
 
@@ -1150,22 +1150,22 @@ public static class ErrorDoctorFixService
                         : disablePlan.Plugins.All(p => !p.IsMissing));
                 return allConfirmedPluginDead
                     ? new ErrorDoctorActionResolution(
-                        Resolved: true,
-                        ShortLabel: "已在工程中修复（缺失插件已禁用）",
-                        ResultText: "已在 .uproject 中将缺失插件设为禁用（Enabled: false）；用 UE 打开一次项目后旧日志报错即会消除。",
-                        BeforeHintOverride: "已禁用缺失插件",
-                        AlreadySatisfyNow: false)
+                        IsResolvedInProject: true,
+                        BadgeText: "已在工程中修复（缺失插件已禁用）",
+                        DetailText: "已在 .uproject 中将缺失插件设为禁用（Enabled: false）；用 UE 打开一次项目后旧日志报错即会消除。",
+                        ButtonText: "已禁用缺失插件",
+                        CanStillInvoke: false)
                     : Unresolved();
 
             case "unity.setActiveInputHandling.both":
                 var inputPlan = PlanSetActiveInputBoth(project);
                 return inputPlan.AlreadySatisfied
                     ? new ErrorDoctorActionResolution(
-                        Resolved: true,
-                        ShortLabel: "已在工程中修复（已设为 Both）",
-                        ResultText: "ProjectSettings.asset 中的输入处理已设为 Both；重新打开 Unity 后旧日志报错即会消除。",
-                        BeforeHintOverride: "已设为 Both",
-                        AlreadySatisfyNow: false)
+                        IsResolvedInProject: true,
+                        BadgeText: "已在工程中修复（已设为 Both）",
+                        DetailText: "ProjectSettings.asset 中的输入处理已设为 Both；重新打开 Unity 后旧日志报错即会消除。",
+                        ButtonText: "已设为 Both",
+                        CanStillInvoke: false)
                     : Unresolved();
 
             case "unity.addMissingPackage":
@@ -1176,11 +1176,11 @@ public static class ErrorDoctorFixService
                 var addPlan = PlanAddMissingPackage(project, normalizedPackage);
                 return addPlan.AlreadySatisfied
                     ? new ErrorDoctorActionResolution(
-                        Resolved: true,
-                        ShortLabel: "已在工程中修复（已添加 " + normalizedPackage + "）",
-                        ResultText: "Packages/manifest.json 中已包含 " + normalizedPackage + "；重新打开 Unity 编译后旧日志报错即会消除。",
-                        BeforeHintOverride: "已添加到 manifest.json",
-                        AlreadySatisfyNow: false)
+                        IsResolvedInProject: true,
+                        BadgeText: "已在工程中修复（已添加 " + normalizedPackage + "）",
+                        DetailText: "Packages/manifest.json 中已包含 " + normalizedPackage + "；重新打开 Unity 编译后旧日志报错即会消除。",
+                        ButtonText: "已添加到 manifest.json",
+                        CanStillInvoke: false)
                     : Unresolved();
 
             case "unity.movePackageScriptsOut":
@@ -1196,11 +1196,11 @@ public static class ErrorDoctorFixService
                 if (loggedPaths.Count > 0 && loggedPaths.All(p => !File.Exists(Combine(project.Path, p))))
                 {
                     return new ErrorDoctorActionResolution(
-                        Resolved: true,
-                        ShortLabel: "已在工程中修复（报错脚本已移出）",
-                        ResultText: "报错脚本已移到回收站；请用 Unity 打开项目重新编译验证。",
-                        BeforeHintOverride: "已移出报错脚本",
-                        AlreadySatisfyNow: false);
+                        IsResolvedInProject: true,
+                        BadgeText: "已在工程中修复（报错脚本已移出）",
+                        DetailText: "报错脚本已移到回收站；请用 Unity 打开项目重新编译验证。",
+                        ButtonText: "已移出报错脚本",
+                        CanStillInvoke: false);
                 }
                 return Unresolved();
 
@@ -1214,11 +1214,11 @@ public static class ErrorDoctorFixService
                         && !k.Contains("PackageCache", StringComparison.OrdinalIgnoreCase));
                 return deleteLibMissing || deleteLibThisRound
                     ? new ErrorDoctorActionResolution(
-                        Resolved: true,
-                        ShortLabel: "已清理缓存（待打开 Unity 重建）",
-                        ResultText: "Library 缓存目录已移入回收站；请用 Unity 打开项目重建缓存并验证。",
-                        BeforeHintOverride: "已放入回收站",
-                        AlreadySatisfyNow: false)
+                        IsResolvedInProject: true,
+                        BadgeText: "已清理缓存（待打开 Unity 重建）",
+                        DetailText: "Library 缓存目录已移入回收站；请用 Unity 打开项目重建缓存并验证。",
+                        ButtonText: "已放入回收站",
+                        CanStillInvoke: false)
                     : Unresolved();
 
             case "unity.deletePackageCache":
@@ -1227,11 +1227,11 @@ public static class ErrorDoctorFixService
                     && currentRoundFixes.Any(k => k.Contains("PackageCache", StringComparison.OrdinalIgnoreCase));
                 return deletePackageCacheMissing || deletePackageCacheThisRound
                     ? new ErrorDoctorActionResolution(
-                        Resolved: true,
-                        ShortLabel: "已清理缓存（待打开 Unity 重建）",
-                        ResultText: "PackageCache 包缓存已移入回收站；请用 Unity 打开项目重建并验证。",
-                        BeforeHintOverride: "已放入回收站",
-                        AlreadySatisfyNow: false)
+                        IsResolvedInProject: true,
+                        BadgeText: "已清理缓存（待打开 Unity 重建）",
+                        DetailText: "PackageCache 包缓存已移入回收站；请用 Unity 打开项目重建并验证。",
+                        ButtonText: "已放入回收站",
+                        CanStillInvoke: false)
                     : Unresolved();
 
             default:
@@ -1787,10 +1787,10 @@ public static class ErrorDoctorFixService
     internal static ErrorDoctorActionResolution Unresolved()
     {
         return new ErrorDoctorActionResolution(
-            Resolved: false,
-            ShortLabel: "",
-            ResultText: "",
-            BeforeHintOverride: "",
-            AlreadySatisfyNow: true);
+            IsResolvedInProject: false,
+            BadgeText: "",
+            DetailText: "",
+            ButtonText: "",
+            CanStillInvoke: true);
     }
 }

@@ -353,15 +353,15 @@ public sealed class ErrorDoctorMatcher
             searchableFacts.Add(rule.Cause);
         }
 
-        // The raw ANY and ALL phrases also act as keywords, so a partial paste can still score in
+        // The raw ANY and ALL phrases are searchable details too, so a partial paste can still score in
         // the colloquial search.
         searchableFacts.AddRange(any);
         searchableFacts.AddRange(all);
 
         SearchEntry entry = new(
             rule.Title,
-            aliases: aliases,
-            keywords: searchableFacts);
+            keywords: aliases,
+            details: searchableFacts);
 
         return new CompiledRule(rule, any, all, compiled.ToArray(), entry);
     }

@@ -168,7 +168,7 @@ public static class ErrorDoctorRoundStore
         }
 
         // Only a clean log can end a round; forceAdvance does not bypass this.
-        var cleanLog = report.Status is ProjectLogStatus.NoLogsFound or ProjectLogStatus.NoError;
+        var cleanLog = report.Status is ProjectLogStatus.NoLogFound or ProjectLogStatus.NoErrorsFound;
         if (!session.AwaitingRecheck)
         {
             // Plain rescan with no pending fix: don't advance rounds, but

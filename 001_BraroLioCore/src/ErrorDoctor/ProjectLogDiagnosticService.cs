@@ -424,7 +424,7 @@ public sealed class ProjectLogDiagnosticService
         return new ProjectLogDiagnosisReport
         {
             Project = project,
-            Status = hasFindings ? ProjectLogStatus.DiagnosedWithIssues : ProjectLogStatus.DiagnosedClean,
+            Status = hasFindings ? ProjectLogStatus.DiagnosedWithIssues : ProjectLogStatus.NoErrorsFound,
             ActiveLog = active,
             Candidates = candidates,
             TotalLinesRead = read.Lines.Count,
@@ -906,7 +906,7 @@ public sealed class ProjectLogDiagnosticService
         // 工程关联的引擎版本在本机未安装
         if (!matches.Any(m => string.Equals(m.Match.Rule.Action, "ue.setEngineAssociation", StringComparison.OrdinalIgnoreCase))
             && editors.Unreal.Count > 0
-            && ErrorDoctorFixService.TryReadEngineAssociation(uprojectPath, out string? association)
+            && ErrorDoctorFixService.TryReadTextOnly(uprojectPath, out string association)
             && !string.IsNullOrWhiteSpace(association)
             && editors.FindUnreal(association) == null)
         {
@@ -935,9 +935,9 @@ public sealed class ProjectLogDiagnosticService
             var pluginLogLines = new List<string>(logLines);
             // The caller's list is copied so it is never modified. Recent project logs are
             // consulted only when the active log names no missing plugin.
-            if (ErrorDoctorFixService.ExtractMissingPluginNames(pluginLogLines).Count == 0)
+            if (ErrorDoctorFixService.ExtractLogPluginNames(pluginLogLines).Count == 0)
             {
-                pluginLogLines.AddRange(ErrorDoctorFixService.ReadRecentProjectLogLines(project.Path, 5));
+                pluginLogLines.AddRange(ErrorDoctorFixService.LoadLogTailLines(project.Path, 5));
             }
 
             UeDisablePluginsPlan plan = ErrorDoctorFixService.PlanUeDisablePlugins(project, pluginLogLines, editors);
