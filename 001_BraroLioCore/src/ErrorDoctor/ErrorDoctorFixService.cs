@@ -1047,6 +1047,62 @@ public static class ErrorDoctorFixService
         return new UnityCacheDeleteResult(true, false, plan.SizeBytes, message);
     }
 
+    // 落盘一份文本改写方案：先确认文件自预览以来没被改过，再备份原文件（可一键还原），
+    // 最后按原来的 BOM 习惯整体写入新内容；任何一步失败都不改文件，并如实返回原因。
+    public static ErrorDoctorFixApplyResult Apply(string projectPath, ErrorDoctorTextEditPlan plan)
+    {
+        if (!plan.CanApply)
+        {
+            return new ErrorDoctorFixApplyResult(null, false,
+                plan.BlockedReason ?? plan.AlreadySatisfiedReason ?? "当前没法应用这个修改。");
+        }
+
+        var fullPath = Combine(projectPath, plan.RelativeFilePath);
+        if (!TryReadText(fullPath, out var currentText, out _, out var readError))
+        {
+            return new ErrorDoctorFixApplyResult(null, false, "读取 " + plan.RelativeFilePath + " 失败：" + readError);
+        }
+
+        if (!string.Equals(currentText, plan.OriginalText, StringComparison.Ordinal))
+        {
+            return new ErrorDoctorFixApplyResult(null, true,
+                plan.RelativeFilePath + " 在预览之后被改动过，为免覆盖新内容已取消写入，请重新检查后再试。");
+        }
+
+        ImportBackupRecord record;
+        try
+        {
+            record = ImportBackupStore.Create(new ImportBackupRecord
+            {
+                Kind = "error-doctor",
+                Engine = plan.ActionKey.StartsWith("ue.", StringComparison.Ordinal) ? "unreal" : "unity",
+                ProjectName = Path.GetFileName(Path.TrimEndingDirectorySeparator(projectPath)),
+                ProjectPath = projectPath,
+                PackageTitle = plan.BackupTitle,
+            }, new[] { plan.RelativeFilePath });
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            return new ErrorDoctorFixApplyResult(null, false, "备份 " + plan.RelativeFilePath + " 失败，文件没有改动：" + ex.Message);
+        }
+
+        // 先写到旁边的临时文件再整体替换：写到一半失败时原文件还是完好的，备份也就可以撤回。
+        var tempPath = fullPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try
+        {
+            File.WriteAllText(tempPath, plan.NewText, new UTF8Encoding(plan.HasBom));
+            File.Move(tempPath, fullPath, overwrite: true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            try { File.Delete(tempPath); } catch (Exception) { }
+            ImportBackupStore.Discard(record);
+            return new ErrorDoctorFixApplyResult(null, false, "写入 " + plan.RelativeFilePath + " 失败：" + ex.Message);
+        }
+
+        return new ErrorDoctorFixApplyResult(record, false, null, plan.UpdatedUeAssociation);
+    }
+
     public static IReadOnlyList<ImportBackupRecord> ListOpenFixBackups(string projectPath)
     {
         // Only unrestored records of these three kinds are listed.

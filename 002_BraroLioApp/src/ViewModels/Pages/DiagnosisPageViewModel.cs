@@ -88,16 +88,16 @@ public sealed partial class DiagnosisPackageFallbackItem : ObservableObject
     )]
     private string _chosenIntent = "";
 
-    public bool ShowEffectWarning => Option.Category == FallbackPackageCategory.Effect && Option.HasScripts;
+    public bool ShowEffectWarning => Option.Category == FallbackPackageCategory.VfxAndEnvironmentEffects && Option.HasScripts;
 
     public bool ShowTemplateGuide =>
-        Option.Category == FallbackPackageCategory.Template || IsUnknownFuncChosen;
+        Option.Category == FallbackPackageCategory.GameOrDemoTemplate || IsUnknownFuncChosen;
 
     /// <summary>
     /// The toggle hides itself once unlocked. It never appears for templates without scripts.
     /// </summary>
     public bool ShowTemplateArtToggle =>
-        Option.Category == FallbackPackageCategory.Template && Option.HasScripts && !TemplateArtUnlocked;
+        Option.Category == FallbackPackageCategory.GameOrDemoTemplate && Option.HasScripts && !TemplateArtUnlocked;
 
     public bool ShowArtOnlyAction
     {
@@ -109,8 +109,8 @@ public sealed partial class DiagnosisPackageFallbackItem : ObservableObject
             {
                 return false;
             }
-            return Option.Category is FallbackPackageCategory.AssetOnly or FallbackPackageCategory.Effect
-                   || (Option.Category == FallbackPackageCategory.Template && TemplateArtUnlocked)
+            return Option.Category is FallbackPackageCategory.ArtAndModels or FallbackPackageCategory.VfxAndEnvironmentEffects
+                   || (Option.Category == FallbackPackageCategory.GameOrDemoTemplate && TemplateArtUnlocked)
                    || IsUnknownArtChosen;
         }
     }
@@ -122,20 +122,20 @@ public sealed partial class DiagnosisPackageFallbackItem : ObservableObject
         Option.CanMoveWholePackage && (Option.Category != FallbackPackageCategory.Unknown || IsUnknownFuncChosen || IsUnknownArtChosen);
 
     public string WholePackageActionLabel =>
-        Option.Category == FallbackPackageCategory.ToolPlugin ? "把整个包移出项目（推荐）" : "把整个包移出项目";
+        Option.Category == FallbackPackageCategory.ToolOrPlugin ? "把整个包移出项目（推荐）" : "把整个包移出项目";
 
     public string ArtOnlyActionLabel =>
-        Option.Category == FallbackPackageCategory.Effect ? "只留美术素材（效果可能会变）" : "只留美术素材（移出代码）";
+        Option.Category == FallbackPackageCategory.VfxAndEnvironmentEffects ? "只留美术素材（效果可能会变）" : "只留美术素材（移出代码）";
 
     /// <summary>
     /// Unknown falls into the default branch and gets "none".
     /// </summary>
     public string BadgeKind => Option.Category switch
     {
-        FallbackPackageCategory.AssetOnly => "ok",
-        FallbackPackageCategory.Effect => "warn",
-        FallbackPackageCategory.ToolPlugin => "warn",
-        FallbackPackageCategory.Template => "info",
+        FallbackPackageCategory.ArtAndModels => "ok",
+        FallbackPackageCategory.VfxAndEnvironmentEffects => "warn",
+        FallbackPackageCategory.ToolOrPlugin => "warn",
+        FallbackPackageCategory.GameOrDemoTemplate => "info",
         _ => "none"
     };
 
@@ -157,13 +157,13 @@ public sealed partial class DiagnosisPackageFallbackItem : ObservableObject
 
     private static string BuildRecommendationText(PackageFallbackOption option) => option.Category switch
     {
-        FallbackPackageCategory.AssetOnly =>
+        FallbackPackageCategory.ArtAndModels =>
             "这类资源主要是模型、贴图和动作。通常“只留美术素材”就能解决脚本编译报错，同时不影响场景里的美术资源。",
-        FallbackPackageCategory.Effect =>
+        FallbackPackageCategory.VfxAndEnvironmentEffects =>
             "这类资源通常有程序驱动效果。可以“只留美术素材”，但效果可能会变，下面列出了跟效果相关的脚本给你参考。",
-        FallbackPackageCategory.ToolPlugin =>
+        FallbackPackageCategory.ToolOrPlugin =>
             "功能插件和工具去掉代码就没法用，不建议只留美术。要么改用作者支持的 Unity 版本，要么把整个包先移出项目。",
-        FallbackPackageCategory.Template =>
+        FallbackPackageCategory.GameOrDemoTemplate =>
             "完整模板和官方示例经常牵涉整套工程配置和大量脚本，首选按作者推荐的 Unity 版本单独建新项目打开。",
         _ => "目前看不准你导入这个包主要是想要里面的美术素材，还是需要它的脚本功能，先选一下再给你合适办法。"
     };

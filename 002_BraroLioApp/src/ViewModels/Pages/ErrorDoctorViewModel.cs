@@ -623,8 +623,8 @@ public sealed partial class ErrorDoctorViewModel : ObservableObject
 
         var matchBadge = match.MatchKind switch
         {
-            ErrorMatchKind.LogLine => "匹配到报错",
-            ErrorMatchKind.ApiHint => "旧版接口对照",
+            ErrorMatchKind.LogPattern => "匹配到报错",
+            ErrorMatchKind.ApiUpgrade => "旧版接口对照",
             _ => "按现象匹配"
         };
 
@@ -638,7 +638,7 @@ public sealed partial class ErrorDoctorViewModel : ObservableObject
                 match.MatchedLines.Take(2).Select(l =>
                     l.LineNumber > 0 ? $"第 {l.LineNumber} 行：{l.LineText}" : l.LineText));
         }
-        else if (match.MatchKind == ErrorMatchKind.LogLine && match.MatchedFragments.Count > 0)
+        else if (match.MatchKind == ErrorMatchKind.LogPattern && match.MatchedFragments.Count > 0)
         {
             matchedPreview = "匹配内容：" + string.Join("、", match.MatchedFragments.Take(3));
         }

@@ -72,7 +72,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
                 ErrorDoctorFallbackReport? fb = null;
                 // The fallback analysis runs only for a completed read that produced at least one
                 // package, match or unrecognized error. Otherwise it stays null.
-                if (r.Status == ProjectLogStatus.Completed && (r.AttributedPackages.Count > 0 || r.Matches.Count > 0 || r.UnrecognizedErrors.Count > 0))
+                if (r.Status == ProjectLogStatus.DiagnosedWithIssues && (r.AttributedPackages.Count > 0 || r.Matches.Count > 0 || r.UnrecognizedErrors.Count > 0))
                 {
                     fb = ErrorDoctorFallbackService.Analyze(project, r, library, null, null, ct);
                 }
@@ -245,7 +245,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
                 Stats.Add(new CleanupStat("未找到日志", "warn"));
                 break;
 
-            case ProjectLogStatus.DetectedAnotherProjectLog:
+            case ProjectLogStatus.OtherProjectLog:
                 IsOtherProjectNotice = true;
                 var detected = report.ActiveLog?.DetectedProjectPath;
                 // Trailing separators are trimmed so GetFileName returns the folder name. For
@@ -261,14 +261,14 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
                 Stats.Add(new CleanupStat("归属其他项目", "warn"));
                 break;
 
-            case ProjectLogStatus.UnableToRead:
+            case ProjectLogStatus.Error:
                 HeaderKind = "error";
                 HeaderTitle = "没能读取这份日志文件";
                 HeaderSummary = report.ErrorMessage ?? "读取日志时出现权限或文件系统错误。";
                 Stats.Add(new CleanupStat("读取失败", "error"));
                 break;
 
-            case ProjectLogStatus.Healthy:
+            case ProjectLogStatus.NoErrorsFound:
                 IsHealthyResult = true;
                 HeaderKind = "ok";
                 HeaderTitle = "这份日志里没有发现明显报错";
@@ -279,7 +279,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
                 Stats.Add(new CleanupStat("0 条报错", "ok"));
                 break;
 
-            case ProjectLogStatus.Completed:
+            case ProjectLogStatus.DiagnosedWithIssues:
             {
                 // Counts come from the card items, so a call after RefreshResolutionStatesAsync
                 // reflects the updated resolution states.
@@ -338,7 +338,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
                         {
                             summary.Append(" 同时已核对项目配置文件当前状态。");
                         }
-                        if (report.ActiveLog.Ownership == ProjectLogOwnership.LikelyOtherProject)
+                        if (report.ActiveLog.Ownership == ProjectLogOwnership.OtherProject)
                         {
                             summary.Append(" 注意：你选择了查看归属于其他 Unity 项目的日志。");
                         }

@@ -87,7 +87,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
                 await RunDiagnosisAsync(
                     project,
                     SelectedCandidate?.FilePath,
-                    SelectedCandidate?.Ownership == ProjectLogOwnership.External,
+                    SelectedCandidate?.Ownership == ProjectLogOwnership.OtherProject,
                     false,
                     false);
                 ShowStatus(InfoBarSeverity.Success, "已还原", $"「{row.Title}」的修改已恢复原样，已为你重新核对工程与日志状态。", true);

@@ -44,7 +44,7 @@ public sealed partial class ProjectDiagnosisViewModel
             LogUnchangedSinceFix: false,
             ResolvedRuleCount: 0,
             NewRuleCount: 0,
-            MatchedRuleCount: continuedMatchCount,
+            RemainingIssueCount: continuedMatchCount,
             CurrentRoundFixes: session.CurrentRoundFixes,
             History: session.History);
 
@@ -66,7 +66,7 @@ public sealed partial class ProjectDiagnosisViewModel
             return;
         }
 
-        var healthy = isHealthReport ?? (_lastReport?.Status == ProjectLogStatus.Healthy);
+        var healthy = isHealthReport ?? (_lastReport?.Status == ProjectLogStatus.NoErrorsFound);
         RoundNumber = eval.RoundNumber;
         IsAwaitingRecheck = eval.AwaitingRecheck;
         // Healthy counts as completed only after some fix work, meaning a later round or a

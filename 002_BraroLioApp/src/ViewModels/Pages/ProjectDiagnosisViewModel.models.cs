@@ -52,21 +52,21 @@ public sealed class DiagnosisAssetGroupItem
     public DiagnosisAssetGroupItem(AttributedAssetGroup group)
     {
         OwnerName = group.OwnerName;
-        // Package and Customized share one key but keep separate badges. Any unlisted origin falls
+        // Unity packages and UE plugins share one key but keep separate badges. Any unlisted origin falls
         // back to "root".
         OriginKindKey = group.OriginKind switch
         {
-            AssetOriginKind.ImportPackage => "imported",
-            AssetOriginKind.Package or AssetOriginKind.Customized => "package",
-            AssetOriginKind.Folder => "folder",
+            AssetOriginKind.ImportedPackage => "imported",
+            AssetOriginKind.UnityPackage or AssetOriginKind.UnrealPlugin => "package",
+            AssetOriginKind.AssetFolder => "folder",
             _ => "root"
         };
         OriginBadge = group.OriginKind switch
         {
-            AssetOriginKind.ImportPackage => "技艺宝盒导入",
-            AssetOriginKind.Package => "Unity 包",
-            AssetOriginKind.Customized => "UE 插件",
-            AssetOriginKind.Folder => "素材目录",
+            AssetOriginKind.ImportedPackage => "技艺宝盒导入",
+            AssetOriginKind.UnityPackage => "Unity 包",
+            AssetOriginKind.UnrealPlugin => "UE 插件",
+            AssetOriginKind.AssetFolder => "素材目录",
             _ => "项目文件"
         };
 
@@ -247,7 +247,7 @@ public sealed class DiagnosisRawErrorItem
         // Only imported packages get the prefix. With no attribution, the label is empty and
         // HasOwner hides it.
         OwnerLabel = raw.Attribution is { } attribution
-            ? attribution.OriginKind == AssetOriginKind.ImportPackage ? "导入包：" + attribution.OwnerName : attribution.OwnerName
+            ? attribution.OriginKind == AssetOriginKind.ImportedPackage ? "导入包：" + attribution.OwnerName : attribution.OwnerName
             : "";
     }
 
