@@ -5,6 +5,17 @@ public sealed record ImportFinding(
     IReadOnlyList<string>? Steps = null, string? Alternative = null, string? RuleId = null,
     IReadOnlyList<string>? Files = null, int FileCount = 0)
 {
+    /// <summary>
+    /// The Unity checker's named form: RuleId is the finding's key, Detail its why, Code its rule
+    /// id, AffectedPaths and AffectedCount its files.
+    /// </summary>
+    public ImportFinding(FindingLevel Level, string RuleId, string Title, string? Detail = null,
+        IReadOnlyList<string>? Steps = null, string? Alternative = null, string? Code = null,
+        IReadOnlyList<string>? AffectedPaths = null, int AffectedCount = 0)
+        : this(RuleId, Level, Title, Detail, Steps, Alternative, Code, AffectedPaths, AffectedCount)
+    {
+    }
+
     public IReadOnlyList<string> StepList { get => Steps ?? []; }
     public IReadOnlyList<string> FileList { get => Files ?? []; }
     /// <summary>

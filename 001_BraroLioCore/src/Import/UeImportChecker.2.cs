@@ -174,7 +174,7 @@ public static class UeImportChecker
             findings.Add(new ImportFinding("cooked", FindingLevel.Problem, "这是打包后的游戏文件，不能导入编辑器",
                 "里面是 .pak / .ucas / .utoc 这类打包好的文件，UE 编辑器打不开，也不能拿来继续做。",
                 new[] { "找素材的原始版本（里面是 .uasset 文件的那种）" },
-                Evidence: source.CookedFiles, EvidenceCount: source.CookedFiles.Count));
+                Files: source.CookedFiles, FileCount: source.CookedFiles.Count));
             return findings;
         }
         if (entries.Count == 0)
@@ -195,7 +195,7 @@ public static class UeImportChecker
                 $"素材里有 {redirectors.Count} 个重定向器",
                 "重定向器是作者改名、挪位置以后留下的“指路文件”。直接复制进来以后，有的引用可能还指向旧位置。",
                 new[] { "导入后在内容浏览器里右键素材的文件夹", "选「Fix Up Redirectors」（新版本叫「Update Redirector References」）" },
-                Evidence: redirectors.Take(200).ToList(), EvidenceCount: redirectors.Count, WikiAnchor: "E-REF-02")
+                Files: redirectors.Take(200).ToList(), FileCount: redirectors.Count, RuleId: "E-REF-02")
             : new ImportFinding("redirectors", FindingLevel.Ok, "没有残留的重定向器",
                 "素材里没有作者改名后留下的指路文件。"));
 
@@ -210,7 +210,7 @@ public static class UeImportChecker
             findings.Add(new ImportFinding("path-length", FindingLevel.Warning, "有的文件放进项目后路径会太长",
                 $"{deep.Count} 个文件的完整路径会超过 Windows 的 260 个字符上限，复制、打包时可能失败。",
                 new[] { "把项目挪到短一点的路径，例如 D:\\Proj" },
-                Evidence: deep.Take(200).ToList(), EvidenceCount: deep.Count, WikiAnchor: "E-PKG-05"));
+                Files: deep.Take(200).ToList(), FileCount: deep.Count, RuleId: "E-PKG-05"));
         }
 
         // Any character above 127 is non-ASCII.
@@ -218,7 +218,7 @@ public static class UeImportChecker
         {
             findings.Add(new ImportFinding("non-ascii-path", FindingLevel.Info, "项目路径里有中文或其他非英文字符",
                 "导入没有影响，但打包时部分工具不支持这样的路径。",
-                new[] { "以后要打包的话，把项目放到只有英文、数字和下划线的路径下" }, WikiAnchor: "E-PKG-06"));
+                new[] { "以后要打包的话，把项目放到只有英文、数字和下划线的路径下" }, RuleId: "E-PKG-06"));
         }
 
         if (source.SampleProjectFile != null)
@@ -226,7 +226,7 @@ public static class UeImportChecker
             findings.Add(new ImportFinding("sample-project", FindingLevel.Info, "素材是一个完整的示例项目",
                 "只会导入它的 Content。它的项目设置（输入映射、默认地图、游戏模式）和插件开关不会带过来，"
                 + "演示地图里角色不能动时要自己设置。",
-                Evidence: new[] { source.SampleProjectFile }, EvidenceCount: 1));
+                Files: new[] { source.SampleProjectFile }, FileCount: 1));
         }
         if (source.Plugins.Count > 0)
         {
@@ -234,7 +234,7 @@ public static class UeImportChecker
                 $"素材里带着 {source.Plugins.Count} 个插件",
                 "一键导入只放 Content。要用插件的话，把它的 Plugins 下的文件夹复制到项目的 Plugins 文件夹里；"
                 + "带 C++ 代码的插件第一次打开项目时要编译。",
-                Evidence: source.Plugins, EvidenceCount: source.Plugins.Count, WikiAnchor: "E-MOD-01"));
+                Files: source.Plugins, FileCount: source.Plugins.Count, RuleId: "E-MOD-01"));
         }
         if (source.SkippedFiles > 0)
         {
@@ -272,7 +272,7 @@ public static class UeImportChecker
                 + $"{openFail.Count} 个文件需要 {UeEngineVersions.Text(highest)} 或更新。",
                 new[] { $"用 {UeEngineVersions.Text(highest)} 或更新的版本打开项目再导入（升级项目前先备份）",
                         $"或者找素材作者要适合 UE {engine.Item1}.{engine.Item2} 的版本" },
-                Evidence: openFail.Take(200).ToList(), EvidenceCount: openFail.Count, WikiAnchor: "E-VER-01");
+                Files: openFail.Take(200).ToList(), FileCount: openFail.Count, RuleId: "E-VER-01");
 
         // A UE5 project with at least one UE4-era file is informational only, because those files
         // still open.
@@ -322,7 +322,7 @@ public static class UeImportChecker
                          + (identical > 0 ? $"另外 {identical} 个文件和项目里的一模一样，不会动。" : "");
             return new ImportFinding(title, level, message, detail,
                 editorOpen ? new[] { "在 UE 里保存并关掉这个项目", "回到这里点「重新体检」" } : null,
-                Evidence: changed.Take(200).ToList(), EvidenceCount: changed.Count);
+                Files: changed.Take(200).ToList(), FileCount: changed.Count);
         }
         // Reached only when nothing is Changed. Every file is present and identical.
         if (identical > 0 && fresh == 0)

@@ -119,7 +119,7 @@ public static class ImportRestoreFlow
         ImportRestoreResult result;
         try
         {
-            result = await Task.Run(() => ImportBackupStore.Restore(record, recycleBin, removeExtraFiles: removeLeftovers));
+            result = await Task.Run(() => ImportBackupStore.Restore(record, recycleBin, removeLeftovers: removeLeftovers));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -83,7 +83,7 @@ public sealed partial class FindingViewModel : ObservableObject
     /// </summary>
     public string Kind => Finding.Level switch
     {
-        FindingLevel.Error => "error",
+        FindingLevel.Problem => "error",
         FindingLevel.Warning => "warn",
         FindingLevel.Info => "info",
         _ => "ok",

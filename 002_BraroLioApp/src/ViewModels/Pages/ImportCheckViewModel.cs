@@ -1118,7 +1118,7 @@ public sealed partial class ImportCheckViewModel : ObservableObject, INavigation
         Passed.Clear();
         foreach (var finding in report.Findings)
         {
-            (finding.Level == FindingLevel.Pass ? Passed : Issues).Add(new FindingViewModel(finding));
+            (finding.Level == FindingLevel.Ok ? Passed : Issues).Add(new FindingViewModel(finding));
         }
         OnPropertyChanged(nameof(HasPassed));
 
@@ -1277,7 +1277,7 @@ public sealed partial class ImportCheckViewModel : ObservableObject, INavigation
         // hands the package to the Unity that is already open.
         var mode = UnityImportService.ModeFor(project);
         var editorLabel = "Unity";
-        if (mode == UnityImportMode.OpenProject)
+        if (mode == UnityImportMode.OpenProjectAndImport)
         {
             var resolved = await _import.ResolveEditorAsync(project);
             if (!resolved.CanLaunch)
@@ -1295,11 +1295,11 @@ public sealed partial class ImportCheckViewModel : ObservableObject, INavigation
         var title = $"导入到“{project.Name}”？";
 
         bool backUpChanged;
-        // AskSkip offers backup, no backup or cancel. Skip means the backup cannot be made, so
+        // AskLarge offers backup, no backup or cancel. AskNoSpace means the backup cannot be made, so
         // only "no backup" can be confirmed. Otherwise changed files are always backed up.
         switch (space.Decision)
         {
-            case BackupDecision.AskSkip:
+            case BackupDecision.AskLarge:
             {
                 var picked = await _dialogs.ChooseAsync(title,
                     BuildBackupChoiceText(report, plan, space, mode, editorLabel), "备份并导入", "不备份，直接导入", "取消");
@@ -1311,7 +1311,7 @@ public sealed partial class ImportCheckViewModel : ObservableObject, INavigation
                 backUpChanged = picked == DialogChoice.Primary;
                 break;
             }
-            case BackupDecision.Skip:
+            case BackupDecision.AskNoSpace:
                 if (!await _dialogs.ConfirmAsync(title,
                     BuildBackupChoiceText(report, plan, space, mode, editorLabel), "不备份，直接导入", "取消"))
                 {
@@ -1355,7 +1355,7 @@ public sealed partial class ImportCheckViewModel : ObservableObject, INavigation
             return;
         }
 
-        BusyText = mode == UnityImportMode.OpenProject ? "正在启动 " + editorLabel : "正在交给 Unity";
+        BusyText = mode == UnityImportMode.OpenProjectAndImport ? "正在启动 " + editorLabel : "正在交给 Unity";
         UnityImportStartResult start;
         try
         {
@@ -1392,7 +1392,7 @@ public sealed partial class ImportCheckViewModel : ObservableObject, INavigation
             ? "不满意可以还原：这次新增的文件会放进回收站。"
             : backUpChanged ? $"导入前备份了 {plan.ChangedCount} 个会被覆盖的文件，不满意可以还原。" : $"覆盖的 {plan.ChangedCount} 个文件没有备份；不满意可以还原，这次新增的文件会放进回收站。";
 
-        if (mode == UnityImportMode.OpenProject)
+        if (mode == UnityImportMode.OpenProjectAndImport)
         {
             ImportedLabel = "已用 " + start.EditorLabel + " 打开项目";
             ImportedTitle = "Unity 正在导入";
@@ -1413,7 +1413,7 @@ public sealed partial class ImportCheckViewModel : ObservableObject, INavigation
         _usage.TrackRun("import_check", "ok");
 
         // 跟着导入的进度，走完或 Unity 被关掉时更新结果。
-        StartWatching(record, project, mode == UnityImportMode.RunningEditor, backupText);
+        StartWatching(record, project, mode == UnityImportMode.HandToOpenEditor, backupText);
     }
 
     /// <summary>
@@ -1525,7 +1525,7 @@ public sealed partial class ImportCheckViewModel : ObservableObject, INavigation
 
     #endregion
 
-    private static string UnityLead(UnityImportMode mode, string editorLabel) => mode != UnityImportMode.OpenProject
+    private static string UnityLead(UnityImportMode mode, string editorLabel) => mode != UnityImportMode.OpenProjectAndImport
         ? "Unity 正开着这个项目：会把素材包交给它，弹出 Unity 自己的导入窗口，在那里确认要导入的内容。"
         : "会用 " + editorLabel + " 打开这个项目，打开后直接导入素材包里的全部内容（不弹 Unity 的导入窗口）。";
 
@@ -1562,7 +1562,7 @@ public sealed partial class ImportCheckViewModel : ObservableObject, INavigation
         var free = space.FreeBytes is { } v ? AssetCard.FormatSize(v) : "";
         var parts = new List<string> { ChangedLine(plan) };
         string tail;
-        if (space.Decision == BackupDecision.Skip)
+        if (space.Decision == BackupDecision.AskNoSpace)
         {
             parts.Add($"• 备份它们要 {size}，{space.DriveName}只剩 {free}，放不下（还要给导入和系统留出空间）");
             tail = $"可以不备份直接导入：这次新增的文件照样能一键移除，只是被覆盖的文件回不到原来的样子。想先备份的话，先给 {space.DriveName}腾出空间（例如用“清理缓存”）再来。";
@@ -1594,7 +1594,7 @@ public sealed partial class ImportCheckViewModel : ObservableObject, INavigation
         if (report.Findings.Any(f =>
                 (f.Key is "project-settings" or "guid-collision" or "guid-conflict" or "tmp-duplicate" or "navmesh" or "newtonsoft")
                 && f.Level >= FindingLevel.Warning)
-            && mode == UnityImportMode.OpenProject)
+            && mode == UnityImportMode.OpenProjectAndImport)
         {
             parts.Add("• 体检建议有些文件不要导入。想挑着导入，先在 Unity 里打开项目，再回来点“导入到项目”，会弹出 Unity 的导入窗口");
         }

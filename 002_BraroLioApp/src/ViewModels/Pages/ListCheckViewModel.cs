@@ -589,7 +589,7 @@ public sealed partial class ListCheckViewModel : ObservableObject, INavigationAw
             var second = chosen[overlap.Second];
             Overlaps.Add(new FindingViewModel(new ImportFinding(
                 "list-overlap",
-                FindingLevel.Error,
+                FindingLevel.Problem,
                 $"“{first.Title}”和“{second.Title}”会互相覆盖",
                 $"有 {overlap.Count:N0} 个文件两个素材里都有，内容不一样。按列表里的先后导入，后面的“{second.Title}”会盖掉前面的。",
                 ["想好要留哪一个素材里的版本", "不要的那个不勾，这一次先不导入"],
@@ -968,7 +968,7 @@ public sealed partial class ListCheckViewModel : ObservableObject, INavigationAw
 
         var mode = UnityImportService.ModeFor(project);
         var editorLabel = "Unity";
-        if (mode == UnityImportMode.LaunchEditor)
+        if (mode == UnityImportMode.OpenProjectAndImport)
         {
             var typed = await _import.ResolveEditorAsync(project);
             if (!typed.CanLaunch)
@@ -1012,10 +1012,10 @@ public sealed partial class ListCheckViewModel : ObservableObject, INavigationAw
         }
 
         var title = $"把 {chosen.Count} 个素材导入到“{project.Name}”？";
-        var lead = mode == UnityImportMode.LaunchEditor
+        var lead = mode == UnityImportMode.OpenProjectAndImport
             ? $"会用 {editorLabel} 打开项目，一次导入这 {chosen.Count} 个素材包。"
             : $"Unity 正开着这个项目，会把这 {chosen.Count} 个素材包一次交给它。";
-        var how = mode == UnityImportMode.LaunchEditor
+        var how = mode == UnityImportMode.OpenProjectAndImport
             ? "• 直接导入全部内容，不弹 Unity 的导入窗口"
             : "• Unity 只弹一次导入窗口，确认要导入的内容后点「Import」";
         if (mergeSpace is not null)
@@ -1024,11 +1024,11 @@ public sealed partial class ListCheckViewModel : ObservableObject, INavigationAw
         }
 
         bool backUpChanged;
-        // Ask offers backup or no backup. Suggest offers only importing without a backup. Any
+        // AskLarge offers backup or no backup. AskNoSpace offers only importing without a backup. Any
         // other decision always backs up.
         switch (space.Decision)
         {
-            case BackupDecision.Ask:
+            case BackupDecision.AskLarge:
                 var choice = await _dialogs.ChooseAsync(
                     title,
                     BuildUnityChoiceText(lead, how, chosen, plan, space),
@@ -1041,7 +1041,7 @@ public sealed partial class ListCheckViewModel : ObservableObject, INavigationAw
                 }
                 backUpChanged = choice == DialogChoice.Primary;
                 break;
-            case BackupDecision.Suggest:
+            case BackupDecision.AskNoSpace:
                 if (!await _dialogs.ConfirmAsync(
                         title,
                         BuildUnityChoiceText(lead, how, chosen, plan, space),
@@ -1170,7 +1170,7 @@ public sealed partial class ListCheckViewModel : ObservableObject, INavigationAw
         // _importCts is a plain field, so the stop button needs this call to grey out.
         StopCheckCommand.NotifyCanExecuteChanged();
 
-        ProgressTitle = mode == UnityImportMode.LaunchEditor
+        ProgressTitle = mode == UnityImportMode.OpenProjectAndImport
             ? "正在启动 " + editorLabel
             : "正在交给 Unity";
         var start = await _import.StartAsync(project, packagePath, mode);
@@ -1199,7 +1199,7 @@ public sealed partial class ListCheckViewModel : ObservableObject, INavigationAw
                 : $"覆盖的 {plan.ChangedCount} 个文件没有备份；不满意可以还原，这次新增的文件会放进回收站。";
 
         var noun = chosen.Count == 1 ? "这个素材" : $"这 {chosen.Count} 个素材";
-        if (mode == UnityImportMode.LaunchEditor)
+        if (mode == UnityImportMode.OpenProjectAndImport)
         {
             ImportedLabel = "已用 " + start.EditorLabel + " 打开项目";
             ImportedTitle = "Unity 正在导入";
@@ -1217,7 +1217,7 @@ public sealed partial class ListCheckViewModel : ObservableObject, INavigationAw
         _usage.TrackRun("import_list", "ok");
         // The watch waits for the import dialog only in Dialog mode. In LaunchEditor mode it waits
         // for the editor to open the project.
-        StartWatching(record, project, mode == UnityImportMode.Dialog, backupText, chosen);
+        StartWatching(record, project, mode == UnityImportMode.HandToOpenEditor, backupText, chosen);
     }
 
     private void StartWatching(ImportBackupRecord record, GameProject project, bool dialogMode, string backupText, IReadOnlyList<ListCheckItem> chosen)
@@ -1371,7 +1371,7 @@ public sealed partial class ListCheckViewModel : ObservableObject, INavigationAw
             $"• {plan.ChangedCount} 个文件和项目里的不一样（素材更新了，或者你在项目里改过），导入会覆盖它们",
         };
         string tail;
-        if (space.Decision == BackupDecision.Suggest)
+        if (space.Decision == BackupDecision.AskNoSpace)
         {
             bullets.Add($"• 备份它们要 {backupSize}，{space.DriveName}只剩 {free}，放不下（还要给导入和系统留出空间）");
             tail = "可以不备份直接导入：这次新增的文件照样能一键移除，只是被覆盖的文件回不到原来的样子。" +

@@ -134,7 +134,7 @@ public sealed partial class ListCheckItem : ObservableObject
         ListCheckState.Checking => ProgressText.Length > 0 ? ProgressText : "正在读素材包",
         ListCheckState.Ok or ListCheckState.Warn when Report is { } report => CountsText(report),
         ListCheckState.Problem when Report is { } findingReport =>
-            findingReport.Findings.FirstOrDefault(f => f.Level == FindingLevel.Error)?.Title ?? CountsText(findingReport),
+            findingReport.Findings.FirstOrDefault(f => f.Level == FindingLevel.Problem)?.Title ?? CountsText(findingReport),
         ListCheckState.Imported when Report is { } identical => $"{identical.IdenticalCount:N0} 个文件项目里都有，内容也一样",
         _ => Problem?.ShortText ?? ""
     };
@@ -176,9 +176,9 @@ public sealed partial class ListCheckItem : ObservableObject
         Writes = ImportOverlaps.WritesOf(report);
         Problem = null;
         Issues.Clear();
-        foreach (var finding in report.Findings.Where(f => f.Level != FindingLevel.Pass))
+        foreach (var finding in report.Findings.Where(f => f.Level != FindingLevel.Ok))
             Issues.Add(new FindingViewModel(finding));
-        var passed = report.Findings.Count(f => f.Level == FindingLevel.Pass);
+        var passed = report.Findings.Count(f => f.Level == FindingLevel.Ok);
         // The word 另外 is only used when failing findings are listed above.
         PassedText = passed == 0 ? "" : Issues.Count == 0 ? $"{passed} 项都没问题" : $"另外 {passed} 项都没问题";
         // This needs at least one identical file. A report with nothing to write and nothing

@@ -799,7 +799,7 @@ public sealed partial class MaterialRepairViewModel(
             }
             // The header is an error when any finding needs attention or any script fails to
             // compile. Otherwise pink materials only warn.
-            SetHeader(findings.Any(f => f.Level == FindingLevel.NeedsAttention) || report.BrokenScripts.Count > 0 ? "error" : "warn", $"{report.PinkCount:N0} 个材质会显示成粉色", summary);
+            SetHeader(findings.Any(f => f.Level == FindingLevel.Problem) || report.BrokenScripts.Count > 0 ? "error" : "warn", $"{report.PinkCount:N0} 个材质会显示成粉色", summary);
         }
         else if (report.BrokenScripts.Count > 0)
         {
