@@ -1047,6 +1047,62 @@ public static class ErrorDoctorFixService
         return new UnityCacheDeleteResult(true, false, plan.SizeBytes, message);
     }
 
+    // 落盘一份文本改写方案：先确认文件自预览以来没被改过，再备份原文件（可一键还原），
+    // 最后按原来的 BOM 习惯整体写入新内容；任何一步失败都不改文件，并如实返回原因。
+    public static ErrorDoctorFixApplyResult Apply(string projectPath, ErrorDoctorTextEditPlan plan)
+    {
+        if (!plan.CanApply)
+        {
+            return new ErrorDoctorFixApplyResult(null, false,
+                plan.BlockedReason ?? plan.AlreadySatisfiedReason ?? "当前没法应用这个修改。");
+        }
+
+        var fullPath = Combine(projectPath, plan.RelativeFilePath);
+        if (!TryReadText(fullPath, out var currentText, out _, out var readError))
+        {
+            return new ErrorDoctorFixApplyResult(null, false, "读取 " + plan.RelativeFilePath + " 失败：" + readError);
+        }
+
+        if (!string.Equals(currentText, plan.OriginalText, StringComparison.Ordinal))
+        {
+            return new ErrorDoctorFixApplyResult(null, true,
+                plan.RelativeFilePath + " 在预览之后被改动过，为免覆盖新内容已取消写入，请重新检查后再试。");
+        }
+
+        ImportBackupRecord record;
+        try
+        {
+            record = ImportBackupStore.Create(new ImportBackupRecord
+            {
+                Kind = "error-doctor",
+                Engine = plan.ActionKey.StartsWith("ue.", StringComparison.Ordinal) ? "unreal" : "unity",
+                ProjectName = Path.GetFileName(Path.TrimEndingDirectorySeparator(projectPath)),
+                ProjectPath = projectPath,
+                PackageTitle = plan.BackupTitle,
+            }, new[] { plan.RelativeFilePath });
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            return new ErrorDoctorFixApplyResult(null, false, "备份 " + plan.RelativeFilePath + " 失败，文件没有改动：" + ex.Message);
+        }
+
+        // 先写到旁边的临时文件再整体替换：写到一半失败时原文件还是完好的，备份也就可以撤回。
+        var tempPath = fullPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try
+        {
+            File.WriteAllText(tempPath, plan.NewText, new UTF8Encoding(plan.HasBom));
+            File.Move(tempPath, fullPath, overwrite: true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            try { File.Delete(tempPath); } catch (Exception) { }
+            ImportBackupStore.Discard(record);
+            return new ErrorDoctorFixApplyResult(null, false, "写入 " + plan.RelativeFilePath + " 失败：" + ex.Message);
+        }
+
+        return new ErrorDoctorFixApplyResult(record, false, null, plan.UpdatedUeAssociation);
+    }
+
     public static IReadOnlyList<ImportBackupRecord> ListOpenFixBackups(string projectPath)
     {
         // Only unrestored records of these three kinds are listed.
@@ -1115,11 +1171,11 @@ public static class ErrorDoctorFixService
                     var installedMatch = editors.FindUnreal(currentAssoc);
                     return installedMatch != null
                         ? new ErrorDoctorActionResolution(
-                            Resolved: true,
-                            ShortLabel: "已在工程中修复（已关联 UE " + currentAssoc + "）",
-                            ResultText: "已将 .uproject 的引擎版本切换为本机已安装的 UE " + currentAssoc + "；用 UE 打开一次项目后旧日志报错即会消除。",
-                            BeforeHintOverride: "已切换为 UE " + currentAssoc + "（重选）",
-                            AlreadySatisfyNow: true)
+                            IsResolvedInProject: true,
+                            BadgeText: "已在工程中修复（已关联 UE " + currentAssoc + "）",
+                            DetailText: "已将 .uproject 的引擎版本切换为本机已安装的 UE " + currentAssoc + "；用 UE 打开一次项目后旧日志报错即会消除。",
+                            ButtonText: "已切换为 UE " + currentAssoc + "（重选）",
+                            CanStillInvoke: true)
                         : Unresolved();
                 }
 
@@ -1150,22 +1206,22 @@ public static class ErrorDoctorFixService
                         : disablePlan.Plugins.All(p => !p.IsMissing));
                 return allConfirmedPluginDead
                     ? new ErrorDoctorActionResolution(
-                        Resolved: true,
-                        ShortLabel: "已在工程中修复（缺失插件已禁用）",
-                        ResultText: "已在 .uproject 中将缺失插件设为禁用（Enabled: false）；用 UE 打开一次项目后旧日志报错即会消除。",
-                        BeforeHintOverride: "已禁用缺失插件",
-                        AlreadySatisfyNow: false)
+                        IsResolvedInProject: true,
+                        BadgeText: "已在工程中修复（缺失插件已禁用）",
+                        DetailText: "已在 .uproject 中将缺失插件设为禁用（Enabled: false）；用 UE 打开一次项目后旧日志报错即会消除。",
+                        ButtonText: "已禁用缺失插件",
+                        CanStillInvoke: false)
                     : Unresolved();
 
             case "unity.setActiveInputHandling.both":
                 var inputPlan = PlanSetActiveInputBoth(project);
                 return inputPlan.AlreadySatisfied
                     ? new ErrorDoctorActionResolution(
-                        Resolved: true,
-                        ShortLabel: "已在工程中修复（已设为 Both）",
-                        ResultText: "ProjectSettings.asset 中的输入处理已设为 Both；重新打开 Unity 后旧日志报错即会消除。",
-                        BeforeHintOverride: "已设为 Both",
-                        AlreadySatisfyNow: false)
+                        IsResolvedInProject: true,
+                        BadgeText: "已在工程中修复（已设为 Both）",
+                        DetailText: "ProjectSettings.asset 中的输入处理已设为 Both；重新打开 Unity 后旧日志报错即会消除。",
+                        ButtonText: "已设为 Both",
+                        CanStillInvoke: false)
                     : Unresolved();
 
             case "unity.addMissingPackage":
@@ -1176,11 +1232,11 @@ public static class ErrorDoctorFixService
                 var addPlan = PlanAddMissingPackage(project, normalizedPackage);
                 return addPlan.AlreadySatisfied
                     ? new ErrorDoctorActionResolution(
-                        Resolved: true,
-                        ShortLabel: "已在工程中修复（已添加 " + normalizedPackage + "）",
-                        ResultText: "Packages/manifest.json 中已包含 " + normalizedPackage + "；重新打开 Unity 编译后旧日志报错即会消除。",
-                        BeforeHintOverride: "已添加到 manifest.json",
-                        AlreadySatisfyNow: false)
+                        IsResolvedInProject: true,
+                        BadgeText: "已在工程中修复（已添加 " + normalizedPackage + "）",
+                        DetailText: "Packages/manifest.json 中已包含 " + normalizedPackage + "；重新打开 Unity 编译后旧日志报错即会消除。",
+                        ButtonText: "已添加到 manifest.json",
+                        CanStillInvoke: false)
                     : Unresolved();
 
             case "unity.movePackageScriptsOut":
@@ -1196,11 +1252,11 @@ public static class ErrorDoctorFixService
                 if (loggedPaths.Count > 0 && loggedPaths.All(p => !File.Exists(Combine(project.Path, p))))
                 {
                     return new ErrorDoctorActionResolution(
-                        Resolved: true,
-                        ShortLabel: "已在工程中修复（报错脚本已移出）",
-                        ResultText: "报错脚本已移到回收站；请用 Unity 打开项目重新编译验证。",
-                        BeforeHintOverride: "已移出报错脚本",
-                        AlreadySatisfyNow: false);
+                        IsResolvedInProject: true,
+                        BadgeText: "已在工程中修复（报错脚本已移出）",
+                        DetailText: "报错脚本已移到回收站；请用 Unity 打开项目重新编译验证。",
+                        ButtonText: "已移出报错脚本",
+                        CanStillInvoke: false);
                 }
                 return Unresolved();
 
@@ -1214,11 +1270,11 @@ public static class ErrorDoctorFixService
                         && !k.Contains("PackageCache", StringComparison.OrdinalIgnoreCase));
                 return deleteLibMissing || deleteLibThisRound
                     ? new ErrorDoctorActionResolution(
-                        Resolved: true,
-                        ShortLabel: "已清理缓存（待打开 Unity 重建）",
-                        ResultText: "Library 缓存目录已移入回收站；请用 Unity 打开项目重建缓存并验证。",
-                        BeforeHintOverride: "已放入回收站",
-                        AlreadySatisfyNow: false)
+                        IsResolvedInProject: true,
+                        BadgeText: "已清理缓存（待打开 Unity 重建）",
+                        DetailText: "Library 缓存目录已移入回收站；请用 Unity 打开项目重建缓存并验证。",
+                        ButtonText: "已放入回收站",
+                        CanStillInvoke: false)
                     : Unresolved();
 
             case "unity.deletePackageCache":
@@ -1227,11 +1283,11 @@ public static class ErrorDoctorFixService
                     && currentRoundFixes.Any(k => k.Contains("PackageCache", StringComparison.OrdinalIgnoreCase));
                 return deletePackageCacheMissing || deletePackageCacheThisRound
                     ? new ErrorDoctorActionResolution(
-                        Resolved: true,
-                        ShortLabel: "已清理缓存（待打开 Unity 重建）",
-                        ResultText: "PackageCache 包缓存已移入回收站；请用 Unity 打开项目重建并验证。",
-                        BeforeHintOverride: "已放入回收站",
-                        AlreadySatisfyNow: false)
+                        IsResolvedInProject: true,
+                        BadgeText: "已清理缓存（待打开 Unity 重建）",
+                        DetailText: "PackageCache 包缓存已移入回收站；请用 Unity 打开项目重建并验证。",
+                        ButtonText: "已放入回收站",
+                        CanStillInvoke: false)
                     : Unresolved();
 
             default:
@@ -1787,10 +1843,10 @@ public static class ErrorDoctorFixService
     internal static ErrorDoctorActionResolution Unresolved()
     {
         return new ErrorDoctorActionResolution(
-            Resolved: false,
-            ShortLabel: "",
-            ResultText: "",
-            BeforeHintOverride: "",
-            AlreadySatisfyNow: true);
+            IsResolvedInProject: false,
+            BadgeText: "",
+            DetailText: "",
+            ButtonText: "",
+            CanStillInvoke: true);
     }
 }
