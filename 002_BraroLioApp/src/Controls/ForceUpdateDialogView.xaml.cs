@@ -9,7 +9,7 @@ namespace BraroLio.App.Controls;
 public partial class ForceUpdateDialogView : UserControl
 {
     /// <summary>
-    /// The layout is an empty Grid. The constructor only loads it.
+    /// All content comes from the XAML; the constructor only loads it.
     /// </summary>
     public ForceUpdateDialogView()
     {
