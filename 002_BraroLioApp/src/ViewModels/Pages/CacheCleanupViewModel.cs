@@ -451,7 +451,7 @@ public sealed partial class CacheCleanupViewModel : ObservableObject, INavigatio
         // Only project groups have paths; the shared group has no project. A null guard means the
         // work cannot start. The outer finally disposes the guard on every exit, including a
         // declined dialog.
-        var projectWrite = await ActiveWorkGuard.EnterAsync(requests.Where(r => r.Project is not null).Select(r => r.Project!.Path));
+        var projectWrite = await ProjectWorkReservation.TryHoldAsync(requests.Where(r => r.Project is not null).Select(r => r.Project!.Path));
         try
         {
             if (projectWrite is null) return;
@@ -468,7 +468,7 @@ public sealed partial class CacheCleanupViewModel : ObservableObject, INavigatio
             // Measuring stops before any folder is moved, so no pass keeps walking folders while
             // they go to the recycle bin.
             _measureCts?.Cancel();
-            projectWrite.Lock();
+            projectWrite.Activate();
             // Only the WindowsRecycleBin implementation gets an owner window; any other
             // IRecycleBin gets none.
             if (_recycleBin is not null && WpfApplication.Current?.MainWindow is { } owner)
@@ -596,9 +596,9 @@ public sealed partial class CacheCleanupViewModel : ObservableObject, INavigatio
         }
 
         var cleaned = report.Entries.Count(e => e.Outcome == CleanupOutcome.Cleaned);
-        var partial = report.Entries.Count(e => e.Outcome == CleanupOutcome.Partial);
+        var partial = report.Entries.Count(e => e.Outcome == CleanupOutcome.PartlyCleaned);
         // Cancelled entries are reported together with skipped ones.
-        var skipped = report.Entries.Count(e => e.Outcome is CleanupOutcome.Skipped or CleanupOutcome.Cancelled);
+        var skipped = report.Entries.Count(e => e.Outcome is CleanupOutcome.Skipped or CleanupOutcome.Canceled);
         var failed = report.Entries.Count(e => e.Outcome == CleanupOutcome.Failed);
 
         HasFreed = report.FreedBytes > 0;
@@ -619,7 +619,7 @@ public sealed partial class CacheCleanupViewModel : ObservableObject, INavigatio
         // Without this, navigating back would reload and replace the result page.
         _needsReload = false;
 
-        var cancelled = report.Entries.Count(e => e.Outcome == CleanupOutcome.Cancelled);
+        var cancelled = report.Entries.Count(e => e.Outcome == CleanupOutcome.Canceled);
         // Any cleaned or partial entry makes the run "ok". Otherwise a failure outranks a
         // cancellation.
         var status = cleaned + partial > 0 ? "ok" : failed > 0 ? "fail" : cancelled > 0 ? "cancel" : "ok";

@@ -559,9 +559,9 @@ public sealed partial class MaterialRepairViewModel(
         {
             string root = project.Path;
             // The revision is read before the scan starts and kept only if the scan is still
-            // current. The file changes at 993 hand it to ProjectWriteGate, so writes made to the
+            // current. The file changes at 993 hand it to ProjectWorkReservation, so writes made to the
             // project after this point are caught before anything is changed.
-            long previewRevision = await ProjectWriteGate.GetRevisionAsync(root);
+            long previewRevision = await ProjectWorkReservation.RevisionAsync(root);
             (PinkMaterialReport report, SupplementReport supplements, MaterialFixPlan plan, IReadOnlyList<ImportBackupRecord> records)
                 = await Task.Run(() =>
                 {
@@ -742,8 +742,8 @@ public sealed partial class MaterialRepairViewModel(
         Issues.Add(new FindingViewModel(PinkMaterialFindings.NotCovered()));
         ShowChooser(report);
 
-        int mismatch = Pink(PinkReason.WrongPipeline);
-        int unsupported = Pink(PinkReason.UnsupportedShader);
+        int mismatch = Pink(PinkReason.PipelineMismatch);
+        int unsupported = Pink(PinkReason.ShaderWrongPipeline);
         int missingShader = Pink(PinkReason.ShaderMissing);
         int uncertain = report.UncertainMaterials.Count;
         int lostReferences = report.MissingMaterials.ObjectCount;
@@ -845,7 +845,7 @@ public sealed partial class MaterialRepairViewModel(
         {
             Stats.Add(new CleanupStat($"缺着色器 {missingShader:N0}", "warn"));
         }
-        int missingPacks = Pink(PinkReason.GraphPackageMissing);
+        int missingPacks = Pink(PinkReason.NeedsShaderGraph);
         if (missingPacks > 0)
         {
             Stats.Add(new CleanupStat($"没装 Shader Graph {missingPacks:N0}", "warn"));
@@ -1024,7 +1024,7 @@ public sealed partial class MaterialRepairViewModel(
         {
             notes.Add($"{_unsureObjects:N0} 个挂了脚本的物体材质槽位空着、没法确认是不是丢了，这次不改，列在下面");
         }
-        notes.AddRange(plan.NotCarried.Select(n => $"{n.Number:N0} 个材质的{n.What}没法搬，换完要在 Unity 里重新指定"));
+        notes.AddRange(plan.NotCarried.Select(n => $"{n.Count:N0} 个材质的{n.Keyword}没法搬，换完要在 Unity 里重新指定"));
         if (plan.Skipped.Count > 0)
         {
             // Only the most frequent skip reason is named. Ties go to whichever group comes first.
@@ -1069,7 +1069,7 @@ public sealed partial class MaterialRepairViewModel(
 
         // A null lease means the write cannot go ahead, and the method leaves without touching the
         // project or the status bar.
-        ProjectWriteGate.Lease? projectWrite = await ProjectWriteGate.EnterAsync(project.Path, _projectPreviewRevision);
+        ProjectWorkReservation.Session? projectWrite = await ProjectWorkReservation.TryHoldAsync(project.Path, _projectPreviewRevision);
         // Every exit path, early returns included, releases the lease in finally.
         try
         {
@@ -1119,7 +1119,7 @@ public sealed partial class MaterialRepairViewModel(
             }
             // The confirm dialog can stay open for a long time, so the revision is checked again
             // after the user answers and before any file is touched.
-            projectWrite.EnsureCurrent();
+            projectWrite.Activate();
 
             IsBusy = true;
             using IDisposable busyToast = AppNotification.BeginBusy("正在将脚本移入回收站…", "请稍候，处理完成前请不要进行其他操作或关闭软件。");
