@@ -67,9 +67,9 @@ public sealed class InstalledEditors
 
         // Both sides go through the same normalization, so an association "5.3" matches an entry
         // registered as "5.3.2", and "{ABC}" matches "abc".
-        var key = NormalizeUnrealAssociation(association);
+        var key = Version(association);
         return Unreal.FirstOrDefault(candidate =>
-            NormalizeUnrealAssociation(candidate.Version) == key);
+            Version(candidate.Version) == key);
     }
 
     /// <summary>给项目列表的「打开」要用的启动器。</summary>
@@ -125,7 +125,7 @@ public sealed class InstalledEditors
         // Versions sharing major.minor with the requirement, newest first by ordinal string order
         // (so "2022.3.9f1" sorts above "2022.3.10f1").
         var sameLine = Unity
-            .Where(candidate => InstalledVersionMatches(candidate.Version, version))
+            .Where(candidate => MatchesSameLine(candidate.Version, version))
             .Select(candidate => candidate.Version)
             .OrderByDescending(v => v, StringComparer.OrdinalIgnoreCase)
             .ToList();
@@ -240,7 +240,7 @@ public sealed class InstalledEditors
         // the switch suggestion. Duplicates are removed case-insensitively.
         var installedVersions = Unreal
             .Select(candidate => candidate.Version)
-            .Where(UnrealVersionRegex.IsMatch)
+            .Where(v => UnrealVersionRegex.IsMatch(v))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderBy(v => v, StringComparer.OrdinalIgnoreCase)
             .ToList();
@@ -263,7 +263,7 @@ public sealed class InstalledEditors
     }
 
     /// <summary>两个 Unity 版本标识是不是属于同一个系列。</summary>
-    internal static bool InstalledVersionMatches(string installed, string required) =>
+    internal static bool MatchesSameLine(string installed, string required) =>
         string.Equals(GetUnityLine(installed), GetUnityLine(required), StringComparison.OrdinalIgnoreCase);
 
     // ---------------------------------------------------------------------
@@ -298,7 +298,7 @@ public sealed class InstalledEditors
     /// 把 UE 的引擎关联统一成可比较的键：形如 "5.3" 的取主、次版本，
     /// 其余（源码版的 GUID）去掉花括号并转小写。
     /// </summary>
-    internal static string NormalizeUnrealAssociation(string association)
+    internal static string Version(string association)
     {
         // "5.3.2" and "5.3-custom" both become "5.3". "{A1B2}" becomes "a1b2". The regex is
         // anchored only at the start.
@@ -773,7 +773,7 @@ public sealed class InstalledEditors
 
         // Deduplicated by normalized key, but the stored Version keeps the original trimmed text,
         // e.g. "5.3.2".
-        var normalized = NormalizeUnrealAssociation(version);
+        var normalized = Version(version);
         if (found.ContainsKey(normalized))
         {
             return;

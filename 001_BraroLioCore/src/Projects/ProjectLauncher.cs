@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using BraroLio.Core.Editors;
 
 namespace BraroLio.Core.Projects;
 

@@ -366,9 +366,3 @@ public static class ProjectRelocation
         }
     }
 }
-
-/// <summary>
-/// <paramref name="Cancelled"/> means the walk stopped before it covered its scope: the
-/// matches found so far are real, but entries it never reached may still have a match.
-/// </summary>
-public sealed record ProjectSearchResult(IReadOnlyDictionary<string, GameProject> Matches, bool Cancelled);
