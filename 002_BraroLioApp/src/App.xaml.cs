@@ -241,7 +241,7 @@ public partial class App : System.Windows.Application
         {
             string? baseUrl = null;
             return new BraroLio.Core.Services.FeatureUsageTracker(
-                "portable", AppVersion, httpClient: null, feedbackBaseUrl: baseUrl);
+                "portable", AppVersion, httpClient: null, apiUrl: baseUrl);
         });
         services.AddSingleton(sp =>
         {
@@ -264,8 +264,7 @@ public partial class App : System.Windows.Application
             sp.GetRequiredService<DiscoverService>(),
             sp.GetRequiredService<AssetLibraryStore>().Database,
             sp.GetRequiredService<IDialogService>(),
-            onContributePack: null,
-            tracker: sp.GetRequiredService<BraroLio.Core.Services.FeatureUsageTracker>()));
+            usage: sp.GetRequiredService<BraroLio.Core.Services.FeatureUsageTracker>()));
         services.AddSingleton<SettingsPage>();
         services.AddSingleton<SettingsViewModel>();
 

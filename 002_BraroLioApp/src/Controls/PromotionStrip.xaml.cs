@@ -261,7 +261,7 @@ public partial class PromotionStrip : UserControl
         {
             // ConfigureAwait(true) keeps the continuation on the UI thread that ApplyCards needs.
             var primary = await _coordinator.SelectForPlacementAsync(Placement, desiredCount,
-                ContextEngineScope, keywords, ct: ct).ConfigureAwait(true);
+                ContextEngineScope, keywords, cancellationToken: ct).ConfigureAwait(true);
 
             if (ct.IsCancellationRequested)
             {
@@ -278,7 +278,7 @@ public partial class PromotionStrip : UserControl
                 // be dropped without leaving it short. E.g. desired 3 with 1 primary card requests
                 // 4, of which at most 1 repeats.
                 var fallback = await _coordinator.SelectForPlacementAsync(FallbackPlacement, desiredCount + merged.Count,
-                    ContextEngineScope, keywords, ct: ct).ConfigureAwait(true);
+                    ContextEngineScope, keywords, cancellationToken: ct).ConfigureAwait(true);
 
                 if (!ct.IsCancellationRequested)
                 {
