@@ -1,4 +1,6 @@
 using System.Text.Json;
+using A;
+using BraroLio.Core.Services;
 
 namespace BraroLio.Core.Imaging;
 
