@@ -17,7 +17,7 @@ namespace BraroLio.App.ViewModels.Toolbox;
 /// 三段式工具的共用 ViewModel 基类：把「进度 / 结果 / 备份 / 忙碌态」这类
 /// 各工具完全相同的部分抽出来。
 /// </summary>
-public abstract class ToolStepViewModelBase : ObservableObject
+public abstract partial class ToolStepViewModelBase : ObservableObject
 {
     /// <summary>当前一次执行的取消令牌源。</summary>
     private CancellationTokenSource? _runCts;
