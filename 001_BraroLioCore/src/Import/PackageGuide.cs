@@ -153,6 +153,12 @@ public sealed class PackageGuide
         return guide.FileCount > 0 ? guide : null;
     }
 
+    /// <summary>
+    /// Reads a guide saved as JSON next to a library package. Gives null for a JSON null; a file
+    /// that is not a guide throws, and the caller treats that as no guide.
+    /// </summary>
+    public static PackageGuide? Parse(byte[] json) => System.Text.Json.JsonSerializer.Deserialize<PackageGuide>(json);
+
     // --- The work ---------------------------------------------------------
 
     /// <summary>One folder in the tree, built from every file that went through it.</summary>

@@ -507,6 +507,15 @@ public static class UnityImportChecker
             Detail: $"大约需要 {AssetCard.FormatSize(needed)}，{drive}还剩 {AssetCard.FormatSize(free)}。");
     }
 
+    /// <summary>路径所在的盘，给人看的名字（同 <see cref="DriveName"/>）。</summary>
+    public static string DriveOf(string path) => DriveName(path);
+
+    /// <inheritdoc cref="DriveOf"/>
+    public static string DiskLabel(string path) => DriveName(path);
+
+    /// <summary>路径所在盘的剩余空间；读不出来就是 null。</summary>
+    public static long? DiskFreeBytes(string path) => FreeSpaceOf(path);
+
     /// <summary>路径所在盘符，比如「D 盘」。读不出来就说「这个位置」。</summary>
     internal static string DriveName(string path)
     {

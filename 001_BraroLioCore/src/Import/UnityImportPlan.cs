@@ -1,5 +1,4 @@
 using System.IO;
-using BraroLio.Core.Utilities;
 
 namespace BraroLio.Core.Import;
 

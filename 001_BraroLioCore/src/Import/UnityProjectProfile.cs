@@ -119,6 +119,11 @@ public sealed record UnityProjectProfile
     /// <summary>整份读成文字；文件不在、读不了，或比 <paramref name="maxBytes"/> 大时是 null。</summary>
     public static string? BoundedRead(string path, int maxBytes)
     {
+        return ReadCache.Current is { } cache ? cache.GetOrRead(path, maxBytes, () => ReadBounded(path, maxBytes)) : ReadBounded(path, maxBytes);
+    }
+
+    private static string? ReadBounded(string path, int maxBytes)
+    {
         try
         {
             var info = new FileInfo(path);

@@ -1,0 +1,37 @@
+using BraroLio.Core.Import;
+
+namespace A;
+
+/// <summary>Which render pipeline a material's shader belongs to.</summary>
+internal static class R
+{
+    /// <summary>
+    /// Shaders known without reading (built-in, URP and HDRP package shaders) come first, then the
+    /// package's own shaders. A shader found in neither sets <paramref name="unresolved"/>. Neutral
+    /// shaders, and shaders that fit more than one pipeline, give Unknown.
+    /// </summary>
+    internal static RenderPipelineKind A(string guid, long fileId, IReadOnlyDictionary<string, ShaderPipeline> packageShaders, out bool unresolved)
+    {
+        unresolved = false;
+        if (MaterialShader.TryRead(guid, fileId, out var known))
+        {
+            return Kind(known);
+        }
+
+        if (packageShaders.TryGetValue(guid, out var own))
+        {
+            return Kind(own);
+        }
+
+        unresolved = true;
+        return RenderPipelineKind.Unknown;
+    }
+
+    private static RenderPipelineKind Kind(ShaderPipeline pipeline) => pipeline switch
+    {
+        ShaderPipeline.BuiltIn => RenderPipelineKind.BuiltIn,
+        ShaderPipeline.Urp => RenderPipelineKind.Urp,
+        ShaderPipeline.Hdrp => RenderPipelineKind.Hdrp,
+        _ => RenderPipelineKind.Unknown,
+    };
+}
