@@ -1,0 +1,144 @@
+using System.Diagnostics;
+using System.Formats.Tar;
+using System.IO.Compression;
+using System.Text;
+using System.Text.Json;
+using BraroLio.Core.Import;
+using BraroLio.Core.Projects;
+
+namespace BraroLio.Core.Tests;
+
+/// <summary>A small Unity project and .unitypackage files laid out in a temp folder.</summary>
+internal sealed class UnityTestProject
+{
+    public const string SharedGuid = "11111111111111111111111111111111";
+    public const string MaterialGuid = "22222222222222222222222222222222";
+    public const string NewGuid = "33333333333333333333333333333333";
+    private const string BuiltInStandard = "{fileID: 46, guid: 0000000000000000f000000000000000, type: 0}";
+
+    public UnityTestProject(string root)
+    {
+        Root = Path.Combine(root, "Game");
+        Write("ProjectSettings/ProjectVersion.txt", "m_EditorVersion: 2021.3.5f1\n");
+        Write("Packages/manifest.json", """{ "dependencies": { "com.unity.render-pipelines.universal": "12.1.7" } }""");
+        Write("ProjectSettings/GraphicsSettings.asset",
+            "%YAML 1.1\n--- !u!30 &1\nGraphicsSettings:\n  m_CustomRenderPipeline: {fileID: 11400000, guid: 44444444444444444444444444444444, type: 2}\n");
+        Write("Assets/Shared.txt", "mine");
+        Write("Assets/Shared.txt.meta", $"fileFormatVersion: 2\nguid: {SharedGuid}\n");
+    }
+
+    public string Root { get; }
+
+    public void Write(string relative, string text)
+    {
+        var path = Path.Combine(Root, relative);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, text);
+    }
+
+    public string Read(string relative) => File.ReadAllText(Path.Combine(Root, relative));
+
+    public bool Exists(string relative) => File.Exists(Path.Combine(Root, relative));
+
+    /// <summary>The package that changes Assets/Shared.txt and brings a Built-in material and a new file.</summary>
+    public string UpdatePackage(string folder) => Package(Path.Combine(folder, "Pack_2022.3.1f1.unitypackage"),
+        (SharedGuid, "Assets/Shared.txt", "theirs"),
+        (MaterialGuid, "Assets/Red.mat", $"%YAML 1.1\n--- !u!21 &2100000\nMaterial:\n  m_Shader: {BuiltInStandard}\n"),
+        (NewGuid, "Assets/New.txt", "new"));
+
+    /// <summary>Writes a .unitypackage: a gzip tar with one &lt;guid&gt;/ folder (pathname, asset, asset.meta) an entry; null content is a folder.</summary>
+    public static string Package(string path, params (string Guid, string Path, string? Content)[] entries)
+    {
+        using var file = File.Create(path);
+        using var gzip = new GZipStream(file, CompressionLevel.Fastest);
+        using var tar = new TarWriter(gzip, TarEntryFormat.Ustar);
+        void Add(string name, string text) =>
+            tar.WriteEntry(new UstarTarEntry(TarEntryType.RegularFile, name) { DataStream = new MemoryStream(Encoding.UTF8.GetBytes(text)) });
+        foreach (var (guid, entryPath, content) in entries)
+        {
+            if (content is not null) Add($"{guid}/asset", content);
+            Add($"{guid}/asset.meta", $"fileFormatVersion: 2\nguid: {guid}\n");
+            Add($"{guid}/pathname", entryPath + "\n00");
+        }
+
+        return path;
+    }
+}
+
+public sealed class UnityImportTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("unityimport_").FullName;
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    [Fact]
+    public void CheckFindsNewerEngineOtherPipelineAndOverwrite()
+    {
+        var project = new UnityTestProject(_root);
+
+        var report = UnityImportChecker.Run(project.UpdatePackage(_root), project.Root);
+
+        Assert.Equal(RenderPipelineKind.Urp, report.Project.Pipeline);
+        var engine = report.Findings.Single(f => f.Key == "engine-version");
+        Assert.Equal(FindingLevel.Warning, engine.Level);
+        Assert.Contains("2022.3", engine.Title);
+        var pipeline = report.Findings.Single(f => f.Key == "render-pipeline");
+        Assert.Equal(FindingLevel.Warning, pipeline.Level);
+        Assert.Equal(["Assets/Red.mat"], pipeline.FileList);
+        var overwrite = report.Findings.Single(f => f.Key == "overwrite");
+        Assert.Equal(FindingLevel.Warning, overwrite.Level);
+        Assert.Equal(["Assets/Shared.txt"], overwrite.FileList);
+        Assert.Equal((1, 2), (report.OverwriteCount, report.NewFileCount));
+        Assert.Equal(FindingLevel.Warning, report.Verdict);
+        // Problems and warnings come before the findings that passed.
+        Assert.Equal(report.Findings.OrderByDescending(f => f.Level).Select(f => f.Key), report.Findings.Select(f => f.Key));
+    }
+
+    [Fact]
+    public void CleanPackageHasNoProblemAndUnsafePathsStayOut()
+    {
+        var project = new UnityTestProject(_root);
+        var package = UnityTestProject.Package(Path.Combine(_root, "Tools.unitypackage"),
+            ("55555555555555555555555555555555", "Assets/Tools", null),
+            ("66666666666666666666666666666666", "Assets/Tools/Readme.txt", "read me"),
+            ("77777777777777777777777777777777", "Assets/../../evil.txt", "escape"));
+
+        var report = UnityImportChecker.Run(package, project.Root);
+
+        Assert.Equal(["Assets/Tools", "Assets/Tools/Readme.txt"], report.Package.Entries.Select(e => e.Path));
+        Assert.Equal((0, 0, 1), (report.ProblemCount, report.WarningCount, report.NewFileCount));
+        Assert.Equal(FindingLevel.Ok, report.Verdict);
+        var plan = UnityImportPlan.From(report);
+        Assert.Equal(["Assets/Tools/Readme.txt"], plan.FreshPaths.Where(p => p.EndsWith(".txt")));
+        Assert.Equal(0, plan.ChangedCount);
+    }
+
+    [Fact]
+    public async Task ImportLaunchesTheProjectsEditorWithImportPackage()
+    {
+        var project = new UnityTestProject(_root);
+        var editorExe = Path.Combine(_root, "Hub", "2021.3.5f1", "Editor", "Unity.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(editorExe)!);
+        File.WriteAllText(editorExe, "fake editor");
+        var hubFile = Path.Combine(_root, "editors-v2.json");
+        File.WriteAllText(hubFile, JsonSerializer.Serialize(new { schema_version = "v2", data = new[] { new { version = "2021.3.5f1", location = new[] { editorExe } } } }));
+        var editors = InstalledEditors.Scan(new EditorLocatorOptions { UnityHubEditorsFile = hubFile });
+        var started = new List<ProcessStartInfo>();
+        var service = new UnityImportService(_ => Task.FromResult(editors), started.Add);
+        var game = ProjectInspector.Inspect(project.Root)!;
+        var package = project.UpdatePackage(_root);
+
+        Assert.Equal(UnityImportMode.OpenProjectAndImport, UnityImportService.ModeFor(game));
+        var result = await service.StartAsync(game, package, UnityImportMode.OpenProjectAndImport);
+
+        Assert.True(result.Started);
+        var start = Assert.Single(started);
+        Assert.Equal(editorExe, start.FileName);
+        Assert.Equal(["-projectPath", game.Path, "-importPackage", Path.GetFullPath(package)], start.ArgumentList);
+
+        // Anything but a local .unitypackage is refused before a process is started.
+        var refused = await service.StartAsync(game, Path.Combine(_root, "tool.exe"), UnityImportMode.OpenProjectAndImport);
+        Assert.False(refused.Started);
+        Assert.Single(started);
+    }
+}
