@@ -241,7 +241,7 @@ public partial class App : System.Windows.Application
         {
             string? baseUrl = null;
             return new BraroLio.Core.Services.FeatureUsageTracker(
-                "portable", AppVersion, httpClient: null, feedbackBaseUrl: baseUrl);
+                "portable", AppVersion, httpClient: null, apiUrl: baseUrl);
         });
         services.AddSingleton(sp =>
         {

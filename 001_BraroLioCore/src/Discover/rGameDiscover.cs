@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
-using BraroLio.Core.Contracts;
-using BraroLio.Core.Diagnostics;
 
 namespace BraroLio.Core.Discover;
 

@@ -142,7 +142,7 @@ public sealed class PromotionCoordinator
             contextKeywords,
             officialShopOnly,
             excludeOfficialShop,
-            ShareCycleExposure: true);
+            RespectRotation: true);
 
         var selected = PromotionPlanner.Select(response, _config, localProfile, userState, selectionContext, now: now);
         if (selected.Count == 0)

@@ -561,7 +561,7 @@ public sealed partial class DiscoverDetailViewModel : ObservableObject
     {
         if (_trackedPackDownloadId == progress.PackId)
         {
-            if (progress.State == FreePackDownloadState.Succeeded)
+            if (progress.State == FreePackDownloadState.Completed)
             {
                 // Resetting the tracked id to 0 makes each started download report exactly one
                 // outcome.
@@ -573,7 +573,7 @@ public sealed partial class DiscoverDetailViewModel : ObservableObject
                 _trackedPackDownloadId = 0;
                 _usage.TrackRun("discover.free_pack", "fail");
             }
-            else if (progress.State == FreePackDownloadState.Stopped && _userStoppedPackDownload)
+            else if (progress.State == FreePackDownloadState.Paused && _userStoppedPackDownload)
             {
                 _trackedPackDownloadId = 0;
                 _userStoppedPackDownload = false;

@@ -292,10 +292,10 @@ public sealed partial class DiscoverLinkedPackViewModel : ObservableObject
 
     private void RefreshDerivedState()
     {
-        IsBusyDownloading = DownloadState is FreePackDownloadState.Preparing
+        IsBusyDownloading = DownloadState is FreePackDownloadState.Checking
             or FreePackDownloadState.Downloading or FreePackDownloadState.Verifying;
         // Verifying cannot be stopped, although it still counts as busy.
-        CanStop = DownloadState is FreePackDownloadState.Preparing or FreePackDownloadState.Downloading;
+        CanStop = DownloadState is FreePackDownloadState.Checking or FreePackDownloadState.Downloading;
         IsCompleted = DownloadState == FreePackDownloadState.Completed;
         IsPaused = DownloadState == FreePackDownloadState.Paused;
         IsFailed = DownloadState == FreePackDownloadState.Failed;
@@ -312,13 +312,13 @@ public sealed partial class DiscoverLinkedPackViewModel : ObservableObject
 
         IsStatusBoxVisible = DownloadState != FreePackDownloadState.Idle;
         // A failed download keeps its bar only when there is progress to resume from.
-        IsProgressBarVisible = DownloadState is FreePackDownloadState.Preparing or FreePackDownloadState.Downloading
+        IsProgressBarVisible = DownloadState is FreePackDownloadState.Checking or FreePackDownloadState.Downloading
             or FreePackDownloadState.Verifying
             or FreePackDownloadState.Paused
             || (IsFailed && HasPartialBytes);
 
         // Downloading with an unknown or non-positive total cannot show a real percentage.
-        IsProgressIndeterminate = DownloadState is FreePackDownloadState.Preparing or FreePackDownloadState.Verifying
+        IsProgressIndeterminate = DownloadState is FreePackDownloadState.Checking or FreePackDownloadState.Verifying
             || (DownloadState == FreePackDownloadState.Downloading && (!TotalBytes.HasValue || TotalBytes.Value <= 0));
 
         // Must come before the headline switch, which prints it. Example: 25 MB of 100 MB gives
@@ -359,7 +359,7 @@ public sealed partial class DiscoverLinkedPackViewModel : ObservableObject
 
         switch (DownloadState)
         {
-            case FreePackDownloadState.Preparing:
+            case FreePackDownloadState.Checking:
                 ProgressHeadline = "正在准备下载…";
                 ProgressDetail = string.IsNullOrWhiteSpace(StatusMessage)
                     ? "正在检查本地文件与磁盘空间…"
