@@ -317,7 +317,7 @@ public sealed class FreePackDownloadService
         var buffer = new byte[81920];
         var startBytes = received;
         var clock = Stopwatch.StartNew();
-        var lastReport = TimeSpan.MinValue;
+        var lastReport = -ProgressInterval;
         int read;
         while ((read = await source.ReadAsync(buffer, cancellationToken)) > 0)
         {
