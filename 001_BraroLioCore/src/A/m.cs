@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using BraroLio.Core.Import;
+using O = BraroLio.Core.Import.Unity.GraphSettings;
 
 namespace A;
 
@@ -566,4 +567,27 @@ internal sealed class m
     /// <summary>键取值；取不到回退 <paramref name="y"/>。</summary>
     private static int Int(JsonObject? node, string x, int y) => node?[x] is JsonValue v && v.TryGetValue<int>(out int z) ? z : y;
     private static bool Bool(JsonObject? node, string x, bool y) => node?[x] is JsonValue v && v.TryGetValue<bool>(out bool z) ? z : y;
+}
+
+/// <summary>图里的一个 Target：所属管线、SubTarget 类型短名，以及两者的 JSON 对象。</summary>
+internal sealed record l(RenderPipelineKind Pipeline, string SubTarget, JsonObject Target, JsonObject? SubTargetObject);
+
+/// <summary>SubTarget 的种类。</summary>
+internal enum n
+{
+    Lit,
+    Unlit
+}
+
+/// <summary>自定义函数的来源：内联时是 Body，引用文件时是 FileGuid（找不到 GUID 为空串）。</summary>
+internal sealed record M(string? Body, string? FileGuid);
+
+/// <summary>图里启用了哪些管线的 Target。</summary>
+[Flags]
+internal enum P
+{
+    None = 0,
+    BuiltIn = 1,
+    Urp = 2,
+    Hdrp = 4
 }

@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Text.RegularExpressions;
-using ShaderGraphs;
+using GraphData = A.m;
+using GraphTarget = A.l;
+using TargetKind = A.n;
+using TargetSettings = BraroLio.Core.Import.Unity.GraphSettings;
 
 namespace BraroLio.Core.Import;
 
@@ -92,14 +95,14 @@ public static class MaterialLookGuess
     /// copy-- of URP Lit, so no source is ever needed to read the two words on it.</summary>
     internal static MaterialLook FromData(GraphData data)
     {
-        // A Draw-kind target is preferred over the first active one; with no active targets the
+        // A target with a Lit or Unlit SubTarget is preferred over the first active one; with no active targets the
         // look is Lit with no surface.
-        GraphTarget? pass = data.ActiveTargets.FirstOrDefault(pass => pass.Kind == TargetKind.Draw)
+        GraphTarget? pass = data.ActiveTargets.FirstOrDefault(pass => GraphData.SubTargetKind(pass) is not null)
             ?? data.ActiveTargets.FirstOrDefault();
         if (pass is null)
             return new MaterialLook(GuessedLighting.Lit, null);
-        GuessedLighting lighting = GraphData.KindOf(pass) == TargetKind.Lit ? GuessedLighting.Lit : GuessedLighting.Unlit;
-        TargetSettings targetData = data.Data(pass);
+        GuessedLighting lighting = GraphData.SubTargetKind(pass) == TargetKind.Lit ? GuessedLighting.Lit : GuessedLighting.Unlit;
+        TargetSettings targetData = data.Settings(pass);
         // When materials may override the target, the surface belongs to each material, so none is
         // guessed here.
         if (targetData.AllowMaterialOverride)

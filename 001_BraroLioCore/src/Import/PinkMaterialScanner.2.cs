@@ -51,7 +51,7 @@ public static partial class PinkMaterialScanner
         // 一遍走完项目：材质、脚本、场景/预制体、shader 与它们的 meta
         var files = new Collector(cancellationToken, visited =>
             progress?.Report(new PinkScanProgress(
-                stage, Done: 0, Total: 0, Item: $"看了 {visited:N0} 个文件")));
+                stage, Done: 0, Total: 0, CurrentPath: $"看了 {visited:N0} 个文件")));
         // Only the Assets root collects materials, scripts, scenes and .unitypackage files. Other
         // roots add only shaders and metas.
         foreach (var (path, relative) in AssetIn(projectRoot, profile))
@@ -305,6 +305,30 @@ public static partial class PinkMaterialScanner
     private static bool LooksMissingShader(string text) =>
         System.Text.RegularExpressions.Regex.IsMatch(
             text, @"m_Shader:\s*\{fileID:\s*0\s*\}");
+
+    /// <summary>
+    /// 项目自己的资源根：Assets，再加 Packages 下的嵌入包和 manifest 里用 file: 指过去的本地包。
+    /// </summary>
+    private static IEnumerable<(string Path, string Relative)> AssetIn(string projectRoot, UnityProjectProfile profile)
+    {
+        yield return (Path.Combine(projectRoot, "Assets"), "Assets");
+        var packages = Path.Combine(projectRoot, "Packages");
+        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var directory in Subdirectories(packages))
+        {
+            seen.Add(Path.GetFullPath(directory));
+            yield return (directory, "Packages/" + Path.GetFileName(directory));
+        }
+        // file: 后面的路径相对 Packages 文件夹；指向 .tgz 的不是文件夹，跳过
+        foreach (var (name, version) in profile.Packages)
+        {
+            if (version is null || !version.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
+                continue;
+            var local = Path.GetFullPath(Path.Combine(packages, version[5..]));
+            if (Directory.Exists(local) && seen.Add(local))
+                yield return (local, "Packages/" + name);
+        }
+    }
 
     private static IEnumerable<string> Subdirectories(string directory)
     {

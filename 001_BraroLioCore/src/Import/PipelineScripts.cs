@@ -158,7 +158,7 @@ public static class PipelineScripts
                 version = _profile.PackageVersionOf(packageName);
             }
 
-            return global::A.K.A(expression, version);
+            return SpineScanner.Analysis.IntRange.Matches(expression, version);
         }
 
         /// <summary>读取 ProjectSettings.asset 里 Standalone 平台的 scriptingDefineSymbols。</summary>
@@ -269,7 +269,7 @@ public static class PipelineScripts
             if (raw == null || !packages.Any(_ => _.Namespaces.Any(ns => raw.Contains(ns, StringComparison.Ordinal))))
                 continue;
 
-            var code = global::A.L.A(raw, defines.SymbolsFor(model));
+            var code = SpineScanner.Analysis.PreprocessorBranches.Prepare(raw, defines.SymbolsFor(model));
             foreach (Match m in NamespaceDeclRegex.Matches(code))
                 ownArtifacts.Add(m.Groups[1].Value);
 
@@ -324,7 +324,7 @@ public static class PipelineScripts
                 var raw = UnityProjectProfile.A(path, MaxScriptBytes);
                 if (raw == null || !enumeratedTypes.Any(_ => raw.Contains(_.Name, StringComparison.Ordinal)))
                     continue;
-                var code = global::A.L.A(raw, defines.SymbolsFor(model));
+                var code = SpineScanner.Analysis.PreprocessorBranches.Prepare(raw, defines.SymbolsFor(model));
                 var folder = PipelineSupplements.c(relative);
                 var dependency = enumeratedTypes.FirstOrDefault(_ => ReferencesType(code, relative, folder, _));
                 if (dependency is not null)
@@ -483,7 +483,7 @@ public static class PipelineScripts
                 if (!File.Exists(full))
                     continue;
                 var result = recycleBin.Recycle(full);
-                if (result.Status != RecycleStatus.Succeeded)
+                if (result.Status != RecycleStatus.Recycled)
                 {
                     allRemoved = false;
                     failed.Add($"{item}：{result.Error ?? "没能放进回收站"}");
@@ -553,7 +553,7 @@ public static class PipelineScripts
                     .Select(_ => _.GetString() ?? "");
                 // Blank constraints are ignored. All others must hold, and the platform list must
                 // allow the editor.
-                model.Compiles = constraints.All(_ => string.IsNullOrWhiteSpace(_) || global::A.k.A(_, symbols))
+                model.Compiles = constraints.All(_ => string.IsNullOrWhiteSpace(_) || SpineScanner.Analysis.Expr.Evaluate(_, symbols))
                                  && CompilesForPlatform(root);
             }
 

@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using BraroLio.Core.Import;
 using BraroLio.Core.Import.Unity;
+using GraphDocument = A.m;
 
 namespace BraroLio.Core.Services;
 
@@ -59,7 +60,7 @@ internal static class ShaderGraphRenderPipelineGuard
             return "图里没有启用任何目标";
 
         // One active target with a portable subtarget is enough to continue.
-        if (document.ActiveTargets.All(t => !GraphDocument.PortableSubTarget(t).HasValue))
+        if (document.ActiveTargets.All(t => !GraphDocument.SubTargetKind(t).HasValue))
             return $"是{FunctionFireName(other.SubTarget)}类型的图，{PipelineLabel(target)}里没有对应的";
 
         return Mismatch(document, target, readByGuid, 0);
@@ -68,12 +69,12 @@ internal static class ShaderGraphRenderPipelineGuard
     private static string? Mismatch(GraphDocument document, RenderPipelineKind target,
         Func<string, string?> readByGuid, int depth)
     {
-        var render = document.NormalBlockRenderNodes().FirstOrDefault();
+        var render = document.PipelineNodeTypes().FirstOrDefault();
         if (render != null)
             return $"用了只有 URP / HDRP 才有的节点（{render}）";
 
         // Each placement is checked in turn, and the first rejection is returned.
-        foreach (var placement in document.CustomFunctionPlacements())
+        foreach (var placement in document.CustomFunctions())
         {
             string? body = placement.Body;
             if (placement.FileGuid != null)
@@ -87,13 +88,13 @@ internal static class ShaderGraphRenderPipelineGuard
                 return "自定义函数里用了别的管线才有的光照、阴影函数";
         }
 
-        foreach (var subguid in document.SubGraphReferences())
+        foreach (var subguid in document.SubgraphGuids())
         {
             // Checked only when the graph has references, so a leaf at the depth limit still
             // passes.
             if (depth >= MaxDepth) return "子图套得太深";
             string? body = readByGuid(subguid);
-            var subgraph = body is null ? null : GraphDocument.Inspect(body);
+            var subgraph = body is null ? null : GraphDocument.Parse(body);
             // A null body means the subgraph was not found. A body that Inspect cannot read gets
             // the "too old" reason.
             if (subgraph is null)

@@ -318,7 +318,7 @@ public sealed partial class PipelineSwitchViewModel : ObservableObject, INavigat
         };
         // Unknown matches both branches: when the direction is unclear, both sets of steps are
         // listed.
-        if (target is RenderPipelineKind.Unknown or RenderPipelineKind.Builtin) // 从 URP 切回来
+        if (target is RenderPipelineKind.Unknown or RenderPipelineKind.BuiltIn) // 从 URP 切回来
         {
             steps.Add("切回内置管线：在 「Edit」›「Project Settings」›「Graphics」 中，把 「Default Render Pipeline」（旧版叫「Scriptable Render Pipeline Settings」） 设为「None」");
             steps.Add("到「Edit」›「Project Settings」›「Quality」，逐个点开每个画质等级，把其中的管线项（Render Pipeline Asset）也设为「None」。URP 包可以留着不用卸");
@@ -368,7 +368,7 @@ public sealed partial class PipelineSwitchViewModel : ObservableObject, INavigat
     /// Every kind except Builtin is padded with spaces to sit between Chinese words. For example,
     /// "切到" + " URP " gives "切到 URP ". Callers TrimEnd when the word ends the text.
     /// </summary>
-    private static string PipelineWord(RenderPipelineKind kind) => kind == RenderPipelineKind.Builtin ? RenderPipelineNames.Of(kind) : $" {RenderPipelineNames.Of(kind)} ";
+    private static string PipelineWord(RenderPipelineKind kind) => kind == RenderPipelineKind.BuiltIn ? RenderPipelineNames.Of(kind) : $" {RenderPipelineNames.Of(kind)} ";
 
     private static string LastSwitchRoute(ImportBackupRecord record)
     {
@@ -884,7 +884,7 @@ public sealed partial class PipelineSwitchViewModel : ObservableObject, INavigat
         {
             var detail = result.MissingBackups > 0
                 ? $"{result.RestoredFiles:N0} 个文件放回了原来的样子；{result.MissingBackups:N0} 个找不到备份，保持现在的样子。"
-                : $"项目的设置放回了切换前的样子，现在用的是{PipelineWord(ProjectPipeline switch { "urp" => RenderPipelineKind.Urp, "builtin" => RenderPipelineKind.Builtin, _ => RenderPipelineKind.Unknown }).TrimEnd()}。";
+                : $"项目的设置放回了切换前的样子，现在用的是{PipelineWord(ProjectPipeline switch { "urp" => RenderPipelineKind.Urp, "builtin" => RenderPipelineKind.BuiltIn, _ => RenderPipelineKind.Unknown }).TrimEnd()}。";
             ShowStatus(InfoBarSeverity.Success, "已还原上次的切换", detail);
         }
         else
