@@ -126,7 +126,7 @@ public static class PinkMaterialRepair
         if (graphs.Count > 0 && target == RenderPipelineKind.BuiltIn && !profile.HasPackage(PinkMaterialScanner.ShaderGraphPackage))
         {
             var manifestPath = Full(projectRoot, MaterialFixPlan.ManifestPath);
-            var version = InstalledPackageVersion(profile.EditorVersionText ?? "", PinkMaterialScanner.ShaderGraphPackage);
+            var version = InstalledPackageVersion(profile.EditorVersionText, PinkMaterialScanner.ShaderGraphPackage);
             var original = ReadText(manifestPath);
             var added = original is null || version.Length == 0 ? null
                 : AddManifestDependency(original, PinkMaterialScanner.ShaderGraphPackage, version);
@@ -448,18 +448,21 @@ public static class PinkMaterialRepair
     /// </summary>
     public static string InstalledPackageVersion(string editorVersion, string packageName)
     {
-        if (string.IsNullOrWhiteSpace(editorVersion) || string.IsNullOrWhiteSpace(packageName))
+        // 项目资料里的版本写成 "Unity 2022.3.10f1"
+        var version = editorVersion.Trim();
+        version = version.StartsWith("Unity ", StringComparison.OrdinalIgnoreCase) ? version[6..].Trim() : version;
+        if (version.Length == 0 || !char.IsDigit(version[0]) || string.IsNullOrWhiteSpace(packageName))
             return "";
         foreach (var root in EditorLocatorOptions.Default().UnityEditorRoots)
         {
-            var manager = Path.Combine(root, editorVersion.Trim(), "Editor", "Data", "Resources", "PackageManager");
+            var manager = Path.Combine(root, version, "Editor", "Data", "Resources", "PackageManager");
             var builtIn = Path.Combine(manager, "BuiltInPackages", packageName, "package.json");
             if (ReadText(builtIn) is { } json)
             {
                 try
                 {
                     using var document = JsonDocument.Parse(json);
-                    if (document.RootElement.TryGetProperty("version", out var version) && version.GetString() is { Length: > 0 } text)
+                    if (document.RootElement.TryGetProperty("version", out var found) && found.GetString() is { Length: > 0 } text)
                         return text;
                 }
                 catch (JsonException)
@@ -470,12 +473,12 @@ public static class PinkMaterialRepair
             if (!Directory.Exists(editor))
                 continue;
             var prefix = packageName + "-";
-            var found = Directory.EnumerateFiles(editor, prefix + "*.tgz")
+            var bundled = Directory.EnumerateFiles(editor, prefix + "*.tgz")
                 .Select(f => Path.GetFileNameWithoutExtension(f)[prefix.Length..])
                 .OrderByDescending(v => v, StringComparer.OrdinalIgnoreCase)
                 .FirstOrDefault();
-            if (found is not null)
-                return found;
+            if (bundled is not null)
+                return bundled;
         }
         return "";
     }

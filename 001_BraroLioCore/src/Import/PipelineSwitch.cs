@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using BraroLio.Core.Projects;
-using BraroLio.Core.Unity;
 
 namespace BraroLio.Core.Import;
 
@@ -208,7 +207,7 @@ public static class PipelineSwitch
     /// <summary>The backup kind of a switch.</summary>
     public const string BackupKind = "pipeline-switch";
 
-    public const string UrpPackage = "com.unity.render-pipelines.universal";
+    public const string UrpPackage = UnityProjectProfile.UrpPackage;
 
     private const string PostProcessingPackage = "com.unity.postprocessing";
 
@@ -262,7 +261,7 @@ public static class PipelineSwitch
         string? problem = Problem(profile, target);
         if (target == RenderPipelineKind.Urp && !profile.HasPackage(UrpPackage))
         {
-            urpVersion = PinkMaterialRepair.InstalledPackageVersion(profile.EditorVersionText ?? "", UrpPackage);
+            urpVersion = PinkMaterialRepair.InstalledPackageVersion(profile.EditorVersionText, UrpPackage);
             if (urpVersion.Length == 0)
             {
                 urpVersion = null;
@@ -481,10 +480,10 @@ public static class PipelineSwitch
     ///     the packages when the switch installs it.</summary>
     private static UnityProjectProfile Assume(UnityProjectProfile profile, RenderPipelineKind target, string? urpVersion)
     {
-        var packages = profile.Packages.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal);
+        var packages = profile.Packages.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
         if (urpVersion is not null)
             packages[UrpPackage] = urpVersion;
-        return profile.Assume(target, packages);
+        return profile with { Pipeline = target, Packages = packages };
     }
 
     private static string? ReadSettings(string root, string path) =>
