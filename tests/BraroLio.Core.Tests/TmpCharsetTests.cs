@@ -4,6 +4,7 @@ using BraroLio.Core.TextTools;
 
 namespace BraroLio.Core.Tests;
 
+[Collection("AppDataPaths")] // AppDataPaths.UseRoot is process-wide: tests that set it do not run side by side
 public sealed class TmpCharsetTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("tmpcharset_").FullName;

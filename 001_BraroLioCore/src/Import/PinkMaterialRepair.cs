@@ -313,8 +313,10 @@ public static class PinkMaterialRepair
         foreach (var (path, _, newText) in edits)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            if (TryWrite(Full(root, path), newText, failures, path))
-                progress?.Report(++written);
+            if (!TryWrite(Full(root, path), newText, failures, path))
+                continue;
+            written++;
+            progress?.Report(written);
         }
 
         int objects = 0, scenesWritten = 0;
@@ -323,10 +325,13 @@ public static class PinkMaterialRepair
             string? guid = PlaceholderGuid;
             if (createPlaceholder)
             {
+                var createdFolder = PipelineSwitch.FirstMissingFolder(root, FolderPath);
                 if (TryWrite(Full(root, placeholder), PlaceholderText(plan.Target), failures, placeholder)
                     && TryWrite(Full(root, placeholder + ".meta"), $"fileFormatVersion: 2\nguid: {PlaceholderGuid}\nNativeFormatImporter:\n  externalObjects: {{}}\n  mainObjectFileID: 2100000\n  userData: \n  assetBundleName: \n  assetBundleVariant: \n", failures, placeholder + ".meta"))
                 {
-                    record.FreshPaths = [placeholder, placeholder + ".meta"];
+                    record.NewPaths = [placeholder];
+                    record.FreshPaths = [placeholder];
+                    record.CreatedFolders = createdFolder is null ? [] : [createdFolder];
                     ImportBackupStore.Save(record);
                 }
                 else

@@ -437,7 +437,8 @@ public static class PipelineSwitch
         if (changed.Count > 0)
             return new PipelineSwitchResult(null, [], changed);
 
-        var fresh = plan.NewAssets.SelectMany(a => new[] { a.Path, a.Path + ".meta" }).ToList();
+        var fresh = plan.NewAssets.Select(a => a.Path).ToList();
+        var createdFolder = plan.NewAssets.Count > 0 ? FirstMissingFolder(root, UrpFolder) : null;
         ImportBackupRecord record;
         try
         {
@@ -457,7 +458,10 @@ public static class PipelineSwitch
         }
         if (fresh.Count > 0)
         {
+            // 新建的资产记成这次带进来的，还原时放进回收站
+            record.NewPaths = fresh;
             record.FreshPaths = fresh;
+            record.CreatedFolders = createdFolder is null ? [] : [createdFolder];
             ImportBackupStore.Save(record);
         }
 
@@ -484,6 +488,20 @@ public static class PipelineSwitch
         if (urpVersion is not null)
             packages[UrpPackage] = urpVersion;
         return profile with { Pipeline = target, Packages = packages };
+    }
+
+    /// <summary>The outermost folder of <paramref name="folder"/> that does not exist yet; null
+    ///     when it all exists.</summary>
+    internal static string? FirstMissingFolder(string root, string folder)
+    {
+        var parts = folder.Split('/');
+        for (var i = 1; i <= parts.Length; i++)
+        {
+            var path = string.Join('/', parts[..i]);
+            if (!Directory.Exists(PinkMaterialRepair.Full(root, path)))
+                return path;
+        }
+        return null;
     }
 
     private static string? ReadSettings(string root, string path) =>
