@@ -1230,9 +1230,8 @@ public static class ImportBackupStore
         try
         {
             var files = Path.GetFullPath(record.FilesFolder);
-            // Built with the Windows separator, and the trailing one stops a sibling like
-            // "BraroLioRemovedPackages~x" from matching.
-            var expected = Path.GetFullPath(Path.Combine(record.ProjectPath, movedRoot.Replace('/', Path.DirectorySeparatorChar))).TrimEnd('\\') + "\\";
+            // The trailing separator stops a sibling like "BraroLioRemovedPackages~x" from matching.
+            var expected = Path.GetFullPath(Path.Combine(record.ProjectPath, movedRoot.Replace('/', Path.DirectorySeparatorChar))).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
             // The strict length check requires a subfolder. The moved root itself never qualifies.
             return files.StartsWith(expected, StringComparison.OrdinalIgnoreCase) && files.Length > expected.Length;
