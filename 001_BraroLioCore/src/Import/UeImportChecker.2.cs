@@ -1,7 +1,6 @@
 using System.IO;
 using BraroLio.Core.Cleanup;
 using BraroLio.Core.Models;
-using BraroLio.Core.Packages;
 using BraroLio.Core.Projects;
 
 namespace BraroLio.Core.Import;
