@@ -1,5 +1,3 @@
-using BraroLio.Core.Unity;
-
 namespace BraroLio.Core.Import;
 
 /// <summary>
