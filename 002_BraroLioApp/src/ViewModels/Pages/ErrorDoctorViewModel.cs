@@ -11,6 +11,7 @@ using BraroLio.Core.Projects;
 using BraroLio.Core.Services;
 using System.Windows;
 using BraroLio.App.Services;
+using BraroLio.App.ViewModels.Common;
 using Wpf.Ui;
 
 namespace BraroLio.App.ViewModels.Pages;
@@ -237,7 +238,7 @@ public sealed partial class ErrorDoctorViewModel : ObservableObject
             project.Id,
             pendingAction?.ActionKey,
             pendingAction?.ActionParam,
-            archiveLogs: true);
+            fromErrorDoctor: true);
     }
 
     public void GoToProjects()
@@ -397,11 +398,11 @@ public sealed partial class ErrorDoctorViewModel : ObservableObject
         switch (item.ActionKey)
         {
             case "import.check":
-                importCheck.Prepare();
+                importCheck.Prepare(null, null, null);
                 navigation.NavigateWithHierarchy(typeof(ImportCheckPage));
                 break;
             case "tool.cacheCleanup":
-                cleanup.Prepare();
+                cleanup.Prepare(null);
                 navigation.NavigateWithHierarchy(typeof(CacheCleanupPage));
                 break;
             case "tool.normalFlip":
@@ -575,7 +576,7 @@ public sealed partial class ErrorDoctorViewModel : ObservableObject
         }
 
         var cts = new CancellationTokenSource();
-        CancellationTokenSourceHelper.Replace(ref _usageDebounceCts, cts);
+        CancellationSlot.Replace(ref _usageDebounceCts, cts);
         var ct = cts.Token;
 
         _ = Task.Run(async () =>
@@ -603,7 +604,7 @@ public sealed partial class ErrorDoctorViewModel : ObservableObject
             {
                 // Passes this run's own source rather than reading the field, since a newer run
                 // may already have replaced it.
-                CancellationTokenSourceHelper.Clear(ref _usageDebounceCts, cts);
+                CancellationSlot.Release(ref _usageDebounceCts, cts);
             }
         });
     }

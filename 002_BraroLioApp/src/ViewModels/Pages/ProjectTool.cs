@@ -6,6 +6,7 @@ namespace BraroLio.App.ViewModels.Pages
     public enum ProjectTool
     {
         RepairMaterials,
+        MaterialRepair = RepairMaterials,
         SwitchPipeline
     }
 }

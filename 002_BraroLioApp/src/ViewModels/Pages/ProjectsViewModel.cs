@@ -1822,7 +1822,7 @@ public sealed partial class ProjectsViewModel : ObservableObject, INavigationAwa
         try
         {
             var items = await _promotionCoordinator
-                .SelectForPlacementAsync("project_top", 1, ct: ct)
+                .SelectForPlacementAsync("project_top", 1, cancellationToken: ct)
                 .ConfigureAwait(true);
 
             if (ct.IsCancellationRequested)

@@ -116,14 +116,14 @@ public sealed partial class ToolboxViewModel : ObservableObject, INavigationAwar
     [RelayCommand]
     private void CheckImport()
     {
-        _importCheck.Prepare();
+        _importCheck.Prepare(null, null, null);
         _navigation.NavigateWithHierarchy(typeof(ImportCheckPage));
     }
 
     [RelayCommand]
     private void CleanCaches()
     {
-        _cleanup.Prepare();
+        _cleanup.Prepare(null);
         _navigation.NavigateWithHierarchy(typeof(CacheCleanupPage));
     }
 
