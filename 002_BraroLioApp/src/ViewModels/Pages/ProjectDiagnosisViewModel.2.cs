@@ -221,7 +221,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
 
         // 应用本轮修复的评估结果
         ApplyRoundEvaluation(roundEval);
-        ebu.TrackSelect("project_diagnosis");
+        _usage.TrackSelect("project_diagnosis");
     }
 
     /// <summary>根据诊断状态生成标题、摘要和统计标签。</summary>

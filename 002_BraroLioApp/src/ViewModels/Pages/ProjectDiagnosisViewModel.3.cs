@@ -55,7 +55,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, Wpf.Ui
             return;
         }
 
-        var files = ebk.PickFiles("选择要诊断的引擎日志文件", "日志文件 (*.log;*.txt)|*.log;*.txt|所有文件 (*.*)|*.*", false);
+        var files = _dialogs.PickFiles("选择要诊断的引擎日志文件", "日志文件 (*.log;*.txt)|*.log;*.txt|所有文件 (*.*)|*.*", false);
         // Only the first picked file is used; cancelling the picker does nothing.
         if (files.Count == 0)
         {
@@ -98,7 +98,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, Wpf.Ui
         }
 
         var path = candidate.FilePath;
-        if (!ebk.Reveal(path))
+        if (!_dialogs.Reveal(path))
         {
             ShowStatus(InfoBarSeverity.Warning, "没找到这个日志文件", "原位置不存在：" + path, false);
         }
@@ -125,7 +125,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, Wpf.Ui
         IsOpeningProject = true;
         try
         {
-            var outcome = await ImportFollowUp.OpenProjectAsync(ebm, project, "打开后如果再次遇到报错，回到这里点「重新检查日志」就能看最新日志。");
+            var outcome = await ImportFollowUp.OpenProjectAsync(_launcher, project, "打开后如果再次遇到报错，回到这里点「重新检查日志」就能看最新日志。");
             var problem = outcome.Problem;
             if (problem is not null)
             {
@@ -148,7 +148,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, Wpf.Ui
     [RelayCommand]
     private void BackToProjects()
     {
-        ebj.Navigate(typeof(ProjectsPage));
+        _navigation.Navigate(typeof(ProjectsPage));
     }
 
     [RelayCommand]
@@ -158,7 +158,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, Wpf.Ui
         // OpenSearch, so its current search is not replaced.
         if (FromErrorDoctor)
         {
-            ebj.Navigate(typeof(ErrorDoctorPage));
+            _navigation.Navigate(typeof(ErrorDoctorPage));
             return;
         }
 
@@ -170,8 +170,8 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, Wpf.Ui
     {
         var engine = Project?.Engine;
         // An empty query filtered by the project's engine; a null engine passes through as is.
-        ebt.GetRequiredService<ErrorDoctorViewModel>().OpenSearch("", engine);
-        ebj.Navigate(typeof(ErrorDoctorPage));
+        _services.GetRequiredService<ErrorDoctorViewModel>().OpenSearch("", engine);
+        _navigation.Navigate(typeof(ErrorDoctorPage));
     }
 
     [RelayCommand]
@@ -194,7 +194,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, Wpf.Ui
             lines.Add($"{step.Number}. {step.Text}");
         }
 
-        if (ebk.CopyText(string.Join(Environment.NewLine, lines)))
+        if (_dialogs.CopyText(string.Join(Environment.NewLine, lines)))
         {
             ShowStatus(InfoBarSeverity.Success, "已复制处理步骤", "已把「" + item.Title + "」的排查步骤放到剪贴板。", false);
             return;
@@ -228,23 +228,23 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, Wpf.Ui
             // These keys open a dedicated page prepared for this project instead of repairing
             // inline. Any other key goes through ExecuteFixActionAsync.
             case "unity.fixPinkMaterials":
-                ebn.Prepare(project.Id);
-                ebj.NavigateWithHierarchy(typeof(MaterialRepairPage));
+                _materialRepair.Prepare(project.Id);
+                _navigation.NavigateWithHierarchy(typeof(MaterialRepairPage));
                 break;
             case "unity.switchPipeline":
-                ebo.Prepare(project.Id);
-                ebj.NavigateWithHierarchy(typeof(PipelineSwitchPage));
+                _pipelineSwitch.Prepare(project.Id);
+                _navigation.NavigateWithHierarchy(typeof(PipelineSwitchPage));
                 break;
             case "import.check":
-                ebp.Prepare(null, null, project.Id);
-                ebj.NavigateWithHierarchy(typeof(ImportCheckPage));
+                _importCheck.Prepare(null, null, project.Id);
+                _navigation.NavigateWithHierarchy(typeof(ImportCheckPage));
                 break;
             case "tool.cacheCleanup":
-                ebq.Prepare([project.Id]);
-                ebj.NavigateWithHierarchy(typeof(CacheCleanupPage));
+                _cleanup.Prepare([project.Id]);
+                _navigation.NavigateWithHierarchy(typeof(CacheCleanupPage));
                 break;
             case "tool.normalFlip":
-                ebj.NavigateWithHierarchy(typeof(NormalFlipPage));
+                _navigation.NavigateWithHierarchy(typeof(NormalFlipPage));
                 break;
             default:
                 // Clears feedback left over from the previous attempt on this item before the new
@@ -316,13 +316,13 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, Wpf.Ui
                 switch (actionKey)
                 {
                     case "unity.setActiveInputHandling.both":
-                        await RunTextEditFixAsync(project, () => ErrorDoctorFixService.PlanSetActiveInputHandlingBoth(project), "已开启新旧输入兼容，重新打开 Unity 即可生效。");
+                        await ApplyTextEditFixAsync(project, () => ErrorDoctorFixService.PlanSetActiveInputBoth(project), "已开启新旧输入兼容，重新打开 Unity 即可生效。");
                         return;
                     case "unity.addMissingPackage":
                     {
                         // An empty ActionParam falls back to com.unity.inputsystem.
                         var pkg = string.IsNullOrWhiteSpace(actionParam) ? "com.unity.inputsystem" : actionParam;
-                        await RunTextEditFixAsync(project, () => ErrorDoctorFixService.PlanAddMissingPackage(project, pkg), "已将 " + pkg + " 加入项目依赖，下次打开 Unity 会自动安装。");
+                        await ApplyTextEditFixAsync(project, () => ErrorDoctorFixService.PlanAddMissingPackage(project, pkg), "已将 " + pkg + " 加入项目依赖，下次打开 Unity 会自动安装。");
                         return;
                     }
                     case "unity.movePackageScriptsOut":
@@ -335,10 +335,10 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, Wpf.Ui
                         await RunDeleteCacheFolderFixAsync(project, UnityCacheFixTarget.PackageCache);
                         return;
                     case "ue.setEngineAssociation":
-                        await RunUeEngineAssociationFixAsync(project);
+                        await ApplyUeEngineAssociationEdit(project);
                         return;
                     case "ue.disableMissingPlugin":
-                        await RunUeDisablePluginsFixAsync(project);
+                        await FixPluginAsync(project);
                         return;
                     default:
                         ReportActionFeedback(InfoBarSeverity.Informational, "该项暂不支持一键修复", "请按上面列出的排查步骤手动处理。", true, null);
@@ -391,7 +391,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, Wpf.Ui
         confirmation.AttachHandlers();
         // Cancelling the dialog or closing the app while it is open both abort the repair before
         // anything is moved.
-        if (!await ebk.ConfirmAsync("移出报错脚本", confirmation, "移到回收站", "取消") || ActiveWorkGuard.IsClosing)
+        if (!await _dialogs.ConfirmAsync("移出报错脚本", confirmation, "移到回收站", "取消") || ActiveWorkGuard.IsClosing)
         {
             return;
         }
@@ -412,7 +412,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, Wpf.Ui
             return;
         }
 
-        ScriptRemovalResult result = await Task.Run(() => ErrorDoctorFixService.ApplyMoveScriptsOut(project, selected, ebr, null, default));
+        ScriptRemovalResult result = await Task.Run(() => ErrorDoctorFixService.ApplyMoveScriptsOut(project, selected, _recycleBin, null, default));
         // The backup list is refreshed after every apply attempt, including partial and zero-move
         // results.
         RefreshLastFixes(project.Path);
@@ -439,7 +439,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, Wpf.Ui
 
     private async Task RunDeleteCacheFolderFixAsync(GameProject project, UnityCacheFixTarget target)
     {
-        var plan = await Task.Run(() => ErrorDoctorFixService.PlanDeleteUnityCacheFolder(project, target, ebr, default));
+        var plan = await Task.Run(() => ErrorDoctorFixService.PlanDeleteUnityCacheFolder(project, target, _recycleBin, default));
         // DoesNotExist is checked before CanApply, so a missing cache folder is reported as
         // informational rather than blocked.
         if (plan.DoesNotExist)
@@ -472,14 +472,14 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, Wpf.Ui
                 "直接送入 Windows 回收站，真要找回也可在回收站还原。",
             ],
         };
-        if (!await ebk.ConfirmAsync(title, confirmation, "放到回收站", "取消") || ActiveWorkGuard.IsClosing)
+        if (!await _dialogs.ConfirmAsync(title, confirmation, "放到回收站", "取消") || ActiveWorkGuard.IsClosing)
         {
             return;
         }
 
         // Applies the same plan the user confirmed, so the counts and paths in the dialog match
         // what gets moved.
-        var result = await Task.Run(() => ErrorDoctorFixService.ApplyDeleteUnityCacheFolder(project, plan, ebr, null));
+        var result = await Task.Run(() => ErrorDoctorFixService.ApplyDeleteUnityCacheFolder(project, plan, _recycleBin, null));
         if (result.Succeeded)
         {
             OpenProblem = null;
@@ -509,7 +509,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, Wpf.Ui
 
         if (!apply.Succeeded)
         {
-            ebu.TrackRun("project_diagnosis", "fail");
+            _usage.TrackRun("project_diagnosis", "fail");
             ReportActionFeedback(InfoBarSeverity.Warning, actionTitle + "没成功", apply.Failure ?? "写入失败。", true, null);
             return;
         }
@@ -562,7 +562,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, Wpf.Ui
     private async Task SyncUeVersionAsync(GameProject project, string newVersion)
     {
         // The store is updated first; the in-memory project and its subtitle follow.
-        await ebi.SetEngineVersionAsync(project.Id, newVersion, default);
+        await _store.SetEngineVersionAsync(project.Id, newVersion, default);
         project.EngineVersion = newVersion;
         OnPropertyChanged(nameof(ProjectSubtitle));
     }
@@ -660,13 +660,13 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, Wpf.Ui
         // path gives a warning.
         if (Directory.Exists(group.RevealTarget))
         {
-            ebk.OpenFolder(group.RevealTarget);
+            _dialogs.OpenFolder(group.RevealTarget);
             return;
         }
 
         if (File.Exists(group.RevealTarget))
         {
-            ebk.Reveal(group.RevealTarget);
+            _dialogs.Reveal(group.RevealTarget);
             return;
         }
 
@@ -683,7 +683,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, Wpf.Ui
 
         var text = string.Join(Environment.NewLine, group.AllRawPaths);
         // A failed copy shows no message here.
-        if (ebk.CopyText(text))
+        if (_dialogs.CopyText(text))
         {
             ShowStatus(InfoBarSeverity.Success, "已复制路径", $"已复制「{group.OwnerName}」涉及的 {group.FileCount} 个路径。", false);
         }

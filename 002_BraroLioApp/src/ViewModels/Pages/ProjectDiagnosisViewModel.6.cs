@@ -5,10 +5,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using BraroLio.App.Messages;
 using BraroLio.App.Services;
-using BraroLio.App.ViewModels.Pages.Dialogs;
-using BraroLio.Core.Auditing;
 using BraroLio.Core.ErrorDoctor;
 using BraroLio.Core.Import;
 using BraroLio.Core.Projects;
@@ -24,8 +21,8 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
     #region === 模板/方案/回滚/插件 动作方法 ===
 
     /// <summary>把“最近修复”里的一条记录还原到修复前的状态，然后重新核对工程与日志。</summary>
-    [RelayCommand]
-    private async Task RestoreLastFixAsync(LastDiagnosisFixViewModel? row)
+    [RelayCommand(CanExecute = nameof(CanRunFixOrRestore))]
+    private async Task RestoreFixAsync(LastDiagnosisFixViewModel? row)
     {
         if (row == null) return;
         var project = Project;
@@ -37,14 +34,14 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
         if (fixLock == null) return;
 
         // The open-editor check runs off the UI thread. A non-empty reason blocks the restore.
-        string blockingReason = await Task.Run(() => DescribeOpenEditor(project));
+        string blockingReason = await Task.Run(() => ErrorDoctorFixService.CheckProjectInUse(project));
         if (!string.IsNullOrWhiteSpace(blockingReason))
         {
             ShowStatus(InfoBarSeverity.Warning, "先关掉编辑器", blockingReason, true);
             return;
         }
 
-        var confirmed = await _messageBox.ConfirmAsync(
+        var confirmed = await _dialogs.ConfirmAsync(
             "还原这次修复？",
             $"会把「{row.Title}」修改或移走的文件恢复到修复前的状态。",
             primaryText: "还原");
@@ -52,7 +49,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
         // touching files.
         if (!confirmed || ActiveWorkGuard.IsClosing) return;
 
-        ImportBackupRecord record = await ImportRestoreFlow.PrepareRestoreAsync(row.Record);
+        ImportBackupRecord record = await ImportRestoreFlow.ResolveLatestAsync(row.Record);
         if (record == null || ActiveWorkGuard.IsClosing) return;
 
         // The lock is marked in use only once files are about to change. Every earlier return
@@ -62,7 +59,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
         using var busy = AppNotification.BeginBusy("正在还原上次修复的文件…", "请稍候，处理完成前请不要进行其他操作或关闭软件。");
         try
         {
-            ErrorDoctorRestoreOutcome outcome = await Task.Run(() => RestoreFixBackup(project, record));
+            ErrorDoctorRestoreOutcome outcome = await Task.Run(() => ErrorDoctorFixService.RestoreBackup(record, _recycleBin));
             // Refresh the recent-fix list before the count check below, so the check sees the list
             // as it stands after this restore.
             RefreshLastFixes(project.Path);
@@ -115,13 +112,13 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
         if (plan.AlreadySatisfied)
         {
             await RefreshResolutionStatesAsync(project);
-            ReportActionFeedback(InfoBarSeverity.Informational, "不用再改了", plan.AlreadySatisfiedReason ?? plan.Summary, persistForMinimized: true);
+            ReportActionFeedback(InfoBarSeverity.Informational, "不用再改了", plan.AlreadySatisfiedReason ?? plan.Summary, scrollToTop: true);
             return;
         }
 
         if (!plan.CanApply)
         {
-            ReportActionFeedback(InfoBarSeverity.Warning, "没法自动修改", plan.BlockedReason ?? "未满足修改条件。", persistForMinimized: true);
+            ReportActionFeedback(InfoBarSeverity.Warning, "没法自动修改", plan.BlockedReason ?? "未满足修改条件。", scrollToTop: true);
             return;
         }
 
@@ -135,7 +132,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
             Notes = plan.Notes.Count > 0 ? plan.Notes : new[] { "改之前会先备份原文件，上面“最近修复”栏可以一键还原。" },
         };
 
-        var confirmed = await _messageBox.ConfirmAsync(
+        var confirmed = await _dialogs.ConfirmAsync(
             plan.Title,
             fixConfirmation,
             primaryText: "应用修复");
@@ -150,7 +147,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
     private async Task FixPluginAsync(GameProject project)
     {
         var logLines = CollectCurrentLogLines();
-        UeDisablePluginsPlan plan = await Task.Run(() => ErrorDoctorFixService.BuildUeDisablePlugins(project.Path, logLines, AppDatabase.TryOpen()));
+        UeDisablePluginsPlan plan = await Task.Run(() => ErrorDoctorFixService.PlanUeDisablePlugins(project, logLines));
         if (!plan.CanApply)
         {
             await RefreshResolutionStatesAsync(project);
@@ -161,7 +158,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
                 emptyPlugins ? InfoBarSeverity.Informational : InfoBarSeverity.Warning,
                 emptyPlugins ? "缺失插件已经禁用过了" : "没法调整插件列表",
                 plan.BlockedReason ?? ".uproject 里没有可禁用的插件。",
-                persistForMinimized: true);
+                scrollToTop: true);
             return;
         }
 
@@ -192,7 +189,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
         // Handlers are attached only after every check item has been added.
         confirmation.AttachHandlers();
 
-        var confirmed = await _messageBox.ConfirmAsync(
+        var confirmed = await _dialogs.ConfirmAsync(
             "禁用缺失的 UE 插件",
             confirmation,
             primaryText: "禁用选中插件");
@@ -205,7 +202,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
         var editPlan = ErrorDoctorFixService.BuildUeDisablePluginsEdit(plan, selectedKeys);
         if (!editPlan.CanApply)
         {
-            ReportActionFeedback(InfoBarSeverity.Warning, "没法修改 .uproject", editPlan.BlockedReason ?? "修改条件不满足。", persistForMinimized: true);
+            ReportActionFeedback(InfoBarSeverity.Warning, "没法修改 .uproject", editPlan.BlockedReason ?? "修改条件不满足。", scrollToTop: true);
             return;
         }
 
@@ -219,13 +216,13 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
     {
         if (project == null) return;
 
-        UeAssociationPlan plan = await ResolveUeVersionMismatchPlanAsync(project);
+        var plan = await ResolveUeVersionMismatchPlanAsync(project);
         // Here a plan that cannot be applied means the engine named in the error is already
         // installed, so it is reported as success.
         if (!plan.CanApply)
         {
             await RefreshResolutionStatesAsync(project);
-            ReportActionFeedback(InfoBarSeverity.Success, "引擎没有报错", plan.BlockedReason ?? "这台电脑已经装了报错里的引擎版本。", persistForMinimized: true);
+            ReportActionFeedback(InfoBarSeverity.Success, "引擎没有报错", plan.BlockedReason ?? "这台电脑已经装了报错里的引擎版本。", scrollToTop: true);
             return;
         }
 
@@ -242,7 +239,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
                 "只换引擎关联一项，其它内容不动。",
             },
         };
-        var confirmed = await _messageBox.ConfirmAsync(
+        var confirmed = await _dialogs.ConfirmAsync(
             plan.Title,
             fixConfirmation,
             primaryText: "改成引擎认得的版本");

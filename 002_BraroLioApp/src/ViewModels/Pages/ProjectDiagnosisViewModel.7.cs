@@ -22,13 +22,13 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
         // 先读出当前关联 + 本机已安装版本，再让用户挑一个已安装版本。
         // 这个设置没法写路径，所以做成"选一个值"的选项（和上面两处选项风格统一），
         // 底下 radio 带一行可执行文件路径，用户心里有底。
-        var plan = await Task.Run(() => ErrorDoctorFixService.BuildUeEngineAssociationPlan(project.ProjectFilePath));
+        var plan = await Task.Run(() => ErrorDoctorFixService.PlanUeEngineAssociation(project));
         // A plan that cannot apply ends here with a warning, so the dialog never opens with
         // nothing to choose.
         if (!plan.CanApply)
         {
             // 本机一个可用版本都没找到——给一句人话引导去装，不弹不可点的选项
-            ReportActionFeedback(InfoBarSeverity.Warning, "没法切换 UE 版本", plan.BlockedReason ?? "本机没有可用的 UE 版本。", toast: true);
+            ReportActionFeedback(InfoBarSeverity.Warning, "没法切换 UE 版本", plan.BlockedReason ?? "本机没有可用的 UE 版本。", scrollToTop: true);
             return;
         }
 
@@ -95,23 +95,23 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
                 InfoBarSeverity.Informational,
                 "不用修改",
                 editPlan.AlreadySatisfiedReason ?? "当前已经关联了这个版本。",
-                toast: true);
+                scrollToTop: true);
             return;
         }
 
         if (!editPlan.CanApply)
         {
-            ReportActionFeedback(InfoBarSeverity.Warning, "没法修改 .uproject", editPlan.BlockedReason ?? "修改条件不满足。", toast: true);
+            ReportActionFeedback(InfoBarSeverity.Warning, "没法修改 .uproject", editPlan.BlockedReason ?? "修改条件不满足。", scrollToTop: true);
             return;
         }
 
         // The .uproject write runs on a worker thread.
-        var result = await Task.Run(() => ErrorDoctorFixService.ApplyUeEngineAssociationEdit(editPlan));
+        var result = await Task.Run(() => ErrorDoctorFixService.Apply(project.Path, editPlan));
 
         await HandleTextEditApplyResultAsync(
             project,
             "切换 UE 引擎版本",
             result,
-            successTextOverride: $"已把 {editPlan.RelativeFilePath} 的引擎关联改为 {chosenKey}，现在可以用 UE 打开验证。");
+            successMessage: $"已把 {editPlan.RelativeFilePath} 的引擎关联改为 {chosenKey}，现在可以用 UE 打开验证。");
     }
 }

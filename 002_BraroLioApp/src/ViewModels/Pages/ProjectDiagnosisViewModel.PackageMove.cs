@@ -21,7 +21,7 @@ public sealed partial class ProjectDiagnosisViewModel
     {
         try
         {
-            var entries = await Task.Run(() => _library.LoadAsync());
+            var entries = await Task.Run(() => _assetLibrary.LoadAsync());
             // A tested version counts only when its status is exactly one of the two accepted
             // strings. Blank versions are dropped, the rest are trimmed, and case-insensitive
             // duplicates are removed.
@@ -101,8 +101,8 @@ public sealed partial class ProjectDiagnosisViewModel
             return;
         }
 
-        _packageNav.Prepare(group.PackagePath, group.OwnerName, project.Id);
-        _nav.NavigateWithHierarchy(typeof(ImportCheckPage));
+        _importCheck.Prepare(group.PackagePath, group.OwnerName, project.Id);
+        _navigation.NavigateWithHierarchy(typeof(ImportCheckPage));
     }
 
     [RelayCommand]
@@ -131,7 +131,7 @@ public sealed partial class ProjectDiagnosisViewModel
         // it.
         var doctor = _services.GetRequiredService<ErrorDoctorViewModel>();
         doctor.OpenSearch(item.Text, Project?.Engine);
-        _nav.Navigate(typeof(ErrorDoctorPage));
+        _navigation.Navigate(typeof(ErrorDoctorPage));
     }
 
     [RelayCommand]
@@ -199,7 +199,7 @@ public sealed partial class ProjectDiagnosisViewModel
 
         // A null write session means the project could not be claimed, and the command stops
         // silently. The session is held through the dialog and the apply step.
-        using var projectWrite = await ProjectAssetData.BeginProjectWriteAsync(project.Path);
+        using var projectWrite = await ProjectWorkReservation.TryHoldAsync(project.Path);
         if (projectWrite is null)
         {
             return;
@@ -244,7 +244,7 @@ public sealed partial class ProjectDiagnosisViewModel
             return;
         }
 
-        using var projectWrite = await ProjectAssetData.BeginProjectWriteAsync(project.Path);
+        using var projectWrite = await ProjectWorkReservation.TryHoldAsync(project.Path);
         if (projectWrite is null)
         {
             return;
@@ -273,7 +273,7 @@ public sealed partial class ProjectDiagnosisViewModel
             return;
         }
 
-        using var projectWrite = await ProjectAssetData.BeginProjectWriteAsync(project.Path);
+        using var projectWrite = await ProjectWorkReservation.TryHoldAsync(project.Path);
         if (projectWrite is null)
         {
             return;
@@ -294,7 +294,7 @@ public sealed partial class ProjectDiagnosisViewModel
             return;
         }
 
-        var plan = await Task.Run(() => ErrorDoctorFallbackService.PlanMoveWholePackageOut(project, item.Option, _fileMover));
+        var plan = await Task.Run(() => ErrorDoctorFallbackService.PlanMoveWholePackageOut(project, item.Option, _recycleBin));
         if (!plan.CanApply)
         {
             ShowStatus(InfoBarSeverity.Warning, "暂时没法移出这个包", plan.BlockedReason ?? "没有定位到包里的文件。");
@@ -340,12 +340,12 @@ public sealed partial class ProjectDiagnosisViewModel
         using var busyToast = AppNotification.BeginBusy($"正在把「{item.OwnerName}」移出项目并备份…", "请稍候，处理完成前请不要进行其他操作或关闭软件。");
         try
         {
-            var result = await Task.Run(() => ErrorDoctorFallbackService.ApplyMoveWholePackageOut(project, plan, _fileMover));
+            var result = await Task.Run(() => ErrorDoctorFallbackService.ApplyMoveWholePackageOut(project, plan, _recycleBin));
             // Recent fixes are refreshed whether or not the move succeeded.
             RefreshLastFixes(project.Path);
             if (!result.Succeeded)
             {
-                _reportRepository.TrackRun("project_diagnosis", status: "fail");
+                _usage.TrackRun("project_diagnosis", "fail");
                 // Shows at most two failure messages.
                 var failure = result.Failures.Count > 0 ? string.Join("；", result.Failures.Take(2)) : "部分文件可能正被占用。";
                 ShowStatus(InfoBarSeverity.Warning, "移出没完全成功", failure);
@@ -356,7 +356,7 @@ public sealed partial class ProjectDiagnosisViewModel
             RecordFixAppliedAndRefreshRound(project, $"移出整个包「{item.OwnerName}」");
             await RefreshResolutionStatesAsync(project);
             ShowStatus(InfoBarSeverity.Success, $"已把「{item.OwnerName}」移出项目（共 {result.MovedCount:N0} 个文件）",
-                "已做备份，可在上方“最近修复”一键放回；现在请用 Unity 重新打开看看有没有下一轮报错。", showIndexRepairAction: true);
+                "已做备份，可在上方“最近修复”一键放回；现在请用 Unity 重新打开看看有没有下一轮报错。", true);
         }
         finally
         {
@@ -464,13 +464,13 @@ public sealed partial class ProjectDiagnosisViewModel
         using var busyToast = AppNotification.BeginBusy("正在备份并移出代码文件…", "请稍候，处理完成前请不要进行其他操作或关闭软件。");
         try
         {
-            var result = await Task.Run(() => ErrorDoctorFallbackService.ApplyMoveScriptsFallback(project, fixRecordTitle, selected, _fileMover));
+            var result = await Task.Run(() => ErrorDoctorFallbackService.ApplyMoveScriptsFallback(project, fixRecordTitle, selected, _recycleBin));
             RefreshLastFixes(project.Path);
             // Only zero removals counts as failure. A partial move is still recorded as an applied
             // fix and reported with a warning.
             if (result.Removed == 0)
             {
-                _reportRepository.TrackRun("project_diagnosis", status: "fail");
+                _usage.TrackRun("project_diagnosis", "fail");
                 var failure = result.Failures.Count > 0 ? string.Join("；", result.Failures.Take(2)) : "目标脚本已经不在目录里。";
                 ShowStatus(InfoBarSeverity.Warning, "没有脚本被移出", failure);
                 return;
@@ -482,12 +482,12 @@ public sealed partial class ProjectDiagnosisViewModel
             if (result.Failures.Count > 0)
             {
                 ShowStatus(InfoBarSeverity.Warning, $"已移出 {result.Removed} 个脚本（部分未移出）",
-                    string.Join("；", result.Failures.Take(2)), showIndexRepairAction: true);
+                    string.Join("；", result.Failures.Take(2)), true);
             }
             else
             {
                 ShowStatus(InfoBarSeverity.Success, $"{fixRecordTitle}：已移出 {result.Removed} 个文件",
-                    "请用编辑器打开项目重新编译验证。", showIndexRepairAction: true);
+                    "请用编辑器打开项目重新编译验证。", true);
             }
         }
         finally

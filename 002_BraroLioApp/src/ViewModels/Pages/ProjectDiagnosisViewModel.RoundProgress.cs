@@ -11,7 +11,7 @@ public sealed partial class ProjectDiagnosisViewModel
     /// </summary>
     private void RecordFixAppliedAndRefreshRound(Core.Projects.GameProject project, string fixTitle)
     {
-        _reportRepository.TrackRun("project_diagnosis", status: "ok");
+        _usage.TrackRun("project_diagnosis", "ok");
         var session = ErrorDoctorRoundStore.RecordFixApplied(project.Path, fixTitle, _lastReport);
         ApplyRoundSession(session);
         ResultHighlighted?.Invoke(this, EventArgs.Empty);

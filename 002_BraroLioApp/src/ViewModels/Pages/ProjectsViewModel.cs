@@ -1453,7 +1453,7 @@ public sealed partial class ProjectsViewModel : ObservableObject, INavigationAwa
         // while these properties keep its last values.
         IsStatusOpen = false;
 
-        AppNotification.ShowStatus(severity, title, message, autoHide);
+        AppNotification.ShowToast(severity, title, message, autoHide ?? true);
     }
 
     public string UpdateActionButtonText => AppLinks.UpdateActionButtonText;
