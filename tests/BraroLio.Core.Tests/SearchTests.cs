@@ -1,5 +1,8 @@
 using BraroLio.Core.Search;
 
+// Several areas set the process-wide data root (AppDataPaths.UseRoot): tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BraroLio.Core.Tests;
 
 public class SearchTests
