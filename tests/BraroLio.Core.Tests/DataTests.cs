@@ -1,6 +1,7 @@
 using System.Text.Json;
 using BraroLio.Core.Data;
 using BraroLio.Core.Models;
+using BraroLio.Core.Projects;
 using Microsoft.Data.Sqlite;
 
 namespace BraroLio.Core.Tests;
@@ -37,6 +38,7 @@ public sealed class DataTests : IDisposable
         var cover = Path.Combine(root, "Images", "cover.png");
         await File.WriteAllBytesAsync(cover, [1, 2, 3, 4]);
         await database.UpsertAssetCardAsync(new AssetCard { Title = title, LocalPath = Path.Combine(_temp, "pack"), CoverImagePath = cover });
+        await new ProjectStore(database.DatabasePath).AddOrUpdateAsync([new GameProject { Name = title + " Game", Path = Path.Combine(_temp, title), Engine = "unity" }]);
         return database;
     }
 
@@ -66,6 +68,7 @@ public sealed class DataTests : IDisposable
 
         var estimate = DataBackupService.EstimateBackup(source);
         Assert.Equal(1, estimate.AssetCount);
+        Assert.Equal(1, estimate.ProjectCount);
         Assert.Equal(1, estimate.ImageFileCount);
 
         var file = Path.Combine(_temp, "out", "data.brarolio");
@@ -79,6 +82,7 @@ public sealed class DataTests : IDisposable
         Assert.Equal(1, result.AssetCount);
         Assert.Equal("Castle", Assert.Single(await targetDb.LoadCardsAsync(false)).Title);
         Assert.True(File.Exists(Path.Combine(target, "Images", "cover.png")));
+        Assert.Equal("Castle Game", Assert.Single(await new ProjectStore(targetDb.DatabasePath).GetAllAsync()).Name);
 
         var undo = DataBackupService.GetPendingUndo(target);
         Assert.NotNull(undo);
@@ -87,6 +91,23 @@ public sealed class DataTests : IDisposable
         SqliteConnection.ClearAllPools();
         Assert.Equal("Old", Assert.Single(await targetDb.LoadCardsAsync(false)).Title);
         Assert.Null(DataBackupService.GetPendingUndo(target));
+    }
+
+    [Fact]
+    public async Task ProjectStoreSavesAndReloadsAProject()
+    {
+        var path = Path.Combine(_temp, "root", AppDataPaths.DatabaseFileName);
+        var store = new ProjectStore(path);
+        var project = new GameProject { Name = "Demo", Path = Path.Combine(_temp, "Demo"), Engine = "unity", EngineVersion = "2022.3.1f1", RenderPipeline = "urp" };
+        Assert.Equal(1, await store.AddOrUpdateAsync([project]));
+        await store.SetNoteAsync(project.Id, "boss level");
+        var todo = await store.AddTodoAsync(project.Id, "fix lights");
+
+        var reloaded = new ProjectStore(path);
+        var loaded = Assert.Single(await reloaded.GetAllAsync());
+        Assert.Equal(("Demo", "2022.3.1f1", "urp", "boss level"), (loaded.Name, loaded.EngineVersion, loaded.RenderPipeline, loaded.Note));
+        Assert.Equal(todo.Id, Assert.Single(await reloaded.GetTodosAsync(project.Id)).Id);
+        Assert.Equal(0, await reloaded.AddOrUpdateAsync([new GameProject { Name = "Demo", Path = project.Path + Path.DirectorySeparatorChar, Engine = "unity" }]));
     }
 
     [Fact]

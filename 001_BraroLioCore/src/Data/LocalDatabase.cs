@@ -142,6 +142,27 @@ public sealed partial class LocalDatabase
                 updated_at TEXT
             );
 
+            CREATE TABLE IF NOT EXISTS asset_entries (
+                asset_card_id TEXT PRIMARY KEY,
+                is_favorite INTEGER NOT NULL DEFAULT 0,
+                publisher TEXT NOT NULL DEFAULT '',
+                store_category TEXT NOT NULL DEFAULT '',
+                store_version TEXT NOT NULL DEFAULT '',
+                store_id TEXT NOT NULL DEFAULT '',
+                container_path TEXT NOT NULL DEFAULT '',
+                source_size INTEGER NOT NULL DEFAULT 0,
+                source_modified_at TEXT,
+                preview_version INTEGER NOT NULL DEFAULT 0,
+                package_size INTEGER NOT NULL DEFAULT 0,
+                hidden_previews TEXT NOT NULL DEFAULT '',
+                render_pipeline TEXT,
+                license TEXT,
+                license_author TEXT NOT NULL DEFAULT '',
+                license_source TEXT NOT NULL DEFAULT '',
+                manual_overrides TEXT NOT NULL DEFAULT '',
+                updated_at TEXT
+            );
+
             CREATE TABLE IF NOT EXISTS app_settings (
                 key TEXT PRIMARY KEY,
                 value TEXT
@@ -163,6 +184,7 @@ public sealed partial class LocalDatabase
         await EnsureColumnAsync(connection, "asset_cards", "unresolved_issues_count", "INTEGER DEFAULT 0");
         await EnsureColumnAsync(connection, "asset_cards", "recommended_version_cache", "TEXT");
         await EnsureColumnAsync(connection, "asset_cards", "last_viewed_at", "TEXT");
+        await EnsureColumnAsync(connection, "asset_cards", "folder_relative_path", "TEXT");
 
         // A failure to clear thumbnails is ignored so the database still finishes initializing.
         try
@@ -355,6 +377,7 @@ public sealed partial class LocalDatabase
         await using var connection = await OpenAsync();
         card.Images = await LoadImagesAsync(connection, card.Id);
         card.VersionTests = await LoadTestsAsync(connection, card.Id);
+        card.Issues = await LoadIssuesAsync(connection, card.Id);
         // Images and tests replace whatever lists the card held. Fallbacks are applied again in
         // case the card was built outside ReadAssetCard.
         ApplyTagFallbacks(card);
@@ -604,7 +627,7 @@ public sealed partial class LocalDatabase
         return dict;
     }
 
-    private static AssetCard ReadAssetCard(SqliteDataReader reader)
+    internal static AssetCard ReadAssetCard(SqliteDataReader reader)
     {
         var card = new AssetCard
         {
@@ -649,6 +672,9 @@ public sealed partial class LocalDatabase
         card.CreatedAt = ReadDate(reader, "created_at");
         card.UpdatedAt = ReadDate(reader, "updated_at");
         card.LastViewedAt = ReadNullableDate(reader, "last_viewed_at");
+        card.FolderRelativePath = HasColumn(reader, "folder_relative_path") && !reader.IsDBNull(reader.GetOrdinal("folder_relative_path"))
+            ? ReadPath(reader, "folder_relative_path")
+            : null;
         // SELECT * returns only the columns the table really has. The checks let a reader without
         // these two columns still produce a card, with 0 and null.
         card.UnresolvedIssuesCount = HasColumn(reader, "unresolved_issues_count") ? ReadInt(reader, "unresolved_issues_count") : 0;
@@ -747,19 +773,21 @@ public sealed partial class LocalDatabase
 
         while (await reader.ReadAsync())
         {
-            images.Add(new AssetImage
-            {
-                Id = reader.GetString(reader.GetOrdinal("id")),
-                AssetCardId = reader.GetString(reader.GetOrdinal("card_id")),
-                ImagePath = ReadPath(reader, "image_path"),
-                ImageType = reader.GetString(reader.GetOrdinal("image_type")),
-                IsCover = Convert.ToInt32(reader.GetValue(reader.GetOrdinal("is_cover"))) == 1,
-                SortOrder = Convert.ToInt32(reader.GetValue(reader.GetOrdinal("sort_order")))
-            });
+            images.Add(ImageFromReader(reader));
         }
 
         return images;
     }
+
+    internal static AssetImage ImageFromReader(SqliteDataReader reader) => new()
+    {
+        Id = reader.GetString(reader.GetOrdinal("id")),
+        AssetCardId = reader.GetString(reader.GetOrdinal("card_id")),
+        ImagePath = ReadPath(reader, "image_path"),
+        ImageType = reader.GetString(reader.GetOrdinal("image_type")),
+        IsCover = Convert.ToInt32(reader.GetValue(reader.GetOrdinal("is_cover"))) == 1,
+        SortOrder = Convert.ToInt32(reader.GetValue(reader.GetOrdinal("sort_order")))
+    };
 
     private static async Task<List<VersionTest>> LoadTestsAsync(SqliteConnection connection, string cardId)
     {
@@ -773,22 +801,24 @@ public sealed partial class LocalDatabase
 
         while (await reader.ReadAsync())
         {
-            tests.Add(new VersionTest
-            {
-                Id = reader.GetString(reader.GetOrdinal("id")),
-                AssetCardId = reader.GetString(reader.GetOrdinal("card_id")),
-                SoftwareType = reader.GetString(reader.GetOrdinal("software_name")),
-                SoftwareVersion = reader.GetString(reader.GetOrdinal("software_version")),
-                Status = reader.GetString(reader.GetOrdinal("test_status")),
-                Solution = reader.GetString(reader.GetOrdinal("test_note")),
-                ProblemDescription = reader.GetString(reader.GetOrdinal("issue_description")),
-                CreatedAt = ReadDate(reader, "created_at"),
-                UpdatedAt = ReadDate(reader, "updated_at")
-            });
+            tests.Add(TestFromReader(reader));
         }
 
         return tests;
     }
+
+    internal static VersionTest TestFromReader(SqliteDataReader reader) => new()
+    {
+        Id = reader.GetString(reader.GetOrdinal("id")),
+        AssetCardId = reader.GetString(reader.GetOrdinal("card_id")),
+        SoftwareType = reader.GetString(reader.GetOrdinal("software_name")),
+        SoftwareVersion = reader.GetString(reader.GetOrdinal("software_version")),
+        Status = reader.GetString(reader.GetOrdinal("test_status")),
+        Solution = reader.GetString(reader.GetOrdinal("test_note")),
+        ProblemDescription = reader.GetString(reader.GetOrdinal("issue_description")),
+        CreatedAt = ReadDate(reader, "created_at"),
+        UpdatedAt = ReadDate(reader, "updated_at")
+    };
 
     private static async Task<List<AssetIssue>> LoadIssuesAsync(SqliteConnection connection, string cardId)
     {

@@ -744,4 +744,18 @@ public sealed class AssetExtras
     public string ContainerPath { get; set; } = "";
 
     public List<string> HiddenPreviews { get; set; } = new();
+
+    /// <summary>用户自己写的描述；DescriptionMode 说明用它还是识别出的描述。</summary>
+    public string? CustomDescription { get; set; }
+    public string DescriptionMode { get; set; } = "0";
+    public string Collection { get; set; } = "";
+    public string ArtStyles { get; set; } = "";
+    public string Perspectives { get; set; } = "";
+    public int GestScore { get; set; }
+    public string? GestSummary { get; set; }
+    /// <summary>自填许可证文字；LicenseMode 说明用它还是 License 代码。</summary>
+    public string LicenseMode { get; set; } = "0";
+    public string? CustomLicense { get; set; }
+    public string? CustomPipeline { get; set; }
+    public string? ExtensionPayload { get; set; }
 }

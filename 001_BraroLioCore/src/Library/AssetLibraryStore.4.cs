@@ -1,5 +1,4 @@
 using System.Text.Json;
-using BraroLio.Core.Cards;
 using BraroLio.Core.Models;
 using Microsoft.Data.Sqlite;
 
@@ -29,9 +28,9 @@ public sealed partial class AssetLibraryStore
             var placeholders = string.Join(",", values.Select((_, index) => $"$id{index}"));
             await using var command = connection.CreateCommand();
             command.CommandText =
-                $@"SELECT (SELECT COUNT(1) FROM local_asset_images WHERE image_type <> $preview AND asset_card_id IN ({placeholders})),
-       (SELECT COUNT(1) FROM local_version_tests WHERE asset_card_id IN ({placeholders})) + (SELECT COUNT(1) FROM local_issues WHERE asset_card_id IN ({placeholders})),
-       (SELECT COUNT(1) FROM local_asset_cards WHERE note IS NOT NULL AND TRIM(note) <> '' AND id IN ({placeholders}))";
+                $@"SELECT (SELECT COUNT(1) FROM asset_images WHERE image_type <> $preview AND card_id IN ({placeholders})),
+       (SELECT COUNT(1) FROM version_tests WHERE card_id IN ({placeholders})) + (SELECT COUNT(1) FROM asset_issues WHERE card_id IN ({placeholders})),
+       (SELECT COUNT(1) FROM asset_cards WHERE note IS NOT NULL AND TRIM(note) <> '' AND id IN ({placeholders}))";
             command.Parameters.AddWithValue("$preview", PreviewImageType);
             for (var index = 0; index < values.Count; index++)
                 command.Parameters.AddWithValue($"$id{index}", values[index]);

@@ -1,14 +1,11 @@
 using Microsoft.Data.Sqlite;
 using BraroLio.Core.Models;
-using BraroLio.Core.Parsing;
-using BraroLio.Core.ZipEnhanced;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using BraroLio.Core.Import;
-using BraroLio.Core.Archives;
 using System.Text.Json;
 
 namespace BraroLio.Core.Library
@@ -18,7 +15,7 @@ namespace BraroLio.Core.Library
         public async Task UpsertCardAsync(AssetCard card)
         {
             await EnsureAsync();
-            await UpsertCardRecordAsync(card);
+            await Database.UpsertAssetCardAsync(card);
         }
 
         /// <summary>
@@ -36,7 +33,7 @@ namespace BraroLio.Core.Library
                     // names an existing card and list; each load therefore writes to the database.
                     command.CommandText = """
 DELETE FROM local_asset_list_items
-WHERE card_id NOT IN (SELECT id FROM local_asset_cards)
+WHERE card_id NOT IN (SELECT id FROM asset_cards)
    OR list_id NOT IN (SELECT id FROM local_asset_lists);
 """;
                     await command.ExecuteNonQueryAsync();

@@ -11,12 +11,12 @@ public sealed partial class AssetLibraryStore
     public async Task RenameAssetListAsync(AssetList list, string name)
     {
         await EnsureAsync().ConfigureAwait(false);
-        await using var connection = await Database.CreateOpenConnectionAsync().ConfigureAwait(false);
+        await using var connection = await Database.OpenAsync().ConfigureAwait(false);
         await using var command = connection.CreateCommand();
         command.CommandText = "UPDATE local_asset_lists SET name = $name, updated_at = $updated WHERE id = $id;";
         command.Parameters.AddWithValue("$id", list.Id);
         command.Parameters.AddWithValue("$name", name.Trim());
-        command.Parameters.AddWithValue("$updated", UpdatedStamp());
+        command.Parameters.AddWithValue("$updated", CreatedNow());
         await command.ExecuteNonQueryAsync().ConfigureAwait(false);
         list.Name = name.Trim();
     }

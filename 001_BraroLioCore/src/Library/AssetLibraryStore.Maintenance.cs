@@ -14,7 +14,7 @@ public sealed partial class AssetLibraryStore
         await using (SqliteConnection connection = await Database.OpenAsync().ConfigureAwait(false))
         {
             await using var cmd = connection.CreateCommand();
-            cmd.CommandText = "SELECT image_path FROM local_asset_images WHERE asset_card_id = $id;";
+            cmd.CommandText = "SELECT image_path FROM asset_images WHERE card_id = $id;";
             cmd.Parameters.AddWithValue("$id", cardId);
             await using SqliteDataReader reader = await cmd.ExecuteReaderAsync().ConfigureAwait(false);
             while (await reader.ReadAsync().ConfigureAwait(false))
@@ -28,14 +28,14 @@ public sealed partial class AssetLibraryStore
         {
             await using var cmds = connection.CreateCommand();
             // Both statements share the one $id parameter.
-            cmds.CommandText = "DELETE FROM local_asset_extras WHERE card_id = $id; DELETE FROM local_asset_list_items WHERE card_id = $id;";
+            cmds.CommandText = "DELETE FROM asset_entries WHERE asset_card_id = $id; DELETE FROM local_asset_list_items WHERE card_id = $id;";
             cmds.Parameters.AddWithValue("$id", cardId);
             await cmds.ExecuteNonQueryAsync().ConfigureAwait(false);
         }
 
         // Folders and files go last, so a failed database delete leaves them on disk.
-        DeleteDirectory(PreviewFolderFor(cardId));
-        DeleteDirectory(ScreenshotFolderFor(cardId));
-        DeleteFiles(imagePaths);
+        DeleteFolder(PreviewFolderFor(cardId));
+        DeleteFolder(ScreenshotFolderFor(cardId));
+        DeleteManagedFiles(imagePaths);
     }
 }

@@ -52,6 +52,7 @@ public sealed partial class AssetLibraryStore
             await Database.InitializeAsync();
             // 清单表与清单项表。
             await Database.ExecuteAsync(ListsSchema);
+            await EnsureColumnAsync("local_asset_lists", "project_id", "TEXT");
             // SQLite refuses to add a NOT NULL column without a non-null default, which is why
             // every NOT NULL definition here carries a DEFAULT.
             await EnsureColumnAsync("asset_entries", "custom_description", "TEXT");
@@ -167,7 +168,7 @@ public sealed partial class AssetLibraryStore
             await using var cardCommand = connection.CreateCommand();
             // The Select below keeps this order, so entries come out newest import first, then by
             // name ignoring case.
-            cardCommand.CommandText = "SELECT * FROM asset_cards ORDER BY imported_at DESC, name COLLATE NOCASE;";
+            cardCommand.CommandText = "SELECT * FROM asset_cards ORDER BY created_at DESC, title COLLATE NOCASE;";
             var cards = new List<AssetCard>();
             await using (var reader = await cardCommand.ExecuteReaderAsync())
             {
@@ -186,23 +187,7 @@ public sealed partial class AssetLibraryStore
                 await using var reader = await extrasCommand.ExecuteReaderAsync();
                 while (await reader.ReadAsync())
                 {
-                    var item = new AssetExtras
-                    {
-                        CardId = reader.GetString(reader.GetOrdinal("asset_card_id")),
-                        CustomDescription = Database.GetStringOrNull(reader, "custom_description"),
-                        DescriptionMode = Database.GetString(reader, "description_mode"),
-                        Collection = Database.GetString(reader, "collection"),
-                        ArtStyles = Database.GetString(reader, "art_styles"),
-                        Perspectives = Database.GetString(reader, "perspectives"),
-                        GestScore = Database.GetInt(reader, "gest_score"),
-                        GestSummary = Database.GetStringOrNull(reader, "gest_summary"),
-                        IsFavorite = Database.GetInt(reader, "is_favorite") != 0,
-                        LicenseMode = Database.GetString(reader, "license_mode"),
-                        CustomLicense = Database.GetStringOrNull(reader, "custom_license"),
-                        PipelineSource = AssetSource(Database.GetInt(reader, "pipeline_source")),
-                        CustomPipeline = Database.GetStringOrNull(reader, "custom_pipeline"),
-                        ExtensionPayload = Database.GetStringOrNull(reader, "extension_payload")
-                    };
+                    var item = ExtrasFromReader(reader);
                     extras[item.CardId] = item;
                 }
             }
@@ -214,7 +199,7 @@ public sealed partial class AssetLibraryStore
                 await using var reader = await imagesCommand.ExecuteReaderAsync();
                 while (await reader.ReadAsync())
                 {
-                    var image = Database.ImageFromReader(reader);
+                    var image = LocalDatabase.ImageFromReader(reader);
                     if (!images.TryGetValue(image.AssetCardId, out var list))
                     {
                         list = new List<AssetImage>();
@@ -228,11 +213,11 @@ public sealed partial class AssetLibraryStore
             await using (var testsCommand = connection.CreateCommand())
             {
                 // Each card's test list is therefore newest first.
-                testsCommand.CommandText = "SELECT * FROM version_tests ORDER BY tested_at DESC;";
+                testsCommand.CommandText = "SELECT * FROM version_tests ORDER BY test_date DESC;";
                 await using var reader = await testsCommand.ExecuteReaderAsync();
                 while (await reader.ReadAsync())
                 {
-                    var test = Database.TestFromReader(reader);
+                    var test = LocalDatabase.TestFromReader(reader);
                     if (!tests.TryGetValue(test.AssetCardId, out var list))
                     {
                         list = new List<VersionTest>();
@@ -265,7 +250,7 @@ public sealed partial class AssetLibraryStore
             await using var command = connection.CreateCommand();
             // Cover paths come first, then image paths. Duplicates are kept and empty values are
             // skipped.
-            command.CommandText = "SELECT cover_path FROM asset_cards WHERE cover_path IS NOT NULL AND cover_path <> '';";
+            command.CommandText = "SELECT cover_image_path FROM asset_cards WHERE cover_image_path IS NOT NULL AND cover_image_path <> '';";
             await using (var reader = await command.ExecuteReaderAsync())
             {
                 while (await reader.ReadAsync())
@@ -274,7 +259,7 @@ public sealed partial class AssetLibraryStore
                 }
             }
             await using var imageCommand = connection.CreateCommand();
-            imageCommand.CommandText = "SELECT file_path FROM asset_images WHERE file_path IS NOT NULL AND file_path <> '';";
+            imageCommand.CommandText = "SELECT image_path FROM asset_images WHERE image_path IS NOT NULL AND image_path <> '';";
             await using var imageReader = await imageCommand.ExecuteReaderAsync();
             while (await imageReader.ReadAsync())
             {
@@ -298,44 +283,66 @@ public sealed partial class AssetLibraryStore
             {
                 // As in LoadAsync, a later row whose id differs only in case replaces the earlier
                 // one.
-                extras[Database.GetString(reader, "asset_card_id")] = new AssetExtras
-                {
-                    CardId = Database.GetString(reader, "asset_card_id"),
-                    CustomDescription = Database.GetStringOrNull(reader, "custom_description"),
-                    DescriptionMode = Database.GetString(reader, "description_mode"),
-                    Collection = Database.GetString(reader, "collection"),
-                    ArtStyles = Database.GetString(reader, "art_styles"),
-                    Perspectives = Database.GetString(reader, "perspectives"),
-                    GestScore = Database.GetInt(reader, "gest_score"),
-                    GestSummary = Database.GetStringOrNull(reader, "gest_summary"),
-                    IsFavorite = Database.GetInt(reader, "is_favorite") != 0,
-                    LicenseMode = Database.GetString(reader, "license_mode"),
-                    CustomLicense = Database.GetStringOrNull(reader, "custom_license"),
-                    PipelineSource = AssetSource(Database.GetInt(reader, "pipeline_source")),
-                    CustomPipeline = Database.GetStringOrNull(reader, "custom_pipeline"),
-                    ExtensionPayload = Database.GetStringOrNull(reader, "extension_payload")
-                };
+                extras[Database.GetString(reader, "asset_card_id")] = ExtrasFromReader(reader);
             }
             return extras;
         });
+    }
+
+    /// <summary>
+    /// One asset_entries row; the extras fields are read first, then the ones the page edits. A
+    /// NULL text reads as "" or null as each property allows.
+    /// </summary>
+    private AssetExtras ExtrasFromReader(SqliteDataReader reader)
+    {
+        var modified = Database.GetStringOrNull(reader, "source_modified_at");
+        var license = Database.GetString(reader, "license");
+        return new AssetExtras
+        {
+            CardId = Database.GetString(reader, "asset_card_id"),
+            Publisher = Database.GetString(reader, "publisher"),
+            StoreCategory = Database.GetString(reader, "store_category"),
+            StoreVersion = Database.GetString(reader, "store_version"),
+            StoreId = Database.GetString(reader, "store_id"),
+            ContainerPath = Database.GetString(reader, "container_path"),
+            SourceSize = Database.GetLong(reader, "source_size"),
+            SourceModifiedAt = DateTime.TryParse(modified, out var time) ? time : null,
+            PreviewVersion = Database.GetInt(reader, "preview_version"),
+            PackageSize = Database.GetLong(reader, "package_size"),
+            HiddenPreviews = Read(Database.GetStringOrNull(reader, "hidden_previews")),
+            RenderPipeline = Database.GetStringOrNull(reader, "render_pipeline"),
+            License = string.IsNullOrWhiteSpace(license) ? null : license,
+            LicenseAuthor = Database.GetString(reader, "license_author"),
+            LicenseSource = Database.GetString(reader, "license_source"),
+            ManualOverrides = new HashSet<string>(ParseHiddenSet(Database.GetStringOrNull(reader, "manual_overrides")), StringComparer.OrdinalIgnoreCase),
+            CustomDescription = Database.GetStringOrNull(reader, "custom_description"),
+            DescriptionMode = Database.GetString(reader, "description_mode"),
+            Collection = Database.GetString(reader, "collection"),
+            ArtStyles = Database.GetString(reader, "art_styles"),
+            Perspectives = Database.GetString(reader, "perspectives"),
+            GestScore = Database.GetInt(reader, "gest_score"),
+            GestSummary = Database.GetStringOrNull(reader, "gest_summary"),
+            IsFavorite = Database.GetInt(reader, "is_favorite") != 0,
+            LicenseMode = Database.GetString(reader, "license_mode"),
+            CustomLicense = Database.GetStringOrNull(reader, "custom_license"),
+            PipelineSource = AssetSource(Database.GetInt(reader, "pipeline_source")),
+            CustomPipeline = Database.GetStringOrNull(reader, "custom_pipeline"),
+            ExtensionPayload = Database.GetStringOrNull(reader, "extension_payload")
+        };
     }
 
     public async Task SaveExtrasAsync(AssetExtras extras)
     {
         await EnsureAsync();
         // Every field of extras is passed, favourite included.
-        await Database.UpsertEntryExtrasAsync(extras.CardId, extras.CustomDescription,
-            extras.DescriptionMode, extras.Collection, extras.ArtStyles, extras.Perspectives,
-            extras.GestScore, extras.GestSummary, extras.IsFavorite, extras.LicenseMode,
-            extras.CustomLicense, extras.PipelineSource, extras.CustomPipeline, extras.ExtensionPayload);
+        await Database.UpsertEntryExtrasAsync(extras);
     }
 
     /// <summary>只保存描述与许可证信息，不动其它扩展字段。</summary>
     public async Task SaveLicenseAsync(AssetExtras extras)
     {
         await EnsureAsync();
-        await Database.UpdateEntryLicenseAsync(extras.CardId, extras.CustomDescription,
-            extras.LicenseMode, extras.CustomLicense, extras.ExtensionPayload);
+        await Database.UpdateEntryLicenseAsync(extras);
     }
 
     /// <summary>
@@ -374,23 +381,22 @@ public sealed partial class AssetLibraryStore
         return result;
     }
 
-    /// <summary>读取包根目录里的说明文件；没有或解析失败时返回 null。</summary>
+    /// <summary>按包根目录里的文件整理出打开指引；目录不在或读不了时返回 null。</summary>
     public async Task<PackageGuide?> LoadGuideAsync(AssetCard card)
     {
-        var rootPath = card.RootPath;
+        var rootPath = card.LocalPath;
         if (rootPath is null || !Directory.Exists(rootPath))
-        {
-            return null;
-        }
-        var primary = BraroLioTrail.AscendGuideFile(rootPath);
-        if (string.IsNullOrWhiteSpace(primary) || !File.Exists(primary))
         {
             return null;
         }
         try
         {
-            // Any read or parse error gives null, the same as having no guide file.
-            return PackageGuide.Parse(await File.ReadAllBytesAsync(primary));
+            // Any read error gives null, the same as having no guide.
+            var files = await Task.Run(() => Directory
+                .EnumerateFiles(rootPath, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint })
+                .Select(file => Path.GetRelativePath(rootPath, file))
+                .ToList());
+            return PackageGuide.ForLibrary(card.SoftwareType, rootPath, files);
         }
         catch
         {
@@ -423,19 +429,19 @@ public sealed partial class AssetLibraryStore
             // merged.
             foreach (var image in existing.Images.Where(image => image.ImageType == PreviewImageType).ToList())
             {
-                await Database.DeleteImageAsync(image.Id);
+                await Database.DeleteAssetImageAsync(image.Id);
             }
         }
         await UpdateMetadataAsync(card, extras);
-        // SortIndex follows the order of previews, starting at 0.
+        // SortOrder follows the order of previews, starting at 0.
         for (var index = 0; index < previews.Count; index++)
         {
             await Database.UpsertImageAsync(new AssetImage
             {
                 AssetCardId = card.Id,
                 ImageType = PreviewImageType,
-                FilePath = previews[index].FilePath,
-                SortIndex = index,
+                ImagePath = previews[index].FilePath,
+                SortOrder = index,
                 IsExternalLink = false
             });
         }
@@ -453,24 +459,9 @@ public sealed partial class AssetLibraryStore
     public async Task UpdateMetadataAsync(AssetCard card, AssetExtras extras)
     {
         await EnsureAsync();
-        await Database.UpdateEntryInfoAsync(card, extras.CustomDescription, extras.DescriptionMode, extras.Collection,
-            extras.ArtStyles, extras.Perspectives, extras.LicenseMode, extras.CustomLicense,
-            extras.IsFavorite, extras.PipelineSource, extras.CustomPipeline, extras.ExtensionPayload, extras.GestScore, extras.GestSummary);
+        await Database.UpdateEntryInfoAsync(card, extras);
     }
 
-    /// <summary>按仓库包 Id 移除。</summary>
-    public async Task RemoveAsync(string cardId)
-    {
-        await EnsureAsync();
-        await Database.WithConnectionAsync(async connection =>
-        {
-            await using var command = connection.CreateCommand();
-            command.CommandText = "DELETE FROM asset_cards WHERE id = @id;";
-            command.Parameters.AddWithValue("@id", cardId);
-            await command.ExecuteNonQueryAsync();
-            return true;
-        });
-    }
 
     public async Task<int> RemoveManyAsync(IReadOnlyCollection<string> cardIds, CancellationToken cancellationToken = default)
     {
@@ -513,9 +504,9 @@ public sealed partial class AssetLibraryStore
         foreach (var entry in entries)
         {
             var card = entry.Card;
-            if (card.RootPath?.StartsWith(oldWithSlash, StringComparison.OrdinalIgnoreCase) == true)
+            if (card.LocalPath?.StartsWith(oldWithSlash, StringComparison.OrdinalIgnoreCase) == true)
             {
-                card.RootPath = newWithSlash + card.RootPath[oldWithSlash.Length..];
+                card.LocalPath = newWithSlash + card.LocalPath[oldWithSlash.Length..];
             }
             if (card.FolderRelativePath?.StartsWith(oldWithSlash, StringComparison.OrdinalIgnoreCase) == true)
             {
@@ -524,19 +515,19 @@ public sealed partial class AssetLibraryStore
                 // '/' separators. For example, "D:\Assets\sub\pack" becomes "sub/pack".
                 card.FolderRelativePath = card.FolderRelativePath[oldWithSlash.Length..].Replace(Path.DirectorySeparatorChar, '/');
             }
-            if (card.CoverPath?.StartsWith(oldWithSlash, StringComparison.OrdinalIgnoreCase) == true)
+            if (card.CoverImagePath?.StartsWith(oldWithSlash, StringComparison.OrdinalIgnoreCase) == true)
             {
-                card.CoverPath = newWithSlash + card.CoverPath[oldWithSlash.Length..];
+                card.CoverImagePath = newWithSlash + card.CoverImagePath[oldWithSlash.Length..];
             }
             // Each entry is written in its own call, even when none of its three paths changed.
             // The card objects in entries are changed in place as well.
             await Database.WithConnectionAsync(async connection =>
             {
                 await using var command = connection.CreateCommand();
-                command.CommandText = "UPDATE asset_cards SET root_path = @root, folder_relative_path = @rel, cover_path = @cover WHERE id = @id;";
-                command.Parameters.AddWithValue("@root", (object?)card.RootPath ?? DBNull.Value);
+                command.CommandText = "UPDATE asset_cards SET local_path = @root, folder_relative_path = @rel, cover_image_path = @cover WHERE id = @id;";
+                command.Parameters.AddWithValue("@root", (object?)card.LocalPath ?? DBNull.Value);
                 command.Parameters.AddWithValue("@rel", (object?)card.FolderRelativePath ?? DBNull.Value);
-                command.Parameters.AddWithValue("@cover", (object?)card.CoverPath ?? DBNull.Value);
+                command.Parameters.AddWithValue("@cover", (object?)card.CoverImagePath ?? DBNull.Value);
                 command.Parameters.AddWithValue("@id", card.Id);
                 await command.ExecuteNonQueryAsync();
                 return true;
@@ -544,120 +535,24 @@ public sealed partial class AssetLibraryStore
         }
     }
 
-    /// <summary>侧栏用的统计，只算给定的仓库包：有扩展信息的包，以及合集/画风/视角的选项集。</summary>
-    public async Task<AssetLibraryStats> GetStatsAsync(IReadOnlyCollection<string> cardIds)
-    {
-        await EnsureAsync();
-        return await Database.WithConnectionAsync(async connection =>
-        {
-            var stats = new AssetLibraryStats();
-            // With no ids, empty stats are returned without touching the database.
-            if (cardIds.Count == 0)
-            {
-                return stats;
-            }
-            await using (var extras = connection.CreateCommand())
-            {
-                extras.CommandText = "SELECT DISTINCT asset_card_id FROM asset_entries;";
-                await using var reader = await extras.ExecuteReaderAsync();
-                while (await reader.ReadAsync())
-                {
-                    var id = reader.GetString(0);
-                    // A card id reaches ExtraCardIds only when it is in cardIds.
-                    if (cardIds.Contains(id))
-                    {
-                        stats.ExtraCardIds.Add(id);
-                    }
-                }
-            }
-            foreach (var chunk in cardIds.Chunk(500))
-            {
-                await using var command = connection.CreateCommand();
-                var placeholders = string.Join(",", chunk.Select((_, index) => $"$p{index}"));
-                // The same named parameters appear in all three SELECTs. SQLite binds a repeated
-                // name to one value, so a chunk still needs only 500 parameters. UNION drops
-                // repeated (kind, value) pairs before they are split.
-                command.CommandText = $@"
-SELECT 'collection', collection FROM asset_entries WHERE asset_card_id IN ({placeholders}) AND collection IS NOT NULL AND trim(collection) <> ''
-UNION
-SELECT 'artstyle', art_styles FROM asset_entries WHERE asset_card_id IN ({placeholders}) AND art_styles IS NOT NULL AND trim(art_styles) <> ''
-UNION
-SELECT 'perspective', perspectives FROM asset_entries WHERE asset_card_id IN ({placeholders}) AND perspectives IS NOT NULL AND trim(perspectives) <> ''
-;";
-                for (var index = 0; index < chunk.Length; index++)
-                {
-                    command.Parameters.AddWithValue($"$p{index}", chunk[index]);
-                }
-                await using var reader = await command.ExecuteReaderAsync();
-                while (await reader.ReadAsync())
-                {
-                    var key = reader.GetString(0);
-                    // The default arm takes the 'perspective' rows.
-                    var values = key switch
-                    {
-                        "collection" => stats.Collections,
-                        "artstyle" => stats.ArtStyles,
-                        _ => stats.Perspectives
-                    };
-                    // One stored value can hold several options split on ',' or ';'. For example,
-                    // "Pixel; Low Poly" gives "Pixel" and "Low Poly".
-                    foreach (var part in reader.GetString(1).Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-                    {
-                        values.Add(part);
-                    }
-                }
-            }
-            return stats;
-        });
-    }
 
+    /// <summary>设置页用的全库统计：所有仓库包的截图、试用/问题记录与备注条数。</summary>
     public async Task<AssetLibraryStats> GetStatsAsync()
     {
         await EnsureAsync();
-        return await Database.WithConnectionAsync(async connection =>
+        var ids = await Database.WithConnectionAsync(async connection =>
         {
-            var stats = new AssetLibraryStats();
-            await using (var extras = connection.CreateCommand())
-            {
-                extras.CommandText = "SELECT DISTINCT asset_card_id FROM asset_entries;";
-                await using var reader = await extras.ExecuteReaderAsync();
-                while (await reader.ReadAsync())
-                {
-                    stats.ExtraCardIds.Add(reader.GetString(0));
-                }
-            }
-
+            var all = new List<string>();
             await using var command = connection.CreateCommand();
-            command.CommandText = @"
-SELECT 'collection', collection
-FROM asset_entries
-WHERE collection IS NOT NULL AND trim(collection) <> ''
-UNION
-SELECT 'artstyle', art_styles
-FROM asset_entries
-WHERE art_styles IS NOT NULL AND trim(art_styles) <> ''
-UNION
-SELECT 'perspective', perspectives
-FROM asset_entries
-WHERE perspectives IS NOT NULL AND trim(perspectives) <> '';";
+            command.CommandText = "SELECT id FROM asset_cards;";
             await using var reader = await command.ExecuteReaderAsync();
             while (await reader.ReadAsync())
             {
-                var key = reader.GetString(0);
-                var set = key switch
-                {
-                    "collection" => stats.Collections,
-                    "artstyle" => stats.ArtStyles,
-                    _ => stats.Perspectives
-                };
-                // Here only ',' splits values.
-                foreach (var item in reader.GetString(1).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-                {
-                    set.Add(item);
-                }
+                all.Add(reader.GetString(0));
             }
-            return stats;
+            return all;
         });
+        return await GetStatsAsync(ids);
     }
 
     /// <summary>清空所有仓库数据：先删库目录里的图片文件，再清表，最后删掉预览图与截图目录。返回清掉的包数。</summary>
@@ -671,7 +566,7 @@ WHERE perspectives IS NOT NULL AND trim(perspectives) <> '';";
         var previewFiles = cards
             .SelectMany(entry => entry.Images)
             .Where(image => image.ImageType != PreviewImageType)
-            .Select(image => image.FilePath)
+            .Select(image => image.ImagePath)
             .Where(path => !string.IsNullOrWhiteSpace(path))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
@@ -681,7 +576,7 @@ WHERE perspectives IS NOT NULL AND trim(perspectives) <> '';";
         {
             await using var command = connection.CreateCommand();
             // Dependent tables are emptied before asset_cards.
-            command.CommandText = "DELETE FROM asset_images; DELETE FROM version_tests; DELETE FROM asset_entries; DELETE FROM asset_cards;";
+            command.CommandText = "DELETE FROM asset_images; DELETE FROM asset_items; DELETE FROM asset_issues; DELETE FROM version_tests; DELETE FROM asset_entries; DELETE FROM local_asset_list_items; DELETE FROM asset_cards;";
             await command.ExecuteNonQueryAsync();
             return true;
         });
@@ -744,12 +639,12 @@ WHERE perspectives IS NOT NULL AND trim(perspectives) <> '';";
             await using var command = connection.CreateCommand();
             // There is one LIKE per term, joined with OR. With at most 8 terms there are at most 8
             // parameters. SQLite's LIKE ignores case only for ASCII letters.
-            var clauses = needles.Select((_, index) => $"file_path LIKE $p{index}");
+            var clauses = needles.Select((_, index) => $"image_path LIKE $p{index}");
             command.CommandText = $@"
-SELECT asset_card_id, file_path, image_type
+SELECT card_id, image_path, image_type
 FROM asset_images
-WHERE file_path IS NOT NULL AND file_path <> '' AND ({string.Join(" OR ", clauses)})
-ORDER BY sort_index ASC;";
+WHERE image_path IS NOT NULL AND image_path <> '' AND ({string.Join(" OR ", clauses)})
+ORDER BY sort_order ASC;";
             for (var index = 0; index < needles.Count; index++)
             {
                 command.Parameters.AddWithValue($"$p{index}", $"%{needles[index]}%");
@@ -759,8 +654,8 @@ ORDER BY sort_index ASC;";
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var cardId = reader.GetString(0);
-                // Rows come sorted by sort_index across all cards, so the row kept for a card is
-                // its lowest sort_index match.
+                // Rows come sorted by sort_order across all cards, so the row kept for a card is
+                // its lowest sort_order match.
                 if (result.ContainsKey(cardId))
                 {
                     continue;
@@ -804,7 +699,7 @@ ORDER BY sort_index ASC;";
     public async Task LoadRecordsAsync(AssetCard card)
     {
         await EnsureAsync();
-        await Database.LoadRecordsAsync(card);
+        await Database.LoadCardDetailsAsync(card);
     }
 
     public Task SaveVersionTestAsync(VersionTest test) => Database.UpsertVersionTestAsync(test);
@@ -822,13 +717,13 @@ ORDER BY sort_index ASC;";
         var folder = ScreenshotFolderFor(cardId);
         // The folder is created first because enumerating a missing folder throws.
         Directory.CreateDirectory(folder);
-        // SortIndex is the number of files already in the folder, so the first screenshot gets 0.
+        // SortOrder is the number of files already in the folder, so the first screenshot gets 0.
         // It counts files on disk, not rows.
         var image = new AssetImage
         {
             AssetCardId = cardId,
             ImageType = ScreenshotImageType,
-            SortIndex = Directory.EnumerateFiles(folder, "*", SearchOption.TopDirectoryOnly).Count(),
+            SortOrder = Directory.EnumerateFiles(folder, "*", SearchOption.TopDirectoryOnly).Count(),
             IsExternalLink = false
         };
         var extension = Path.GetExtension(sourceFile);
@@ -837,7 +732,7 @@ ORDER BY sort_index ASC;";
         var filePath = Path.Combine(folder, $"{Guid.NewGuid():N}{extension}");
         // The file is copied before the row is written, so a failed copy leaves no row.
         File.Copy(sourceFile, filePath, overwrite: true);
-        image.FilePath = filePath;
+        image.ImagePath = filePath;
         return await Database.UpsertImageAsync(image);
     }
 
@@ -852,7 +747,7 @@ ORDER BY sort_index ASC;";
     public async Task HidePreviewAsync(AssetImage image, AssetExtras extras)
     {
         await EnsureAsync();
-        await Database.DeleteImageAsync(image.Id);
+        await Database.DeleteAssetImageAsync(image.Id);
     }
 
     /// <summary>文件路径是否在该目录内（忽略大小写）。</summary>
@@ -935,13 +830,13 @@ ORDER BY sort_index ASC;";
         var dir = PreviewsDirectory.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
         var shotDir = ScreenshotsDirectory.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
         // 先删文件再删行：中途崩了宁可留一行回"文件丢失"的图标，也别有文件成了野文件。
-        if (IsUnderDirectory(image.FilePath, dir) || IsUnderDirectory(image.FilePath, shotDir))
+        if (IsUnderDirectory(image.ImagePath, dir) || IsUnderDirectory(image.ImagePath, shotDir))
         {
             try
             {
-                if (File.Exists(image.FilePath))
+                if (File.Exists(image.ImagePath))
                 {
-                    File.Delete(image.FilePath);
+                    File.Delete(image.ImagePath);
                 }
             }
             catch
@@ -949,7 +844,7 @@ ORDER BY sort_index ASC;";
                 // 文件被占用就只删行。
             }
         }
-        await Database.DeleteImageAsync(image.Id);
+        await Database.DeleteAssetImageAsync(image.Id);
     }
 
     /// <summary>
@@ -957,29 +852,6 @@ ORDER BY sort_index ASC;";
     /// </summary>
     private static string CreatedNow() => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
-    /// <summary>列出所有清单（按名称排序）。</summary>
-    public async Task<List<AssetList>> LoadListsAsync()
-    {
-        await EnsureAsync();
-        return await Database.WithConnectionAsync(async connection =>
-        {
-            var lists = new List<AssetList>();
-            await using var command = connection.CreateCommand();
-            command.CommandText = "SELECT id, name, created_at, updated_at FROM local_asset_lists ORDER BY name COLLATE NOCASE;";
-            await using var reader = await command.ExecuteReaderAsync();
-            while (await reader.ReadAsync())
-            {
-                lists.Add(new AssetList
-                {
-                    Id = reader.GetString(0),
-                    Name = reader.GetString(1),
-                    CreatedAt = reader.GetString(2),
-                    UpdatedAt = reader.GetString(3)
-                });
-            }
-            return lists;
-        });
-    }
 
     /// <summary>新建清单。</summary>
     public async Task<AssetList> CreateListAsync(string name)
@@ -988,12 +860,12 @@ ORDER BY sort_index ASC;";
         return await Database.WithConnectionAsync(async connection =>
         {
             // The id is 32 hex digits with no dashes, and created_at and updated_at start equal.
-            var list = new AssetList { Id = Guid.NewGuid().ToString("N"), Name = name, CreatedAt = CreatedNow() };
+            var list = new AssetList { Id = Guid.NewGuid().ToString("N"), Name = name, CreatedAt = DateTime.Now };
             await using var command = connection.CreateCommand();
             command.CommandText = "INSERT INTO local_asset_lists (id, name, created_at, updated_at) VALUES (@id, @name, @created, @created);";
             command.Parameters.AddWithValue("@id", list.Id);
             command.Parameters.AddWithValue("@name", name);
-            command.Parameters.AddWithValue("@created", list.CreatedAt);
+            command.Parameters.AddWithValue("@created", list.CreatedAt.ToString("yyyy-MM-dd HH:mm:ss"));
             await command.ExecuteNonQueryAsync();
             return list;
         });
@@ -1028,6 +900,8 @@ ORDER BY sort_index ASC;";
             await command.ExecuteNonQueryAsync();
             return true;
         });
+        // The page reads the link from the list object, so it follows the stored row.
+        list.ProjectId = projectId;
     }
 
     /// <summary>删除清单及其清单项（资源包本身留在仓库里）。</summary>
@@ -1075,6 +949,8 @@ ORDER BY sort_index ASC;";
                 touch.Parameters.AddWithValue("@id", list.Id);
                 await touch.ExecuteNonQueryAsync();
             }
+            // The page counts the list from CardIds, so it follows the stored rows.
+            list.CardIds.UnionWith(cardIds);
             return added;
         });
     }
@@ -1105,6 +981,19 @@ ORDER BY sort_index ASC;";
             }
             return removed;
         });
+    }
+
+    /// <summary>
+    /// Drops the list's items whose card is no longer in the library, on the caller's
+    /// transaction; the cards themselves are never touched here.
+    /// </summary>
+    private static async Task DeleteOrphanAssetCardsAsync(SqliteConnection connection, SqliteTransaction transaction, string listId)
+    {
+        await using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = "DELETE FROM local_asset_list_items WHERE list_id = @list AND card_id NOT IN (SELECT id FROM asset_cards);";
+        command.Parameters.AddWithValue("@list", listId);
+        await command.ExecuteNonQueryAsync();
     }
 
     private static async Task DeleteListItemsAsync(SqliteConnection connection, SqliteTransaction? transaction, string listId)

@@ -165,7 +165,7 @@ public static class AssetRelocation
 
         var cancelled = false;
         var lastReport = DateTime.MinValue;
-        using (SoftClose.Guarded())
+        using (ErrorDoctor.DiskScanScope.Enter())
         {
         // 以手動堆疊走訪，深度不受執行緒堆疊限制。
         var stack = new Stack<string>(folders.Reverse());

@@ -1,5 +1,3 @@
-using BraroLio.Core.Source;
-
 namespace BraroLio.Core.Library;
 
 /// <summary>

@@ -62,7 +62,7 @@ public static class WatchedFolderScanner
         CancellationToken cancellationToken = default,
         DateTime? nowUtc = null)
     {
-        using var scope = ScanScope.Enter();
+        using var scope = ErrorDoctor.DiskScanScope.Enter();
         // A missing folder sets only Missing; every list stays empty.
         if (!Directory.Exists(folder)) return new WatchedScanResult { Missing = true };
 
@@ -175,7 +175,7 @@ public static class WatchedFolderScanner
                     if (entry.IsEncrypted || ++count > MaxArchiveEntries) return true;
                     // Directory entries and nameless entries never count as assets.
                     if (!entry.IsDirectory && !string.IsNullOrEmpty(entry.Key) &&
-                        AssetIntakeService.LooksLikeAsset(entry.Key)) return true;
+                        AssetIntakeService.IsAssetRelatedFile(entry.Key)) return true;
                 }
                 // An archive with no entries at all also ends up here and is filed under
                 // NotAssets.

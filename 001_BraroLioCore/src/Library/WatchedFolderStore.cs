@@ -26,6 +26,9 @@ public sealed class WatchedFolderStore
     /// </summary>
     readonly object _gate = new();
 
+    /// <summary>The store file's name inside the data folder.</summary>
+    public const string DataFileName = "watched-folders.json";
+
     public WatchedFolderStore(string filePath)
     {
         _filePath = filePath;
@@ -161,7 +164,7 @@ public sealed class WatchedFolderStore
     {
         // "D:\A" and "D:\A\" both become "D:\A\", so the folder itself is not inside itself and
         // "D:\AB\x" is not inside "D:\A".
-        var root = folder.TrimEnd('\\', '/') + "\\";
+        var root = folder.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
         return path.StartsWith(root, StringComparison.OrdinalIgnoreCase);
     }
 

@@ -37,6 +37,9 @@ public sealed class AssetCard
 
     public string CoverImagePath { get; set; } = "";
 
+    /// <summary>Package folder below a moved source root, with '/' separators; null when not recorded.</summary>
+    public string? FolderRelativePath { get; set; }
+
     public string Status { get; set; } = "未测试";
     public double Confidence { get; set; }
 
