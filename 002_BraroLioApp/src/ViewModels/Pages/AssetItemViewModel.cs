@@ -127,9 +127,9 @@ public sealed partial class AssetItemViewModel : ObservableObject
     /// <summary>「兼容提示」卡片的颜色：Good 绿 / Caution 橙 / Bad 红 / Neutral 灰（见 BRIEF.md 设计决策 #19.8）。</summary>
     public string CompatTone => Compat?.Level switch
     {
-        CompatLevel.BrokenOtherPipeline or CompatLevel.BrokenOther => "Bad",
-        CompatLevel.WorksWithRisk or CompatLevel.Unverified => "Caution",
-        CompatLevel.Perfect or CompatLevel.Works => "Good",
+        CompatLevel.PipelineDiffers or CompatLevel.Incompatible or CompatLevel.TestedBad => "Bad",
+        CompatLevel.TestedCaution or CompatLevel.Unknown => "Caution",
+        CompatLevel.TestedGood or CompatLevel.Ok => "Good",
         _ => "Neutral",
     };
 

@@ -48,7 +48,7 @@ public sealed partial class AssetLibraryViewModel : ObservableObject, INavigatio
 
         AssetLibraryStats stats;
         // Runs off the UI thread. If the stats can't be read, nothing is removed.
-        try { stats = await Task.Run(() => _store.GetStatsAsync(default)); }
+        try { stats = await Task.Run(() => _store.GetStatsAsync(items.Select(i => i.Id).ToList())); }
         catch (Exception ex)
         {
             ShowStatus(InfoBarSeverity.Error, "读不出我的素材", ex.Message);
@@ -82,7 +82,7 @@ public sealed partial class AssetLibraryViewModel : ObservableObject, INavigatio
         try
         {
             List<string> ids = [.. items.Select(i => i.Id)];
-            await Task.Run(() => _store.RemoveManyAsync(ids));
+            await Task.Run(() => _store.DeleteManyAsync(ids));
         }
         catch (Exception ex)
         {

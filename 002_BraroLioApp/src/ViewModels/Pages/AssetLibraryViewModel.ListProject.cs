@@ -228,7 +228,7 @@ public sealed partial class AssetLibraryViewModel
         if (name is null || name == list.Name) return;
         try
         {
-            await Task.Run(() => _store.RenameListAsync(list.Model, name));
+            await Task.Run(() => _store.RenameAssetListAsync(list.Model, name));
             list.Refresh();
             OnPropertyChanged(nameof(ListChipText));
             OnPropertyChanged(nameof(RemoveFromActiveListText));
@@ -404,7 +404,7 @@ public sealed partial class AssetLibraryViewModel
         try
         {
             var ids = items.Select(i => i.Id).ToList();
-            await Task.Run(() => _store.RemoveFromListAsync(list.Model, ids));
+            await Task.Run(() => _store.RemoveManyAsync(ids, list.Model));
         }
         catch (Exception ex)
         {
