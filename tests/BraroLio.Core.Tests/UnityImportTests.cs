@@ -114,6 +114,25 @@ public sealed class UnityImportTests : IDisposable
     }
 
     [Fact]
+    public void BatchMergeKeepsTheLaterPackagesCopyOfAGuid()
+    {
+        var project = new UnityTestProject(_root);
+        var first = UnityTestProject.Package(Path.Combine(_root, "First.unitypackage"),
+            (UnityTestProject.SharedGuid, "Assets/Shared.txt", "first"),
+            ("88888888888888888888888888888888", "Assets/OnlyFirst.txt", "a"));
+        var second = UnityTestProject.Package(Path.Combine(_root, "Second.unitypackage"),
+            (UnityTestProject.SharedGuid, "Assets/Shared.txt", "second!"));
+        var folder = Path.Combine(_root, "merged");
+
+        var merged = UnityPackageMerger.Merge([first, second], folder);
+
+        var scan = UnityImportChecker.Run(merged, project.Root).Package;
+        Assert.Equal(["Assets/OnlyFirst.txt", "Assets/Shared.txt"], scan.Entries.Select(e => e.Path));
+        Assert.Equal("second!".Length, scan.Entries.Single(e => e.Path == "Assets/Shared.txt").Size);
+        Assert.False(UnityPackageMerger.CheckSpace([first, second], folder, _ => UnityPackageMerger.ReserveBytes).Fits);
+    }
+
+    [Fact]
     public async Task ImportLaunchesTheProjectsEditorWithImportPackage()
     {
         var project = new UnityTestProject(_root);
