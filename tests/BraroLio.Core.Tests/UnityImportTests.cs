@@ -129,7 +129,7 @@ public sealed class UnityImportTests : IDisposable
         var scan = UnityImportChecker.Run(merged, project.Root).Package;
         Assert.Equal(["Assets/OnlyFirst.txt", "Assets/Shared.txt"], scan.Entries.Select(e => e.Path));
         Assert.Equal("second!".Length, scan.Entries.Single(e => e.Path == "Assets/Shared.txt").Size);
-        Assert.False(UnityPackageMerger.CheckSpace([first, second], folder, _ => UnityPackageMerger.ReserveBytes).Fits);
+        Assert.False(UnityPackageMerger.CheckSpace([first, second], folder, _ => 1L << 30).Fits);
     }
 
     [Fact]

@@ -3,9 +3,6 @@ using System.IO.Compression;
 
 namespace BraroLio.Core.Import;
 
-/// <summary>合成临时导入包要多大、放得下吗。</summary>
-public sealed record MergeSpaceCheck(bool Fits, long NeededBytes, long? FreeBytes, string DriveName);
-
 /// <summary>
 /// 清单批量导入时，把几个 .unitypackage 按列表顺序合成一个临时包，Unity 就能一次导入。
 /// 同一个 GUID 出现在几个包里时，列表里靠后的那个算数（和依次导入的结果一样）。
@@ -14,9 +11,6 @@ public sealed record MergeSpaceCheck(bool Fits, long NeededBytes, long? FreeByte
 public static class UnityPackageMerger
 {
     private const string FilePrefix = "BraroLio-merged-";
-
-    /// <summary>给系统留的空间。</summary>
-    public const long ReserveBytes = 1L << 30;
 
     /// <summary>临时包留这么久。</summary>
     public static readonly TimeSpan KeepFor = TimeSpan.FromHours(12);
@@ -47,7 +41,7 @@ public static class UnityPackageMerger
         return null;
     }
 
-    /// <summary>合成的包大约和各包加起来一样大；放得下是指还能给系统留 1 GB。读不出剩余空间时算放得下。</summary>
+    /// <summary>合成的包大约和各包加起来一样大（放不放得下见 <see cref="MergeSpaceCheck.Fits"/>）。</summary>
     public static MergeSpaceCheck CheckSpace(IReadOnlyList<string> packagePaths, string folder, Func<string, long?>? freeSpace = null)
     {
         var needed = packagePaths.Sum(path =>
@@ -62,7 +56,7 @@ public static class UnityPackageMerger
             }
         });
         var free = (freeSpace ?? UnityImportChecker.DiskFreeBytes)(folder);
-        return new MergeSpaceCheck(free is not { } value || value >= needed + ReserveBytes, needed, free, UnityImportChecker.DriveOf(folder));
+        return new MergeSpaceCheck(needed, free, UnityImportChecker.DriveOf(folder));
     }
 
     /// <summary>
