@@ -7,7 +7,7 @@ public sealed record BrokenScript(
     string Path,
     string AssetFolder,
     RenderPipelineKind Pipeline,
-    string Namespace,
+    string? Namespace,
     string? DependsOn    = null,
     string? TypeName = null
 );

@@ -16,7 +16,7 @@ public sealed record PinkMaterial(
     string MaterialPath,
     PinkReason Reason,
     RenderPipelineKind ShaderPipeline,
-    string ShaderPath,
+    string? ShaderPath,
     string ShaderGuid,
     long ShaderFileId);
 
