@@ -186,6 +186,8 @@ public static class PinkMaterialRepair
     {
         if (!ShaderLine.IsMatch(text))
             return null;
+        // 目标名字已经在材质里的不改名（URP 材质常常两套名字都存着）
+        var present = PropertyEntry.Matches(text).Select(m => m.Groups[2].Value).ToHashSet(StringComparer.Ordinal);
         var names = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var (builtIn, urp) in Twins)
             names[target == RenderPipelineKind.Urp ? builtIn : urp] = target == RenderPipelineKind.Urp ? urp : builtIn;
@@ -193,11 +195,12 @@ public static class PinkMaterialRepair
         {
             var baseName = target == RenderPipelineKind.Urp ? "_BaseMap" : "_MainTex";
             var colorName = target == RenderPipelineKind.Urp ? "_BaseColor" : "_Color";
-            var present = PropertyEntry.Matches(text).Select(m => m.Groups[2].Value).ToHashSet(StringComparer.Ordinal);
-            if (BaseMapNames.FirstOrDefault(present.Contains) is { } map && !present.Contains(baseName)) names[map] = baseName;
-            if (ColorNames.FirstOrDefault(present.Contains) is { } color && !present.Contains(colorName)) names[color] = colorName;
-            if (NormalNames.FirstOrDefault(present.Contains) is { } normal && !present.Contains("_BumpMap")) names[normal] = "_BumpMap";
+            if (BaseMapNames.FirstOrDefault(present.Contains) is { } map) names[map] = baseName;
+            if (ColorNames.FirstOrDefault(present.Contains) is { } color) names[color] = colorName;
+            if (NormalNames.FirstOrDefault(present.Contains) is { } normal) names[normal] = "_BumpMap";
         }
+        foreach (var taken in names.Where(n => present.Contains(n.Value)).Select(n => n.Key).ToList())
+            names.Remove(taken);
 
         // 透明方式：先看材质自己的数值，再看着色器的样子
         var surface = SurfaceOf(text) ?? look.Surface ?? GuessedSurface.Opaque;
