@@ -518,7 +518,7 @@ public sealed partial class ListCheckViewModel : ObservableObject, INavigationAw
                     try
                     {
                         // Any engine value other than "unreal" goes through the Unity checker.
-                        var report = project.Engine == "unreal"
+                        IImportCheckReport report = project.Engine == "unreal"
                             ? await UeImportChecker.RunAsync(item.Path, project, progress, token)
                             : await UnityImportChecker.RunAsync(item.Path, project.Path, progress, token);
                         // If a stop arrives just as the checker returns, the report is dropped.
