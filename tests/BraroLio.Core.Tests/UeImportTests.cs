@@ -38,9 +38,11 @@ public sealed class UeImportTests : IDisposable
         return head.ToArray();
     }
 
-    private string Zip(params (string Name, byte[] Data)[] entries)
+    private string Zip(params (string Name, byte[] Data)[] entries) => Zip("Pack.zip", entries);
+
+    private string Zip(string fileName, params (string Name, byte[] Data)[] entries)
     {
-        var path = Path.Combine(_dir, "Pack.zip");
+        var path = Path.Combine(_dir, fileName);
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
         foreach (var (name, data) in entries)
         {
@@ -97,12 +99,34 @@ public sealed class UeImportTests : IDisposable
     }
 
     [Fact]
+    public void Batch_LaterPackOverwritingEarlierOne_IsNotBackedUp()
+    {
+        var firstReport = UeImportChecker.Run(Zip("A.zip", ("Content/Trees/Oak.uasset", Asset(522, 1009, "oak 1"))), _project);
+        var secondReport = UeImportChecker.Run(Zip("B.zip", ("Content/Trees/Oak.uasset", Asset(522, 1009, "oak 2"))), _project);
+
+        var record = UeImportService.Backup([firstReport, secondReport], _project, "2 个素材", "清单", ["A", "B"]);
+        var written = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        Assert.True(UeImportService.Copy(firstReport, record, null, default, written).Succeeded);
+        Assert.True(UeImportService.Copy(secondReport, record, null, default, written).Succeeded);
+
+        var oak = Path.Combine(_project.Path, "Content", "Trees", "Oak.uasset");
+        Assert.Equal(Asset(522, 1009, "oak 2"), File.ReadAllBytes(oak));
+        Assert.Empty(record.BackedUpFiles);
+
+        var restored = ImportBackupStore.Restore(record, new DeletingBin());
+
+        Assert.Empty(restored.Failures);
+        Assert.False(File.Exists(oak));
+    }
+
+    [Fact]
     public void Check_RefusesEntryThatEscapes()
     {
         var zip = Zip(("Pack/Content/A.uasset", Asset(522, 1009, "a")),
             ("Pack/../../Evil.uasset", Asset(522, 1009, "evil")));
 
-        Assert.Throws<ImportCheckException>(() => UeImportChecker.Run(zip, _project));
+        var refused = Assert.Throws<ImportCheckException>(() => UeImportChecker.Run(zip, _project));
+        Assert.Contains("Pack/../../Evil.uasset", refused.Message);
     }
 
     [Fact]

@@ -51,7 +51,7 @@ public static class UeImportService
             .ToList();
         cancellationToken.ThrowIfCancellationRequested();
 
-        return ImportBackupStore.CreateForMoving(new ImportBackupRecord
+        var record = ImportBackupStore.CreateForMoving(new ImportBackupRecord
         {
             Engine = "unreal",
             ProjectId = project.Id,
@@ -66,6 +66,9 @@ public static class UeImportService
             NewPaths = newPaths,
             CreatedFolders = createdFolders,
         });
+        // 还原要求挪出目录已经在;只新增文件时没有东西挪进去,所以先建好。
+        Directory.CreateDirectory(record.FilesFolder!);
+        return record;
     }
 
     /// <summary>
