@@ -26,7 +26,7 @@ public sealed class UeImportTests : IDisposable
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
-    /// <summary>UE 资产头:魔数、legacy -8、UE3 版本、UE4、UE5,后面跟内容。</summary>
+    /// <summary>UE 资产头：魔数、legacy -8、UE3 版本、UE4、UE5，后面跟内容。</summary>
     private static byte[] Asset(int ue4, int ue5, string body)
     {
         var head = new List<byte>();
@@ -132,7 +132,7 @@ public sealed class UeImportTests : IDisposable
     [Fact]
     public void NewerEngineAsset_CannotOpenAndBlocksImport()
     {
-        // 1017 只有 UE 5.6 起才读得了,项目是 5.3。
+        // 1017 只有 UE 5.6 起才读得了，项目是 5.3。
         var zip = Zip(("Content/Props/Chair.uasset", Asset(522, 1017, "chair")));
 
         var report = UeImportChecker.Run(zip, _project);

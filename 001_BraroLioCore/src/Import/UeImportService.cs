@@ -9,12 +9,12 @@ namespace BraroLio.Core.Import;
 /// </summary>
 public static class UeImportService
 {
-    /// <summary>项目关联的引擎打不开素材里的某些文件(新版本保存的)。</summary>
+    /// <summary>项目关联的引擎打不开素材里的某些文件（新版本保存的）。</summary>
     public static bool CannotOpen(UeImportCheckReport report)
         => report.Project.EngineVersion is { } engine
            && report.Entries.Any(e => e.Version is { Unversioned: false } v && !UeEngineVersions.CanOpen(engine, v));
 
-    /// <summary>现在不能导入的原因;null = 可以导入。</summary>
+    /// <summary>现在不能导入的原因；null = 可以导入。</summary>
     public static string? BlockReason(UeImportCheckReport report, GameProject project)
     {
         if (!Directory.Exists(project.Path))
@@ -33,7 +33,7 @@ public static class UeImportService
         => Backup([report], project, packageTitle, null, [], cancellationToken);
 
     /// <summary>
-    /// 复制前写下导入记录:要新增的文件和要新建的文件夹。要替换的文件在复制时才挪进记录的备份目录。
+    /// 复制前写下导入记录：要新增的文件和要新建的文件夹。要替换的文件在复制时才挪进记录的备份目录。
     /// </summary>
     public static ImportBackupRecord Backup(IReadOnlyList<UeImportCheckReport> reports, GameProject project,
         string title, string? listName, IReadOnlyList<string> packageTitles, CancellationToken cancellationToken = default)
@@ -66,14 +66,14 @@ public static class UeImportService
             NewPaths = newPaths,
             CreatedFolders = createdFolders,
         });
-        // 还原要求挪出目录已经在;只新增文件时没有东西挪进去,所以先建好。
+        // 还原要求挪出目录已经在；只新增文件时没有东西挪进去，所以先建好。
         Directory.CreateDirectory(record.FilesFolder!);
         return record;
     }
 
     /// <summary>
-    /// 按报告复制要写的文件(和项目里一样的不动)。<paramref name="written"/> 在一批导入里共用:
-    /// 这一批已经写过的文件再被覆盖时不再备份。停下或出错不抛出,记在结果里。
+    /// 按报告复制要写的文件（和项目里一样的不动）。<paramref name="written"/> 在一批导入里共用：
+    /// 这一批已经写过的文件再被覆盖时不再备份。停下或出错不抛出，记在结果里。
     /// </summary>
     public static UeImportResult Copy(UeImportCheckReport report, ImportBackupRecord record,
         IProgress<double>? progress = null, CancellationToken cancellationToken = default,
@@ -105,7 +105,7 @@ public static class UeImportService
 
                 if (File.Exists(target))
                 {
-                    // 项目里原有的文件先挪走留底;这一批刚写进去的直接覆盖。
+                    // 项目里原有的文件先挪走留底；这一批刚写进去的直接覆盖。
                     if (!written.Contains(file.TargetPath)
                         && !record.BackedUpFiles.Contains(file.TargetPath, StringComparer.OrdinalIgnoreCase))
                     {
@@ -128,7 +128,7 @@ public static class UeImportService
                 }
                 Directory.CreateDirectory(folder);
 
-                // 先写到临时文件,写完再换上,停在半路不会留下半个资源。
+                // 先写到临时文件，写完再换上，停在半路不会留下半个资源。
                 var temp = target + ".brarolio-tmp";
                 try
                 {
@@ -162,7 +162,7 @@ public static class UeImportService
         }
         catch (Exception ex)
         {
-            // 读盘、压缩包损坏、路径被拒:都停在这里,已经复制的按记录可以还原。
+            // 读盘、压缩包损坏、路径被拒：都停在这里，已经复制的按记录可以还原。
             return Finish(record, recordChanged, new UeImportResult(copied, copiedBytes, Error: ex.Message));
         }
 
@@ -170,7 +170,7 @@ public static class UeImportService
         return Finish(record, recordChanged, new UeImportResult(copied, copiedBytes));
     }
 
-    /// <summary>复制中补记的新路径写回记录;写不下时作为错误报出来。</summary>
+    /// <summary>复制中补记的新路径写回记录；写不下时作为错误报出来。</summary>
     private static UeImportResult Finish(ImportBackupRecord record, bool recordChanged, UeImportResult result)
     {
         if (!recordChanged)
@@ -188,7 +188,7 @@ public static class UeImportService
         }
     }
 
-    /// <summary>"Content/Env/Rock/A.uasset" 的父文件夹里最外层还不存在的那个;都在就是 null。</summary>
+    /// <summary>"Content/Env/Rock/A.uasset" 的父文件夹里最外层还不存在的那个；都在就是 null。</summary>
     private static string? OutermostMissingFolder(string root, string relative)
     {
         var parts = relative.Split('/');

@@ -10,7 +10,7 @@ public static class MacOsPerformanceApis
 {
     private const string ObjC = "/usr/lib/libobjc.A.dylib";
 
-    // NSActivityUserInitiatedAllowingIdleSystemSleep:可以息屏睡眠,但进程不被降速。
+    // NSActivityUserInitiatedAllowingIdleSystemSleep：可以息屏睡眠，但进程不被降速。
     private const ulong UserInitiatedAllowingIdleSystemSleep = 0x00FFFFFFUL & ~(1UL << 20);
 
     /// <summary>返回的对象释放时结束这项活动。</summary>
@@ -30,7 +30,7 @@ public static class MacOsPerformanceApis
             finally { Marshal.FreeCoTaskMem(utf8); }
 
             var token = Send(processInfo, sel_registerName("beginActivityWithOptions:reason:"), UserInitiatedAllowingIdleSystemSleep, text);
-            // 返回的是自动释放的对象;自己持有一份,结束活动后再放掉。
+            // 返回的是自动释放的对象；自己持有一份，结束活动后再放掉。
             return new Activity(token == IntPtr.Zero ? IntPtr.Zero : Send(token, sel_registerName("retain")));
         }
         catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException)
