@@ -150,7 +150,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
     private async Task FixPluginAsync(GameProject project)
     {
         var logLines = CollectCurrentLogLines();
-        UeDisablePluginsPlan plan = await Task.Run(() => ErrorDoctorFixService.BuildUeDisablePlugins(project.Path, logLines, AppDatabase.TryOpen()));
+        UeDisablePluginsPlan plan = await Task.Run(() => ErrorDoctorFixService.PlanUeDisablePlugins(project, logLines));
         if (!plan.CanApply)
         {
             await RefreshResolutionStatesAsync(project);

@@ -22,7 +22,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
         // 先读出当前关联 + 本机已安装版本，再让用户挑一个已安装版本。
         // 这个设置没法写路径，所以做成"选一个值"的选项（和上面两处选项风格统一），
         // 底下 radio 带一行可执行文件路径，用户心里有底。
-        var plan = await Task.Run(() => ErrorDoctorFixService.BuildUeEngineAssociationPlan(project.ProjectFilePath));
+        var plan = await Task.Run(() => ErrorDoctorFixService.PlanUeEngineAssociation(project));
         // A plan that cannot apply ends here with a warning, so the dialog never opens with
         // nothing to choose.
         if (!plan.CanApply)
@@ -106,7 +106,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
         }
 
         // The .uproject write runs on a worker thread.
-        var result = await Task.Run(() => ErrorDoctorFixService.ApplyUeEngineAssociationEdit(editPlan));
+        var result = await Task.Run(() => ErrorDoctorFixService.Apply(project.Path, editPlan));
 
         await HandleTextEditApplyResultAsync(
             project,
