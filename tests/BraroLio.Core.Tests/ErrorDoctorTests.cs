@@ -70,6 +70,29 @@ public sealed class ErrorDoctorTests : IDisposable
     }
 
     [Fact]
+    public void FixRoundAdvancesOnlyOnceTheRefreshedLogIsClean()
+    {
+        var (project, options) = UnityProject(Cs0246Line);
+        var service = new ProjectLogDiagnosticService(new ErrorDoctorMatcher([]));
+        var rounds = Path.Combine(_root, "rounds");
+        var before = service.DiagnoseProject(project, options);
+        ErrorDoctorRoundStore.EvaluateReport(project.Path, before, rootOverride: rounds);
+        ErrorDoctorRoundStore.RecordFixApplied(project.Path, "移出报错脚本", before, rounds);
+
+        var stillFailing = ErrorDoctorRoundStore.EvaluateReport(project.Path, service.DiagnoseProject(project, options), rootOverride: rounds);
+
+        Assert.True(stillFailing.AwaitingRecheck);
+        Assert.Equal(1, stillFailing.RoundNumber);
+
+        Write("editor-logs/Editor.log", $"\"Unity.exe\" -projectPath \"{project.Path}\"\nCompilation finished: 0 errors\n");
+        var clean = ErrorDoctorRoundStore.EvaluateReport(project.Path, service.DiagnoseProject(project, options), rootOverride: rounds);
+
+        Assert.True(clean.JustAdvancedRound);
+        Assert.Equal(2, clean.RoundNumber);
+        Assert.Equal(["移出报错脚本"], Assert.Single(clean.History).AppliedFixes);
+    }
+
+    [Fact]
     public void MovingThePackageScriptsOutAndRestoringPutsThemBack()
     {
         var (project, options) = UnityProject(Cs0246Line);
