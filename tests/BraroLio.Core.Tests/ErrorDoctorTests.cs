@@ -148,6 +148,39 @@ public sealed class ErrorDoctorTests : IDisposable
     }
 
     [Fact]
+    public void EngineAssociationIsSwitchedToAnInstalledEngine()
+    {
+        var project = new GameProject { Name = "Shooter", Engine = "unreal", Path = Path.Combine(_root, "Shooter") };
+        var uproject = Write("Shooter/Shooter.uproject", "{\n\t\"FileVersion\": 3,\n\t\"EngineAssociation\": \"5.1\"\n}\n");
+        var editors = new InstalledEditors([], [new InstalledEditor("unreal", "5.4", Path.Combine(_root, "UE_5.4", "UnrealEditor.exe"))]);
+
+        var plan = ErrorDoctorFixService.PlanUeEngineAssociation(project, editors);
+        var option = Assert.Single(plan.Options);
+        var applied = ErrorDoctorFixService.Apply(project.Path, ErrorDoctorFixService.BuildUeEngineAssociationEdit(plan, option.VersionKey));
+
+        Assert.True(applied.Succeeded);
+        Assert.Equal("5.4", applied.UpdatedUeAssociation);
+        Assert.Contains("\"EngineAssociation\": \"5.4\"", File.ReadAllText(uproject));
+    }
+
+    [Fact]
+    public void PackageCacheAndItsIndexGoToTheRecycleBin()
+    {
+        var project = new GameProject { Name = "Demo", Engine = "unity", Path = Path.Combine(_root, "Demo") };
+        Write("Demo/Library/PackageCache/com.unity.x@1.0/a.cs", "12345");
+        Write("Demo/Library/PackageManager/index.json", "{}");
+        var bin = new FolderRecycleBin(Path.Combine(_root, "bin"));
+
+        var plan = ErrorDoctorFixService.PlanDeleteUnityCacheFolder(project, UnityCacheFixTarget.PackageCache, bin);
+        var result = ErrorDoctorFixService.ApplyDeleteUnityCacheFolder(project, plan, bin, _ => null);
+
+        Assert.True(result.Succeeded);
+        Assert.Equal(7, result.FreedBytes);
+        Assert.False(Directory.Exists(Path.Combine(project.Path, "Library", "PackageCache")));
+        Assert.False(Directory.Exists(Path.Combine(project.Path, "Library", "PackageManager")));
+    }
+
+    [Fact]
     public void TextEditIsRefusedWhenTheFileChangedAfterThePreview()
     {
         var project = new GameProject { Name = "Demo", Engine = "unity", Path = Path.Combine(_root, "Demo") };
