@@ -1,5 +1,3 @@
-using BraroLio.Core.Safety;
-
 namespace BraroLio.Core.Import;
 
 /// <summary>
