@@ -1,8 +1,12 @@
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using BraroLio.Core.Data;
 using BraroLio.Core.Discover;
+using BraroLio.Core.Models;
+using BraroLio.Core.Projects;
 using BraroLio.Core.Services;
+using Microsoft.Data.Sqlite;
 
 namespace BraroLio.Core.Tests;
 
@@ -14,6 +18,7 @@ public sealed class RemoteTests : IDisposable
 
     public void Dispose()
     {
+        SqliteConnection.ClearAllPools();
         try { Directory.Delete(_temp, true); } catch (IOException) { }
     }
 
@@ -228,5 +233,23 @@ public sealed class RemoteTests : IDisposable
 
         Assert.Equal([2L, 1L], picked.Select(p => p.Item.Id));
         Assert.Empty(hidden);
+    }
+
+    [Fact]
+    public async Task Local_profile_counts_assets_projects_and_engines()
+    {
+        var database = new LocalDatabase(_temp);
+        await database.InitializeAsync();
+        await database.UpsertAssetCardAsync(new AssetCard { Title = "Rocks", SoftwareType = "Unity", AssetType = "场景", EnTags = ["Rock"] });
+        await database.UpsertAssetCardAsync(new AssetCard { Title = "Trees", SoftwareType = "Unity", AssetType = "场景", EnTags = ["rock", "tree"] });
+        await new ProjectStore(database.DatabasePath).AddOrUpdateAsync(
+            [new GameProject { Name = "Game", Path = Path.Combine(_temp, "Game"), Engine = "unreal", Source = "manual" }]);
+
+        var profile = await PromotionPlanner.LoadLocalProfileAsync(database);
+
+        Assert.Equal((2, 1, 2, 1), (profile!.TotalAssets, profile.TotalProjects, profile.UnityWeight, profile.UnrealWeight));
+        Assert.Equal("unity", profile.PreferredEngineScope);
+        Assert.Equal(2, profile.BucketWeights["场景"]);
+        Assert.Equal(2, profile.RawTermWeights["rock"]);
     }
 }
