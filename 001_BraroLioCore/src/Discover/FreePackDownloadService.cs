@@ -38,7 +38,8 @@ public sealed class FreePackDownloadService
     {
         _chooseUrl = string.IsNullOrWhiteSpace(chooseUrl) ? DefaultChooseUrl : chooseUrl.Trim();
         _signingKeyPath = string.IsNullOrWhiteSpace(signingKeyPath) ? null : signingKeyPath;
-        _httpClient = httpClient ?? new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
+        // Downloads read the body after the headers, so the timeout bounds only the wait for an answer.
+        _httpClient = httpClient ?? new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
     }
 
     public event EventHandler<FreePackDownloadProgress>? ProgressChanged;
