@@ -461,9 +461,13 @@ public static class PinkMaterialRepair
         version = version.StartsWith("Unity ", StringComparison.OrdinalIgnoreCase) ? version[6..].Trim() : version;
         if (version.Length == 0 || !char.IsDigit(version[0]) || string.IsNullOrWhiteSpace(packageName))
             return "";
-        foreach (var root in EditorLocatorOptions.Default().UnityEditorRoots)
+        // 先找 Unity Hub 登记的那份编辑器，再找默认安装目录
+        var options = EditorLocatorOptions.Default();
+        var managers = options.UnityEditorRoots.Select(root => Path.Combine(root, version, "Editor", "Data", "Resources", "PackageManager"));
+        if (InstalledEditors.Scan(options).FindUnity(version) is { } installed)
+            managers = managers.Prepend(Path.Combine(Path.GetDirectoryName(installed.ExecutablePath)!, "Data", "Resources", "PackageManager"));
+        foreach (var manager in managers)
         {
-            var manager = Path.Combine(root, version, "Editor", "Data", "Resources", "PackageManager");
             var builtIn = Path.Combine(manager, "BuiltInPackages", packageName, "package.json");
             if (ReadText(builtIn) is { } json)
             {

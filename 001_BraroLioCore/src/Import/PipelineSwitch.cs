@@ -265,7 +265,7 @@ public static class PipelineSwitch
             if (urpVersion.Length == 0)
             {
                 urpVersion = null;
-                problem ??= $"本机没找到 Unity {profile.EditorVersionText} 自带的 URP，不知道该往包列表里写哪个版本";
+                problem ??= $"本机没找到 {profile.EditorVersionText} 自带的 URP，不知道该往包列表里写哪个版本";
             }
         }
 
