@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using BraroLio.Core.Packages;
 using BraroLio.Core.Projects;
 
 namespace BraroLio.Core.Import;

@@ -1,5 +1,4 @@
 using BraroLio.Core.Cleanup;
-using BraroLio.Core.Packages;
 using BraroLio.Core.Projects;
 
 namespace BraroLio.Core.Import;
