@@ -12,9 +12,6 @@ namespace BraroLio.Core.Import;
 /// </summary>
 public static class PinkMaterialRepair
 {
-    /// <summary>备份记录的种类。</summary>
-    public const string BackupKind = "pink-repair";
-
     /// <summary>占位材质所在的文件夹（项目内）。</summary>
     public const string FolderPath = "Assets/BraroLio";
 
@@ -291,7 +288,7 @@ public static class PinkMaterialRepair
         var createPlaceholder = plan.Scenes.Count > 0 && !File.Exists(Full(root, placeholder));
         var record = ImportBackupStore.Create(new ImportBackupRecord
         {
-            Kind = BackupKind,
+            Kind = ImportBackupKinds.MaterialRepair,
             Engine = "unity",
             ProjectId = project.Id,
             ProjectName = project.Name,

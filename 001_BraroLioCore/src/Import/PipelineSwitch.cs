@@ -204,9 +204,6 @@ public sealed class PipelineSwitchPreview
 ///     to the materials, plans the settings edits, and applies them after a backup.</summary>
 public static class PipelineSwitch
 {
-    /// <summary>The backup kind of a switch.</summary>
-    public const string BackupKind = "pipeline-switch";
-
     public const string UrpPackage = UnityProjectProfile.UrpPackage;
 
     private const string PostProcessingPackage = "com.unity.postprocessing";
@@ -249,7 +246,7 @@ public static class PipelineSwitch
 
     /// <summary>The newest switch of this project that has not been restored.</summary>
     public static ImportBackupRecord? LatestOpenRecord(string projectRoot) =>
-        ImportBackupStore.List(projectRoot).FirstOrDefault(r => !r.IsRestored && r.Kind == BackupKind);
+        ImportBackupStore.List(projectRoot).FirstOrDefault(r => !r.IsRestored && r.Kind == ImportBackupKinds.PipelineSwitch);
 
     /// <summary>Scans the project as it is and as it would be on <paramref name="target"/>, and
     ///     compares the two. Reads only.</summary>
@@ -444,7 +441,7 @@ public static class PipelineSwitch
         {
             record = ImportBackupStore.Create(new ImportBackupRecord
             {
-                Kind = BackupKind,
+                Kind = ImportBackupKinds.PipelineSwitch,
                 Engine = "unity",
                 ProjectId = project.Id,
                 ProjectName = project.Name,
