@@ -5,11 +5,7 @@ using BraroLio.Core.Projects;
 
 namespace BraroLio.Core.Tests;
 
-/// <summary>The backup store lives under the process-wide AppDataPaths root, so these run alone.</summary>
-[CollectionDefinition(nameof(AppDataRoot), DisableParallelization = true)]
-public sealed class AppDataRoot;
-
-[Collection(nameof(AppDataRoot))]
+/// <summary>The backup store lives under the process-wide AppDataPaths root, set here per test.</summary>
 public sealed class ImportTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("import_").FullName;
