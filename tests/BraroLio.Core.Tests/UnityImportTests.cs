@@ -114,6 +114,27 @@ public sealed class UnityImportTests : IDisposable
     }
 
     [Fact]
+    public void ScriptsNeedingWhatTheProjectLacksAreFlagged()
+    {
+        var project = new UnityTestProject(_root);
+        project.Write("ProjectSettings/ProjectSettings.asset", "%YAML 1.1\nPlayerSettings:\n  activeInputHandler: 1\n");
+        var script = "using UnityEngine;\nusing UnityEngine.InputSystem;\n// Input.GetKey in a comment does not count\n" +
+                     "public class Mover : MonoBehaviour { void Update() { if (Input.GetKey(KeyCode.W)) { } } }\n";
+        var package = UnityTestProject.Package(Path.Combine(_root, "Mover.unitypackage"),
+            ("99999999999999999999999999999999", "Assets/Mover.cs", script),
+            ("aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa", "Assets/Quiet.cs", "// Input.GetKey(KeyCode.W)\npublic class Quiet { }\n"));
+
+        var report = UnityImportChecker.Run(package, project.Root);
+
+        Assert.Equal(1, report.Project.ActiveInputHandler);
+        var oldInput = report.Findings.Single(f => f.Key == "old-input");
+        Assert.Equal(["Assets/Mover.cs"], oldInput.FileList);
+        var dependencies = report.Findings.Single(f => f.Key == "dependencies");
+        Assert.Equal(FindingLevel.Warning, dependencies.Level);
+        Assert.Contains("Input System", dependencies.Title);
+    }
+
+    [Fact]
     public void BatchMergeKeepsTheLaterPackagesCopyOfAGuid()
     {
         var project = new UnityTestProject(_root);

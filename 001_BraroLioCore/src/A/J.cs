@@ -33,7 +33,6 @@ internal static class j
         new("com.unity.addressables", "Addressables", null, ["UnityEngine.AddressableAssets"], ["Unity.Addressables"]),
         new("com.unity.splines", "Splines", null, ["UnityEngine.Splines"], ["Unity.Splines"]),
         new("com.unity.animation.rigging", "Animation Rigging", null, ["UnityEngine.Animations.Rigging"], ["Unity.Animation.Rigging"]),
-        new("com.unity.ugui", "Unity UI", null, ["UnityEngine.UI", "UnityEngine.EventSystems"], ["UnityEngine.UI"]),
     ];
 
     /// <summary>Package files that use <paramref name="package"/>: scripts through a using, assembly definitions through a reference.</summary>
