@@ -4,7 +4,7 @@ namespace BraroLio.Core.Import;
 public static class ImportBackupKinds
 {
     public const string Import = "import";
-    public const string MaterialRepair = "material-repair";
+    public const string PinkRepair = "pink-repair";
     public const string ScriptRemoval = "script-removal";
     public const string PipelineSwitch = "pipeline-switch";
     public const string ErrorDoctor = "error-doctor";
@@ -19,5 +19,5 @@ public static class ImportBackupKinds
 
     /// <summary>「修复粉色材质」页面做的：改材质，或把编译不过的脚本放进回收站。</summary>
     public static bool IsPinkRepair(ImportBackupRecord record) =>
-        record.Kind is MaterialRepair or ScriptRemoval;
+        record.Kind is PinkRepair or ScriptRemoval;
 }
