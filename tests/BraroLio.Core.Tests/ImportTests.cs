@@ -63,6 +63,35 @@ public sealed class ImportTests : IDisposable
     }
 
     [Fact]
+    public void FilesMovedAsideComeBackAfterTheProjectMoved()
+    {
+        var project = new UnityTestProject(_root);
+        var record = ImportBackupStore.CreateForMoving(new ImportBackupRecord
+        {
+            Kind = ImportBackupKinds.PackageFallback,
+            ProjectId = "p1",
+            ProjectName = "Game",
+            ProjectPath = project.Root,
+        });
+        ImportBackupStore.MoveAside(record, "Assets/Shared.txt");
+        ImportBackupStore.Save(record);
+        Assert.False(project.Exists("Assets/Shared.txt"));
+        // Unrestored files inside the project are never deleted by a clean-up.
+        Assert.Equal(0, ImportBackupStore.DeleteAll());
+
+        var moved = Path.Combine(_root, "Moved");
+        Directory.Move(project.Root, moved);
+        Assert.Equal(1, ImportBackupStore.MoveProject("p1", project.Root, moved));
+
+        var reloaded = Assert.Single(ImportBackupStore.List(moved));
+        Assert.StartsWith(moved + Path.DirectorySeparatorChar, reloaded.FilesFolder);
+        var result = ImportBackupStore.Restore(reloaded, new FolderRecycleBin(Path.Combine(_root, "bin")));
+        Assert.True(result.Succeeded, string.Join("; ", result.Failures));
+        Assert.Equal("mine", File.ReadAllText(Path.Combine(moved, "Assets", "Shared.txt")));
+        Assert.False(Directory.Exists(Path.Combine(moved, ImportBackupStore.UnityMovedRoot)));
+    }
+
+    [Fact]
     public void PruneKeepsTheNewestThreeWithinThirtyDays()
     {
         var project = new UnityTestProject(_root);

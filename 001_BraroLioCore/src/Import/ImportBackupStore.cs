@@ -364,9 +364,8 @@ public static class ImportBackupStore
             {
                 var recordFiles = NormalizeFullPath(record.FilesFolder);
                 // Only a FilesFolder inside the old project is rebased. For example,
-                // old\Saved\BraroLio\... becomes new\Saved\BraroLio\... The check uses the Windows
-                // separator.
-                if (recordFiles.StartsWith(recordFolder + "\\", StringComparison.OrdinalIgnoreCase))
+                // old\Saved\BraroLio\... becomes new\Saved\BraroLio\...
+                if (recordFiles.StartsWith(recordFolder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     record.FilesFolder = newFolder + recordFiles[recordFolder.Length..];
                 }
