@@ -114,6 +114,29 @@ public sealed class UnityImportTests : IDisposable
     }
 
     [Fact]
+    public void GuidePointsAtTheDemoSceneAndTheReadme()
+    {
+        var project = new UnityTestProject(_root);
+        var package = UnityTestProject.Package(Path.Combine(_root, "Forest.unitypackage"),
+            ("b0000000000000000000000000000001", "Assets/Forest/Scenes/Test Empty.unity", "scene"),
+            ("b0000000000000000000000000000002", "Assets/Forest/Scenes/Forest Demo.unity", "scene"),
+            ("b0000000000000000000000000000003", "Assets/Forest/Prefabs/Tree.prefab", "prefab"),
+            ("b0000000000000000000000000000004", "Assets/Forest/Prefabs/Rock.prefab", "prefab"),
+            ("b0000000000000000000000000000005", "Assets/Forest/Documentation/Readme.pdf", "pdf"),
+            ("b0000000000000000000000000000006", "Assets/Forest/License.txt", "license"));
+
+        var guide = UnityImportChecker.Run(package, project.Root).Guide;
+
+        Assert.Equal("Forest Demo", guide.StartScene!.Name);
+        Assert.Equal("Assets › Forest › Scenes", guide.StartScene.Location);
+        var main = guide.Folders.First();
+        Assert.True(main.IsMain);
+        Assert.Equal("Assets › Forest", main.Name);
+        Assert.Equal("预制体", guide.Folders.Single(f => f.Name == "Prefabs").Title);
+        Assert.Equal(["Assets › Forest › Documentation › Readme.pdf"], guide.Notes.Single(n => n.Key == "docs").Items);
+    }
+
+    [Fact]
     public void ScriptsNeedingWhatTheProjectLacksAreFlagged()
     {
         var project = new UnityTestProject(_root);
