@@ -27,6 +27,6 @@ public sealed record ImportFinding(
 
 public sealed record ImportCheckProgress(string Stage, double? Fraction = null);
 
-public sealed record ImportWrite(string Path, string Guid, long Size);
+public sealed record ImportWrite(string Path, string? Guid, long Size);
 
 public sealed record ImportOverlap(int First, int Second, int Count, IReadOnlyList<string> Samples);
