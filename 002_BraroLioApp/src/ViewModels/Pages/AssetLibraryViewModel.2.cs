@@ -505,9 +505,9 @@ public sealed partial class AssetLibraryViewModel : ObservableObject, INavigatio
                 continue;
             }
 
-            // Ordinary places and packages already in the library are not counted, so re-adding a
+            // Normal places and packages already in the library are not counted, so re-adding a
             // package doesn't repeat the warning.
-            if (place != SourcePlaceKind.Ordinary && !IsAlreadyInLibrary(candidate))
+            if (place != SourcePlaceKind.Normal && !IsAlreadyInLibrary(candidate))
             {
                 _placeCounts[place] = _placeCounts.GetValueOrDefault(place) + 1;
             }
@@ -520,7 +520,7 @@ public sealed partial class AssetLibraryViewModel : ObservableObject, INavigatio
 
     private IEnumerable<string> PlaceNotes()
     {
-        // Ordered by kind so the notes keep a fixed order. Ordinary has no case and produces no
+        // Ordered by kind so the notes keep a fixed order. Normal has no case and produces no
         // note.
         foreach (var (place, count) in _placeCounts.OrderBy(p => p.Key))
         {

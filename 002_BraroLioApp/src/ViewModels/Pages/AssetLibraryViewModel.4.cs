@@ -265,8 +265,8 @@ public sealed partial class AssetLibraryViewModel : ObservableObject, INavigatio
         {
             // 和单个「指定位置」一样：弄不清的位置和已经在库里的文件不能换上去。
             bool taken = _all.Any(a => !a.IsMissing && SamePath(a.SourcePath, newSource));
-            // Unlike the single locate, only Unknown places are skipped here.
-            bool usable = SourcePlace.Classify(newSource, null) != SourcePlaceKind.Unknown;
+            // As in the single locate, places that block a source (temporary, online-only) are skipped.
+            bool usable = SourcePlace.BlockReason(SourcePlace.Classify(newSource, null)) is null;
             if (taken || !usable) continue;
 
             // Collect all entries under the old path so one match relinks the whole archive.
