@@ -148,6 +148,17 @@ public sealed class AssetAnalyzer
         }
 
         Tag(card, files);
+        // The downloaded feature library refines the tags when it can be opened; without it the
+        // built-in dictionaries above stand alone.
+        if (FeatureLibraryLoader.Load() is { } library)
+        {
+            var folders = files
+                .Select(file => Path.GetDirectoryName(file.RelativePath)?.Replace('\\', '/') ?? "")
+                .Where(folder => folder.Length > 0)
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .ToList();
+            new SemanticAnalysisEnhancer(library).Enhance(card, files, folders);
+        }
         card.Confidence = card.SoftwareType is "Unknown" ? 0.4 : 0.85;
         if (card.FileCount == 0)
         {
