@@ -132,6 +132,7 @@ public static class DataBackupService
     {
         var root = Path.GetFullPath(options.TargetRootDirectory);
         var previous = EstimateBackup(root, cancellationToken);
+        var previousUndo = GetPendingUndo(root);
         var transaction = new DataRestoreTransaction(root);
         using var gate = transaction.AcquireLock();
         transaction.PrepareWorkDirectory();
@@ -150,7 +151,7 @@ public static class DataBackupService
 
         cancellationToken.ThrowIfCancellationRequested();
         var importedAt = DateTimeOffset.Now;
-        var snapshot = Path.Combine(root, "Backups", $"before-import-{importedAt:yyyyMMdd-HHmmss}");
+        var snapshot = Path.Combine(root, "Backups", $"before-import-{importedAt:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}");
         Directory.CreateDirectory(snapshot);
         progress?.Report(new DataTransferProgress("正在应用新数据…", 0, 0, 0, 0));
         // Current database and images go to the undo copy first, then the unpacked ones take their
@@ -170,6 +171,12 @@ public static class DataBackupService
             MeasureFolder(snapshot, CancellationToken.None).Bytes);
         WriteUndoMarker(root, undo);
         transaction.CleanupWorkDirectory();
+        // Only the latest restore can be undone, so the copy kept for an earlier one goes.
+        if (previousUndo is not null)
+        {
+            TryDeleteDirectory(previousUndo.SnapshotDirectory);
+        }
+
         return new DataImportResult(manifest.AssetCount, manifest.ProjectCount, manifest.ScreenshotCount, manifest.ImageFileCount, manifest.CreatedAt, undo);
     }
 
