@@ -378,7 +378,7 @@ public sealed partial class LocalDatabase
         card.Images = await LoadImagesAsync(connection, card.Id);
         card.VersionTests = await LoadTestsAsync(connection, card.Id);
         card.Issues = await LoadIssuesAsync(connection, card.Id);
-        // Images and tests replace whatever lists the card held. Fallbacks are applied again in
+        // Images, tests and issues replace whatever lists the card held. Fallbacks are applied again in
         // case the card was built outside ReadAssetCard.
         ApplyTagFallbacks(card);
     }
