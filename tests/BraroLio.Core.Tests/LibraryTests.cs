@@ -128,22 +128,32 @@ public sealed class LibraryTests : IDisposable
     {
         var watched = Path.Combine(_temp, "Downloads");
         Directory.CreateDirectory(watched);
-        var store = new WatchedFolderStore(Path.Combine(_temp, "data", WatchedFolderStore.DataFileName));
-        Assert.Equal(WatchedFolderAddResult.Added, store.Add(watched, []));
-        Assert.Equal(WatchedFolderAddResult.InsideWatched, store.Add(Path.Combine(watched, "sub"), []));
+        var folders = new WatchedFolderStore(Path.Combine(_temp, "data", WatchedFolderStore.DataFileName));
+        Assert.Equal(WatchedFolderAddResult.Added, folders.Add(watched, []));
+        Assert.Equal(WatchedFolderAddResult.InsideWatched, folders.Add(Path.Combine(watched, "sub"), []));
         var package = Path.Combine(watched, "Rocks.zip");
         using (var zip = ZipFile.Open(package, ZipArchiveMode.Create))
         {
             zip.CreateEntry("Rocks/Rock.fbx").Open().Dispose();
         }
 
+        // As the monitor does: known means seen in this folder or already a library source.
+        var store = NewStore();
         var later = DateTime.UtcNow.AddMinutes(1);
-        var first = WatchedFolderScanner.Scan(watched, store.IsSeen, nowUtc: later);
+        async Task<WatchedScanResult> ScanAsync(WatchedFolderStore from)
+        {
+            var index = new LibrarySourceIndex(await store.LoadSourcePathsAsync());
+            var seen = from.SeenOf(watched);
+            return WatchedFolderScanner.Scan(watched, path => seen.Contains(path) || index.Contains(path), nowUtc: later);
+        }
+
+        var first = await ScanAsync(folders);
         Assert.Equal([AssetIntakeService.NormalizePath(package)], first.New);
-        store.MarkSeen(first.New);
+        await IntakeAsync(store, package);
 
         var reopened = new WatchedFolderStore(Path.Combine(_temp, "data", WatchedFolderStore.DataFileName));
-        var second = WatchedFolderScanner.Scan(watched, reopened.IsSeen, nowUtc: later);
+        Assert.Equal([AssetIntakeService.NormalizePath(watched)], reopened.Folders);
+        var second = await ScanAsync(reopened);
         Assert.Empty(second.New);
         Assert.Single(second.Known);
     }

@@ -240,7 +240,7 @@ public sealed partial class AssetLibraryStore
         return entries;
     }
 
-    /// <summary>取仓库封面与全部图片的文件路径列表。</summary>
+    /// <summary>取仓库里各包的来源路径：包本身所在的位置，以及装着它的压缩包。</summary>
     public async Task<List<string>> LoadSourcePathsAsync()
     {
         await EnsureAsync();
@@ -248,9 +248,9 @@ public sealed partial class AssetLibraryStore
         {
             var paths = new List<string>();
             await using var command = connection.CreateCommand();
-            // Cover paths come first, then image paths. Duplicates are kept and empty values are
-            // skipped.
-            command.CommandText = "SELECT cover_image_path FROM asset_cards WHERE cover_image_path IS NOT NULL AND cover_image_path <> '';";
+            // Package paths come first, then container paths. Duplicates are kept and empty values
+            // are skipped.
+            command.CommandText = "SELECT local_path FROM asset_cards WHERE local_path IS NOT NULL AND local_path <> '';";
             await using (var reader = await command.ExecuteReaderAsync())
             {
                 while (await reader.ReadAsync())
@@ -259,7 +259,7 @@ public sealed partial class AssetLibraryStore
                 }
             }
             await using var imageCommand = connection.CreateCommand();
-            imageCommand.CommandText = "SELECT image_path FROM asset_images WHERE image_path IS NOT NULL AND image_path <> '';";
+            imageCommand.CommandText = "SELECT container_path FROM asset_entries WHERE container_path IS NOT NULL AND container_path <> '';";
             await using var imageReader = await imageCommand.ExecuteReaderAsync();
             while (await imageReader.ReadAsync())
             {
