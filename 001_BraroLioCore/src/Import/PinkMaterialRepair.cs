@@ -12,9 +12,6 @@ namespace BraroLio.Core.Import;
 /// </summary>
 public static class PinkMaterialRepair
 {
-    /// <summary>备份记录的种类。</summary>
-    public const string BackupKind = "pink-repair";
-
     /// <summary>占位材质所在的文件夹（项目内）。</summary>
     public const string FolderPath = "Assets/BraroLio";
 
@@ -186,6 +183,8 @@ public static class PinkMaterialRepair
     {
         if (!ShaderLine.IsMatch(text))
             return null;
+        // 目标名字已经在材质里的不改名（URP 材质常常两套名字都存着）
+        var present = PropertyEntry.Matches(text).Select(m => m.Groups[2].Value).ToHashSet(StringComparer.Ordinal);
         var names = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var (builtIn, urp) in Twins)
             names[target == RenderPipelineKind.Urp ? builtIn : urp] = target == RenderPipelineKind.Urp ? urp : builtIn;
@@ -193,11 +192,12 @@ public static class PinkMaterialRepair
         {
             var baseName = target == RenderPipelineKind.Urp ? "_BaseMap" : "_MainTex";
             var colorName = target == RenderPipelineKind.Urp ? "_BaseColor" : "_Color";
-            var present = PropertyEntry.Matches(text).Select(m => m.Groups[2].Value).ToHashSet(StringComparer.Ordinal);
-            if (BaseMapNames.FirstOrDefault(present.Contains) is { } map && !present.Contains(baseName)) names[map] = baseName;
-            if (ColorNames.FirstOrDefault(present.Contains) is { } color && !present.Contains(colorName)) names[color] = colorName;
-            if (NormalNames.FirstOrDefault(present.Contains) is { } normal && !present.Contains("_BumpMap")) names[normal] = "_BumpMap";
+            if (BaseMapNames.FirstOrDefault(present.Contains) is { } map) names[map] = baseName;
+            if (ColorNames.FirstOrDefault(present.Contains) is { } color) names[color] = colorName;
+            if (NormalNames.FirstOrDefault(present.Contains) is { } normal) names[normal] = "_BumpMap";
         }
+        foreach (var taken in names.Where(n => present.Contains(n.Value)).Select(n => n.Key).ToList())
+            names.Remove(taken);
 
         // 透明方式：先看材质自己的数值，再看着色器的样子
         var surface = SurfaceOf(text) ?? look.Surface ?? GuessedSurface.Opaque;
@@ -288,7 +288,7 @@ public static class PinkMaterialRepair
         var createPlaceholder = plan.Scenes.Count > 0 && !File.Exists(Full(root, placeholder));
         var record = ImportBackupStore.Create(new ImportBackupRecord
         {
-            Kind = BackupKind,
+            Kind = ImportBackupKinds.MaterialRepair,
             Engine = "unity",
             ProjectId = project.Id,
             ProjectName = project.Name,
@@ -458,9 +458,13 @@ public static class PinkMaterialRepair
         version = version.StartsWith("Unity ", StringComparison.OrdinalIgnoreCase) ? version[6..].Trim() : version;
         if (version.Length == 0 || !char.IsDigit(version[0]) || string.IsNullOrWhiteSpace(packageName))
             return "";
-        foreach (var root in EditorLocatorOptions.Default().UnityEditorRoots)
+        // 先找 Unity Hub 登记的那份编辑器，再找默认安装目录
+        var options = EditorLocatorOptions.Default();
+        var managers = options.UnityEditorRoots.Select(root => Path.Combine(root, version, "Editor", "Data", "Resources", "PackageManager"));
+        if (InstalledEditors.Scan(options).FindUnity(version) is { } installed)
+            managers = managers.Prepend(Path.Combine(Path.GetDirectoryName(installed.ExecutablePath)!, "Data", "Resources", "PackageManager"));
+        foreach (var manager in managers)
         {
-            var manager = Path.Combine(root, version, "Editor", "Data", "Resources", "PackageManager");
             var builtIn = Path.Combine(manager, "BuiltInPackages", packageName, "package.json");
             if (ReadText(builtIn) is { } json)
             {
