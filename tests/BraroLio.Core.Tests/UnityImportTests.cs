@@ -114,6 +114,69 @@ public sealed class UnityImportTests : IDisposable
     }
 
     [Fact]
+    public void GuidePointsAtTheDemoSceneAndTheReadme()
+    {
+        var project = new UnityTestProject(_root);
+        var package = UnityTestProject.Package(Path.Combine(_root, "Forest.unitypackage"),
+            ("b0000000000000000000000000000001", "Assets/Forest/Scenes/Test Empty.unity", "scene"),
+            ("b0000000000000000000000000000002", "Assets/Forest/Scenes/Forest Demo.unity", "scene"),
+            ("b0000000000000000000000000000003", "Assets/Forest/Prefabs/Tree.prefab", "prefab"),
+            ("b0000000000000000000000000000004", "Assets/Forest/Prefabs/Rock.prefab", "prefab"),
+            ("b0000000000000000000000000000005", "Assets/Forest/Documentation/Readme.pdf", "pdf"),
+            ("b0000000000000000000000000000006", "Assets/Forest/License.txt", "license"));
+
+        var guide = UnityImportChecker.Run(package, project.Root).Guide;
+
+        Assert.Equal("Forest Demo", guide.StartScene!.Name);
+        Assert.Equal("Assets › Forest › Scenes", guide.StartScene.Location);
+        var main = guide.Folders.First();
+        Assert.True(main.IsMain);
+        Assert.Equal("Assets › Forest", main.Name);
+        Assert.Equal("预制体", guide.Folders.Single(f => f.Name == "Prefabs").Title);
+        Assert.Equal(["Assets › Forest › Documentation › Readme.pdf"], guide.Notes.Single(n => n.Key == "docs").Items);
+    }
+
+    [Fact]
+    public void ScriptsNeedingWhatTheProjectLacksAreFlagged()
+    {
+        var project = new UnityTestProject(_root);
+        project.Write("ProjectSettings/ProjectSettings.asset", "%YAML 1.1\nPlayerSettings:\n  activeInputHandler: 1\n");
+        var script = "using UnityEngine;\nusing UnityEngine.InputSystem;\n// Input.GetKey in a comment does not count\n" +
+                     "public class Mover : MonoBehaviour { void Update() { if (Input.GetKey(KeyCode.W)) { } } }\n";
+        var package = UnityTestProject.Package(Path.Combine(_root, "Mover.unitypackage"),
+            ("99999999999999999999999999999999", "Assets/Mover.cs", script),
+            ("aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa", "Assets/Quiet.cs", "// Input.GetKey(KeyCode.W)\npublic class Quiet { }\n"));
+
+        var report = UnityImportChecker.Run(package, project.Root);
+
+        Assert.Equal(1, report.Project.ActiveInputHandler);
+        var oldInput = report.Findings.Single(f => f.Key == "old-input");
+        Assert.Equal(["Assets/Mover.cs"], oldInput.FileList);
+        var dependencies = report.Findings.Single(f => f.Key == "dependencies");
+        Assert.Equal(FindingLevel.Warning, dependencies.Level);
+        Assert.Contains("Input System", dependencies.Title);
+    }
+
+    [Fact]
+    public void BatchMergeKeepsTheLaterPackagesCopyOfAGuid()
+    {
+        var project = new UnityTestProject(_root);
+        var first = UnityTestProject.Package(Path.Combine(_root, "First.unitypackage"),
+            (UnityTestProject.SharedGuid, "Assets/Shared.txt", "first"),
+            ("88888888888888888888888888888888", "Assets/OnlyFirst.txt", "a"));
+        var second = UnityTestProject.Package(Path.Combine(_root, "Second.unitypackage"),
+            (UnityTestProject.SharedGuid, "Assets/Shared.txt", "second!"));
+        var folder = Path.Combine(_root, "merged");
+
+        var merged = UnityPackageMerger.Merge([first, second], folder);
+
+        var scan = UnityImportChecker.Run(merged, project.Root).Package;
+        Assert.Equal(["Assets/OnlyFirst.txt", "Assets/Shared.txt"], scan.Entries.Select(e => e.Path));
+        Assert.Equal("second!".Length, scan.Entries.Single(e => e.Path == "Assets/Shared.txt").Size);
+        Assert.False(UnityPackageMerger.CheckSpace([first, second], folder, _ => 1L << 30).Fits);
+    }
+
+    [Fact]
     public async Task ImportLaunchesTheProjectsEditorWithImportPackage()
     {
         var project = new UnityTestProject(_root);
