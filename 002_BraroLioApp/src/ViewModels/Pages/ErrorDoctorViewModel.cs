@@ -575,7 +575,7 @@ public sealed partial class ErrorDoctorViewModel : ObservableObject
         }
 
         var cts = new CancellationTokenSource();
-        CancellationTokenSourceHelper.Replace(ref _usageDebounceCts, cts);
+        CancellationSlot.Replace(ref _usageDebounceCts, cts);
         var ct = cts.Token;
 
         _ = Task.Run(async () =>
@@ -603,7 +603,7 @@ public sealed partial class ErrorDoctorViewModel : ObservableObject
             {
                 // Passes this run's own source rather than reading the field, since a newer run
                 // may already have replaced it.
-                CancellationTokenSourceHelper.Clear(ref _usageDebounceCts, cts);
+                CancellationSlot.Release(ref _usageDebounceCts, cts);
             }
         });
     }

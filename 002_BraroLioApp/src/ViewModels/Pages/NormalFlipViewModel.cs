@@ -367,7 +367,7 @@ public sealed partial class NormalFlipViewModel : ToolStepViewModelBase, INaviga
             return;
 
         using CancellationTokenSource cts = new();
-        SwapExclusive(ref _inspectCts, cts);
+        CancellationSlot.Replace(ref _inspectCts, cts);
         CancellationToken ct = cts.Token;
         IsInspecting = true;
         InspectStatusText = "正在扫描图片文件…";
@@ -467,9 +467,9 @@ public sealed partial class NormalFlipViewModel : ToolStepViewModelBase, INaviga
         }
         finally
         {
-            // IsInspecting is cleared only when ReleaseExclusive returns true for this run's token
+            // IsInspecting is cleared only when CancellationSlot.Release returns true for this run's token
             // source; otherwise the flag is left as it is.
-            if (ReleaseExclusive(ref _inspectCts, cts))
+            if (CancellationSlot.Release(ref _inspectCts, cts))
                 IsInspecting = false;
         }
     }
@@ -778,7 +778,7 @@ public sealed partial class NormalFlipViewModel : ToolStepViewModelBase, INaviga
         }
 
         CancellationTokenSource cts = new();
-        SwapExclusive(ref _previewCts, cts);
+        CancellationSlot.Replace(ref _previewCts, cts);
 
         // Same clamp as PreviewIndexText, so Files is never indexed out of range.
         int idx = Math.Clamp(PreviewIndex, 0, Files.Count - 1);
@@ -888,9 +888,9 @@ public sealed partial class NormalFlipViewModel : ToolStepViewModelBase, INaviga
             }
             finally
             {
-                // Same rule as the scan: IsRenderingPreview is reset only when ReleaseExclusive
+                // Same rule as the scan: IsRenderingPreview is reset only when CancellationSlot.Release
                 // returns true for this render's source; otherwise it is left unchanged.
-                if (ReleaseExclusive(ref _previewCts, cts))
+                if (CancellationSlot.Release(ref _previewCts, cts))
                     IsRenderingPreview = false;
             }
         }

@@ -672,7 +672,7 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
                               + "BMP 位图 (*.bmp)|*.bmp|"
                               + "所有支持图片 (*.png;*.jpg;*.jpeg;*.tga;*.bmp;*.tif;*.tiff;*.ico)|*.png;*.jpg;*.jpeg;*.tga;*.bmp;*.tif;*.tiff;*.ico";
 
-        var paths = Dialogs.PickFiles(title, filter, multiSelect: true);
+        var paths = Dialogs.PickFiles(title, filter, multiselect: true);
         if (paths.Count > 0)
         {
             await AddPathsForCurrentModeAsync(paths);
@@ -734,7 +734,7 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
                               + "BMP 位图 (*.bmp)|*.bmp|"
                               + "所有支持图片 (*.png;*.jpg;*.jpeg;*.tga;*.bmp;*.tif;*.tiff;*.ico)|*.png;*.jpg;*.jpeg;*.tga;*.bmp;*.tif;*.tiff;*.ico";
 
-        var paths = Dialogs.PickFiles($"为 {slot.ChannelTag} 通道（{slot.RoleTitle}）选择贴图", filter, multiSelect: false);
+        var paths = Dialogs.PickFiles($"为 {slot.ChannelTag} 通道（{slot.RoleTitle}）选择贴图", filter, multiselect: false);
         if (paths.Count > 0)
         {
             await AssignSingleSlotAsync(slot, paths[0]);
@@ -1317,7 +1317,7 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
             // Otherwise the pack simply writes a new file.
             if (PackOverwriteExisting && packPlan.TargetAlreadyExists)
             {
-                return await ConfirmOverwriteBackupSpaceAsync(new[] { packPlan.ResolvedOutputPath! }, noun: "已有贴图");
+                return await ConfirmOverwriteBackupSpaceAsync(new[] { packPlan.ResolvedOutputPath! }, fileNoun: "已有贴图");
             }
 
             return true;
@@ -1339,7 +1339,7 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
             var plan = PbrChannelProcessor.BuildConvertPlan(GetBatchSourceInfos(), BuildConvertOptions());
             // Confirmation covers every file the convert plan would overwrite. Declining stops the
             // whole run.
-            if (IsOverwriteMode && !await ConfirmOverwriteBackupSpaceAsync(plan.FilesToOverwrite, noun: "原图"))
+            if (IsOverwriteMode && !await ConfirmOverwriteBackupSpaceAsync(plan.FilesToOverwrite, fileNoun: "原图"))
             {
                 return false;
             }

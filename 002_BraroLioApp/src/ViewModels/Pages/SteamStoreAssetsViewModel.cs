@@ -7,7 +7,6 @@ using BraroLio.App.Services;
 using BraroLio.App.ViewModels.Toolbox;
 using BraroLio.Core.Cleanup;
 using BraroLio.Core.Imaging;
-using BraroLio.Core.Undo;
 using Wpf.Ui.Abstractions.Controls;
 using Wpf.Ui.Controls;
 
@@ -395,7 +394,7 @@ public sealed partial class SteamStoreAssetsViewModel : ToolStepViewModelBase, I
         // Drops share _loadCts with loading, so a new drop or pick cancels an earlier one still
         // collecting files.
         using var cts = new CancellationTokenSource();
-        SwapCts(ref _loadCts, cts);
+        CancellationSlot.Replace(ref _loadCts, cts);
         var ct = cts.Token;
 
         List<string> files;
@@ -406,7 +405,7 @@ public sealed partial class SteamStoreAssetsViewModel : ToolStepViewModelBase, I
             files = await Task.Run(() => ImageService.CollectImageFiles(paths, includeSubdirectories: false, ct: ct, maxFiles: 1), ct);
         }
         catch (OperationCanceledException) { return; }
-        finally { ReleaseCts(ref _loadCts, cts); }
+        finally { CancellationSlot.Release(ref _loadCts, cts); }
 
         if (files.Count > 0)
         {
@@ -623,7 +622,7 @@ public sealed partial class SteamStoreAssetsViewModel : ToolStepViewModelBase, I
         if (!File.Exists(fullPath)) return;
 
         using var cts = new CancellationTokenSource();
-        SwapCts(ref _loadCts, cts);
+        CancellationSlot.Replace(ref _loadCts, cts);
         var ct = cts.Token;
 
         IsInspecting = true;
@@ -710,9 +709,9 @@ public sealed partial class SteamStoreAssetsViewModel : ToolStepViewModelBase, I
         }
         finally
         {
-            // The busy flag is cleared only when ReleaseCts returns true, so a load that a newer
+            // The busy flag is cleared only when CancellationSlot.Release returns true, so a load that a newer
             // one has overtaken leaves the flag to the newer load.
-            if (ReleaseCts(ref _loadCts, cts)) IsInspecting = false;
+            if (CancellationSlot.Release(ref _loadCts, cts)) IsInspecting = false;
         }
     }
 
@@ -726,7 +725,7 @@ public sealed partial class SteamStoreAssetsViewModel : ToolStepViewModelBase, I
         }
 
         using var cts = new CancellationTokenSource();
-        SwapCts(ref _previewCts, cts);
+        CancellationSlot.Replace(ref _previewCts, cts);
         var ct = cts.Token;
 
         IsRenderingPreview = true;
@@ -763,9 +762,9 @@ public sealed partial class SteamStoreAssetsViewModel : ToolStepViewModelBase, I
         }
         finally
         {
-            // The rendering flag is cleared only when ReleaseCts returns true, so a superseded
+            // The rendering flag is cleared only when CancellationSlot.Release returns true, so a superseded
             // render does not hide the indicator of the one still running.
-            if (ReleaseCts(ref _previewCts, cts)) IsRenderingPreview = false;
+            if (CancellationSlot.Release(ref _previewCts, cts)) IsRenderingPreview = false;
         }
     }
 

@@ -63,14 +63,14 @@ public sealed partial class TextureBatchViewModel : ToolStepViewModelBase, INavi
     ];
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsCustomMaxEdge), "ShowResampleFilterOption")]
+    [NotifyPropertyChangedFor(nameof(IsCustomMaxEdge), nameof(ShowResampleFilterOption))]
     private MaxEdgeOptionItem _selectedMaxEdgeOption;
 
     [ObservableProperty] private string _customMaxEdgeText = "1024";
     [ObservableProperty] private string _customMaxEdgeError = string.Empty;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor("ShowResampleFilterOption")]
+    [NotifyPropertyChangedFor(nameof(ShowResampleFilterOption))]
     private bool _snapToPowerOfTwo;
 
     public IReadOnlyList<ResampleFilterOptionItem> ResampleFilterOptions { get; } =
@@ -199,6 +199,8 @@ public sealed partial class TextureBatchViewModel : ToolStepViewModelBase, INavi
     public bool HasFiles => Files.Count > 0;
     public bool CanEditFileList => IsStep1 && !IsBusy;
     public bool IsCustomMaxEdge => SelectedMaxEdgeOption.Key == "custom";
+    /// <summary>只有会缩放（限制最大边或对齐 2 的幂）时才需要选缩放方式。</summary>
+    public bool ShowResampleFilterOption => SelectedMaxEdgeOption.MaxEdge is not null || SnapToPowerOfTwo;
     public bool CanOverwriteOriginal => SelectedTargetFormatOption.Format == TextureTargetFormat.KeepOriginal;
     public bool ShowOverwriteFormatHint => !CanOverwriteOriginal;
     /// <summary>
@@ -357,7 +359,7 @@ public sealed partial class TextureBatchViewModel : ToolStepViewModelBase, INavi
         if (candidatePaths.Length == 0) return;
 
         using var cts = new CancellationTokenSource();
-        SetCancellationTokenSource(ref _inspectCts, cts);
+        CancellationSlot.Replace(ref _inspectCts, cts);
         var ct = cts.Token;
         IsInspecting = true;
         InspectStatusText = "正在扫描图片文件…";
@@ -435,7 +437,7 @@ public sealed partial class TextureBatchViewModel : ToolStepViewModelBase, INavi
         {
             InspectStatusText = "已停止扫描。";
         }
-        finally { if (ClearCancellationTokenSource(ref _inspectCts, cts)) IsInspecting = false; }
+        finally { if (CancellationSlot.Release(ref _inspectCts, cts)) IsInspecting = false; }
     }
 
     // ===== 第二步与第三步 =====
@@ -731,12 +733,12 @@ public sealed partial class TextureBatchViewModel : ToolStepViewModelBase, INavi
         {
             // While the custom edge is invalid, no render is started and the current preview token
             // is replaced with null.
-            SetCancellationTokenSource(ref _previewCts, null);
+            CancellationSlot.Replace(ref _previewCts, null);
             return;
         }
 
         var cts = new CancellationTokenSource();
-        SetCancellationTokenSource(ref _previewCts, cts);
+        CancellationSlot.Replace(ref _previewCts, cts);
         _ = RenderPreviewCoreAsync(target.Source, options, immediate, cts);
     }
 
@@ -812,7 +814,7 @@ public sealed partial class TextureBatchViewModel : ToolStepViewModelBase, INavi
             {
                 PreviewCaption = "预览生成失败：" + ex.Message;
             }
-            finally { if (ClearCancellationTokenSource(ref _previewCts, cts)) IsRenderingPreview = false; }
+            finally { if (CancellationSlot.Release(ref _previewCts, cts)) IsRenderingPreview = false; }
         }
     }
 

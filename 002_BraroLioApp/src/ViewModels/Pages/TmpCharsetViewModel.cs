@@ -370,7 +370,7 @@ public sealed partial class TmpCharsetViewModel : ToolStepViewModelBase, INaviga
         var picked = Dialogs.PickFiles(
             "选择要提取汉字的文本、配置表或 Unity 文件",
             "文本与配置表|*.txt;*.csv;*.tsv;*.json;*.xml;*.yaml;*.yml;*.asset;*.prefab;*.unity;*.cs;*.lua;*.ini;*.cfg;*.toml;*.md;*.po;*.strings;*.resx;*.uss;*.uxml|所有文件|*.*",
-            allowMultiple: true);
+            multiselect: true);
         if (picked.Count > 0)
         {
             AddPathsInternal(picked);

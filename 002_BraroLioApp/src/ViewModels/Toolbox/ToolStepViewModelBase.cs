@@ -273,10 +273,10 @@ public abstract partial class ToolStepViewModelBase : ObservableObject
     }
 
     /// <summary>把自定义结果直接应用到界面。</summary>
-    protected void ApplyCustomResult(IEnumerable<ToolResultItem> items, int succeededCount, int skippedCount, int failedCount,
-        bool wasCancelled, ToolBackupBatch? backupBatch, string? outputFolder, string? customHeadline = null, string? customSummary = null)
+    protected void ApplyCustomResult(IEnumerable<ToolResultItem> items, int succeeded, int skipped, int failed,
+        bool cancelled, ToolBackupBatch? backupBatch, string? outputFolder, string? statusTitle = null, string? statusMessage = null)
     {
-        ApplyResult(items, succeededCount, skippedCount, failedCount, wasCancelled, backupBatch, outputFolder, customHeadline, customSummary);
+        ApplyResult(items, succeeded, skipped, failed, cancelled, backupBatch, outputFolder, statusTitle, statusMessage);
     }
 
     /// <summary>内部通用结果应用入口。</summary>
@@ -497,17 +497,17 @@ public abstract partial class ToolStepViewModelBase : ObservableObject
         // The lease on the original paths is taken before the confirm dialog and held until the
         // method ends. A null lease means the paths cannot be acquired, and the restore quietly
         // does nothing.
-        using var pathLease = await FileOperationGuard.TryAcquireAsync(batch.Entries.Select(entry => entry.OriginalPath), null);
+        using var pathLease = await ProjectWorkReservation.TryHoldAsync(batch.Entries.Select(entry => entry.OriginalPath), null);
         if (pathLease is null)
         {
             return;
         }
 
         var confirm = await Dialogs.ConfirmAsync(
-            header: "还原原文件",
+            title: "还原原文件",
             message: $"要把上次覆盖的 {batch.Entries.Count} 个文件恢复到修改前的样子吗？",
-            primaryButtonText: "确认还原",
-            closeButtonText: "取消");
+            primaryText: "确认还原",
+            closeText: "取消");
         if (!confirm)
         {
             return;
@@ -520,7 +520,7 @@ public abstract partial class ToolStepViewModelBase : ObservableObject
 
         // The lease is marked in progress only after the user has confirmed and the mutation guard
         // has passed.
-        pathLease.MarkInProgress();
+        pathLease.Activate();
         IsBusy = true;
         ToolRestoreResult result;
         try
@@ -623,27 +623,27 @@ public abstract partial class ToolStepViewModelBase : ObservableObject
         var assessment = ToolBackupService.CheckSpace(filesToOverwrite);
         // Insufficient space does not block the run. The user may still continue, and the dialog's
         // result is returned.
-        if (!assessment.HasEnough)
+        if (!assessment.hasEnoughSpace)
         {
             // A null AvailableBytes is shown as "未知" rather than a number.
-            var available = assessment.AvailableBytes is long avail ? ByteSize.Format(avail) : "未知";
+            var available = assessment.availableBytes is long avail ? ByteSize.Format(avail) : "未知";
             return await Dialogs.ConfirmAsync(
-                header: "备份空间可能不够",
-                message: $"覆盖 {filesToOverwrite.Count} 个{fileNoun}前，需要先备份 {ByteSize.Format(assessment.BackupBytes)} 到 {assessment.BackupRootPath}（当前可用 {available}）。\n\n建议改用“另存为新文件”，或清理空间后再继续。",
-                primaryButtonText: "仍然继续",
-                closeButtonText: "返回调整");
+                title: "备份空间可能不够",
+                message: $"覆盖 {filesToOverwrite.Count} 个{fileNoun}前，需要先备份 {ByteSize.Format(assessment.requiredBytes)} 到 {assessment.driveLabel}（当前可用 {available}）。\n\n建议改用“另存为新文件”，或清理空间后再继续。",
+                primaryText: "仍然继续",
+                closeText: "返回调整");
         }
 
         // 低干扰告知：够但要备份较多（≥1GB）时提示一次，避免事后随机磁盘空间不足
-        if (assessment.BackupBytes >= 1024L * 1024 * 1024)
+        if (assessment.requiredBytes >= 1024L * 1024 * 1024)
         {
             // This is reached only when space suffices. The threshold is 1 GiB (1,073,741,824
             // bytes), and choosing "返回调整" returns false.
             return await Dialogs.ConfirmAsync(
-                header: "备份文件较大",
-                message: $"覆盖 {filesToOverwrite.Count} 个{fileNoun}前，将先在软件备份目录保存 {ByteSize.Format(assessment.BackupBytes)} 备份。\n\n处理完成后可在结果页一键还原，也可随时在设置中清理备份。",
-                primaryButtonText: "备份并开始",
-                closeButtonText: "返回调整");
+                title: "备份文件较大",
+                message: $"覆盖 {filesToOverwrite.Count} 个{fileNoun}前，将先在软件备份目录保存 {ByteSize.Format(assessment.requiredBytes)} 备份。\n\n处理完成后可在结果页一键还原，也可随时在设置中清理备份。",
+                primaryText: "备份并开始",
+                closeText: "返回调整");
         }
 
         return true;
