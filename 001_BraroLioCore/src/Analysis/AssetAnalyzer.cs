@@ -359,8 +359,15 @@ public sealed class AssetAnalyzer
             .ThenBy(file => file.RelativePath.Count(c => c == '/'))
             .Take(AssetIntakeService.PreviewCandidates))
         {
-            var data = File.ReadAllBytes(Path.Combine(root, file.RelativePath));
-            options.Previews.Add("", [new PackagePreviewImage(file.RelativePath, data, PackagePreviewKind.PackageCapture, rank++)]);
+            try
+            {
+                var data = File.ReadAllBytes(Path.Combine(root, file.RelativePath));
+                options.Previews.Add("", [new PackagePreviewImage(file.RelativePath, data, PackagePreviewKind.PackageCapture, rank++)]);
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+                // An image that cannot be read is simply not offered as a preview.
+            }
         }
     }
 
