@@ -21,7 +21,7 @@ public sealed class AssetAnalyzer
     private static readonly HashSet<string> ModelExtensions = new(StringComparer.OrdinalIgnoreCase) { ".fbx", ".obj", ".blend", ".glb", ".gltf", ".max", ".ma", ".mb", ".3ds", ".dae" };
     private static readonly HashSet<string> TextureExtensions = new(StringComparer.OrdinalIgnoreCase) { ".png", ".jpg", ".jpeg", ".tga", ".psd", ".tif", ".tiff", ".exr", ".hdr", ".bmp" };
     private static readonly HashSet<string> PreviewExtensions = new(StringComparer.OrdinalIgnoreCase) { ".png", ".jpg", ".jpeg" };
-    private static readonly HashSet<string> UnityExtensions = new(StringComparer.OrdinalIgnoreCase) { ".unity", ".prefab", ".mat", ".meta", ".asset", ".controller", ".anim", ".shadergraph" };
+    private static readonly HashSet<string> UnityExtensions = new(StringComparer.OrdinalIgnoreCase) { ".unity", ".prefab", ".mat", ".meta", ".asset", ".controller", ".anim", ".shadergraph", ".unitypackage" };
     private static readonly HashSet<string> UnrealExtensions = new(StringComparer.OrdinalIgnoreCase) { ".uasset", ".umap", ".uproject", ".uplugin" };
     private static readonly Regex WordSplitter = new(@"[^A-Za-z0-9\u4e00-\u9fff]+|(?<=[a-z])(?=[A-Z])", RegexOptions.CultureInvariant);
     private static readonly Regex EditorVersion = new(@"m_EditorVersion:\s*(\S+)", RegexOptions.CultureInvariant);
