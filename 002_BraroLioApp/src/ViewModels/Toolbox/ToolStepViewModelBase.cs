@@ -495,8 +495,8 @@ public abstract partial class ToolStepViewModelBase : ObservableObject
 
         var batch = _lastBackupBatch;
         // The lease on the original paths is taken before the confirm dialog and held until the
-        // method ends. A null lease means the paths cannot be acquired, and the restore quietly
-        // does nothing.
+        // method ends. A null lease means the paths are held by other work (the reservation has
+        // already told the user), and the restore does nothing.
         using var pathLease = await ProjectWorkReservation.TryHoldAsync(batch.Entries.Select(entry => entry.OriginalPath), null);
         if (pathLease is null)
         {
