@@ -11,7 +11,6 @@ using BraroLio.Core.Projects;
 using BraroLio.Core.Services;
 using System.Windows;
 using BraroLio.App.Services;
-using BraroLio.App.ViewModels.Common;
 using Wpf.Ui;
 
 namespace BraroLio.App.ViewModels.Pages;

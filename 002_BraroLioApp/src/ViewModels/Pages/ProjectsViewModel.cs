@@ -4,7 +4,6 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BraroLio.App.Services;
-using BraroLio.App.ViewModels.Common;
 using BraroLio.App.Views.Pages;
 using BraroLio.Core.Cleanup;
 using BraroLio.Core.Discover;
