@@ -73,7 +73,7 @@ public static class ImportFollowUp
                 return;
             }
             report(new UnityImportWatchUpdate(
-                progress.Written > 0 ? UnityImportWatchState.Progress : UnityImportWatchState.Waiting, progress));
+                progress.Written > 0 ? UnityImportWatchState.Writing : UnityImportWatchState.Waiting, progress));
         }
     }
 
@@ -88,10 +88,10 @@ public static class ImportFollowUp
         };
 
     /// <summary>
-    /// Any engine other than exactly "Unity" is named Godot.
+    /// Any engine other than "unity" is named Godot.
     /// </summary>
     public static string EditorName(GameProject project) =>
-        project.Engine == "Unity" ? "Unity" : "Godot";
+        project.Engine == "unity" ? "Unity" : "Godot";
 
     /// <summary>The editor's own check, then launch.</summary>
     public static async Task<OpenProjectOutcome> OpenProjectAsync(
@@ -102,7 +102,7 @@ public static class ImportFollowUp
         if (reason != null)
             return new OpenProjectOutcome(Wpf.Ui.Controls.InfoBarSeverity.Informational,
                 editor + " is already in use",
-                alreadyOpenHint ?? (project.Engine == "Unity" ? "Switch to Unity Hub." : "Switch to Godot."), null);
+                alreadyOpenHint ?? (project.Engine == "unity" ? "Switch to Unity Hub." : "Switch to Godot."), null);
         // Exceptions from the launcher become an Error outcome carrying their message instead of
         // escaping.
         try

@@ -39,7 +39,7 @@ public static class ImportRestoreFlow
     {
         // A null guard ends the flow before any dialog is shown. The using releases the guard on
         // every return path below.
-        using var rollbackGuard = await PackageRollbackState.TryBeginAsync(record.ProjectPath);
+        using var rollbackGuard = await ProjectWorkReservation.TryHoldAsync(record.ProjectPath);
         if (rollbackGuard is null) return null;
         // The record is reloaded from disk because the list copy may be out of date. Everything
         // after this uses the fresh copy.
@@ -52,7 +52,7 @@ public static class ImportRestoreFlow
         var usageReason = ProjectUsageChecker.FindInUseReason(project);
         if (usageReason is not null)
         {
-            var engine = project.Engine == MonoGameEsProjectValidator.EngineLabel ? "MonoGame" : "REXGLOBAL";
+            var engine = project.Engine == "unity" ? "MonoGame" : "REXGLOBAL";
             return new RestoreOutcome(false, $"{engine} 正在使用中", $"请先关闭 {engine}，再恢复这批档案。", InfoBarSeverity.Warning);
         }
 
@@ -60,7 +60,7 @@ public static class ImportRestoreFlow
         var lines = new List<string>();
         if (record.IsBatch) lines.Add($"导入「{record.ListName}」创建的 {record.PackageTitles.Count} 部档案，会全部移除。");
         if (record.NewGuids.Count > 0 || record.NewPaths.Count > 0 || record.CreatedFolders.Count > 0)
-            lines.Add("导入时创建的档案" + (record.Engine == MonoGameEsProjectValidator.EngineLabel ? ",会从游戏文件中删除" : ",会从记录中删除"));
+            lines.Add("导入时创建的档案" + (record.Engine == "unity" ? ",会从游戏文件中删除" : ",会从记录中删除"));
 
         setBusy(true);
         setBusyText("正在检查备份…");
@@ -113,7 +113,7 @@ public static class ImportRestoreFlow
         if (!await ActiveWorkGuard.EnsureCanRunDataMutationAsync()) return null;
 
         setBusy(true);
-        rollbackGuard.Block();
+        rollbackGuard.Activate();
         setBusyText("正在保存当前版本并恢复档案…");
         using var _ = AppNotification.BeginBusy("正在恢复档案", "请稍候，操作过程中请勿改动档案文件。");
         ImportRestoreResult result;

@@ -420,7 +420,7 @@ public sealed partial class CacheCleanupViewModel : ObservableObject, INavigatio
     {
         var items = await Task.Run(() => CacheScanner.FindSharedCaches(SharedCacheOptions.Default()));
         var group = new CacheGroupViewModel(null, "这台电脑上的公共缓存",
-            "Epic 启动器和 UE 放在项目外面的缓存，所有项目共用", isChecked: true, onSelectionChanged: UpdateTotals);
+            "Epic 启动器和 UE 放在项目外面的缓存，所有项目共用", isChecked: true, changed: UpdateTotals);
         group.SetItems(items.Select(item => new CacheItemViewModel(group, item)));
         // An empty shared group is still set, so the prompt disappears and the problem text
         // appears in its place.

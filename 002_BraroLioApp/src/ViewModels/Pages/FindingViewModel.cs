@@ -117,7 +117,7 @@ public sealed partial class FindingViewModel : ObservableObject
 }
 
 /// <summary>设置页上连接方式的一行：<see cref="State"/> 直接让数据模板决定圆圈上放 ✔ 还是 1/2， 不把符号本身存进视图模型（SymbolRegular 是显示关注点）。</summary>
-public sealed record GuideStep(int Number, string Title, string Text, string State, bool IsLast = false)
+public sealed record GuideStep(int Number, string Title, string Text, string State, bool Last = false)
 {
     public override string ToString() => $"第 {Number} 步：{Title}，{Text}";
 }

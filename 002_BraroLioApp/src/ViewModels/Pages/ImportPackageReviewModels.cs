@@ -29,7 +29,7 @@ public sealed class PackageGuideViewModel
         // gives an empty list.
         OpenSteps = guide.OpenSteps
             .Select((text, i) => new ProblemStep(i + 1, text,
-                single: true, last: i == guide.OpenSteps.Count - 1))
+                ShowNumber: true, IsLast: i == guide.OpenSteps.Count - 1))
             .ToList();
         // The hint appears only when the pipeline mismatches and there is a start scene to open.
         PinkHint = pipelineMismatch && scene is not null

@@ -605,7 +605,7 @@ public sealed partial class ListCheckViewModel : ObservableObject, INavigationAw
     {
         // Warn counts in ok as well as in its own stat. "可以导入" includes items that only need
         // attention.
-        var ok = Items.Count(i => i.State is ListCheckState.Clean or ListCheckState.Warn);
+        var ok = Items.Count(i => i.State is ListCheckState.Ok or ListCheckState.Warn);
         var problem = Items.Count(i => i.State is ListCheckState.Problem or ListCheckState.Failed);
         var imported = Items.Count(i => i.State == ListCheckState.Imported);
         var blocked = Items.Count(i => i.State == ListCheckState.Blocked);

@@ -1052,8 +1052,164 @@ public sealed partial class MaterialRepairViewModel(
     private static string FixWhat(int materials, int objects) =>
         string.Join("、", new[] { materials > 0 ? $"{materials:N0} 个材质" : "", objects > 0 ? $"{objects:N0} 个物体" : "" }.Where(t => t.Length > 0));
 
+    /// <summary>照这次扫描算出的方案一键修复：先说清楚要改什么，备份以后再改。</summary>
+    [RelayCommand(CanExecute = nameof(CanFix))]
+    private async Task FixAsync()
+    {
+        GameProject? project = Project;
+        MaterialFixPlan? plan = _plan;
+        if (project is null || plan is null)
+        {
+            return;
+        }
+
+        // The preview revision makes the lease refuse when the project was written since the scan.
+        using ProjectWorkReservation.Session? projectWrite = await ProjectWorkReservation.TryHoldAsync(project.Path, _projectPreviewRevision);
+        if (projectWrite is null)
+        {
+            return;
+        }
+
+        CloseStatus();
+        if (await IsUnityOpenAsync(project, "修复"))
+        {
+            return;
+        }
+
+        if (!await _dialogs.ConfirmAsync($"修复 {FixWhat(plan.MaterialCount, plan.ObjectCount)}？", BuildConfirmation(plan), "修复", "取消"))
+        {
+            return;
+        }
+        // 确认框开着的时候软件可能已经在关闭，就不动了
+        if (!await ActiveWorkGuard.EnsureCanRunDataMutationAsync())
+        {
+            return;
+        }
+        projectWrite.Activate();
+
+        IsBusy = true;
+        using IDisposable busyToast = AppNotification.BeginBusy("正在备份并修复材质…", "请稍候，处理完成前请不要进行其他操作或关闭软件。");
+        int total = plan.Items.Count + plan.Graphs.Count + (plan.Manifest is null ? 0 : 1) + plan.Scenes.Count;
+        BusyText = $"正在修复（0 / {total:N0}）";
+        var progress = new Progress<int>(done => BusyText = $"正在修复（{done:N0} / {total:N0}）");
+        MaterialFixResult result;
+        try
+        {
+            result = await Task.Run(() => PinkMaterialRepair.Apply(project, plan, progress));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            _usage.TrackRun("material_repair", "fail");
+            ShowStatus(InfoBarSeverity.Error, "没有修复", $"备份文件时出错：{ex.Message}。项目里的文件都没动。");
+            return;
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+        projectWrite.Dispose();
+
+        // 扫描以后文件被改过，这次一个都没写
+        if (result.ChangedSincePreview.Count > 0)
+        {
+            _usage.TrackRun("material_repair", "fail");
+            ShowStatus(InfoBarSeverity.Warning, "文件刚被改过，重新检查一次",
+                $"检查以后项目里的文件又被改过（{string.Join("、", result.ChangedSincePreview.Take(2).Select(Path.GetFileName))}），这次一个都没改。点「重新检查」再查一遍。");
+            return;
+        }
+
+        _isPostActionRescan = true;
+        await RescanAfterChangeAsync(project);
+        int changed = result.Written + result.ScenesWritten;
+        _usage.TrackRun("material_repair", changed > 0 ? "ok" : "fail");
+        if (result.Failures.Count == 0)
+        {
+            ShowStatus(InfoBarSeverity.Success, $"修好了 {FixWhat(plan.MaterialCount, result.ObjectsFixed)}",
+                "打开 Unity 看看效果，不对的话点「还原」。" + ThumbnailHint);
+            return;
+        }
+
+        ShowStatus(changed > 0 ? InfoBarSeverity.Warning : InfoBarSeverity.Error,
+            changed > 0 ? $"改了 {changed:N0} 个文件，有些没改成" : "一个文件都没改成",
+            $"{result.Failures.Count:N0} 个文件没处理好：{string.Join("；", result.Failures.Take(2))}。关掉占用它们的程序后再点一次，或者点「还原」把改了的放回去。");
+    }
+
     /// <summary>没在扫描、没在忙并且选了一条记录时才能点。</summary>
     private bool CanRestore(LastRepairViewModel? item) => !IsScanning && !IsBusy && item is not null;
+
+    /// <summary>把最近一次修复（或移走的脚本）放回修复前的样子。</summary>
+    [RelayCommand(CanExecute = nameof(CanRestore))]
+    private async Task RestoreAsync(LastRepairViewModel? item)
+    {
+        GameProject? project = Project;
+        if (item is null || project is null)
+        {
+            return;
+        }
+
+        // Restore does not depend on a scan, so the lease takes no preview revision.
+        using ProjectWorkReservation.Session? projectWrite = await ProjectWorkReservation.TryHoldAsync(item.Record.ProjectPath);
+        if (projectWrite is null)
+        {
+            return;
+        }
+        // The list copy may be out of date; the fresh record from disk is used from here on.
+        if (await ImportRestoreFlow.ResolveLatestAsync(item.Record) is not { } record || ActiveWorkGuard.IsClosing)
+        {
+            return;
+        }
+
+        CloseStatus();
+        if (await IsUnityOpenAsync(project, item.RestoreText))
+        {
+            return;
+        }
+
+        if (!await _dialogs.ConfirmAsync($"{item.RestoreText}上次的修复？", $"{item.Text}。\n\n{item.RestoreToolTip}。", item.RestoreText, "取消"))
+        {
+            return;
+        }
+        if (!await ActiveWorkGuard.EnsureCanRunDataMutationAsync())
+        {
+            return;
+        }
+        projectWrite.Activate();
+
+        IsBusy = true;
+        using IDisposable busyToast = AppNotification.BeginBusy("正在还原上次的修复…", "请稍候，处理完成前请不要进行其他操作或关闭软件。");
+        BusyText = "正在还原";
+        ImportRestoreResult result;
+        try
+        {
+            result = await Task.Run(() => ImportBackupStore.Restore(record, _recycleBin));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            _usage.TrackRun("material_repair.restore", "fail");
+            ShowStatus(InfoBarSeverity.Error, "没有还原成", $"{ex.Message}。关掉可能占用项目文件的程序后再试一次。");
+            return;
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+        projectWrite.Dispose();
+
+        _isPostActionRescan = true;
+        await RescanAfterChangeAsync(project);
+        _usage.TrackRun("material_repair.restore", result.Succeeded ? "ok" : "fail");
+        if (result.Succeeded)
+        {
+            ShowStatus(InfoBarSeverity.Success, "已还原上次的修复",
+                result.MissingBackups > 0
+                    ? $"{result.RestoredFiles:N0} 个文件放回了原来的样子；{result.MissingBackups:N0} 个找不到备份，保持现在的样子。"
+                    : $"{result.RestoredFiles:N0} 个文件放回了修复前的样子。");
+            return;
+        }
+
+        ShowStatus(InfoBarSeverity.Error, "有些没还原成",
+            $"{result.Failures.Count:N0} 个没处理好：{string.Join("；", result.Failures.Take(2))}。关掉占用它们的程序后再点一次「{item.RestoreText}」，已经还原的不会重复处理。");
+    }
 
     /// <summary>有坏脚本并且也没在扫描/修复时才能点。</summary>
     private bool CanRemoveScripts() => !IsScanning && !IsBusy && HasBrokenScripts;

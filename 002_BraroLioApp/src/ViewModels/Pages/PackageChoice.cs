@@ -104,7 +104,7 @@ public sealed partial class PackageChoice : ObservableObject
     internal string SearchKey { get; }
 
     /// <summary>上文件在磁盘上：什么时候存进库的那次不算，这里只读一下它的大小。</summary>
-    public static PackageChoice FromFile(string path, string title)
+    public static PackageChoice FromFile(string path, string? title = null)
     {
         var size = 0L;
         // A folder or an unreadable path leaves size at 0, which makes SizeText empty instead of

@@ -840,7 +840,7 @@ public sealed partial class PipelineSwitchViewModel : ObservableObject, INavigat
         if (projectWrite is null) return;
         // A null resolve, or a window already closing, abandons the restore before anything is
         // shown or changed. The resolved record replaces the stored one from here on.
-        if (await ImportRestoreFlow.ResolveAsync(record) is not { } resolved || ActiveWorkGuard.IsClosing) return;
+        if (await ImportRestoreFlow.ResolveLatestAsync(record) is not { } resolved || ActiveWorkGuard.IsClosing) return;
         record = resolved;
         CloseStatus();
         if (await IsUnityOpenAsync(project, "还原")) return;

@@ -52,7 +52,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
         // touching files.
         if (!confirmed || ActiveWorkGuard.IsClosing) return;
 
-        ImportBackupRecord record = await ImportRestoreFlow.PrepareRestoreAsync(row.Record);
+        ImportBackupRecord record = await ImportRestoreFlow.ResolveLatestAsync(row.Record);
         if (record == null || ActiveWorkGuard.IsClosing) return;
 
         // The lock is marked in use only once files are about to change. Every earlier return
