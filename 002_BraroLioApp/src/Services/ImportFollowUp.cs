@@ -88,10 +88,10 @@ public static class ImportFollowUp
         };
 
     /// <summary>
-    /// Any engine other than "unity" is named Godot.
+    /// Any engine other than "unity" is the Unreal Editor.
     /// </summary>
     public static string EditorName(GameProject project) =>
-        project.Engine == "unity" ? "Unity" : "Godot";
+        project.Engine == "unity" ? "Unity" : "Unreal Editor";
 
     /// <summary>The editor's own check, then launch.</summary>
     public static async Task<OpenProjectOutcome> OpenProjectAsync(
@@ -102,7 +102,7 @@ public static class ImportFollowUp
         if (reason != null)
             return new OpenProjectOutcome(Wpf.Ui.Controls.InfoBarSeverity.Informational,
                 editor + " is already in use",
-                alreadyOpenHint ?? (project.Engine == "unity" ? "Switch to Unity Hub." : "Switch to Godot."), null);
+                alreadyOpenHint ?? (project.Engine == "unity" ? "Switch to Unity Hub." : "Switch to Unreal Editor."), null);
         // Exceptions from the launcher become an Error outcome carrying their message instead of
         // escaping.
         try

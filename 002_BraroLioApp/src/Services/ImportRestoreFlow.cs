@@ -52,7 +52,7 @@ public static class ImportRestoreFlow
         var usageReason = ProjectUsageChecker.FindInUseReason(project);
         if (usageReason is not null)
         {
-            var engine = project.Engine == "unity" ? "MonoGame" : "REXGLOBAL";
+            var engine = project.Engine == "unity" ? "Unity" : "Unreal Editor";
             return new RestoreOutcome(false, $"{engine} 正在使用中", $"请先关闭 {engine}，再恢复这批档案。", InfoBarSeverity.Warning);
         }
 
