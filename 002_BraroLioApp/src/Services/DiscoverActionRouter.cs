@@ -28,7 +28,7 @@ public static class DiscoverActionRouter
                 // navigating, so the page opens on what Prepare set up. GetRequiredService throws
                 // if the type isn't registered.
                 var vm = App.Services.GetRequiredService<ImportCheckViewModel>();
-                vm.Prepare();
+                vm.Prepare(null, null, null);
                 // These tool pages use NavigateWithHierarchy rather than Navigate, so they open as
                 // children in the navigation history.
                 i.NavigateWithHierarchy(typeof(ImportCheckPage));
@@ -48,7 +48,7 @@ public static class DiscoverActionRouter
             "cache" => ("打开缓存清理", i =>
             {
                 var vm = App.Services.GetRequiredService<CacheCleanupViewModel>();
-                vm.Prepare();
+                vm.Prepare(null);
                 i.NavigateWithHierarchy(typeof(CacheCleanupPage));
             }),
             "texture_batch" => ("打开贴图流水线", i =>

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using BraroLio.App.Pages;
 using BraroLio.App.ViewModels;
 using BraroLio.Core.Data;
 using BraroLio.Core.Discover;

@@ -621,23 +621,20 @@ public sealed partial class DiscoverViewModel : ObservableObject
             var shopTask = _promotionCoordinator.SelectForPlacementAsync(
                 "discover_feed",
                 maxCount: 3,
-                engineScope: SelectedEngineScope,
-                searchKeywords: searchKeywords,
-                exclusive: true,
-                allowStackWithOtherHost: false,
+                contextEngineScope: SelectedEngineScope,
+                contextKeywords: searchKeywords,
+                officialShopOnly: true,
                 forceRefresh: forceRefresh,
-                ct);
+                cancellationToken: ct);
 
             // 模块2：混合促销位 2 个
             var mixedTask = _promotionCoordinator.SelectForPlacementAsync(
                 "discover_feed",
                 maxCount: 2,
-                engineScope: SelectedEngineScope,
-                searchKeywords: searchKeywords,
-                exclusive: false,
-                allowStackWithOtherHost: true,
+                contextEngineScope: SelectedEngineScope,
+                contextKeywords: searchKeywords,
                 forceRefresh: false,
-                ct);
+                cancellationToken: ct);
 
             await Task.WhenAll(shopTask, mixedTask).ConfigureAwait(true);
             if (ct.IsCancellationRequested)
@@ -658,12 +655,10 @@ public sealed partial class DiscoverViewModel : ObservableObject
                 var extra = await _promotionCoordinator.SelectForPlacementAsync(
                     "discover_feed",
                     maxCount: 5,
-                    engineScope: SelectedEngineScope,
-                    searchKeywords: searchKeywords,
-                    exclusive: false,
-                    allowStackWithOtherHost: false,
+                    contextEngineScope: SelectedEngineScope,
+                    contextKeywords: searchKeywords,
                     forceRefresh: false,
-                    ct).ConfigureAwait(true);
+                    cancellationToken: ct).ConfigureAwait(true);
                 if (ct.IsCancellationRequested)
                 {
                     return;

@@ -569,7 +569,7 @@ public sealed partial class SettingsViewModel : ObservableObject, INavigationAwa
         var picked = _dialogs.PickFiles(
             "选择要恢复的技艺宝盒备份文件",
             "技艺宝盒备份文件 (*.brarolio;*.zip)|*.brarolio;*.zip",
-            allowMultiple: false);
+            multiselect: false);
         // An empty pick means cancel. Only the first file is used.
         if (picked.Count == 0) return;
 
