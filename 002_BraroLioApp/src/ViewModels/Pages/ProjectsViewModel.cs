@@ -4,7 +4,6 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BraroLio.App.Services;
-using BraroLio.App.ViewModels.Common;
 using BraroLio.App.Views.Pages;
 using BraroLio.Core.Cleanup;
 using BraroLio.Core.Discover;
@@ -1453,7 +1452,7 @@ public sealed partial class ProjectsViewModel : ObservableObject, INavigationAwa
         // while these properties keep its last values.
         IsStatusOpen = false;
 
-        AppNotification.ShowStatus(severity, title, message, autoHide);
+        AppNotification.ShowToast(severity, title, message, autoHide ?? true);
     }
 
     public string UpdateActionButtonText => AppLinks.UpdateActionButtonText;
@@ -1822,7 +1821,7 @@ public sealed partial class ProjectsViewModel : ObservableObject, INavigationAwa
         try
         {
             var items = await _promotionCoordinator
-                .SelectForPlacementAsync("project_top", 1, ct: ct)
+                .SelectForPlacementAsync("project_top", 1, cancellationToken: ct)
                 .ConfigureAwait(true);
 
             if (ct.IsCancellationRequested)
