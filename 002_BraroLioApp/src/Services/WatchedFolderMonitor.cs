@@ -220,7 +220,7 @@ public sealed class WatchedFolderMonitor : IDisposable
                     anyMissing = true;
                     // Stop watching a vanished folder; keep the entry for when it comes back.
                     Unwatch(folder);
-                    Publish(folder, new WatchedFolderStatus(folder, [], Missing: true, Synced: true));
+                    Publish(folder, new WatchedFolderStatus(folder, [], Missing: true, Scanned: true));
                     continue;
                 }
 
@@ -233,7 +233,7 @@ public sealed class WatchedFolderMonitor : IDisposable
                 // The store is checked again because MarkSeen may have run while this scan was in
                 // progress.
                 List<string> newItems = result.New.Where(IsUnseen).ToList();
-                Publish(folder, new WatchedFolderStatus(folder, newItems, Missing: false, Synced: true));
+                Publish(folder, new WatchedFolderStatus(folder, newItems, Missing: false, Scanned: true));
             }
         }
         catch (OperationCanceledException)

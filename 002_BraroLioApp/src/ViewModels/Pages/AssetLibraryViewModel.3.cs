@@ -457,7 +457,7 @@ public sealed partial class AssetLibraryViewModel : ObservableObject, INavigatio
         }
         // Stored paths use '/', and they are converted to the platform separator before being
         // handed to the import check.
-        _importCheck.Prepare(item.Card.LocalPath.Replace('/', Path.DirectorySeparatorChar), item.Title);
+        _importCheck.Prepare(item.Card.LocalPath.Replace('/', Path.DirectorySeparatorChar), item.Title, CompatProject?.Id);
         _navigation.NavigateWithHierarchy(typeof(ImportCheckPage));
     }
 
@@ -609,7 +609,7 @@ public sealed partial class AssetLibraryViewModel : ObservableObject, INavigatio
             .Select(g => new { Group = g, Old = ToMissing(g) })
             .Where(x => x.Old.Size > 0)
             .Select(x => new { x.Group, x.Old,
-                Score = AssetRelocation.MatchScore(x.Old, path, size, containerEntry: false) })
+                Score = AssetRelocation.MatchScore(x.Old, path, size, candidateIsFolder: false) })
             .Where(x => x.Score > 0)
             .ToList();
         if (candidates.Count == 0) return false;

@@ -202,7 +202,7 @@ public sealed partial class AssetLibraryViewModel : ObservableObject, INavigatio
         if (reanalyze)
         {
             StartBatchIfIdle();
-            Enqueue(new DirectPath(picked), force: true);
+            Enqueue([picked], force: true);
             await RunQueueAsync();
         }
     }
@@ -526,7 +526,7 @@ public sealed partial class AssetLibraryViewModel : ObservableObject, INavigatio
         {
             // 空闲时另起一批；已经在跑就排到队尾。
             StartBatchIfIdle();
-            Enqueue(new DirectPath(sourcePath), force: true);
+            Enqueue([sourcePath], force: true);
             await RunQueueAsync();
         }
         finally

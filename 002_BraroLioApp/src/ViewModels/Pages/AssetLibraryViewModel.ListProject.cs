@@ -11,27 +11,6 @@ namespace BraroLio.App.ViewModels.Pages;
 
 public sealed partial class AssetLibraryViewModel
 {
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasCompatProject))]
-    [NotifyPropertyChangedFor(nameof(CompatButtonText))]
-    [NotifyPropertyChangedFor(nameof(CompatButtonToolTip))]
-    private GameProject? _compatProject;
-
-    [ObservableProperty] private bool _hideIncompatible;
-    [ObservableProperty] private bool _isCompatPicker;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowEmptyState))]
-    [NotifyPropertyChangedFor(nameof(ShowLibrary))]
-    private bool _isLoaded;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowEmptyState))]
-    [NotifyPropertyChangedFor(nameof(ShowLibrary))]
-    [NotifyPropertyChangedFor(nameof(LibrarySummary))]
-    [NotifyPropertyChangedFor(nameof(ShowSourceNotice))]
-    private int _totalCount;
-
     // 清单×项目的关联：改的是清单本身，不是任何素材的选中状态。
 
     private void NotifyListProject()
@@ -545,7 +524,7 @@ public sealed partial class AssetLibraryViewModel
                 "现在识别", "只看以后新加的", "取消");
             // Cancelling skips this folder without adding it to the watch, and the loop moves on
             // to the next picked folder.
-            if (choice == DialogChoice.None) continue;
+            if (choice == DialogChoice.Cancel) continue;
             // Both the non-assets and the existing new items are recorded as already present,
             // whichever answer was picked. The dialog promises reminders only for files added
             // after this.

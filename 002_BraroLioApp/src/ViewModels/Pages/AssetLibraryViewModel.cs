@@ -71,7 +71,7 @@ public sealed partial class AssetLibraryViewModel : ObservableObject, INavigatio
     private int _favoriteCount;
 
     [ObservableProperty]
-    private AssetFilter _filter = AssetFilter.Default;
+    private AssetFilter _filter = AssetFilter.All;
 
     [ObservableProperty]
     private bool _isSearching;
@@ -82,9 +82,11 @@ public sealed partial class AssetLibraryViewModel : ObservableObject, INavigatio
     private bool _showNoResult;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ShowOldCardsHint))]
     private int _oldCardsWithoutPreview;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ShowOldCardsHint))]
     private bool _isOldCardsHintDismissed;
 
     /// <summary>适合项目：按这个项目的引擎版本和渲染管线标出素材能不能用</summary>

@@ -2,6 +2,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using BraroLio.App.ViewModels.Pages;
+using Grid = System.Windows.Controls.Grid;
 using WpfControl = System.Windows.Controls.Control;
 using WpfTextBox = System.Windows.Controls.TextBox;
 using Wpf.Ui.Abstractions.Controls;
