@@ -357,6 +357,7 @@ public sealed partial class AssetLibraryViewModel : ObservableObject, INavigatio
         }
     }
 
+    [RelayCommand]
     private void PauseIntake() => _intakeCts?.Cancel();  // 没做完的留在队里，续上时接着做
 
     [RelayCommand]

@@ -51,6 +51,9 @@ public partial class AssetLibraryPage : System.Windows.Controls.Page,
 
         // ContextMenu 不进视觉树，靠按钮的 Tag 找到 ViewModel。
         MoreButton.Tag = viewModel;
+        // 项目选择器的头尾放在弹出框里，继承不到页面的 DataContext。
+        PickerHeader.DataContext = viewModel;
+        PickerFooter.DataContext = viewModel;
 
         // 子控件已经处理过的拖放事件，页面也要收到。
         AddHandler(DragEnterEvent, new DragEventHandler(OnDragOver), handledEventsToo: true);
