@@ -5,11 +5,7 @@ using BraroLio.Core.Projects;
 
 namespace BraroLio.Core.Tests;
 
-/// <summary>The backup store lives under the process-wide AppDataPaths root, so these run alone.</summary>
-[CollectionDefinition(nameof(AppDataRoot), DisableParallelization = true)]
-public sealed class AppDataRoot;
-
-[Collection(nameof(AppDataRoot))]
+/// <summary>The backup store lives under the process-wide AppDataPaths root, set here per test.</summary>
 public sealed class ImportTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("import_").FullName;
@@ -64,6 +60,35 @@ public sealed class ImportTests : IDisposable
         Assert.False(project.Exists("Assets/New.txt.meta"));
         Assert.True(ImportBackupStore.Load(record.Folder)!.IsRestored);
         Assert.Equal(1, ImportBackupStore.Summarize().Count);
+    }
+
+    [Fact]
+    public void FilesMovedAsideComeBackAfterTheProjectMoved()
+    {
+        var project = new UnityTestProject(_root);
+        var record = ImportBackupStore.CreateForMoving(new ImportBackupRecord
+        {
+            Kind = ImportBackupKinds.PackageFallback,
+            ProjectId = "p1",
+            ProjectName = "Game",
+            ProjectPath = project.Root,
+        });
+        ImportBackupStore.MoveAside(record, "Assets/Shared.txt");
+        ImportBackupStore.Save(record);
+        Assert.False(project.Exists("Assets/Shared.txt"));
+        // Unrestored files inside the project are never deleted by a clean-up.
+        Assert.Equal(0, ImportBackupStore.DeleteAll());
+
+        var moved = Path.Combine(_root, "Moved");
+        Directory.Move(project.Root, moved);
+        Assert.Equal(1, ImportBackupStore.MoveProject("p1", project.Root, moved));
+
+        var reloaded = Assert.Single(ImportBackupStore.List(moved));
+        Assert.StartsWith(moved + Path.DirectorySeparatorChar, reloaded.FilesFolder);
+        var result = ImportBackupStore.Restore(reloaded, new FolderRecycleBin(Path.Combine(_root, "bin")));
+        Assert.True(result.Succeeded, string.Join("; ", result.Failures));
+        Assert.Equal("mine", File.ReadAllText(Path.Combine(moved, "Assets", "Shared.txt")));
+        Assert.False(Directory.Exists(Path.Combine(moved, ImportBackupStore.UnityMovedRoot)));
     }
 
     [Fact]

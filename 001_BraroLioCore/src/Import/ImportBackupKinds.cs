@@ -4,7 +4,7 @@ namespace BraroLio.Core.Import;
 public static class ImportBackupKinds
 {
     public const string Import = "import";
-    public const string MaterialRepair = "material-repair";
+    public const string MaterialRepair = "pink-repair";
     public const string ScriptRemoval = "script-removal";
     public const string PipelineSwitch = "pipeline-switch";
     public const string ErrorDoctor = "error-doctor";
