@@ -299,7 +299,7 @@ public sealed partial class AssetLibraryViewModel : ObservableObject, INavigatio
     private bool _isStatusOpen;
 
     [ObservableProperty]
-    private InfoBarSeverity _statusSeverity;
+    private Wpf.Ui.Controls.InfoBarSeverity _statusSeverity;
 
     // ******* 辅助
     private const string PackageFilter = "素材包|*.unitypackage;*.zip;*.rar;*.7z;*.fbx;*.obj;*.glb;*.gltf;*.blend|所有文件|*.*";
