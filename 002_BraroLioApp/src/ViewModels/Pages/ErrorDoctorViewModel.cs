@@ -237,7 +237,7 @@ public sealed partial class ErrorDoctorViewModel : ObservableObject
             project.Id,
             pendingAction?.ActionKey,
             pendingAction?.ActionParam,
-            archiveLogs: true);
+            fromErrorDoctor: true);
     }
 
     public void GoToProjects()
@@ -397,11 +397,11 @@ public sealed partial class ErrorDoctorViewModel : ObservableObject
         switch (item.ActionKey)
         {
             case "import.check":
-                importCheck.Prepare();
+                importCheck.Prepare(null, null, null);
                 navigation.NavigateWithHierarchy(typeof(ImportCheckPage));
                 break;
             case "tool.cacheCleanup":
-                cleanup.Prepare();
+                cleanup.Prepare(null);
                 navigation.NavigateWithHierarchy(typeof(CacheCleanupPage));
                 break;
             case "tool.normalFlip":

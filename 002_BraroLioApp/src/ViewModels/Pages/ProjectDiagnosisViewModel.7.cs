@@ -28,7 +28,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
         if (!plan.CanApply)
         {
             // 本机一个可用版本都没找到——给一句人话引导去装，不弹不可点的选项
-            ReportActionFeedback(InfoBarSeverity.Warning, "没法切换 UE 版本", plan.BlockedReason ?? "本机没有可用的 UE 版本。", toast: true);
+            ReportActionFeedback(InfoBarSeverity.Warning, "没法切换 UE 版本", plan.BlockedReason ?? "本机没有可用的 UE 版本。", scrollToTop: true);
             return;
         }
 
@@ -95,13 +95,13 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
                 InfoBarSeverity.Informational,
                 "不用修改",
                 editPlan.AlreadySatisfiedReason ?? "当前已经关联了这个版本。",
-                toast: true);
+                scrollToTop: true);
             return;
         }
 
         if (!editPlan.CanApply)
         {
-            ReportActionFeedback(InfoBarSeverity.Warning, "没法修改 .uproject", editPlan.BlockedReason ?? "修改条件不满足。", toast: true);
+            ReportActionFeedback(InfoBarSeverity.Warning, "没法修改 .uproject", editPlan.BlockedReason ?? "修改条件不满足。", scrollToTop: true);
             return;
         }
 
@@ -112,6 +112,6 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
             project,
             "切换 UE 引擎版本",
             result,
-            successTextOverride: $"已把 {editPlan.RelativeFilePath} 的引擎关联改为 {chosenKey}，现在可以用 UE 打开验证。");
+            successMessage: $"已把 {editPlan.RelativeFilePath} 的引擎关联改为 {chosenKey}，现在可以用 UE 打开验证。");
     }
 }
