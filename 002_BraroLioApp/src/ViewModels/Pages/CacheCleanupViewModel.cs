@@ -88,7 +88,7 @@ public sealed partial class CacheCleanupViewModel : ObservableObject, INavigatio
     [ObservableProperty] private bool _isStatusOpen;
     [ObservableProperty] private string _statusTitle = "";
     [ObservableProperty] private string _statusMessage = "";
-    [ObservableProperty] private InfoBarSeverity _statusSeverity;
+    [ObservableProperty] private Wpf.Ui.Controls.InfoBarSeverity _statusSeverity;
 
     public CacheCleanupViewModel(
         ProjectStore store,

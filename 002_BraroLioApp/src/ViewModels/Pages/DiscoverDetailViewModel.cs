@@ -177,7 +177,7 @@ public sealed partial class DiscoverDetailViewModel : ObservableObject
     private string statusMessage = string.Empty;
 
     [ObservableProperty]
-    private InfoBarSeverity _statusSeverity;
+    private Wpf.Ui.Controls.InfoBarSeverity _statusSeverity;
 
     [ObservableProperty]
     private string notFoundMessage = string.Empty;

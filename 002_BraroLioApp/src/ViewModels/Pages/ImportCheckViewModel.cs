@@ -338,7 +338,7 @@ public sealed partial class ImportCheckViewModel : ObservableObject, INavigation
     public partial string StatusMessage { get; set; } = "";
 
     [ObservableProperty]
-    public partial InfoBarSeverity StatusSeverity { get; set; }
+    public partial Wpf.Ui.Controls.InfoBarSeverity StatusSeverity { get; set; }
 
     [ObservableProperty]
     public partial bool IsImportIncomplete { get; set; }

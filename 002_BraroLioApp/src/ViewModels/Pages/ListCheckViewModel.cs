@@ -173,7 +173,7 @@ public sealed partial class ListCheckViewModel : ObservableObject, INavigationAw
     [ObservableProperty] private bool _isStatusOpen;
     [ObservableProperty] private string _statusTitle = "";
     [ObservableProperty] private string _statusMessage = "";
-    [ObservableProperty] private InfoBarSeverity _statusSeverity = InfoBarSeverity.Informational;
+    [ObservableProperty] private Wpf.Ui.Controls.InfoBarSeverity _statusSeverity = InfoBarSeverity.Informational;
 
     /// <summary>停在哪个素材那儿，再导航回来时滚过去。</summary>
     public ListCheckItem? LastOpened { get; private set; }

@@ -97,7 +97,7 @@ public sealed partial class MaterialRepairViewModel(
 
     /// <summary>不能扫描时显示大图标。</summary>
     [ObservableProperty]
-    private SymbolRegular _unavailableSymbol = SymbolRegular.ErrorCircle24;
+    private Wpf.Ui.Controls.SymbolRegular _unavailableSymbol = SymbolRegular.ErrorCircle24;
 
     [ObservableProperty]
     private string _unavailableTitle = "";
@@ -194,7 +194,7 @@ public sealed partial class MaterialRepairViewModel(
     private string _statusMessage = "";
 
     [ObservableProperty]
-    private InfoBarSeverity _statusSeverity;
+    private Wpf.Ui.Controls.InfoBarSeverity _statusSeverity;
 
     /// <summary>「在 Unity 里打开」和「打开看看」后面一句字，材质缩略图不会立刻刷新这个提醒始终在。</summary>
     private const string ThumbnailHint = "Project 窗口的材质缩略图不会立刻刷新，点一下材质或右键 Reimport 即可更新，请以场景实际效果为准。";

@@ -51,7 +51,7 @@ public sealed partial class PipelineSwitchViewModel : ObservableObject, INavigat
     [ObservableProperty][NotifyPropertyChangedFor(nameof(ShowSwitchButton), nameof(ShowRepairButton), nameof(ShowRescanButton), nameof(ShowDetails))] private bool _isDone;
     [ObservableProperty][NotifyPropertyChangedFor(nameof(ShowSwitchButton), nameof(ShowRepairButton), nameof(ShowRescanButton), nameof(ShowOpenButton), nameof(ShowDetails))] private bool _isSwitched;
 
-    [ObservableProperty] private SymbolRegular _unavailableSymbol = SymbolRegular.ShieldTask24;
+    [ObservableProperty] private Wpf.Ui.Controls.SymbolRegular _unavailableSymbol = SymbolRegular.ShieldTask24;
     [ObservableProperty] private string _unavailableTitle = "";
     [ObservableProperty] private string _unavailableText = "";
 
@@ -79,7 +79,7 @@ public sealed partial class PipelineSwitchViewModel : ObservableObject, INavigat
     [ObservableProperty] private bool _isStatusOpen;
     [ObservableProperty] private string _statusTitle = "";
     [ObservableProperty] private string _statusMessage = "";
-    [ObservableProperty] private InfoBarSeverity _statusSeverity;
+    [ObservableProperty] private Wpf.Ui.Controls.InfoBarSeverity _statusSeverity;
     [ObservableProperty][NotifyPropertyChangedFor(nameof(HasOpenProblem))] private EditorProblem? _openProblem;
     [ObservableProperty][NotifyCanExecuteChangedFor(nameof(OpenProjectCommand))] private bool _isOpeningProject;
 

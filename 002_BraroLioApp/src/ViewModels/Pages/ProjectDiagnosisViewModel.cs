@@ -130,7 +130,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
     private string _scanDetail = "";
 
     [ObservableProperty]
-    private SymbolRegular _unavailableSymbol = (SymbolRegular)62348;
+    private Wpf.Ui.Controls.SymbolRegular _unavailableSymbol = (SymbolRegular)62348;
 
     [ObservableProperty]
     private string _unavailableTitle = "这个项目已经不在列表里";
@@ -142,7 +142,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
     private bool _isStatusOpen;
 
     [ObservableProperty]
-    private InfoBarSeverity _statusSeverity;
+    private Wpf.Ui.Controls.InfoBarSeverity _statusSeverity;
 
     [ObservableProperty]
     private string _statusTitle = "";

@@ -78,7 +78,7 @@ public sealed partial class ProjectsViewModel : ObservableObject, INavigationAwa
     private string _statusMessage = "";
 
     [ObservableProperty]
-    private InfoBarSeverity _statusSeverity;
+    private Wpf.Ui.Controls.InfoBarSeverity _statusSeverity;
 
     // 导航到本页时接着要选中的项目，以及要不要顺手打开它。
     private string? _pendingSelectId;

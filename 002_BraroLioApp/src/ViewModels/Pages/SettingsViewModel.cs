@@ -58,7 +58,7 @@ public sealed partial class SettingsViewModel : ObservableObject, INavigationAwa
     [ObservableProperty] private bool _isUpdateNoticeOpen;
     [ObservableProperty] private string _updateNoticeTitle = string.Empty;
     [ObservableProperty] private string _updateNoticeMessage = string.Empty;
-    [ObservableProperty] private InfoBarSeverity _updateNoticeSeverity;
+    [ObservableProperty] private Wpf.Ui.Controls.InfoBarSeverity _updateNoticeSeverity;
     [ObservableProperty] private string _desktopShortcutStatusText =
         "在桌面放一个「技艺宝盒」快捷图标，方便随时打开；软件升级后图标仍可正常使用。";
     [ObservableProperty] private string _desktopShortcutButtonText = "创建桌面快捷方式";
@@ -100,7 +100,7 @@ public sealed partial class SettingsViewModel : ObservableObject, INavigationAwa
     [ObservableProperty] private bool _isBackupNoticeOpen;
     [ObservableProperty] private string _backupNoticeTitle = "";
     [ObservableProperty] private string _backupNoticeMessage = "";
-    [ObservableProperty] private InfoBarSeverity _backupNoticeSeverity;
+    [ObservableProperty] private Wpf.Ui.Controls.InfoBarSeverity _backupNoticeSeverity;
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasLastBackupFile))]
     private string? _lastBackupFilePath;
