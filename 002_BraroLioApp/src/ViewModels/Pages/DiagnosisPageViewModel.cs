@@ -172,7 +172,7 @@ public sealed partial class DiagnosisPackageFallbackItem : ObservableObject
     /// The unit is picked by size. For example, 1,572,864 bytes gives "1.5 MB", and 200 bytes is
     /// raised to "1 KB" by Math.Max. GB keeps up to two decimals, MB and KB keep one.
     /// </summary>
-    private static string FormatBytes(long bytes)
+    internal static string FormatBytes(long bytes)
     {
         if (bytes >= 1024L * 1024L * 1024L)
         {

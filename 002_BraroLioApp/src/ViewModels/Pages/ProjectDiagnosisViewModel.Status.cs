@@ -128,16 +128,5 @@ public sealed partial class ProjectDiagnosisViewModel
     private void CloseStatus() => IsStatusOpen = false;
 
     /// <summary>Same units as the fallback cards: 1,572,864 bytes gives "1.5 MB", 200 bytes "1 KB".</summary>
-    private static string FormatBytes(long bytes)
-    {
-        if (bytes >= 1024L * 1024L * 1024L)
-        {
-            return $"{bytes / (1024d * 1024d * 1024d):0.##} GB";
-        }
-        if (bytes >= 1024L * 1024L)
-        {
-            return $"{bytes / (1024d * 1024d):0.#} MB";
-        }
-        return $"{Math.Max(1d, bytes / 1024d):0.#} KB";
-    }
+    private static string FormatBytes(long bytes) => DiagnosisPackageFallbackItem.FormatBytes(bytes);
 }
