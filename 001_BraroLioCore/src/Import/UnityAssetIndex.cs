@@ -105,9 +105,6 @@ public sealed class UnityAssetIndex
         return false;
     }
 
-    /// <summary>这个路径上的资产的 guid；没有就是 null。</summary>
-    public string? GuidAt(string path) => _guidByPath.GetValueOrDefault(path.Replace('\\', '/'));
-
     /// <summary>
     /// Unity 不导入的名字：以点开头、以 ~ 结尾，或是 cvs、.tmp 文件。
     /// </summary>
