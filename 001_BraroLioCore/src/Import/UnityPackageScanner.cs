@@ -321,7 +321,8 @@ public static class UnityPackageScanner
         return reader.ReadToEnd();
     }
 
-    private static IEnumerable<(string Name, string Version)> Dependencies(string? json)
+    /// <summary>manifest.json 文字里 dependencies 的每一项：包名和版本（不是字符串的版本记为空串）；读不出是空的。</summary>
+    internal static IEnumerable<(string Name, string Version)> Dependencies(string? json)
     {
         if (string.IsNullOrWhiteSpace(json))
         {

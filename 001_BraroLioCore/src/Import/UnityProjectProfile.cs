@@ -1,5 +1,4 @@
 using System.Text;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace BraroLio.Core.Import;
@@ -170,25 +169,9 @@ public sealed record UnityProjectProfile
             return packages;
         }
 
-        try
+        foreach (var (name, version) in UnityPackageScanner.Dependencies(text))
         {
-            using var document = JsonDocument.Parse(text, new JsonDocumentOptions
-            {
-                AllowTrailingCommas = true,
-                CommentHandling = JsonCommentHandling.Skip,
-            });
-            if (document.RootElement.ValueKind == JsonValueKind.Object
-                && document.RootElement.TryGetProperty("dependencies", out var dependencies)
-                && dependencies.ValueKind == JsonValueKind.Object)
-            {
-                foreach (var dependency in dependencies.EnumerateObject())
-                {
-                    packages[dependency.Name] = dependency.Value.ValueKind == JsonValueKind.String ? dependency.Value.GetString() ?? "" : "";
-                }
-            }
-        }
-        catch (JsonException)
-        {
+            packages[name] = version;
         }
 
         return packages;
