@@ -45,7 +45,7 @@ namespace BraroLio.Core.Imaging
                                    options.PreserveFolderStructure
                 ? TextureConversionSupport.GetCommonParentDirectory(sources.Select(static x => x.FilePath))
                 : null;
-            // One set is shared by every BuildOutputPath call in this batch and compared
+            // One set is shared by every GetOutputPath call in this batch and compared
             // case-insensitively, matching file-system path rules.
             var reservedOutputPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var items = new List<NormalItemPlan>(sources.Count);

@@ -728,7 +728,7 @@ public static class PbrChannelProcessor
             ? TextureConversionSupport.GetCommonParentDirectory(sources.Select(s => s.FilePath))
             : null;
 
-        // One set serves the whole batch and is passed to every BuildOutputPath call, so paths
+        // One set serves the whole batch and is passed to every GetOutputPath call, so paths
         // reserved by earlier items are visible to later ones. Comparison ignores case.
         var reservedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var itemPlans = new List<PbrConvertItemPlan>(sources.Count);
