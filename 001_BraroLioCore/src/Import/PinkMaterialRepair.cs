@@ -453,9 +453,7 @@ public static class PinkMaterialRepair
     /// </summary>
     public static string InstalledPackageVersion(string editorVersion, string packageName)
     {
-        // 项目资料里的版本写成 "Unity 2022.3.10f1"
         var version = editorVersion.Trim();
-        version = version.StartsWith("Unity ", StringComparison.OrdinalIgnoreCase) ? version[6..].Trim() : version;
         if (version.Length == 0 || !char.IsDigit(version[0]) || string.IsNullOrWhiteSpace(packageName))
             return "";
         // 先找 Unity Hub 登记的那份编辑器，再找默认安装目录

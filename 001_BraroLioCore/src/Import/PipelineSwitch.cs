@@ -239,7 +239,7 @@ public static class PipelineSwitch
             if (profile.EditorVersion is not { } version)
                 return "读不出项目用的 Unity 版本";
             if ((version.Major, version.Minor).CompareTo((2019, 3)) < 0)
-                return $"切到 URP 需要 Unity 2019.3 或更新版本，项目用的是 {profile.EditorVersionText}";
+                return $"切到 URP 需要 Unity 2019.3 或更新版本，项目用的是 Unity {profile.EditorVersionText}";
         }
         return null;
     }
@@ -262,7 +262,7 @@ public static class PipelineSwitch
             if (urpVersion.Length == 0)
             {
                 urpVersion = null;
-                problem ??= $"本机没找到 {profile.EditorVersionText} 自带的 URP，不知道该往包列表里写哪个版本";
+                problem ??= $"本机没找到 Unity {profile.EditorVersionText} 自带的 URP，不知道该往包列表里写哪个版本";
             }
         }
 

@@ -29,8 +29,8 @@ public sealed record UnityProjectProfile
 
     public UnityVersionNumber? EditorVersion { get; init; }
 
-    /// <summary>给人看的编辑器版本，例如「Unity 2022.3.10f1」。</summary>
-    public string EditorVersionText { get; init; } = "未知版本";
+    /// <summary>ProjectVersion.txt 里写的编辑器版本，例如「2022.3.10f1」；读不出是空串。</summary>
+    public string EditorVersionText { get; init; } = "";
 
     /// <summary>manifest.json 里的依赖：包名 → 版本。</summary>
     public IReadOnlyDictionary<string, string> Packages { get; init; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -75,7 +75,7 @@ public sealed record UnityProjectProfile
             Pipeline = pipeline,
             PipelineAssetGuid = assetGuid,
             EditorVersion = UnityVersionNumber.Parse(rawVersion),
-            EditorVersionText = string.IsNullOrWhiteSpace(rawVersion) ? "未知版本" : "Unity " + rawVersion,
+            EditorVersionText = rawVersion ?? "",
             Packages = packages,
             ActiveInputHandler = inputHandler,
         };
