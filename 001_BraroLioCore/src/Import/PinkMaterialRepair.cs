@@ -510,7 +510,7 @@ public static class PinkMaterialRepair
         return index;
     }
 
-    private static bool TryWrite(string path, string text, List<string> failures, string shown)
+    internal static bool TryWrite(string path, string text, List<string> failures, string shown)
     {
         try
         {

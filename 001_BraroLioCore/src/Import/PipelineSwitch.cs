@@ -526,19 +526,6 @@ public static class PipelineSwitch
     private static string Meta(string guid) =>
         $"fileFormatVersion: 2\nguid: {guid}\nNativeFormatImporter:\n  externalObjects: {{}}\n  mainObjectFileID: 11400000\n  userData: \n  assetBundleName: \n  assetBundleVariant: \n";
 
-    private static bool Write(string root, string path, string text, List<string> failures)
-    {
-        try
-        {
-            var full = PinkMaterialRepair.Full(root, path);
-            Directory.CreateDirectory(Path.GetDirectoryName(full)!);
-            File.WriteAllText(full, text, new System.Text.UTF8Encoding(false));
-            return true;
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-        {
-            failures.Add($"{path}：{exception.Message}");
-            return false;
-        }
-    }
+    private static bool Write(string root, string path, string text, List<string> failures) =>
+        PinkMaterialRepair.TryWrite(PinkMaterialRepair.Full(root, path), text, failures, path);
 }
