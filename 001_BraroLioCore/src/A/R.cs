@@ -15,23 +15,15 @@ internal static class R
         unresolved = false;
         if (MaterialShader.TryRead(guid, fileId, out var known))
         {
-            return Kind(known);
+            return PinkMaterialScanner.BackPipeline(known);
         }
 
         if (packageShaders.TryGetValue(guid, out var own))
         {
-            return Kind(own);
+            return PinkMaterialScanner.BackPipeline(own);
         }
 
         unresolved = true;
         return RenderPipelineKind.Unknown;
     }
-
-    private static RenderPipelineKind Kind(ShaderPipeline pipeline) => pipeline switch
-    {
-        ShaderPipeline.BuiltIn => RenderPipelineKind.BuiltIn,
-        ShaderPipeline.Urp => RenderPipelineKind.Urp,
-        ShaderPipeline.Hdrp => RenderPipelineKind.Hdrp,
-        _ => RenderPipelineKind.Unknown,
-    };
 }

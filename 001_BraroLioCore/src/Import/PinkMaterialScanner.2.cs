@@ -266,7 +266,7 @@ public static partial class PinkMaterialScanner
     /// <summary>
     /// Only single flags map back to a pipeline. Combined flags or None give Unknown.
     /// </summary>
-    private static RenderPipelineKind BackPipeline(
+    internal static RenderPipelineKind BackPipeline(
         ShaderPipeline shaders) => shaders switch
         {
             ShaderPipeline.BuiltIn => RenderPipelineKind.BuiltIn,
