@@ -527,6 +527,5 @@ public static class PinkMaterialRepair
 
     internal static string? ReadText(string path) => UnityProjectProfile.BoundedRead(path, MaxTextBytes);
 
-    internal static string Full(string root, string relative) =>
-        Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar));
+    internal static string Full(string root, string relative) => PipelineScripts.FullPath(root, relative);
 }

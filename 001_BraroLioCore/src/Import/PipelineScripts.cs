@@ -514,7 +514,7 @@ public static class PipelineScripts
     /// <summary>
     /// Relative paths use '/' whatever the host separator is.
     /// </summary>
-    private static string FullPath(string root, string relativePath) =>
+    internal static string FullPath(string root, string relativePath) =>
         Path.Combine(root, relativePath.Replace('/', Path.DirectorySeparatorChar));
 
     private static UnityAssemblyLookup ParseAssemblies(Inputs inputs, UnityDefineTable defines,
