@@ -484,7 +484,7 @@ public static class ImportBackupStore
     /// <summary>
     /// 原子替换没成的时候也要把临时文件收干净，不然反复改就堆一地 <c>*.tmp</c>。
     /// </summary>
-    private static void TryDeleteFile(string path)
+    internal static void TryDeleteFile(string path)
     {
         try
         {

@@ -148,7 +148,7 @@ public static class UeImportService
                 }
                 catch
                 {
-                    TryDelete(temp);
+                    ImportBackupStore.TryDeleteFile(temp);
                     throw;
                 }
 
@@ -201,16 +201,5 @@ public static class UeImportService
             }
         }
         return null;
-    }
-
-    private static void TryDelete(string path)
-    {
-        try
-        {
-            File.Delete(path);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-        }
     }
 }
