@@ -158,6 +158,6 @@ public sealed class ImportTests : IDisposable
         Assert.Equal(BackupDecision.Automatic, Decide(GiB, 3, null));
         Assert.Equal(BackupDecision.AskLarge, Decide(GiB + 1, 3, 100 * GiB));
         Assert.Equal(BackupDecision.AskNoSpace, Decide(100, 3, GiB));
-        Assert.Equal(ImportBackupDecision.BackupRequired, Decide(100, 3, 2 * GiB));
+        Assert.Equal(BackupDecision.Automatic, Decide(100, 3, 2 * GiB));
     }
 }

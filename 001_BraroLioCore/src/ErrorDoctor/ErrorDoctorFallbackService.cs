@@ -468,11 +468,11 @@ public static class ErrorDoctorFallbackService
         }
 
         // Move-aside is chosen when the package exceeds 268,435,456 bytes or when the space check
-        // returns anything but BackupRequired. Copy-then-recycle runs only if that check and the
+        // returns anything but Automatic. Copy-then-recycle runs only if that check and the
         // recycle-bin check below both allow it.
         var useMoveAside = totalBytes > DirectRecycleBackupThresholdBytes
             || ImportBackupSpace.ForFiles(totalBytes, seen.Count, root, freeSpaceOverride).Decision
-                != ImportBackupDecision.BackupRequired;
+                != BackupDecision.Automatic;
         if (!useMoveAside && !string.IsNullOrWhiteSpace(package.AssetFolder))
         {
             var folderPath = CombineUnderProject(root, package.AssetFolder);

@@ -12,9 +12,3 @@ public enum BackupDecision
     /// <summary>盘上放不下备份：只能不备份导入。</summary>
     AskNoSpace,
 }
-
-public static class ImportBackupDecision
-{
-    /// <summary>照常先备份。</summary>
-    public const BackupDecision BackupRequired = BackupDecision.Automatic;
-}
