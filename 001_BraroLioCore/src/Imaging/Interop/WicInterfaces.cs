@@ -40,9 +40,6 @@ internal interface IWICBitmapFrameDecode : IWICBitmapSource
     new void GetResolution(out double pDpiX, out double pDpiY);
     new void CopyPalette(IntPtr pIPalette);
     new void CopyPixels(IntPtr prc, uint cbStride, uint cbBufferSize, IntPtr pbBuffer);
-    void GetMetadataQueryReader(out IntPtr ppIMetadataQueryReader);
-    void GetColorContexts(uint cCount, IntPtr ppIColorContexts, out uint pcActualCount);
-    void GetThumbnail(out IntPtr ppIThumbnail);
 }
 
 [ComImport]
@@ -104,7 +101,6 @@ internal interface IWICBitmapFrameEncode
     void WritePixels(uint lineCount, uint cbStride, uint cbBufferSize, IntPtr pbPixels);
     void WriteSource(IntPtr pIBitmapSource, IntPtr prc);
     void Commit();
-    void GetMetadataQueryWriter(out IntPtr ppIMetadataQueryWriter);
 }
 
 [ComImport]
@@ -121,7 +117,6 @@ internal interface IWICBitmapEncoder
     void SetPreview(IntPtr pIPreview);
     void CreateNewFrame(out IWICBitmapFrameEncode ppIFrameEncode, out IPropertyBag2? ppIEncoderOptions);
     void Commit();
-    void GetMetadataQueryWriter(out IntPtr ppIMetadataQueryWriter);
 }
 
 [ComImport]
