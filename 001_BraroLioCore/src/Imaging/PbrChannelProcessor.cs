@@ -858,7 +858,7 @@ public static class PbrChannelProcessor
         source.ExtractChannelNormalized((int)PbrChannelSourceKind.Green, invG);
         source.ExtractChannelNormalized((int)PbrChannelSourceKind.Blue, invB);
         // Presets that read alphaSource still run when the source has no alpha. BuildConvertPlan
-        // only counts such files as MissingSourceAlpha.
+        // only counts such files as MissingExpectedAlpha.
         source.ExtractChannelNormalized((int)PbrChannelSourceKind.Alpha, alphaSource);
 
         // New float arrays start at 0, so any channel a case below does not write stays black. For

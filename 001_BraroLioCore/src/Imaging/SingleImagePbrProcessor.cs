@@ -217,7 +217,7 @@ public static partial class SingleImagePbrProcessor
             }
             catch (OperationCanceledException)
             {
-                // Outputs is empty on cancel even if some files were already saved, and the
+                // Files is empty on cancel even if some files were already saved, and the
                 // session is still committed so its batch is returned.
                 session?.AbortIfEmpty();
                 batch ??= session?.Commit();
