@@ -1,7 +1,6 @@
-namespace BraroLio.Core.Import;
+using BraroLio.Core.Library;
 
-/// <summary>Asset Store 下载的包在 gzip 头里带着的商店信息。</summary>
-public sealed record UnityStoreInfo(string? Title, string? Version, string? UnityVersion, string? Publisher);
+namespace BraroLio.Core.Import;
 
 /// <summary>
 /// 读一遍 .unitypackage 得到的东西：每一项和项目比起来的情况，以及后面检查要用的材质、着色器、
@@ -46,7 +45,8 @@ public sealed class UnityPackageScan
     /// <summary>包里 ProjectSettings/ProjectVersion.txt 写的编辑器版本。</summary>
     public string? EmbeddedEditorVersion { get; init; }
 
-    public UnityStoreInfo? StoreInfo { get; init; }
+    /// <summary>Asset Store 下载的包在 gzip 头里带着的商店信息。</summary>
+    public AssetStoreInfo? StoreInfo { get; init; }
 
     /// <summary>最长的条目路径；空包是 null。</summary>
     public string? LongestPath => Entries.Count == 0 ? null : Entries.MaxBy(e => e.Path.Length)!.Path;

@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using BraroLio.Core.Library;
 using BraroLio.Core.Platform;
 
 namespace BraroLio.Core.Import;
@@ -53,7 +54,7 @@ public static class UnityPackageScanner
     public static UnityPackageScan Scan(string packagePath, UnityAssetIndex index, string projectRoot,
         IProgress<double>? progress = null, CancellationToken cancellationToken = default)
     {
-        var storeInfo = ReadStoreInfo(packagePath);
+        var storeInfo = AssetStoreInfo.TryRead(packagePath);
         var groups = new Dictionary<string, Group>(StringComparer.OrdinalIgnoreCase);
         var collected = new Collected();
         string? manifestJson = null;
@@ -352,59 +353,6 @@ public static class UnityPackageScanner
             yield return item;
         }
     }
-
-    /// <summary>
-    /// Asset Store 下载的包在 gzip 头的附加字段里放了一段 JSON（标题、版本、制作用的 Unity 版本……）。
-    /// 没有或读不出就是 null。
-    /// </summary>
-    internal static UnityStoreInfo? ReadStoreInfo(string packagePath)
-    {
-        try
-        {
-            using var file = new FileStream(packagePath, FileMode.Open, FileAccess.Read, FileShare.Read);
-            Span<byte> header = stackalloc byte[12];
-            if (file.ReadAtLeast(header, 12, throwOnEndOfStream: false) < 12
-                || header[0] != 0x1f || header[1] != 0x8b || (header[3] & 0x04) == 0)
-            {
-                return null;
-            }
-
-            var extra = new byte[header[10] | (header[11] << 8)];
-            if (file.ReadAtLeast(extra, extra.Length, throwOnEndOfStream: false) < extra.Length)
-            {
-                return null;
-            }
-
-            // Subfields are SI1, SI2, a 2-byte length and the data; the store's is JSON.
-            for (var at = 0; at + 4 <= extra.Length;)
-            {
-                var size = extra[at + 2] | (extra[at + 3] << 8);
-                var data = extra.AsSpan(at + 4, Math.Min(size, extra.Length - at - 4));
-                if (data.Length > 0 && data[0] == (byte)'{')
-                {
-                    using var document = JsonDocument.Parse(data.ToArray());
-                    var root = document.RootElement;
-                    return new UnityStoreInfo(
-                        StringOf(root, "title"),
-                        StringOf(root, "version"),
-                        StringOf(root, "unity_version"),
-                        root.TryGetProperty("publisher", out var publisher) ? StringOf(publisher, "label") : null);
-                }
-
-                at += 4 + size;
-            }
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
-        {
-        }
-
-        return null;
-    }
-
-    private static string? StringOf(JsonElement element, string name) =>
-        element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
-            ? value.GetString()
-            : null;
 
     /// <summary>一个 &lt;guid&gt; 目录：路径和内容都到了才分析，分析完就丢掉文字。</summary>
     private sealed class Group(string guid)
