@@ -453,9 +453,7 @@ public static class PinkMaterialRepair
     /// </summary>
     public static string InstalledPackageVersion(string editorVersion, string packageName)
     {
-        // 项目资料里的版本写成 "Unity 2022.3.10f1"
         var version = editorVersion.Trim();
-        version = version.StartsWith("Unity ", StringComparison.OrdinalIgnoreCase) ? version[6..].Trim() : version;
         if (version.Length == 0 || !char.IsDigit(version[0]) || string.IsNullOrWhiteSpace(packageName))
             return "";
         // 先找 Unity Hub 登记的那份编辑器，再找默认安装目录
@@ -512,7 +510,7 @@ public static class PinkMaterialRepair
         return index;
     }
 
-    private static bool TryWrite(string path, string text, List<string> failures, string shown)
+    internal static bool TryWrite(string path, string text, List<string> failures, string shown)
     {
         try
         {
@@ -529,6 +527,5 @@ public static class PinkMaterialRepair
 
     internal static string? ReadText(string path) => UnityProjectProfile.BoundedRead(path, MaxTextBytes);
 
-    internal static string Full(string root, string relative) =>
-        Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar));
+    internal static string Full(string root, string relative) => PipelineScripts.FullPath(root, relative);
 }

@@ -239,7 +239,7 @@ public static class PipelineSwitch
             if (profile.EditorVersion is not { } version)
                 return "读不出项目用的 Unity 版本";
             if ((version.Major, version.Minor).CompareTo((2019, 3)) < 0)
-                return $"切到 URP 需要 Unity 2019.3 或更新版本，项目用的是 {profile.EditorVersionText}";
+                return $"切到 URP 需要 Unity 2019.3 或更新版本，项目用的是 Unity {profile.EditorVersionText}";
         }
         return null;
     }
@@ -262,7 +262,7 @@ public static class PipelineSwitch
             if (urpVersion.Length == 0)
             {
                 urpVersion = null;
-                problem ??= $"本机没找到 {profile.EditorVersionText} 自带的 URP，不知道该往包列表里写哪个版本";
+                problem ??= $"本机没找到 Unity {profile.EditorVersionText} 自带的 URP，不知道该往包列表里写哪个版本";
             }
         }
 
@@ -526,19 +526,6 @@ public static class PipelineSwitch
     private static string Meta(string guid) =>
         $"fileFormatVersion: 2\nguid: {guid}\nNativeFormatImporter:\n  externalObjects: {{}}\n  mainObjectFileID: 11400000\n  userData: \n  assetBundleName: \n  assetBundleVariant: \n";
 
-    private static bool Write(string root, string path, string text, List<string> failures)
-    {
-        try
-        {
-            var full = PinkMaterialRepair.Full(root, path);
-            Directory.CreateDirectory(Path.GetDirectoryName(full)!);
-            File.WriteAllText(full, text, new System.Text.UTF8Encoding(false));
-            return true;
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-        {
-            failures.Add($"{path}：{exception.Message}");
-            return false;
-        }
-    }
+    private static bool Write(string root, string path, string text, List<string> failures) =>
+        PinkMaterialRepair.TryWrite(PinkMaterialRepair.Full(root, path), text, failures, path);
 }
