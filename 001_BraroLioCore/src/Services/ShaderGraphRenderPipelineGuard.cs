@@ -95,7 +95,7 @@ internal static class ShaderGraphRenderPipelineGuard
             if (depth >= MaxDepth) return "子图套得太深";
             string? body = readByGuid(subguid);
             var subgraph = body is null ? null : GraphDocument.Parse(body);
-            // A null body means the subgraph was not found. A body that Inspect cannot read gets
+            // A null body means the subgraph was not found. A body that Parse cannot read gets
             // the "too old" reason.
             if (subgraph is null)
                 return body is null ? "用到的子图找不到" : "用到的子图格式太老，读不懂";
