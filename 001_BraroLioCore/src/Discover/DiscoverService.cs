@@ -132,7 +132,7 @@ public sealed class DiscoverService
                 return new DiscoverReportResult(true);
             }
 
-            var message = await ReadErrorAsync(response, cancellationToken);
+            var message = await RemoteContentService.ReadRemoteErrorAsync(response, cancellationToken);
             return new DiscoverReportResult(false, message ?? (response.StatusCode == HttpStatusCode.TooManyRequests
                 ? "提交太频繁了，请稍后再试。"
                 : "服务器暂时无法受理，请稍后再试。"));
@@ -245,7 +245,7 @@ public sealed class DiscoverService
             }
             else if ((int)response.StatusCode < 500)
             {
-                var message = response.StatusCode == HttpStatusCode.NotFound ? null : await ReadErrorAsync(response, cancellationToken);
+                var message = response.StatusCode == HttpStatusCode.NotFound ? null : await RemoteContentService.ReadRemoteErrorAsync(response, cancellationToken);
                 return new DiscoverFetchResult<T>(emptyValue, false, false, false, null, message);
             }
             else
@@ -271,29 +271,5 @@ public sealed class DiscoverService
     {
         var text = $"{normalized.Category}|{normalized.EngineScope}|{normalized.PinnedOnly}|{normalized.Search}|{normalized.Page}|{normalized.PageSize}";
         return ListKeyPrefix + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)))[..24].ToLowerInvariant();
-    }
-
-    /// <summary>A non-blank "error" or "message" string from a JSON body.</summary>
-    private static async Task<string?> ReadErrorAsync(HttpResponseMessage response, CancellationToken cancellationToken)
-    {
-        try
-        {
-            using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken));
-            foreach (var name in new[] { "error", "message" })
-            {
-                if (document.RootElement.ValueKind == JsonValueKind.Object
-                    && document.RootElement.TryGetProperty(name, out var value)
-                    && value.ValueKind == JsonValueKind.String
-                    && !string.IsNullOrWhiteSpace(value.GetString()))
-                {
-                    return value.GetString()!.Trim();
-                }
-            }
-        }
-        catch (JsonException)
-        {
-        }
-
-        return null;
     }
 }

@@ -503,7 +503,7 @@ public sealed class RemoteContentService
     /// Reads at most 4096 bytes. An oversize, empty or non-JSON body yields null. A non-empty
     /// "error" string is preferred over "message".
     /// </summary>
-    private static async Task<string?> ReadRemoteErrorAsync(
+    internal static async Task<string?> ReadRemoteErrorAsync(
         HttpResponseMessage response,
         CancellationToken cancellationToken)
     {
