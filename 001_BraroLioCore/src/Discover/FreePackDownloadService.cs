@@ -459,19 +459,7 @@ public sealed record FreePackDownloadProgress(
 public static class FreePackDownloadFormatters
 {
     /// <summary>1536 gives "1.5 KB"; 0 gives "0 B".</summary>
-    public static string FormatBytes(long bytes)
-    {
-        string[] units = ["B", "KB", "MB", "GB", "TB"];
-        double value = Math.Max(0, bytes);
-        var unit = 0;
-        while (value >= 1024 && unit < units.Length - 1)
-        {
-            value /= 1024;
-            unit++;
-        }
-
-        return unit == 0 ? $"{value:0} B" : $"{value:0.#} {units[unit]}";
-    }
+    public static string FormatBytes(long bytes) => Cleanup.ByteSize.Format(bytes);
 
     public static string FormatSpeed(double bytesPerSecond) => FormatBytes((long)bytesPerSecond) + "/s";
 
