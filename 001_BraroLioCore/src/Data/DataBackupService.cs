@@ -63,7 +63,7 @@ public static class DataBackupService
             var hasDatabase = File.Exists(databasePath);
             if (hasDatabase)
             {
-                SnapshotDatabase(databasePath, snapshot);
+                LegacyDataService.BackupSqliteFileWithPool(databasePath, snapshot);
             }
 
             long processedBytes = 0;
@@ -174,7 +174,7 @@ public static class DataBackupService
         // Only the latest restore can be undone, so the copy kept for an earlier one goes.
         if (previousUndo is not null)
         {
-            TryDeleteDirectory(previousUndo.SnapshotDirectory);
+            LegacyDataService.TryDeleteDirectory(previousUndo.SnapshotDirectory);
         }
 
         return new DataImportResult(manifest.AssetCount, manifest.ProjectCount, manifest.ScreenshotCount, manifest.ImageFileCount, manifest.CreatedAt, undo);
@@ -210,8 +210,8 @@ public static class DataBackupService
             transaction.CheckpointAndDetachDatabases(undo.SnapshotDirectory, root);
             transaction.Run(() => { });
             File.Delete(Path.Combine(root, "Backups", UndoMarkerName));
-            TryDeleteDirectory(discarded);
-            TryDeleteDirectory(undo.SnapshotDirectory);
+            LegacyDataService.TryDeleteDirectory(discarded);
+            LegacyDataService.TryDeleteDirectory(undo.SnapshotDirectory);
             transaction.CleanupWorkDirectory();
         }
 
@@ -225,7 +225,7 @@ public static class DataBackupService
         TryDeleteFile(Path.Combine(root, "Backups", UndoMarkerName));
         if (undo is not null)
         {
-            TryDeleteDirectory(undo.SnapshotDirectory);
+            LegacyDataService.TryDeleteDirectory(undo.SnapshotDirectory);
         }
     }
 
@@ -302,17 +302,6 @@ public static class DataBackupService
         File.Move(marker + ".tmp", marker, true);
     }
 
-    private static void SnapshotDatabase(string databasePath, string destination)
-    {
-        var source = new SqliteConnectionStringBuilder { DataSource = databasePath, Mode = SqliteOpenMode.ReadOnly, Pooling = false };
-        var target = new SqliteConnectionStringBuilder { DataSource = destination, Pooling = false };
-        using var from = new SqliteConnection(source.ToString());
-        using var to = new SqliteConnection(target.ToString());
-        from.Open();
-        to.Open();
-        from.BackupDatabase(to);
-    }
-
     /// <summary>Counts of cards, projects and screenshots; a missing file or table counts 0.</summary>
     private static (int Assets, int Projects, int Screenshots) CountRecords(string databasePath)
     {
@@ -321,9 +310,7 @@ public static class DataBackupService
             return (0, 0, 0);
         }
 
-        var builder = new SqliteConnectionStringBuilder { DataSource = databasePath, Mode = SqliteOpenMode.ReadOnly, Pooling = false };
-        using var connection = new SqliteConnection(builder.ToString());
-        connection.Open();
+        using var connection = LegacyDataService.OpenLegacyReadOnlyConnection(databasePath);
         return (Count(connection, "SELECT COUNT(1) FROM asset_cards;"),
             Count(connection, "SELECT COUNT(1) FROM local_projects;"),
             Count(connection, "SELECT COUNT(1) FROM asset_images WHERE image_type = $type;", ScreenshotImageType));
@@ -384,20 +371,6 @@ public static class DataBackupService
         try
         {
             File.Delete(path);
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-        {
-        }
-    }
-
-    private static void TryDeleteDirectory(string path)
-    {
-        try
-        {
-            if (Directory.Exists(path))
-            {
-                Directory.Delete(path, true);
-            }
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {

@@ -240,7 +240,7 @@ public static class LegacyDataService
         }
     }
 
-    private static void BackupSqliteFileWithPool(string sourcePath, string destinationPath)
+    internal static void BackupSqliteFileWithPool(string sourcePath, string destinationPath)
     {
         using var source = OpenLegacyReadOnlyConnection(sourcePath);
         var destinationBuilder = new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder
@@ -259,7 +259,7 @@ public static class LegacyDataService
     /// Read-only and unpooled, so no handle outlives the using block. Lock waits last up to 5000 ms
     /// before failing.
     /// </summary>
-    private static Microsoft.Data.Sqlite.SqliteConnection OpenLegacyReadOnlyConnection(
+    internal static Microsoft.Data.Sqlite.SqliteConnection OpenLegacyReadOnlyConnection(
         string databasePath)
     {
         var builder = new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder
@@ -347,7 +347,7 @@ public static class LegacyDataService
         }
     }
 
-    private static void TryDeleteDirectory(string path)
+    internal static void TryDeleteDirectory(string path)
     {
         try
         {
