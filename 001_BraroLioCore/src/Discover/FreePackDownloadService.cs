@@ -233,7 +233,7 @@ public sealed class FreePackDownloadService
                 received = 0;
             }
 
-            if (total is > 0 && FreeSpace(downloadDirectory) is long free && free < total.Value - received)
+            if (total is > 0 && Import.UnityImportChecker.FreeSpaceOf(downloadDirectory) is long free && free < total.Value - received)
             {
                 Report(new FreePackDownloadProgress(pack.Id, FreePackDownloadState.Failed, received, total,
                     ErrorMessage: $"磁盘空间不足：还需要 {FreePackDownloadFormatters.FormatBytes(total.Value - received)}，请换一个保存文件夹。"));
@@ -389,19 +389,6 @@ public sealed class FreePackDownloadService
         catch (IOException)
         {
             return 0;
-        }
-    }
-
-    private static long? FreeSpace(string directory)
-    {
-        try
-        {
-            var root = Path.GetPathRoot(Path.GetFullPath(directory));
-            return string.IsNullOrEmpty(root) ? null : new DriveInfo(root).AvailableFreeSpace;
-        }
-        catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException)
-        {
-            return null;
         }
     }
 
