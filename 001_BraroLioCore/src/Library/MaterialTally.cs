@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using BraroLio.Core.Import;
 
 namespace BraroLio.Core.Library;
@@ -11,21 +10,6 @@ public static class MaterialTally
 {
     /// <summary>Larger files are not materials worth reading.</summary>
     private const long MaxMaterialBytes = 1024 * 1024;
-
-    private const string BuiltInShaderGuid = "0000000000000000f000000000000000";
-
-    /// <summary>GUIDs of the shaders that ship with URP and HDRP (Lit, Simple Lit, Unlit…).</summary>
-    private static readonly Dictionary<string, RenderPipelineKind> PackageShaderGuids = new(StringComparer.OrdinalIgnoreCase)
-    {
-        ["933532a4fcc9baf4fa0491de14d08ed7"] = RenderPipelineKind.Urp,
-        ["8d2bb70cbf9db8d4da26e15b26e74248"] = RenderPipelineKind.Urp,
-        ["650dd9526735d5b46b79224bc6e94025"] = RenderPipelineKind.Urp,
-        ["0406db5a14f94604a8c57ccfbc9f3b46"] = RenderPipelineKind.Urp,
-        ["6e4ae4064600d784cac1e41a9e6f2e59"] = RenderPipelineKind.Hdrp,
-        ["c4edd00ff2db5b24391a4fcb1762e459"] = RenderPipelineKind.Hdrp,
-    };
-
-    private static readonly Regex ShaderReference = new(@"m_Shader:\s*\{[^}]*guid:\s*([0-9a-fA-F]{32})", RegexOptions.CultureInvariant);
 
     /// <param name="materialPath">.mat 文件的完整路径。</param>
     /// <param name="size">文件大小；过大或为 0 的不读。</param>
@@ -49,20 +33,13 @@ public static class MaterialTally
             return RenderPipelineKind.Unknown;
         }
 
-        if (ShaderReference.Match(text) is { Success: true } match)
+        if (MaterialShader.Reference(text) is { } reference)
         {
-            shaderGuid = match.Groups[1].Value;
-            if (shaderGuid.Equals(BuiltInShaderGuid, StringComparison.OrdinalIgnoreCase))
-            {
-                return RenderPipelineKind.BuiltIn;
-            }
-
-            if (PackageShaderGuids.TryGetValue(shaderGuid, out var known))
-            {
-                return known;
-            }
-
-            if (shaders.TryGetValue(shaderGuid, out var pipeline) && Kind(pipeline) is var kind && kind != RenderPipelineKind.Unknown)
+            // Unity's built-in shaders and those that ship with URP and HDRP are known without a
+            // file; the neutral built-ins (sprites, UI, unlit, skybox) name no pipeline.
+            shaderGuid = reference.Guid;
+            if ((MaterialShader.TryRead(reference.Guid, reference.FileId, out var pipeline) || shaders.TryGetValue(reference.Guid, out pipeline))
+                && Kind(pipeline) is var kind && kind != RenderPipelineKind.Unknown)
             {
                 return kind;
             }
