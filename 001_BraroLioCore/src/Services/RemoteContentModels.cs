@@ -64,18 +64,6 @@ public sealed class RemoteCloudAssetItem
     [JsonPropertyName("title")]
     public string Title { get; set; } = "";
 
-    [JsonPropertyName("summary")]
-    public string Summary { get; set; } = "";
-
-    [JsonPropertyName("software_type")]
-    public string SoftwareType { get; set; } = "";
-
-    [JsonPropertyName("cover_url")]
-    public string CoverUrl { get; set; } = "";
-
-    [JsonPropertyName("url")]
-    public string Url { get; set; } = "";
-
     [JsonPropertyName("sort_order")]
     public int SortOrder { get; set; }
 
@@ -91,18 +79,6 @@ public sealed class RemoteTutorialItem
     [JsonPropertyName("title")]
     public string Title { get; set; } = "";
 
-    [JsonPropertyName("summary")]
-    public string Summary { get; set; } = "";
-
-    [JsonPropertyName("software_type")]
-    public string SoftwareType { get; set; } = "";
-
-    [JsonPropertyName("cover_url")]
-    public string CoverUrl { get; set; } = "";
-
-    [JsonPropertyName("url")]
-    public string Url { get; set; } = "";
-
     [JsonPropertyName("sort_order")]
     public int SortOrder { get; set; }
 
@@ -117,12 +93,6 @@ public sealed class RemoteFaqItem
 
     [JsonPropertyName("title")]
     public string Title { get; set; } = "";
-
-    [JsonPropertyName("answer")]
-    public string Answer { get; set; } = "";
-
-    [JsonPropertyName("software_type")]
-    public string SoftwareType { get; set; } = "";
 
     [JsonPropertyName("sort_order")]
     public int SortOrder { get; set; }
