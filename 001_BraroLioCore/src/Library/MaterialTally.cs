@@ -38,8 +38,8 @@ public static class MaterialTally
             // Unity's built-in shaders and those that ship with URP and HDRP are known without a
             // file; the neutral built-ins (sprites, UI, unlit, skybox) name no pipeline.
             shaderGuid = reference.Guid;
-            if ((MaterialShader.TryRead(reference.Guid, reference.FileId, out var pipeline) || shaders.TryGetValue(reference.Guid, out pipeline))
-                && Kind(pipeline) is var kind && kind != RenderPipelineKind.Unknown)
+            var kind = A.R.A(reference.Guid, reference.FileId, shaders, out _);
+            if (kind != RenderPipelineKind.Unknown)
             {
                 return kind;
             }
@@ -60,13 +60,4 @@ public static class MaterialTally
             ? RenderPipelineKind.BuiltIn
             : RenderPipelineKind.Unknown;
     }
-
-    /// <summary>A shader that serves exactly one pipeline names it; neutral or mixed ones name none.</summary>
-    private static RenderPipelineKind Kind(ShaderPipeline pipeline) => pipeline switch
-    {
-        ShaderPipeline.BuiltIn => RenderPipelineKind.BuiltIn,
-        ShaderPipeline.Urp => RenderPipelineKind.Urp,
-        ShaderPipeline.Hdrp => RenderPipelineKind.Hdrp,
-        _ => RenderPipelineKind.Unknown,
-    };
 }
