@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Text.Json;
+using BraroLio.Core.IO;
 using Microsoft.Data.Sqlite;
 
 namespace BraroLio.Core.Data;
@@ -294,13 +295,8 @@ public static class DataBackupService
         }
     }
 
-    private static void WriteUndoMarker(string root, DataImportUndoInfo undo)
-    {
-        var marker = Path.Combine(root, "Backups", UndoMarkerName);
-        Directory.CreateDirectory(Path.GetDirectoryName(marker)!);
-        File.WriteAllBytes(marker + ".tmp", JsonSerializer.SerializeToUtf8Bytes(undo, JsonOptions));
-        File.Move(marker + ".tmp", marker, true);
-    }
+    private static void WriteUndoMarker(string root, DataImportUndoInfo undo) =>
+        AtomicFileWriter.WriteAllText(Path.Combine(root, "Backups", UndoMarkerName), JsonSerializer.Serialize(undo, JsonOptions));
 
     /// <summary>Counts of cards, projects and screenshots; a missing file or table counts 0.</summary>
     private static (int Assets, int Projects, int Screenshots) CountRecords(string databasePath)
