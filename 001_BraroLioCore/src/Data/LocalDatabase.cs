@@ -627,7 +627,7 @@ public sealed partial class LocalDatabase
         return dict;
     }
 
-    internal static AssetCard ReadAssetCard(SqliteDataReader reader)
+    private static AssetCard ReadAssetCard(SqliteDataReader reader)
     {
         var card = new AssetCard
         {
