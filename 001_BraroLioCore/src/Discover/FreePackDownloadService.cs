@@ -233,7 +233,7 @@ public sealed class FreePackDownloadService
                 received = 0;
             }
 
-            if (total is > 0 && FreeSpace(downloadDirectory) is long free && free < total.Value - received)
+            if (total is > 0 && Import.UnityImportChecker.FreeSpaceOf(downloadDirectory) is long free && free < total.Value - received)
             {
                 Report(new FreePackDownloadProgress(pack.Id, FreePackDownloadState.Failed, received, total,
                     ErrorMessage: $"磁盘空间不足：还需要 {FreePackDownloadFormatters.FormatBytes(total.Value - received)}，请换一个保存文件夹。"));
@@ -392,19 +392,6 @@ public sealed class FreePackDownloadService
         }
     }
 
-    private static long? FreeSpace(string directory)
-    {
-        try
-        {
-            var root = Path.GetPathRoot(Path.GetFullPath(directory));
-            return string.IsNullOrEmpty(root) ? null : new DriveInfo(root).AvailableFreeSpace;
-        }
-        catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException)
-        {
-            return null;
-        }
-    }
-
     private static void TryDelete(string path)
     {
         try
@@ -459,19 +446,7 @@ public sealed record FreePackDownloadProgress(
 public static class FreePackDownloadFormatters
 {
     /// <summary>1536 gives "1.5 KB"; 0 gives "0 B".</summary>
-    public static string FormatBytes(long bytes)
-    {
-        string[] units = ["B", "KB", "MB", "GB", "TB"];
-        double value = Math.Max(0, bytes);
-        var unit = 0;
-        while (value >= 1024 && unit < units.Length - 1)
-        {
-            value /= 1024;
-            unit++;
-        }
-
-        return unit == 0 ? $"{value:0} B" : $"{value:0.#} {units[unit]}";
-    }
+    public static string FormatBytes(long bytes) => Cleanup.ByteSize.Format(bytes);
 
     public static string FormatSpeed(double bytesPerSecond) => FormatBytes((long)bytesPerSecond) + "/s";
 
