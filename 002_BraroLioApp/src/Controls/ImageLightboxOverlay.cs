@@ -31,7 +31,7 @@ public sealed class ImageLightboxOverlay : UserControl
         close.Click += (_, _) => Close();
         _previous.Click += (_, _) => Move(-1);
         _next.Click += (_, _) => Move(1);
-        var grid = new Grid();
+        var grid = new Grid { Background = Brushes.Transparent };
         foreach (var child in new UIElement[] { _image, _caption, _previous, _next, close })
             grid.Children.Add(child);
         Content = grid;

@@ -4,7 +4,7 @@ namespace mr;
 /// The second part of the hidden texts. The first commit holds only these accessors' names: their
 /// texts and their bytes in the block are not in it, so each span is empty and starts where the
 /// first part's block ends (4917). Indexes continue after the first part's last one (354), so the
-/// cache needs 355 + 22 slots once the block is supplied.
+/// cache holds 355 + 22 slots.
 /// </summary>
 internal partial class alz {
 	public static string Jq () { return ggw [355] ?? ReadString (355, 4917, 0); }

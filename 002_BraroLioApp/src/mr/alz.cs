@@ -13,7 +13,7 @@ internal partial class alz {
 	/// offset equals the previous offset plus the previous length. Editing these bytes means
 	/// recomputing every offset after the first changed byte.
 	/// </summary>
-	internal static byte [] ggv;
+	internal static byte [] ggv = new byte [4917];
 
 	/// <summary>
 	/// Cache of decoded texts, one slot per accessor. Indexes run from 0 to 354, so the array needs
@@ -21,7 +21,7 @@ internal partial class alz {
 	/// each slot at most once per decode and never clears it, so a text stays in memory for the
 	/// life of the process once it is requested.
 	/// </summary>
-	internal static string [] ggw;
+	internal static string [] ggw = new string [355 + 22];
 	/// <summary>
 	/// Decodes one span of the block and caches the result under index. Length counts bytes, not
 	/// characters, so a span with multi-byte UTF-8 sequences yields a shorter string. For example,
