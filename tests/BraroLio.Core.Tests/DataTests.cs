@@ -1,5 +1,6 @@
 using System.Text.Json;
 using BraroLio.Core.Data;
+using BraroLio.Core.Library;
 using BraroLio.Core.Models;
 using BraroLio.Core.Projects;
 using Microsoft.Data.Sqlite;
@@ -164,5 +165,54 @@ public sealed class DataTests : IDisposable
         var backup = LegacyDataService.BackupDatabase(databasePath, Path.Combine(_temp, "Backups"), "legacy");
         Assert.Equal(2, LegacyDataService.Detect(Path.GetDirectoryName(backup)!).AssetCardCount);
         Assert.False(LegacyDataService.Detect(Path.Combine(_temp, "none")).Exists);
+    }
+
+    [Fact]
+    public async Task LegacyLibraryImportedIntoAnotherRootShowsItsCardsOnce()
+    {
+        var legacy = Path.Combine(_temp, "legacy");
+        var cover = Path.Combine(legacy, "Images", "a", "cover.png");
+        Directory.CreateDirectory(Path.GetDirectoryName(cover)!);
+        File.WriteAllBytes(cover, [1, 2]);
+        using (var connection = new SqliteConnection($"Data Source={Path.Combine(legacy, AppDataPaths.DatabaseFileName)};Pooling=false"))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = """
+                CREATE TABLE local_asset_cards (id TEXT PRIMARY KEY, local_path TEXT NOT NULL, original_file_name TEXT NOT NULL, title TEXT NOT NULL,
+                  note TEXT, status TEXT NOT NULL, confidence REAL NOT NULL DEFAULT 0, cover_image_path TEXT, created_at TEXT NOT NULL, updated_at TEXT NOT NULL);
+                CREATE TABLE local_asset_images (id TEXT PRIMARY KEY, asset_card_id TEXT NOT NULL, image_path TEXT NOT NULL, image_type TEXT NOT NULL, caption TEXT, is_cover INTEGER NOT NULL DEFAULT 0);
+                CREATE TABLE local_version_tests (id TEXT PRIMARY KEY, asset_card_id TEXT NOT NULL, software_type TEXT NOT NULL, software_version TEXT NOT NULL,
+                  status TEXT NOT NULL, solution TEXT, problem_description TEXT, created_at TEXT NOT NULL, updated_at TEXT NOT NULL);
+                CREATE TABLE local_asset_extras (card_id TEXT PRIMARY KEY, is_favorite INTEGER NOT NULL DEFAULT 0, publisher TEXT, updated_at TEXT NOT NULL);
+                INSERT INTO local_asset_cards VALUES ('a', 'D:/Packs/Forest', 'Forest.unitypackage', 'Forest', 'night scene', '正常', 0.8, $cover, '2024-05-01 10:00:00', '2024-05-01 10:00:00'),
+                  ('b', 'D:/Packs/Castle', 'Castle.zip', 'Castle', NULL, '未测试', 0.5, NULL, '2024-04-01 10:00:00', '2024-04-01 10:00:00');
+                INSERT INTO local_asset_images VALUES ('i1', 'a', $cover, 'preview', 'front', 1);
+                INSERT INTO local_version_tests VALUES ('t1', 'a', 'Unity', '2022.3.10f1', '推荐版本', NULL, NULL, '2024-05-02 10:00:00', '2024-05-02 10:00:00');
+                INSERT INTO local_asset_extras VALUES ('a', 1, NULL, '2024-05-02 10:00:00');
+                """;
+            command.Parameters.AddWithValue("$cover", cover);
+            command.ExecuteNonQuery();
+        }
+
+        Assert.Throws<InvalidOperationException>(() => LegacyDataService.ImportCopy(legacy, legacy));
+        var root = Path.Combine(_temp, "root");
+        var imported = LegacyDataService.ImportCopy(legacy, root);
+        Assert.Equal((2, 1), (imported.AssetCardCount, imported.CopiedImageCount));
+
+        var store = new AssetLibraryStore(new LocalDatabase(root));
+        var entries = await store.LoadAsync();
+        Assert.Equal(["Forest", "Castle"], entries.Select(e => e.Card.Title));
+        var forest = entries[0];
+        Assert.Equal(("night scene", "正常", true), (forest.Card.Note, forest.Card.Status, forest.Extras.IsFavorite));
+        var preview = Assert.Single(forest.Images);
+        Assert.Equal(Path.Combine(root, "Images", "a", "cover.png"), preview.ImagePath);
+        Assert.True(File.Exists(preview.ImagePath));
+        Assert.Equal(("2022.3.10f1", "推荐版本"), (Assert.Single(forest.VersionTests).SoftwareVersion, forest.VersionTests[0].Status));
+
+        // A removed card does not come back from the v1 tables on the next start.
+        await store.RemoveManyAsync(["b"]);
+        SqliteConnection.ClearAllPools();
+        Assert.Equal("Forest", Assert.Single(await new AssetLibraryStore(new LocalDatabase(root)).LoadAsync()).Card.Title);
     }
 }

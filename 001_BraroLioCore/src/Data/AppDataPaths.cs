@@ -1,7 +1,7 @@
 namespace BraroLio.Core.Data;
 public static class AppDataPaths
 {
-    private static string? ReadOverride(string variableName)=>null;
+    private static string? ReadOverride(string variableName)=>Environment.GetEnvironmentVariable(variableName) is { } value&&!string.IsNullOrWhiteSpace(value)?value:null;
     public static string DatabaseFileName=>"brarolio.sqlite3";
     public static string DatabasePath=>Path.Combine(Root,DatabaseFileName);
     public static string ImagesDirectory=>Path.Combine(Root,"Images");

@@ -185,6 +185,7 @@ public sealed partial class LocalDatabase
         await EnsureColumnAsync(connection, "asset_cards", "recommended_version_cache", "TEXT");
         await EnsureColumnAsync(connection, "asset_cards", "last_viewed_at", "TEXT");
         await EnsureColumnAsync(connection, "asset_cards", "folder_relative_path", "TEXT");
+        await ImportV1TablesAsync(connection);
 
         // A failure to clear thumbnails is ignored so the database still finishes initializing.
         try
@@ -199,6 +200,72 @@ public sealed partial class LocalDatabase
         // database size. SQLite refuses VACUUM inside a transaction, which is why it gets its own
         // connection.
         await OptimizeDatabaseAsync();
+    }
+
+    /// <summary>
+    /// The v1 tables (LocalDatabase.2.cs) and the current table each one's rows go to. A column
+    /// listed here takes the given SQL over the v1 table; any other current column takes the v1
+    /// column of the same name where there is one, else its default.
+    /// </summary>
+    private static readonly (string V1Table, string Table, (string Column, string Sql)[] Mapped)[] V1Tables =
+    [
+        ("local_asset_cards", "asset_cards", []),
+        ("local_asset_items", "asset_items", [("card_id", "asset_card_id"), ("file_name", "original_name"), ("extension", "file_type"), ("size", "0")]),
+        ("local_asset_images", "asset_images", [("card_id", "asset_card_id")]),
+        ("local_version_tests", "version_tests", [("card_id", "asset_card_id"), ("software_name", "software_type"), ("test_status", "status"),
+            ("test_note", "COALESCE(solution, '')"), ("issue_description", "COALESCE(problem_description, '')"), ("test_date", "created_at")]),
+        ("local_issues", "asset_issues", [("card_id", "asset_card_id"), ("issue_type", "COALESCE(issue_type, '')"), ("severity", "''"), ("description", "COALESCE(description, '')")]),
+        ("local_asset_extras", "asset_entries", [("asset_card_id", "card_id")]),
+    ];
+
+    /// <summary>
+    /// Brings a v1 library's rows into the current tables once, whether its folder was imported or
+    /// the v1 database is opened in place. user_version marks the copy as done, so a second start
+    /// adds nothing; the v1 tables stay as they are. A NULL v1 value takes the current column's
+    /// default where it has one.
+    /// </summary>
+    private static async Task ImportV1TablesAsync(SqliteConnection connection)
+    {
+        await using var transaction = (SqliteTransaction)await connection.BeginTransactionAsync();
+        await using (var version = connection.CreateCommand())
+        {
+            version.Transaction = transaction;
+            version.CommandText = "PRAGMA user_version;";
+            if (Convert.ToInt64(await version.ExecuteScalarAsync()) > 0) return;
+        }
+
+        foreach (var (v1Table, table, mapped) in V1Tables)
+        {
+            var v1Columns = await ReadColumnDefaultsAsync(connection, transaction, v1Table);
+            if (v1Columns.Count == 0) continue;
+            var columns = new List<string>();
+            var values = new List<string>();
+            foreach (var (column, fallback) in await ReadColumnDefaultsAsync(connection, transaction, table))
+            {
+                var sql = mapped.FirstOrDefault(m => m.Column == column).Sql;
+                if (sql is null && !v1Columns.ContainsKey(column)) continue;
+                columns.Add(QuoteIdentifier(column));
+                values.Add(sql ?? (fallback is null ? QuoteIdentifier(column) : $"COALESCE({QuoteIdentifier(column)}, {fallback})"));
+            }
+            await ExecuteAsync(connection, transaction,
+                $"INSERT OR IGNORE INTO {table} ({string.Join(", ", columns)}) SELECT {string.Join(", ", values)} FROM {v1Table};");
+        }
+
+        await ExecuteAsync(connection, transaction, "PRAGMA user_version = 1;");
+        await transaction.CommitAsync();
+    }
+
+    /// <summary>Each column's name and declared default; empty when the table does not exist.</summary>
+    private static async Task<Dictionary<string, string?>> ReadColumnDefaultsAsync(SqliteConnection connection, SqliteTransaction transaction, string table)
+    {
+        var columns = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
+        await using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = $"PRAGMA table_info({QuoteIdentifier(table)});";
+        await using var reader = await command.ExecuteReaderAsync();
+        while (await reader.ReadAsync())
+            columns[reader.GetString(1)] = reader.IsDBNull(4) ? null : reader.GetString(4);
+        return columns;
     }
 
     public async Task UpsertAssetCardAsync(AssetCard card)

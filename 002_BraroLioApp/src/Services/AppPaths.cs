@@ -8,7 +8,7 @@ namespace BraroLio.App.Services;
 public static class AppPaths
 {
     /// <summary>数据目录（数据库、图片、备份、日志都在这里）。</summary>
-    public static string DataDirectory => AppDataPaths.LegacyRoot;
+    public static string DataDirectory => AppDataPaths.Root;
 
     /// <summary>旧版素材库所在的目录。</summary>
     public static string LegacyDataDirectory => AppDataPaths.LegacyRoot;

@@ -79,6 +79,17 @@ public sealed partial class OnboardingViewModel : ObservableObject
         }
 
         UpdateSteps();
+
+        // 旧版目录里有素材库、它不是当前数据目录、也还没导入或跳过时，才提供导入。
+        var legacy = LegacyDataService.Detect(AppPaths.LegacyDataDirectory);
+        if (legacy.Exists && !settings.Current.LegacyImportHandled && !string.Equals(
+                AppPaths.ResolveRealDirectory(AppPaths.LegacyDataDirectory),
+                AppPaths.ResolveRealDirectory(AppPaths.DataDirectory), StringComparison.OrdinalIgnoreCase))
+        {
+            ShowLegacyImport = true;
+            LegacyImportText = $"在旧版的数据目录里找到 {legacy.AssetCardCount} 张素材卡、{legacy.ImageFileCount} 张图片。"
+                               + "导入会把它们复制到当前的数据目录，旧版的数据不会被改动。";
+        }
     }
 
     public ObservableCollection<OnboardingStepItem> Steps { get; }
