@@ -148,6 +148,21 @@ public sealed class ImportTests : IDisposable
     }
 
     [Fact]
+    public void OneFileWrittenTwoWaysIsBackedUpOnce()
+    {
+        var project = new UnityTestProject(_root);
+        var game = ProjectInspector.Inspect(project.Root)!;
+        var bin = new FolderRecycleBin(Path.Combine(_root, "bin"));
+
+        var removed = PipelineScripts.Remove(game, ["Assets/Shared.txt", "Assets//Shared.txt"], bin);
+
+        Assert.Equal(["Assets/Shared.txt", "Assets/Shared.txt.meta"], removed.Record.BackedUpFiles);
+        Assert.False(project.Exists("Assets/Shared.txt"));
+        Assert.True(ImportBackupStore.Restore(removed.Record, bin).Succeeded);
+        Assert.Equal("mine", project.Read("Assets/Shared.txt"));
+    }
+
+    [Fact]
     public void BackupSpaceAsksOnlyForLargeOrUnfittingBackups()
     {
         const long GiB = 1L << 30;

@@ -56,11 +56,9 @@ public static class ImportBackupStore
         {
             long totalBytes = 0;
             var backedUp = new List<string>();
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-            // Duplicates are removed before normalisation. Two inputs that normalise to the same
-            // path make File.Copy throw, because overwrite is false, and that discards the whole
-            // backup.
-            foreach (var relative in filesToBackUp.Distinct(StringComparer.OrdinalIgnoreCase))
+            foreach (var relative in filesToBackUp)
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
@@ -68,6 +66,12 @@ public static class ImportBackupStore
                         record, relative, out var sourcePath, out var normalizedRelative))
                 {
                     throw new InvalidOperationException($"检测到越界或不安全的备份文件路径：{relative}");
+                }
+
+                // One file written two ways ("Assets\a.png", "Assets//a.png") is copied once.
+                if (!seen.Add(normalizedRelative))
+                {
+                    continue;
                 }
 
                 // Files that don't exist yet are skipped and stay out of BackedUpFiles, so Restore
