@@ -120,6 +120,19 @@ public sealed class ErrorDoctorTests : IDisposable
     }
 
     [Fact]
+    public void FallbackDoesNotOfferTheProjectsOwnScriptsFolder()
+    {
+        var (project, options) = UnityProject(Cs0246Line + "\n" + Cs0246Line.Replace("CoolPack/Scripts/Spinner", "Scripts/Player"));
+        Write("Demo/Assets/Scripts/Player.cs", "using DG.Tweening;\npublic class Player { }\n");
+        var report = new ProjectLogDiagnosticService(new ErrorDoctorMatcher([])).DiagnoseProject(project, options);
+        Assert.Contains(report.AttributedPackages, g => g.AssetFolder == "Assets/Scripts");
+
+        var package = Assert.Single(ErrorDoctorFallbackService.Analyze(project, report, editorsOverride: NoEditors).Packages);
+
+        Assert.Equal("Assets/CoolPack", package.AssetFolder);
+    }
+
+    [Fact]
     public void MissingUePluginNamedInTheLogIsDisabledWithABackupThatRestores()
     {
         var project = new GameProject { Name = "Shooter", Engine = "unreal", Path = Path.Combine(_root, "Shooter") };

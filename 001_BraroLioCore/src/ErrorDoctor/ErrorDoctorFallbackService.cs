@@ -63,8 +63,9 @@ public static class ErrorDoctorFallbackService
         {
             cancellationToken.ThrowIfCancellationRequested();
             // Only imported packages and owned asset folders are examined; other groups are
-            // ignored.
-            if (group.OriginKind is AssetOriginKind.ImportedPackage or AssetOriginKind.AssetFolder)
+            // ignored, and so is a folder of the project's own code (IsFirstPartyOwnedPath).
+            if (group.OriginKind is AssetOriginKind.ImportedPackage
+                || (group.OriginKind is AssetOriginKind.AssetFolder && !IsFirstPartyOwnedPath(group.AssetFolder, group.AssetFolder)))
             {
                 var option = BuildPackageFallback(project, group, records, metadata, installed, cancellationToken);
                 // A package with neither scripts nor a whole-package move is left out of the
