@@ -122,12 +122,12 @@ public sealed class InstalledEditors
                 engineName);
         }
 
-        // Versions sharing major.minor with the requirement, newest first by ordinal string order
-        // (so "2022.3.9f1" sorts above "2022.3.10f1").
+        // Versions sharing major.minor with the requirement, newest first by version number
+        // (so "2022.3.10f1" sorts above "2022.3.9f1").
         var sameLine = Unity
             .Where(candidate => MatchesSameLine(candidate.Version, version))
             .Select(candidate => candidate.Version)
-            .OrderByDescending(v => v, StringComparer.OrdinalIgnoreCase)
+            .OrderByDescending(v => BraroLio.Core.Import.UnityVersionNumber.Parse(v))
             .ToList();
 
         // Only one hint is given. Same-line versions take priority, and the Hub "locate" hint
