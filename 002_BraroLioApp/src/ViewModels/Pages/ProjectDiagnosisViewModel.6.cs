@@ -217,12 +217,17 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
         if (project == null) return;
 
         var plan = await ResolveUeVersionMismatchPlanAsync(project);
-        // Here a plan that cannot be applied means the engine named in the error is already
-        // installed, so it is reported as success.
+        // A plan that cannot be applied is a success only when the association is already
+        // satisfied; any other reason (no .uproject, unreadable, no Unreal installed) is a warning.
         if (!plan.CanApply)
         {
             await RefreshResolutionStatesAsync(project);
-            ReportActionFeedback(InfoBarSeverity.Success, "引擎没有报错", plan.BlockedReason ?? "这台电脑已经装了报错里的引擎版本。", scrollToTop: true);
+            var satisfied = plan.Edit is { AlreadySatisfied: true };
+            ReportActionFeedback(
+                satisfied ? InfoBarSeverity.Success : InfoBarSeverity.Warning,
+                satisfied ? "引擎没有报错" : "没法修改 .uproject",
+                plan.BlockedReason ?? "修改条件不满足。",
+                scrollToTop: true);
             return;
         }
 
