@@ -833,7 +833,7 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
                 return;
             }
 
-            var matched = 0;
+            var filledSlots = new HashSet<PbrPackSlotViewModel>();
             var unmatched = new List<string>();
             var invertedNotes = new List<string>();
             foreach (var file in files)
@@ -860,13 +860,13 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
 
                 var detected = PbrChannelProcessor.IdentifyChannelRoleFromFileName(file);
                 // Files are processed in order, and SetSource overwrites. If two files resolve to
-                // the same slot, the later one wins and both are counted in matched.
+                // the same slot, the later one wins and the slot is counted once.
                 var slot = FindSlotForRole(detected);
                 if (slot is not null)
                 {
                     var (autoInvert, invertNote) = ResolveAutoInvertForSlot(slot.ExpectedRole, detected);
                     slot.SetSource(file, metadata, autoInvert, invertNote);
-                    matched++;
+                    filledSlots.Add(slot);
                     if (autoInvert)
                     {
                         invertedNotes.Add($"{slot.ChannelTag}({Path.GetFileName(file)})");
@@ -878,6 +878,7 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
                 }
             }
 
+            var matched = filledSlots.Count;
             // The file name is re-suggested only when at least one slot changed, so a fully
             // unmatched drop keeps the current name.
             if (matched > 0)
