@@ -720,7 +720,8 @@ public sealed partial class PipelineSwitchViewModel : ObservableObject, INavigat
     private async Task SwitchAsync()
     {
         if (Project is not { } project || _preview is not { } preview) return;
-        // A null lock ends the command silently before any status, Unity check or file access.
+        // A null lock ends the command before any status, Unity check or file access;
+        // TryHoldAsync has already shown a notice.
         using var projectWrite = await ProjectWorkReservation.TryHoldAsync(project.Path, _projectPreviewRevision);
         if (projectWrite is null) return;
         CloseStatus();

@@ -29,7 +29,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
         if (project == null || IsFixing) return;
 
         // The lock is keyed by the record's project path, and `using` holds it through the
-        // re-diagnosis. If another fix holds it, this returns without any message.
+        // re-diagnosis. If another fix holds it, TryHoldAsync shows a notice and this returns.
         using var fixLock = await ProjectWorkReservation.TryHoldAsync(row.Record.ProjectPath, null);
         if (fixLock == null) return;
 

@@ -197,8 +197,8 @@ public sealed partial class ProjectDiagnosisViewModel
             return;
         }
 
-        // A null write session means the project could not be claimed, and the command stops
-        // silently. The session is held through the dialog and the apply step.
+        // A null write session means the project could not be claimed; TryHoldAsync has shown a
+        // notice and the command stops. The session is held through the dialog and the apply step.
         using var projectWrite = await ProjectWorkReservation.TryHoldAsync(project.Path);
         if (projectWrite is null)
         {
