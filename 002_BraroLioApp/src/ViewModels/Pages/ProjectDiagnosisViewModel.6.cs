@@ -226,7 +226,7 @@ public sealed partial class ProjectDiagnosisViewModel : ObservableObject, INavig
             ReportActionFeedback(
                 satisfied ? InfoBarSeverity.Success : InfoBarSeverity.Warning,
                 satisfied ? "引擎没有报错" : "没法修改 .uproject",
-                plan.BlockedReason ?? "修改条件不满足。",
+                plan.BlockedReason ?? (satisfied ? "这台电脑已经装了报错里的引擎版本。" : "修改条件不满足。"),
                 scrollToTop: true);
             return;
         }
