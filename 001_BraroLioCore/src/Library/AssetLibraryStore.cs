@@ -405,17 +405,23 @@ public sealed partial class AssetLibraryStore
     }
 
     /// <summary>保存解析结果：包信息、扩展信息与包内预览图一起落库。
-    /// 收藏始终沿用旧条目；respectManualOverrides 时用户手填的描述、许可证与构建说明也沿用旧条目。</summary>
+    /// 旧条目的 Id、创建时间、备注、状态、收藏与隐藏的预览图始终沿用；respectManualOverrides 时
+    /// 用户手填的描述、许可证、构建说明和手动改过的字段也沿用旧条目。</summary>
     public async Task SaveAnalyzedAsync(AssetCard card, AssetExtras extras, IReadOnlyList<SavedPreview> previews, LibraryEntry existing, bool respectManualOverrides = true)
     {
         await EnsureAsync();
-        // Here, existing decides what survives re-analysis: the favourite always, and the manual
-        // fields only with respectManualOverrides. PipelineSource, collection, art styles and
-        // perspectives always come from the new extras. The passed extras object is changed in
-        // place.
+        // Here, existing decides what survives re-analysis: the card's id, creation time, note,
+        // status, favourite and hidden previews always, and the manual fields only with
+        // respectManualOverrides. Collection, art styles and perspectives always come from the
+        // new extras, and so does PipelineSource unless the pipeline was set by hand. The passed
+        // card and extras objects are changed in place.
         if (existing is not null)
         {
+            // The same id updates the same row, so its test records, issues and list memberships
+            // stay attached.
+            (card.Id, card.CreatedAt, card.Note, card.Status) = (existing.Card.Id, existing.Card.CreatedAt, existing.Card.Note, existing.Card.Status);
             extras.IsFavorite = existing.Extras.IsFavorite;
+            extras.HiddenPreviews = existing.Extras.HiddenPreviews;
             if (respectManualOverrides)
             {
                 extras.CustomDescription = existing.Extras.CustomDescription;
@@ -423,6 +429,14 @@ public sealed partial class AssetLibraryStore
                 extras.LicenseMode = existing.Extras.LicenseMode;
                 extras.CustomLicense = existing.Extras.CustomLicense;
                 extras.CustomPipeline = existing.Extras.CustomPipeline;
+                // The fields the user changed by hand keep their values.
+                var locked = extras.ManualOverrides = existing.Extras.ManualOverrides;
+                if (locked.Contains("title")) card.Title = existing.Card.Title;
+                if (locked.Contains("asset_type")) card.AssetType = existing.Card.AssetType;
+                if (locked.Contains("software_type")) card.SoftwareType = existing.Card.SoftwareType;
+                if (locked.Contains("software_version")) card.SoftwareVersion = existing.Card.SoftwareVersion;
+                if (locked.Contains("render_pipeline")) (extras.RenderPipeline, extras.PipelineSource) = (existing.Extras.RenderPipeline, existing.Extras.PipelineSource);
+                if (locked.Contains("tags")) (card.ZhTags, card.PrimaryZhTags, card.SecondaryZhTags) = (existing.Card.ZhTags, existing.Card.PrimaryZhTags, existing.Card.SecondaryZhTags);
             }
             // Only preview rows are removed, so screenshots survive, and the files stay on disk.
             // Old rows go before new ones are written, so previews are replaced rather than
@@ -433,17 +447,19 @@ public sealed partial class AssetLibraryStore
             }
         }
         await UpdateMetadataAsync(card, extras);
+        // The card carries its screenshots and the new previews, as the page shows them.
+        card.Images = existing?.Images.Where(image => image.ImageType != PreviewImageType).ToList() ?? new List<AssetImage>();
         // SortOrder follows the order of previews, starting at 0.
         for (var index = 0; index < previews.Count; index++)
         {
-            await Database.UpsertImageAsync(new AssetImage
+            card.Images.Add(await Database.UpsertImageAsync(new AssetImage
             {
                 AssetCardId = card.Id,
                 ImageType = PreviewImageType,
                 ImagePath = previews[index].FilePath,
                 SortOrder = index,
                 IsExternalLink = false
-            });
+            }));
         }
     }
 
