@@ -185,6 +185,45 @@ public sealed class LibraryTests : IDisposable
     }
 
     [Fact]
+    public async Task ReidentifyingKeepsTheCardAndLeavesAHiddenPreviewOut()
+    {
+        var store = NewStore();
+        var root = UnityFolder("Rocks");
+        File.WriteAllBytes(Path.Combine(root, "Assets", "preview.png"), [1]);
+        File.WriteAllBytes(Path.Combine(root, "Assets", "screenshot.png"), [2]);
+        // As SaveIntakeItemAsync: the stored card, its hidden previews left out, the rest written
+        // to its preview folder as AssetPreviewService does, then SaveAnalyzedAsync.
+        async Task<LibraryEntry> IdentifyAsync()
+        {
+            var item = Assert.Single((await new AssetIntakeService().AnalyzeAsync(root)).Items);
+            var existing = (await store.LoadAsync()).SingleOrDefault();
+            var folder = Directory.CreateDirectory(store.PreviewFolderFor(existing?.Card.Id ?? item.Card.Id)).FullName;
+            var saved = AssetLibraryStore.WithoutHidden(item.Previews, existing?.Extras.HiddenPreviews ?? [])
+                .Select((preview, index) =>
+                {
+                    var file = Path.Combine(folder, $"{index:D2}.png");
+                    File.WriteAllBytes(file, preview.Data);
+                    return new SavedPreview(file, preview.SourcePath, preview.Kind);
+                }).ToList();
+            await store.SaveAnalyzedAsync(item.Card, item.Extras, saved, existing!);
+            return Assert.Single(await store.LoadAsync());
+        }
+
+        var first = await IdentifyAsync();
+        first.Card.Note = "试过，能用";
+        await store.UpdateInfoAsync(first.Card);
+        await store.SaveVersionTestAsync(new VersionTest { AssetCardId = first.Card.Id, SoftwareType = "Unity", SoftwareVersion = "2022.3" });
+        Assert.Equal(2, first.Images.Count);
+        await store.HidePreviewAsync(first.Images[0], first.Extras);
+
+        var again = await IdentifyAsync();
+        Assert.Equal(first.Card.Id, again.Card.Id);
+        Assert.Equal("试过，能用", again.Card.Note);
+        Assert.Single(again.VersionTests);
+        Assert.Equal([first.Images[1].Caption], again.Images.Select(image => image.Caption));
+    }
+
+    [Fact]
     public async Task RemoveDeletesTheCardItsImagesAndListMembership()
     {
         var store = NewStore();

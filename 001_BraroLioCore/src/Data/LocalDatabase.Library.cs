@@ -187,6 +187,8 @@ public sealed partial class LocalDatabase
             ("$image_type", image.ImageType),
             ("$is_cover", ToSql(image.IsCover)),
             ("$sort_order", image.SortOrder));
+        // A package preview's caption is its path in the package; HidePreviewAsync records it.
+        await ExecuteAsync(connection, null, "UPDATE asset_images SET caption = $caption WHERE id = $id;", ("$caption", image.Caption), ("$id", image.Id));
         return image;
     }
 

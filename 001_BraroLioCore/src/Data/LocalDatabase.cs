@@ -185,6 +185,7 @@ public sealed partial class LocalDatabase
         await EnsureColumnAsync(connection, "asset_cards", "recommended_version_cache", "TEXT");
         await EnsureColumnAsync(connection, "asset_cards", "last_viewed_at", "TEXT");
         await EnsureColumnAsync(connection, "asset_cards", "folder_relative_path", "TEXT");
+        await EnsureColumnAsync(connection, "asset_images", "caption", "TEXT");
 
         // A failure to clear thumbnails is ignored so the database still finishes initializing.
         try
@@ -785,6 +786,7 @@ public sealed partial class LocalDatabase
         AssetCardId = reader.GetString(reader.GetOrdinal("card_id")),
         ImagePath = ReadPath(reader, "image_path"),
         ImageType = reader.GetString(reader.GetOrdinal("image_type")),
+        Caption = ReadRaw(reader, "caption"),
         IsCover = Convert.ToInt32(reader.GetValue(reader.GetOrdinal("is_cover"))) == 1,
         SortOrder = Convert.ToInt32(reader.GetValue(reader.GetOrdinal("sort_order")))
     };

@@ -449,7 +449,8 @@ public sealed partial class AssetLibraryStore
         await UpdateMetadataAsync(card, extras);
         // The card carries its screenshots and the new previews, as the page shows them.
         card.Images = existing?.Images.Where(image => image.ImageType != PreviewImageType).ToList() ?? new List<AssetImage>();
-        // SortOrder follows the order of previews, starting at 0.
+        // SortOrder follows the order of previews, starting at 0. Caption is the preview's path in
+        // the package, the key HidePreviewAsync records.
         for (var index = 0; index < previews.Count; index++)
         {
             card.Images.Add(await Database.UpsertImageAsync(new AssetImage
@@ -457,6 +458,7 @@ public sealed partial class AssetLibraryStore
                 AssetCardId = card.Id,
                 ImageType = PreviewImageType,
                 ImagePath = previews[index].FilePath,
+                Caption = previews[index].SourcePath,
                 SortOrder = index,
                 IsExternalLink = false
             }));
@@ -759,10 +761,18 @@ ORDER BY sort_order ASC;";
         await Database.UpdateEntryExtrasFavoriteAsync(extras.CardId, favorite);
     }
 
-    /// <summary>隐藏一张预览图：只删记录，不删文件。</summary>
+    /// <summary>隐藏一张预览图：记进 HiddenPreviews，重新识别时不再加回来；只删记录，不删文件。</summary>
     public async Task HidePreviewAsync(AssetImage image, AssetExtras extras)
     {
         await EnsureAsync();
+        // The caption is the preview's path in the package, the key WithoutHidden compares. A
+        // blank one is not recorded. The extras are saved before the row goes, so a failed save
+        // leaves the image in place.
+        if (!string.IsNullOrWhiteSpace(image.Caption) && !extras.HiddenPreviews.Contains(image.Caption, StringComparer.OrdinalIgnoreCase))
+        {
+            extras.HiddenPreviews.Add(image.Caption);
+        }
+        await SaveExtrasAsync(extras);
         await Database.DeleteAssetImageAsync(image.Id);
     }
 
