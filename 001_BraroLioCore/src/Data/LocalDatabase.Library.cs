@@ -175,16 +175,18 @@ public sealed partial class LocalDatabase
     {
         await using var connection = await OpenAsync();
         await ExecuteAsync(connection, null, """
-            INSERT INTO asset_images (id, card_id, image_path, image_type, is_cover, sort_order)
-            VALUES ($id, $card_id, $image_path, $image_type, $is_cover, $sort_order)
+            INSERT INTO asset_images (id, card_id, image_path, image_type, caption, is_cover, sort_order)
+            VALUES ($id, $card_id, $image_path, $image_type, $caption, $is_cover, $sort_order)
             ON CONFLICT(id) DO UPDATE SET
                 card_id = excluded.card_id, image_path = excluded.image_path, image_type = excluded.image_type,
-                is_cover = excluded.is_cover, sort_order = excluded.sort_order;
+                caption = excluded.caption, is_cover = excluded.is_cover, sort_order = excluded.sort_order;
             """,
             ("$id", image.Id),
             ("$card_id", image.AssetCardId),
             ("$image_path", image.ImagePath),
             ("$image_type", image.ImageType),
+            // A package preview's caption is its path in the package, the key HidePreviewAsync records.
+            ("$caption", image.Caption),
             ("$is_cover", ToSql(image.IsCover)),
             ("$sort_order", image.SortOrder));
         return image;
