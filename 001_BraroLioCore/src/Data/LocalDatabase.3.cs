@@ -22,20 +22,9 @@ public sealed partial class LocalDatabase
     // This function assumes the connection is already open.
     private static async Task EnsureColumnAsync(SqliteConnection connection, string table, string column, string definition)
     {
-        await using (var command = connection.CreateCommand())
-        {
-            command.CommandText = $"PRAGMA table_info({QuoteIdentifier(table)});";
-            await using (var reader = await command.ExecuteReaderAsync())
-            {
-                while (await reader.ReadAsync())
-                {
-                    // Column 1 of table_info is the column name. SQLite names are
-                    // case-insensitive, so a case-only match still counts and the ALTER is skipped
-                    // rather than failing as a duplicate.
-                    if (reader.GetString(1).Equals(column, StringComparison.OrdinalIgnoreCase)) return;
-                }
-            }
-        }
+        // SQLite names are case-insensitive, and so is the lookup, so a case-only match still counts
+        // and the ALTER is skipped rather than failing as a duplicate.
+        if ((await ReadColumnDefaultsAsync(connection, null, table)).ContainsKey(column)) return;
         // The definition is inserted as written, not quoted, so it must be a literal type and
         // constraint clause.
         await ExecuteAsync(connection, null, $"ALTER TABLE {QuoteIdentifier(table)} ADD COLUMN {QuoteIdentifier(column)} {definition};");

@@ -256,8 +256,11 @@ public sealed partial class LocalDatabase
         await transaction.CommitAsync();
     }
 
-    /// <summary>Each column's name and declared default; empty when the table does not exist.</summary>
-    private static async Task<Dictionary<string, string?>> ReadColumnDefaultsAsync(SqliteConnection connection, SqliteTransaction transaction, string table)
+    /// <summary>
+    /// Each column's name (looked up ignoring case) and declared default; empty when the table does
+    /// not exist.
+    /// </summary>
+    private static async Task<Dictionary<string, string?>> ReadColumnDefaultsAsync(SqliteConnection connection, SqliteTransaction? transaction, string table)
     {
         var columns = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
         await using var command = connection.CreateCommand();
