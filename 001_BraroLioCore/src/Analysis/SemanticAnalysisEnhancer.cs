@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 using BraroLio.Core.Models;
 
@@ -102,9 +103,9 @@ public sealed class SemanticAnalysisEnhancer
             {
                 var parts = raw.Split(':', 2);
                 string term = parts[0].Trim().ToLowerInvariant();
-                // The weight follows the first colon and is parsed with the current culture. It is
+                // The weight follows the first colon and is parsed with the invariant culture. It is
                 // 1.0 when missing or unparsable.
-                double weight = parts.Length > 1 && double.TryParse(parts[1], out double w) ? w : 1.0;
+                double weight = parts.Length > 1 && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double w) ? w : 1.0;
                 group.ParsedTerms[term] = weight;
             }
         }
