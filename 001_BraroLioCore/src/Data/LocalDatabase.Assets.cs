@@ -14,10 +14,18 @@ public sealed partial class LocalDatabase
 
         await using SqliteConnection connection = await OpenConnectionAsync();
 
-        // This only changes an existing row; a card whose id matches no row leaves the table
-        // untouched. Tag lists are stored as JSON text.
+        // This inserts a new row, or changes the existing row when the id is already present.
+        // Tag lists are stored as JSON text.
         await ExecuteAsync(connection, null,
-            @"UPDATE local_asset_cards SET
+            @"INSERT INTO local_asset_cards (
+  id, title, note, status, zh_tags_json, en_tags_json,
+  primary_zh_tags_json, primary_en_tags_json, secondary_zh_tags_json, secondary_en_tags_json,
+  cover_image_path, local_path, original_file_name, updated_at)
+VALUES (
+  $id, $title, $note, $status, $zh_tags_json, $en_tags_json,
+  $primary_zh_tags_json, $primary_en_tags_json, $secondary_zh_tags_json, $secondary_en_tags_json,
+  $cover_image_path, $local_path, $original_file_name, $updated_at)
+ON CONFLICT(id) DO UPDATE SET
   title = $title,
   note = $note,
   status = $status,
@@ -29,8 +37,7 @@ public sealed partial class LocalDatabase
   secondary_en_tags_json = $secondary_en_tags_json,
   cover_image_path = $cover_image_path,
   local_path = $local_path,
-  updated_at = $updated_at
-WHERE id = $id;",
+  updated_at = $updated_at;",
             ("$id", card.Id),
             ("$title", card.Title),
             ("$note", card.Note),
@@ -43,6 +50,7 @@ WHERE id = $id;",
             ("$secondary_en_tags_json", ToJson(card.SecondaryEnTags)),
             ("$cover_image_path", card.CoverImagePath),
             ("$local_path", card.LocalPath),
+            ("$original_file_name", card.OriginalFileName),
             ("$updated_at", Format(card.UpdatedAt)));
     }
 }
