@@ -541,7 +541,19 @@ public static class ErrorDoctorFallbackService
             var moved = 0;
             foreach (var rel in plan.RelativeFiles)
             {
-                cancellationToken.ThrowIfCancellationRequested();
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    if (moved == 0)
+                    {
+                        ImportBackupStore.Discard(quarantine);
+                    }
+                    else
+                    {
+                        ImportBackupStore.Save(quarantine);
+                    }
+
+                    cancellationToken.ThrowIfCancellationRequested();
+                }
                 if (!File.Exists(CombineUnderProject(root, rel)))
                 {
                     continue;
