@@ -20,7 +20,7 @@ internal static class WicGuids
     internal static readonly Guid PixelFormat48bppRGB = new("6FDDC324-4E03-4BFE-B185-3D77768DC915");
     internal static readonly Guid PixelFormat64bppRGBA = new("6FDDC324-4E03-4BFE-B185-3D77768DC916");
     internal static readonly Guid PixelFormat64bppPRGBA = new("6FDDC324-4E03-4BFE-B185-3D77768DC917");
-    internal static readonly Guid PixelFormat16bppGray = new("6FDDC324-4E03-4BFE-B185-3D77768DC913");
+    internal static readonly Guid PixelFormat16bppGray = new("6FDDC324-4E03-4BFE-B185-3D77768DC90B");
     internal static readonly Guid PixelFormat8bppGray = new("6FDDC324-4E03-4BFE-B185-3D77768DC908");
     internal static readonly Guid PixelFormat8bppIndexed = new("6FDDC324-4E03-4BFE-B185-3D77768DC904");
     internal static readonly Guid PixelFormat4bppIndexed = new("6FDDC324-4E03-4BFE-B185-3D77768DC903");
