@@ -60,6 +60,11 @@ public sealed class ImagingTests : IDisposable
 
         Assert.Equal(new ImageMetadata(4, 2, 8, 3, false, ImageFileFormat.Tga, new FileInfo(path).Length), meta);
         Assert.Equal(200, _images.Load(path).GetReadOnlyBytes8()[2]);
+
+        // A 16-bit greyscale TGA stores grey, then alpha, for each pixel.
+        string grey = Path.Combine(_dir, "grey.tga");
+        File.WriteAllBytes(grey, [0, 0, 3, 0, 0, 0, 0, 0, 0, 0, 0, 0, 1, 0, 1, 0, 16, 0x28, 200, 128]);
+        Assert.Equal([200, 200, 200, 128], _images.Load(grey).GetReadOnlyBytes8().ToArray());
     }
 
     [Fact]

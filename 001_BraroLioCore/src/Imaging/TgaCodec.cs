@@ -285,6 +285,13 @@ public static class TgaCodec
             a = 255;
             return;
         }
+        if (grayscale && bitDepth == 16)
+        {
+            // 16-bit greyscale stores the grey value first, then alpha.
+            r = g = b = source[0];
+            a = source[1];
+            return;
+        }
         switch (bitDepth)
         {
             case 8:
