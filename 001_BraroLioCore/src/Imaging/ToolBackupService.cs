@@ -68,10 +68,10 @@ public static class ToolBackupService
                 return false;
             }
 
-            // The set is keyed by full path, ignoring case, so only the first call for a file in a
+            // The set is keyed by full path, ignoring case, so only the first successful call for a file in a
             // batch copies it. If the tool has already written the file when a later call arrives,
             // that call returns false and the original copy is kept.
-            if (!_backedUpPaths.Add(full))
+            if (_backedUpPaths.Contains(full))
             {
                 return false;
             }
@@ -90,6 +90,7 @@ public static class ToolBackupService
                 input.CopyTo(output);
             }
 
+            _backedUpPaths.Add(full);
             // The size is read from the copy, not from the original.
             var length = new FileInfo(destination).Length;
             _entries.Add(new ToolBackupEntry(full, relative, length));
