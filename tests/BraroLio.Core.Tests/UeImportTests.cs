@@ -103,6 +103,9 @@ public sealed class UeImportTests : IDisposable
     {
         var firstReport = UeImportChecker.Run(Zip("A.zip", ("Content/Trees/Oak.uasset", Asset(522, 1009, "oak 1"))), _project);
         var secondReport = UeImportChecker.Run(Zip("B.zip", ("Content/Trees/Oak.uasset", Asset(522, 1009, "oak 2"))), _project);
+        // Two packs writing one path overlap even when the files are the same size.
+        var overlap = Assert.Single(ImportOverlaps.Find([ImportOverlaps.WritesOf(firstReport), ImportOverlaps.WritesOf(secondReport)]));
+        Assert.Equal((0, 1, 1), (overlap.First, overlap.Second, overlap.Count));
 
         var record = UeImportService.Backup([firstReport, secondReport], _project, "2 个素材", "清单", ["A", "B"]);
         var written = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

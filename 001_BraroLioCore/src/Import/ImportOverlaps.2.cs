@@ -29,7 +29,7 @@ public static class ImportOverlaps
 	}
 
 	/// 两个文件是不是同一份内容:guid 相同且大小相同即认为内容相同
-	static bool SameContent(ImportWrite a, ImportWrite b) => string.Equals(a.Guid ?? "", b.Guid ?? "", StringComparison.OrdinalIgnoreCase) && a.Size == b.Size;
+	static bool SameContent(ImportWrite a, ImportWrite b) => !string.IsNullOrEmpty(a.Guid) && string.Equals(a.Guid, b.Guid, StringComparison.OrdinalIgnoreCase) && a.Size == b.Size;
 
 	/// 两两求交(指定的几个包之间,自己不跟自己比)。报告不建包之间的关系,这里补上。结果里先给先落盘的包,再给后落盘的包
 	public static IReadOnlyList<ImportOverlap> Find(IReadOnlyList<IReadOnlyList<ImportWrite>> packages)
