@@ -159,8 +159,9 @@ public static class MissingMaterialScanner
         var scriptObjects = new HashSet<long>();
         var meshed = new HashSet<long>();
         // Negative keys stand for prefab instances. Their slots are stored under the negated block
-        // id, and the name is looked up under the positive id.
-        string Name(long id) => id >= 0 ? names.GetValueOrDefault(id, "") : instanceNames.GetValueOrDefault(-id, "");
+        // id, and the name is looked up under the positive id. A key that names a GameObject is
+        // taken as that GameObject, since GameObject ids may be negative too.
+        string Name(long id) => names.TryGetValue(id, out var name) ? name : id >= 0 ? "" : instanceNames.GetValueOrDefault(-id, "");
         var classId = 0;
         var fileId = 0L;
         var gameObject = 0L;
