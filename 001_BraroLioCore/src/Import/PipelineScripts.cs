@@ -434,7 +434,7 @@ public static class PipelineScripts
                    && Regex.IsMatch(code, @"(?<![\w.])" + name + @"\b");
         var fqn = dependentType.Namespace;
         // A fully qualified use counts without further checks.
-        if (code.Contains(fqn + "." + dependentType.Name, StringComparison.Ordinal))
+        if (Regex.IsMatch(code, @"(?<![\w.])" + Regex.Escape(fqn) + @"\." + name + @"\b"))
             return true;
 
         // If the type name is not fully qualified, the script must be inside that namespace or a
