@@ -28,7 +28,8 @@ public static class PackagePreviewPicker
 
 			// The filename check applies only to kinds other than icons and captures. All empty
 			// images share one hash key, so only the first one passes.
-			var unique = hashesSeen.Add(HashOf(image.Data))
+			var hash = HashOf(image.Data);
+			var unique = !hashesSeen.Contains(hash)
 				&& (image.Kind is PackagePreviewKind.PackageCapture or PackagePreviewKind.PackageIcon || namesSeen.Add(NameBaseOf(image.SourcePath)));
 
 			if (!unique)
@@ -36,6 +37,7 @@ public static class PackagePreviewPicker
 				continue;
 			}
 
+			hashesSeen.Add(hash);
 			picked.Add(image);
 		}
 
