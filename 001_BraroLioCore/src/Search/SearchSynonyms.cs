@@ -48,7 +48,8 @@ public sealed class SearchSynonyms
             using var doc = JsonDocument.Parse(json);
             // A missing or non-array "groups" gives null, so the caller falls back to the built-in
             // table instead of getting an empty one.
-            if (!doc.RootElement.TryGetProperty("groups", out var gs) || gs.ValueKind != JsonValueKind.Array)
+            if (doc.RootElement.ValueKind != JsonValueKind.Object
+                || !doc.RootElement.TryGetProperty("groups", out var gs) || gs.ValueKind != JsonValueKind.Array)
             {
                 return null;
             }
