@@ -54,10 +54,10 @@ internal static class ShaderGraphRenderPipelineGuard
         Func<string, string?> readByGuid)
     {
         // Null when there are no active targets, or when every active target is already on the
-        // target pipeline. Both cases are rejected.
+        // target pipeline. Only the first case is rejected.
         var other = document.ActiveTargets.FirstOrDefault(t => t.Pipeline != target);
         if (other == null)
-            return "图里没有启用任何目标";
+            return document.ActiveTargets.Any() ? null : "图里没有启用任何目标";
 
         // One active target with a portable subtarget is enough to continue.
         if (document.ActiveTargets.All(t => !GraphDocument.SubTargetKind(t).HasValue))
