@@ -189,7 +189,7 @@ public sealed partial class AssetItemViewModel : ObservableObject
     public bool HasTypeText => TypeText.Length > 0;
 
     /// <summary>跑得快字段里的文件大小；见 DIP.35 的数据口径说明。合集中的子素材没有自己的压缩包大小，只用 TotalSize。</summary>
-    public long FileSize => Extras.PackageSize > 0 ? Extras.PackageSize
+    public long FileSize => !IsInsideContainer && Extras.PackageSize > 0 ? Extras.PackageSize
         : IsInsideContainer || Extras.SourceSize <= 0 ? Card.TotalSize : Extras.SourceSize;
 
     /// <summary>卡片等详情里显示的素材包大小（"size 4 GB"）。</summary>
