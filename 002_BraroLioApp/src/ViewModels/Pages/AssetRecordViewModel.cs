@@ -88,10 +88,10 @@ public sealed partial class AssetRecordViewModel : ObservableObject
         }
     }
 
-    public string Problem => (Test?.ProblemDescription ?? Issue!.Description ?? "").Trim();
+    public string Problem => (Test is not null ? Test.ProblemDescription ?? "" : Issue!.Description ?? "").Trim();
     public bool HasProblem => Problem.Length > 0;
 
-    public string Solution => (Test?.Solution ?? Issue!.Solution ?? "").Trim();
+    public string Solution => (Test is not null ? Test.Solution ?? "" : Issue!.Solution ?? "").Trim();
     public bool HasSolution => Solution.Length > 0;
 
     public string DateText => UpdatedAt.ToString("yyyy-MM-dd");
