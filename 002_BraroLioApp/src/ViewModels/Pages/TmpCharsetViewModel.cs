@@ -596,7 +596,7 @@ public sealed partial class TmpCharsetViewModel : ToolStepViewModelBase, INaviga
     [RelayCommand]
     private void StopScan()
     {
-        Interlocked.Exchange(ref _scanCts, null)?.Cancel();
+        _scanCts?.Cancel();
     }
 
     [RelayCommand]
