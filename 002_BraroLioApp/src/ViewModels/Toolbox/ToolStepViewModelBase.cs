@@ -267,9 +267,10 @@ public abstract partial class ToolStepViewModelBase : ObservableObject
         }
 
         // The headline is always generated automatically here. The summary falls back to the
-        // byte-based default.
+        // byte-based default only when something was saved and the run was not cancelled.
         ApplyResult(rows, batchResult.SucceededCount, batchResult.SkippedCount, batchResult.FailedCount,
-            batchResult.WasCancelled, batchResult.BackupBatch, outputFolder, customHeadline: null, customSummary: customSummary ?? BuildDefaultSummary(batchResult));
+            batchResult.WasCancelled, batchResult.BackupBatch, outputFolder, customHeadline: null,
+            customSummary: customSummary ?? (batchResult.WasCancelled || batchResult.SucceededCount == 0 ? null : BuildDefaultSummary(batchResult)));
     }
 
     /// <summary>把自定义结果直接应用到界面。</summary>
