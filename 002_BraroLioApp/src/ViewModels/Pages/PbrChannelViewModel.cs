@@ -1946,7 +1946,7 @@ public sealed partial class PbrChannelViewModel : ToolStepViewModelBase, INaviga
         // bitmaps are cleared.
         if (Files.Count == 0)
         {
-            Interlocked.Exchange(ref _previewCts, null)?.Cancel();
+            _previewCts?.Cancel();
             ClearPreviewCache();
             return;
         }
