@@ -6,7 +6,7 @@ namespace A;
 /// A Unity package that package scripts may need: its name, what to call it, the wiki rule for a
 /// missing copy, and the namespaces and assembly names by which scripts use it.
 /// </summary>
-internal sealed record J(string PackageName, string DisplayName, string? RuleId, IReadOnlyList<string> Namespaces, IReadOnlyList<string> Assemblies)
+internal sealed record KnownPackage(string PackageName, string DisplayName, string? RuleId, IReadOnlyList<string> Namespaces, IReadOnlyList<string> Assemblies)
 {
     /// <summary>Whether the project has this package installed.</summary>
     internal bool A(UnityProjectProfile profile) =>
@@ -14,9 +14,9 @@ internal sealed record J(string PackageName, string DisplayName, string? RuleId,
 }
 
 /// <summary>The catalogue of packages that package scripts are checked against.</summary>
-internal static class j
+internal static class KnownPackages
 {
-    internal static IReadOnlyList<J> All { get; } =
+    internal static IReadOnlyList<KnownPackage> All { get; } =
     [
         new("com.unity.inputsystem", "Input System", null, ["UnityEngine.InputSystem"], ["Unity.InputSystem"]),
         new("com.unity.textmeshpro", "TextMesh Pro", null, ["TMPro"], ["Unity.TextMeshPro"]),
@@ -36,7 +36,7 @@ internal static class j
     ];
 
     /// <summary>Package files that use <paramref name="package"/>: scripts through a using, assembly definitions through a reference.</summary>
-    internal static List<string> a(J package, UnityPackageScan scan)
+    internal static List<string> a(KnownPackage package, UnityPackageScan scan)
     {
         var files = new List<string>();
         foreach (var (name, users) in scan.UsedNamespaces)
@@ -59,12 +59,12 @@ internal static class j
     }
 
     /// <summary>Whether the package brings the code itself: its scripts declare one of the namespaces.</summary>
-    internal static bool A(J package, UnityPackageScan scan) =>
+    internal static bool A(KnownPackage package, UnityPackageScan scan) =>
         scan.DeclaredNamespaces.Any(declared => package.Namespaces.Any(ns => declared == ns || declared.StartsWith(ns + ".", StringComparison.Ordinal)));
 }
 
 /// <summary>Package version helpers.</summary>
-internal static class r
+internal static class PackageVersion
 {
     /// <summary>The major number of a package version such as "3.1.0" or "2.10.1-pre.2"; 0 when missing or unreadable.</summary>
     internal static int a(string? version)

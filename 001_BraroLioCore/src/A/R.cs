@@ -3,7 +3,7 @@ using BraroLio.Core.Import;
 namespace A;
 
 /// <summary>Which render pipeline a material's shader belongs to.</summary>
-internal static class R
+internal static class MaterialShaderPipeline
 {
     /// <summary>
     /// Shaders known without reading (built-in, URP and HDRP package shaders) come first, then the

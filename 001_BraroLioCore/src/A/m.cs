@@ -14,7 +14,7 @@ namespace A;
 /// <summary>
 /// <c>.shadergraph</c> 样本解析，以及按现有 Target 的形态为其补建另一条管线的 Target。
 /// </summary>
-internal sealed class m
+internal sealed class GraphDocument
 {
     // 只读取顶层 JSON 对象节点，改写时在原文本上插入与追加；不把整文件反序列化后整体重写，
     // 以保留未知字段与版本号。
@@ -38,19 +38,19 @@ internal sealed class m
     /// 图里的全部 Target（<c>BuiltInTarget</c> / <c>UniversalTarget</c> / <c>HDTarget</c>），
     /// 已按 <c>m_ActiveTargets</c> 引用解析。
     /// </summary>
-    public IReadOnlyList<l> ActiveTargets { get; }
+    public IReadOnlyList<GraphTarget> ActiveTargets { get; }
 
-    public P ActiveFlags =>
-        ActiveTargets.Aggregate(P.None, static (x, y) => x | (
+    public TargetPipelines ActiveFlags =>
+        ActiveTargets.Aggregate(TargetPipelines.None, static (x, y) => x | (
             y.Pipeline switch
             {
-                RenderPipelineKind.BuiltIn => P.BuiltIn,
-                RenderPipelineKind.Urp => P.Urp,
-                RenderPipelineKind.Hdrp => P.Hdrp,
-                _ => P.None
+                RenderPipelineKind.BuiltIn => TargetPipelines.BuiltIn,
+                RenderPipelineKind.Urp => TargetPipelines.Urp,
+                RenderPipelineKind.Hdrp => TargetPipelines.Hdrp,
+                _ => TargetPipelines.None
             }));
 
-    private m(string x, List<(int Start, int End, JsonObject Node)> objects)
+    private GraphDocument(string x, List<(int Start, int End, JsonObject Node)> objects)
     {
         _text = x;
         _objects = objects;
@@ -71,7 +71,7 @@ internal sealed class m
     }
 
     /// <summary>解析失败返回 <c>null</c>。</summary>
-    public static m? Parse(string x)
+    public static GraphDocument? Parse(string x)
     {
         // An empty list means the structure was malformed, so the file is rejected.
         List<(int Start, int End)> objects = ScanTopLevel(x);
@@ -104,7 +104,7 @@ internal sealed class m
         {
             return null;
         }
-        return new m(x, nodes);
+        return new GraphDocument(x, nodes);
     }
 
     // ---------------------------------------------------------------- 解析
@@ -137,7 +137,7 @@ internal sealed class m
     /// 每个 <c>CustomFunctionNode</c> 的函数来源：<c>m_SourceType == 0</c> 时取
     /// <c>m_FunctionSource</c> 里的 32 位 GUID（找不到为空串），否则取 <c>m_FunctionBody</c>。
     /// </summary>
-    public IEnumerable<M> CustomFunctions()
+    public IEnumerable<CustomFunctionSource> CustomFunctions()
     {
         foreach ((_, _, JsonObject node) in _objects)
         {
@@ -156,12 +156,12 @@ internal sealed class m
                 // The pattern is unanchored, so a longer hex run gives its first 32 characters,
                 // lowercased.
                 Match guid = Regex.Match(src, """[0-9a-fA-F]{32}""");
-                yield return new M(null, guid.Success ? guid.Value.ToLowerInvariant() : "");
+                yield return new CustomFunctionSource(null, guid.Success ? guid.Value.ToLowerInvariant() : "");
             }
             else
             {
                 var body = Str(node, "m_FunctionBody") ?? "";
-                yield return new M(body, null);
+                yield return new CustomFunctionSource(body, null);
             }
         }
     }
@@ -228,11 +228,11 @@ internal sealed class m
             sub = new JsonObject
             {
                 ["m_SGVersion"] = 0,
-                ["m_Type"] = kind == n.Lit ? "UnityEditor.Rendering.BuiltIn.ShaderGraph.BuiltInLitSubTarget" : "UnityEditor.Rendering.BuiltIn.ShaderGraph.BuiltInUnlitSubTarget",
+                ["m_Type"] = kind == SubTargetLighting.Lit ? "UnityEditor.Rendering.BuiltIn.ShaderGraph.BuiltInLitSubTarget" : "UnityEditor.Rendering.BuiltIn.ShaderGraph.BuiltInUnlitSubTarget",
                 ["m_ObjectId"] = subId
             };
             // 只有 Lit 有这两个字段；Unlit 没有。
-            if (kind == n.Lit)
+            if (kind == SubTargetLighting.Lit)
             {
                 // If the source SubTarget or the field is missing, WorkflowMode falls back to 1
                 // and NormalDropOffSpace to 0. An HDRP source SubTarget is read the same way.
@@ -261,10 +261,10 @@ internal sealed class m
             sub = new JsonObject
             {
                 ["m_SGVersion"] = 0,
-                ["m_Type"] = kind == n.Lit ? "UnityEditor.Rendering.Universal.ShaderGraph.UniversalLitSubTarget" : "UnityEditor.Rendering.Universal.ShaderGraph.UniversalUnlitSubTarget",
+                ["m_Type"] = kind == SubTargetLighting.Lit ? "UnityEditor.Rendering.Universal.ShaderGraph.UniversalLitSubTarget" : "UnityEditor.Rendering.Universal.ShaderGraph.UniversalUnlitSubTarget",
                 ["m_ObjectId"] = subId
             };
-            if (kind == n.Lit)
+            if (kind == SubTargetLighting.Lit)
             {
                 sub["m_WorkflowMode"] = Int(source.SubTargetObject, "m_WorkflowMode", 1);
                 sub["m_NormalDropOffSpace"] = Int(source.SubTargetObject, "m_NormalDropOffSpace", 0);
@@ -336,10 +336,10 @@ internal sealed class m
     // ------------------------------------------------------------ 新节点
 
     /// <summary>SubTarget 的种类（Lit / Unlit）；不认识的 SubTarget 返回 <c>null</c>。</summary>
-    internal static n? SubTargetKind(l x) => x.SubTarget switch
+    internal static SubTargetLighting? SubTargetKind(GraphTarget x) => x.SubTarget switch
     {
-        "UniversalLitSubTarget" or "BuiltInLitSubTarget" or "HDLitSubTarget" => n.Lit,
-        "UniversalUnlitSubTarget" or "BuiltInUnlitSubTarget" or "HDUnlitSubTarget" => n.Unlit,
+        "UniversalLitSubTarget" or "BuiltInLitSubTarget" or "HDLitSubTarget" => SubTargetLighting.Lit,
+        "UniversalUnlitSubTarget" or "BuiltInUnlitSubTarget" or "HDUnlitSubTarget" => SubTargetLighting.Unlit,
         _ => null
     };
 
@@ -348,7 +348,7 @@ internal sealed class m
     /// （<c>m_BlendMode</c>/<c>m_DoubleSidedMode</c>/<c>m_AlphaTest</c>）并换算。
     /// 找不到时回落默认值。
     /// </summary>
-    internal O Settings(l x)
+    internal O Settings(GraphTarget x)
     {
         if (x.Pipeline != RenderPipelineKind.Hdrp)
         {
@@ -408,9 +408,9 @@ internal sealed class m
     }
 
     /// <summary>已解析且受支持的 Target（<c>BuiltInTarget</c> / <c>UniversalTarget</c> / <c>HDTarget</c>）。</summary>
-    private List<l> Targets()
+    private List<GraphTarget> Targets()
     {
-        var list = new List<l>();
+        var list = new List<GraphTarget>();
         // With no array, there are no targets, so AddActiveTarget finds no source and returns
         // null.
         if (Graph["m_ActiveTargets"] is not JsonArray items)
@@ -451,7 +451,7 @@ internal sealed class m
             // A missing SubTarget gives an empty name, and SubTargetKind maps that to null.
             var subName = sub == null ? "" : (Str(sub, "m_Type") ?? "");
             // When the name has no '.', LastIndexOf returns -1, so the whole name is kept.
-            list.Add(new l(kind, subName[(subName.LastIndexOf('.') + 1) ..], t, sub));
+            list.Add(new GraphTarget(kind, subName[(subName.LastIndexOf('.') + 1) ..], t, sub));
         }
 
         return list;
@@ -570,21 +570,21 @@ internal sealed class m
 }
 
 /// <summary>图里的一个 Target：所属管线、SubTarget 类型短名，以及两者的 JSON 对象。</summary>
-internal sealed record l(RenderPipelineKind Pipeline, string SubTarget, JsonObject Target, JsonObject? SubTargetObject);
+internal sealed record GraphTarget(RenderPipelineKind Pipeline, string SubTarget, JsonObject Target, JsonObject? SubTargetObject);
 
 /// <summary>SubTarget 的种类。</summary>
-internal enum n
+internal enum SubTargetLighting
 {
     Lit,
     Unlit
 }
 
 /// <summary>自定义函数的来源：内联时是 Body，引用文件时是 FileGuid（找不到 GUID 为空串）。</summary>
-internal sealed record M(string? Body, string? FileGuid);
+internal sealed record CustomFunctionSource(string? Body, string? FileGuid);
 
 /// <summary>图里启用了哪些管线的 Target。</summary>
 [Flags]
-internal enum P
+internal enum TargetPipelines
 {
     None = 0,
     BuiltIn = 1,

@@ -1,4 +1,4 @@
 namespace A;
 
 /// <summary>A material in a package and the shader it names (guid and fileID).</summary>
-public sealed record o(string MaterialPath, string Guid, long FileId);
+public sealed record MaterialShaderReference(string MaterialPath, string Guid, long FileId);

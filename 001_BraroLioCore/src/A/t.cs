@@ -4,7 +4,7 @@ namespace A;
 /// Before an existing data-folder database is opened read-only and copied, its write-ahead log is
 /// folded into the main file, so the copy is complete and the -wal/-shm files can be removed.
 /// </summary>
-internal static class t
+internal static class WalCheckpoint
 {
     internal static void A(string databasePath) =>
         BraroLio.Core.Data.DataRestoreTransaction.CheckpointSqlite(databasePath);

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Text.RegularExpressions;
-using GraphData = A.m;
-using GraphTarget = A.l;
-using TargetKind = A.n;
+using GraphData = A.GraphDocument;
+using GraphTarget = A.GraphTarget;
+using TargetKind = A.SubTargetLighting;
 using TargetSettings = BraroLio.Core.Import.Unity.GraphSettings;
 
 namespace BraroLio.Core.Import;

@@ -3,7 +3,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using BraroLio.Core.Projects;
 using BraroLio.Core.Services;
-using GraphDocument = A.m;
+using GraphDocument = A.GraphDocument;
 
 namespace BraroLio.Core.Import;
 

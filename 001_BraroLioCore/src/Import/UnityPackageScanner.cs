@@ -385,7 +385,7 @@ public static class UnityPackageScanner
     /// <summary>分析过程中收集的东西。</summary>
     private sealed class Collected
     {
-        public List<global::A.o> Materials { get; } = [];
+        public List<global::A.MaterialShaderReference> Materials { get; } = [];
         public Dictionary<string, ShaderPipeline> Shaders { get; } = new(StringComparer.OrdinalIgnoreCase);
         public Dictionary<string, List<string>> UsedNamespaces { get; } = new(StringComparer.Ordinal);
         public Dictionary<string, List<string>> ReferencedAssemblies { get; } = new(StringComparer.Ordinal);
@@ -412,7 +412,7 @@ public static class UnityPackageScanner
                 case ".mat":
                     if (text.StartsWith("%YAML", StringComparison.Ordinal) && MaterialShader.Reference(text) is { } shader)
                     {
-                        Materials.Add(new global::A.o(path, shader.Guid, shader.FileId));
+                        Materials.Add(new global::A.MaterialShaderReference(path, shader.Guid, shader.FileId));
                     }
 
                     break;

@@ -1,7 +1,7 @@
 using System.Text.RegularExpressions;
 using BraroLio.Core.Import;
 using BraroLio.Core.Import.Unity;
-using GraphDocument = A.m;
+using GraphDocument = A.GraphDocument;
 
 namespace BraroLio.Core.Services;
 
