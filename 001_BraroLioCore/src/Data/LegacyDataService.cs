@@ -159,7 +159,7 @@ public static class LegacyDataService
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             if (File.Exists(targetDatabase))
             {
-                global::A.WalCheckpoint.A(targetDatabase);
+                WalCheckpoint.A(targetDatabase);
 
                 var backupDirectory = Path.Combine(
                     targetFull,

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using A;
 using BraroLio.Core.Services;
 
 namespace BraroLio.Core.Imaging;

@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Text.RegularExpressions;
-using GraphData = A.GraphDocument;
-using GraphTarget = A.GraphTarget;
-using TargetKind = A.SubTargetLighting;
-using TargetSettings = BraroLio.Core.Import.Unity.GraphSettings;
+using BraroLio.Core.Import.Unity;
 
 namespace BraroLio.Core.Import;
 
@@ -41,7 +38,7 @@ public static class MaterialLookGuess
 
     /// <summary>The look, read off a shader's own words. Used when the shader was compiled from source whose
     /// surface keyword is present; a folder that only carries the shader's own data and files (a cleaned-up
-    /// repack) answers from <see cref="GraphData"/> instead.</summary>
+    /// repack) answers from <see cref="GraphDocument"/> instead.</summary>
     public static MaterialLook FromShaderSource(string source)
     {
         // Comments first, or the option names a spelled-out surface keyword makes look like other
@@ -93,16 +90,16 @@ public static class MaterialLookGuess
 
     /// <summary>The look from the imported shader itself: its data and names alone know every --Unity
     /// copy-- of URP Lit, so no source is ever needed to read the two words on it.</summary>
-    internal static MaterialLook FromData(GraphData data)
+    internal static MaterialLook FromData(GraphDocument data)
     {
         // A target with a Lit or Unlit SubTarget is preferred over the first active one; with no active targets the
         // look is Lit with no surface.
-        GraphTarget? pass = data.ActiveTargets.FirstOrDefault(pass => GraphData.SubTargetKind(pass) is not null)
+        GraphTarget? pass = data.ActiveTargets.FirstOrDefault(pass => GraphDocument.SubTargetKind(pass) is not null)
             ?? data.ActiveTargets.FirstOrDefault();
         if (pass is null)
             return new MaterialLook(GuessedLighting.Lit, null);
-        GuessedLighting lighting = GraphData.SubTargetKind(pass) == TargetKind.Lit ? GuessedLighting.Lit : GuessedLighting.Unlit;
-        TargetSettings targetData = data.Settings(pass);
+        GuessedLighting lighting = GraphDocument.SubTargetKind(pass) == SubTargetLighting.Lit ? GuessedLighting.Lit : GuessedLighting.Unlit;
+        GraphSettings targetData = data.Settings(pass);
         // When materials may override the target, the surface belongs to each material, so none is
         // guessed here.
         if (targetData.AllowMaterialOverride)

@@ -1,9 +1,9 @@
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using BraroLio.Core.Import.Unity;
 using BraroLio.Core.Projects;
 using BraroLio.Core.Services;
-using GraphDocument = A.GraphDocument;
 
 namespace BraroLio.Core.Import;
 

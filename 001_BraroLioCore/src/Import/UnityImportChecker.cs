@@ -1,3 +1,4 @@
+using BraroLio.Core.Import.Unity;
 using BraroLio.Core.Models;
 
 namespace BraroLio.Core.Import;
@@ -271,9 +272,9 @@ public static class UnityImportChecker
     }
 
     /// <summary>材质引用的着色器属于哪条管线；认不出、而且包里和项目里都没有这个着色器时 shaderMissing 为 true。</summary>
-    private static RenderPipelineKind ShaderPipelineOf(A.MaterialShaderReference reference, UnityPackageScan scan, UnityAssetIndex index, out bool shaderMissing)
+    private static RenderPipelineKind ShaderPipelineOf(MaterialShaderReference reference, UnityPackageScan scan, UnityAssetIndex index, out bool shaderMissing)
     {
-        var pipeline = A.MaterialShaderPipeline.A(reference.Guid, reference.FileId, scan.PackageShaders, out bool unresolved);
+        var pipeline = MaterialShaderPipeline.A(reference.Guid, reference.FileId, scan.PackageShaders, out bool unresolved);
         // A shader counts as missing only when it is unresolved and its GUID is in neither the
         // project index nor the package entries. A shader that exists but is not recognised is not
         // reported as missing.
@@ -535,21 +536,21 @@ public static class UnityImportChecker
     private static ImportFinding CheckDependencies(UnityPackageScan scan, UnityProjectProfile project)
     {
         // 缺包：素材脚本用到了、素材自己没带、项目里也没装的包。
-        var missing = new List<(A.KnownPackage Package, List<string> Files)>();
-        foreach (var pkg in A.KnownPackages.All)
+        var missing = new List<(KnownPackage Package, List<string> Files)>();
+        foreach (var pkg in KnownPackages.All)
         {
-            var files = A.KnownPackages.a(pkg, scan);
+            var files = KnownPackages.a(pkg, scan);
             // A package is listed only when at least one package file uses it and both the
             // package-side and project-side checks fail.
-            if (files.Count == 0 || A.KnownPackages.A(pkg, scan) || pkg.A(project)) continue;
+            if (files.Count == 0 || KnownPackages.A(pkg, scan) || pkg.A(project)) continue;
             missing.Add((pkg, files));
         }
 
-        // Manifest dependencies missing from A.KnownPackages.All are ignored. The catalogue entry's own check
+        // Manifest dependencies missing from KnownPackages.All are ignored. The catalogue entry's own check
         // decides whether a package is installed, and names already in missing are dropped.
         var unknown = scan.ManifestDependencies.Keys
-            .Where(name => A.KnownPackages.All.Any(p => p.PackageName.Equals(name, StringComparison.OrdinalIgnoreCase)))
-            .Where(name => !A.KnownPackages.All.First(p => p.PackageName.Equals(name, StringComparison.OrdinalIgnoreCase)).A(project))
+            .Where(name => KnownPackages.All.Any(p => p.PackageName.Equals(name, StringComparison.OrdinalIgnoreCase)))
+            .Where(name => !KnownPackages.All.First(p => p.PackageName.Equals(name, StringComparison.OrdinalIgnoreCase)).A(project))
             .Where(name => missing.All(m => m.Package.PackageName != name))
             .ToList();
 
@@ -592,7 +593,7 @@ public static class UnityImportChecker
 
     /// <summary>按包名查素材库里的显示名称。</summary>
     private static string DisplayNameOf(string packageName) =>
-        A.KnownPackages.All.First(p => p.PackageName.Equals(packageName, StringComparison.OrdinalIgnoreCase)).DisplayName;
+        KnownPackages.All.First(p => p.PackageName.Equals(packageName, StringComparison.OrdinalIgnoreCase)).DisplayName;
 
     private static List<ImportFinding> CheckKnownIssues(UnityPackageScan scan, UnityProjectProfile project, UnityAssetIndex index)
     {
@@ -641,7 +642,7 @@ public static class UnityImportChecker
                 "U-IMP-13", "old-input");
 
         // First requires com.unity.inputsystem to be in the catalogue and throws otherwise.
-        var newInputUsers = A.KnownPackages.a(A.KnownPackages.All.First(p => p.PackageName == "com.unity.inputsystem"), scan);
+        var newInputUsers = KnownPackages.a(KnownPackages.All.First(p => p.PackageName == "com.unity.inputsystem"), scan);
         // Requires the Input System package to be installed in the project as well as the handler
         // being old-only.
         if (newInputUsers.Count > 0 && project.ActiveInputHandler == oldInput && project.HasPackage("com.unity.inputsystem"))
@@ -721,7 +722,7 @@ public static class UnityImportChecker
         // ReferencedAssemblies is not consulted.
         if ((scan.UsedNamespaces.TryGetValue("Cinemachine", out var isHits) ||
              scan.ReferencedAssemblies.TryGetValue("Cinemachine", out isHits)) &&
-            A.PackageVersion.a(project.PackageVersionOf("com.unity.cinemachine")) >= 3)
+            PackageVersion.a(project.PackageVersionOf("com.unity.cinemachine")) >= 3)
             list.Add(new ImportFinding(
                 RuleId: "cinemachine3", Level: FindingLevel.Warning,
                 Title: "素材按 Cinemachine 2 写的，项目装的是 Cinemachine 3",

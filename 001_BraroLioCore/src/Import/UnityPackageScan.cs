@@ -1,3 +1,4 @@
+using BraroLio.Core.Import.Unity;
 using BraroLio.Core.Library;
 
 namespace BraroLio.Core.Import;
@@ -28,7 +29,7 @@ public sealed class UnityPackageScan
     public IReadOnlyDictionary<string, string> ManifestDependencies { get; init; } = new Dictionary<string, string>();
 
     /// <summary>每个材质引用的着色器。</summary>
-    public IReadOnlyList<A.MaterialShaderReference> MaterialShaders { get; init; } = [];
+    public IReadOnlyList<MaterialShaderReference> MaterialShaders { get; init; } = [];
 
     /// <summary>包里自带的着色器：guid → 管线。</summary>
     public IReadOnlyDictionary<string, ShaderPipeline> PackageShaders { get; init; } = new Dictionary<string, ShaderPipeline>();

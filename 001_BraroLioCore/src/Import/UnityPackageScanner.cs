@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using BraroLio.Core.Import.Unity;
 using BraroLio.Core.Library;
 using BraroLio.Core.Platform;
 
@@ -385,7 +386,7 @@ public static class UnityPackageScanner
     /// <summary>分析过程中收集的东西。</summary>
     private sealed class Collected
     {
-        public List<global::A.MaterialShaderReference> Materials { get; } = [];
+        public List<MaterialShaderReference> Materials { get; } = [];
         public Dictionary<string, ShaderPipeline> Shaders { get; } = new(StringComparer.OrdinalIgnoreCase);
         public Dictionary<string, List<string>> UsedNamespaces { get; } = new(StringComparer.Ordinal);
         public Dictionary<string, List<string>> ReferencedAssemblies { get; } = new(StringComparer.Ordinal);
@@ -412,7 +413,7 @@ public static class UnityPackageScanner
                 case ".mat":
                     if (text.StartsWith("%YAML", StringComparison.Ordinal) && MaterialShader.Reference(text) is { } shader)
                     {
-                        Materials.Add(new global::A.MaterialShaderReference(path, shader.Guid, shader.FileId));
+                        Materials.Add(new MaterialShaderReference(path, shader.Guid, shader.FileId));
                     }
 
                     break;

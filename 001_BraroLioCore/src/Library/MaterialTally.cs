@@ -1,4 +1,5 @@
 using BraroLio.Core.Import;
+using BraroLio.Core.Import.Unity;
 
 namespace BraroLio.Core.Library;
 
@@ -38,7 +39,7 @@ public static class MaterialTally
             // Unity's built-in shaders and those that ship with URP and HDRP are known without a
             // file; the neutral built-ins (sprites, UI, unlit, skybox) name no pipeline.
             shaderGuid = reference.Guid;
-            var kind = A.MaterialShaderPipeline.A(reference.Guid, reference.FileId, shaders, out _);
+            var kind = MaterialShaderPipeline.A(reference.Guid, reference.FileId, shaders, out _);
             if (kind != RenderPipelineKind.Unknown)
             {
                 return kind;

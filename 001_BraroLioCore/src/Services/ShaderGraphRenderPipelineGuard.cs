@@ -1,7 +1,6 @@
 using System.Text.RegularExpressions;
 using BraroLio.Core.Import;
 using BraroLio.Core.Import.Unity;
-using GraphDocument = A.GraphDocument;
 
 namespace BraroLio.Core.Services;
 

@@ -1,6 +1,4 @@
-using BraroLio.Core.Import;
-
-namespace A;
+namespace BraroLio.Core.Import.Unity;
 
 /// <summary>
 /// A Unity package that package scripts may need: its name, what to call it, the wiki rule for a

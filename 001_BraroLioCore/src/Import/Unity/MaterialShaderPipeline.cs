@@ -1,6 +1,4 @@
-using BraroLio.Core.Import;
-
-namespace A;
+namespace BraroLio.Core.Import.Unity;
 
 /// <summary>Which render pipeline a material's shader belongs to.</summary>
 internal static class MaterialShaderPipeline

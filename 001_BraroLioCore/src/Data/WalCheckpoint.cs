@@ -1,4 +1,4 @@
-namespace A;
+namespace BraroLio.Core.Data;
 
 /// <summary>
 /// Before an existing data-folder database is opened read-only and copied, its write-ahead log is
@@ -7,5 +7,5 @@ namespace A;
 internal static class WalCheckpoint
 {
     internal static void A(string databasePath) =>
-        BraroLio.Core.Data.DataRestoreTransaction.CheckpointSqlite(databasePath);
+        DataRestoreTransaction.CheckpointSqlite(databasePath);
 }

@@ -6,10 +6,8 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using BraroLio.Core.Import;
-using O = BraroLio.Core.Import.Unity.GraphSettings;
 
-namespace A;
+namespace BraroLio.Core.Import.Unity;
 
 /// <summary>
 /// <c>.shadergraph</c> 样本解析，以及按现有 Target 的形态为其补建另一条管线的 Target。
@@ -213,7 +211,7 @@ internal sealed class GraphDocument
             return null;
         }
 
-        O settings = Settings(source);
+        GraphSettings settings = Settings(source);
 
         // 沿用样本自己的换行符。
         var newline = _text.Contains("\r\n", System.StringComparison.Ordinal) ? "\r\n" : "\n";
@@ -348,12 +346,12 @@ internal sealed class GraphDocument
     /// （<c>m_BlendMode</c>/<c>m_DoubleSidedMode</c>/<c>m_AlphaTest</c>）并换算。
     /// 找不到时回落默认值。
     /// </summary>
-    internal O Settings(GraphTarget x)
+    internal GraphSettings Settings(GraphTarget x)
     {
         if (x.Pipeline != RenderPipelineKind.Hdrp)
         {
             // BuiltIn / URP 的设置直接存在 Target 上。
-            return new O(
+            return new GraphSettings(
                 Bool(x.Target, "m_AllowMaterialOverride", false),
                 Int(x.Target, "m_SurfaceType", 0),
                 Int(x.Target, "m_ZWriteControl", 0),
@@ -397,7 +395,7 @@ internal sealed class GraphDocument
         var backFace = Int(sys, "m_DoubleSidedMode", 0) == 0 ? 2 : 0;
         // An HDRP source always gives AllowMaterialOverride false and ZWriteControl 0, whatever
         // the data holds.
-        return new O(
+        return new GraphSettings(
             false,
             Int(sys, "m_SurfaceType", 0),
             0,
