@@ -39,8 +39,8 @@ internal sealed class GraphDocument
     public IReadOnlyList<GraphTarget> ActiveTargets { get; }
 
     public TargetPipelines ActiveFlags =>
-        ActiveTargets.Aggregate(TargetPipelines.None, static (x, y) => x | (
-            y.Pipeline switch
+        ActiveTargets.Aggregate(TargetPipelines.None, static (flags, target) => flags | (
+            target.Pipeline switch
             {
                 RenderPipelineKind.BuiltIn => TargetPipelines.BuiltIn,
                 RenderPipelineKind.Urp => TargetPipelines.Urp,
@@ -48,9 +48,9 @@ internal sealed class GraphDocument
                 _ => TargetPipelines.None
             }));
 
-    private GraphDocument(string x, List<(int Start, int End, JsonObject Node)> objects)
+    private GraphDocument(string text, List<(int Start, int End, JsonObject Node)> objects)
     {
-        _text = x;
+        _text = text;
         _objects = objects;
         _byId = new Dictionary<string, JsonObject>(System.StringComparer.Ordinal);
         foreach ((_, _, JsonObject node) in objects)
@@ -69,10 +69,10 @@ internal sealed class GraphDocument
     }
 
     /// <summary>解析失败返回 <c>null</c>。</summary>
-    public static GraphDocument? Parse(string x)
+    public static GraphDocument? Parse(string text)
     {
         // An empty list means the structure was malformed, so the file is rejected.
-        List<(int Start, int End)> objects = ScanTopLevel(x);
+        List<(int Start, int End)> objects = ScanTopLevel(text);
         if (objects.Count == 0)
         {
             return null;
@@ -84,7 +84,7 @@ internal sealed class GraphDocument
             try
             {
                 if (JsonNode.Parse(
-                        x.AsSpan(start, end - start).ToString(),
+                        text.AsSpan(start, end - start).ToString(),
                         documentOptions: new JsonDocumentOptions { AllowTrailingCommas = true })
                     is JsonObject node)
                 {
@@ -102,7 +102,7 @@ internal sealed class GraphDocument
         {
             return null;
         }
-        return new GraphDocument(x, nodes);
+        return new GraphDocument(text, nodes);
     }
 
     // ---------------------------------------------------------------- 解析
@@ -192,19 +192,19 @@ internal sealed class GraphDocument
     // ---------------------------------------------------------- target 重建
 
     /// <summary>
-    /// 为 <paramref name="x"/>（BuiltIn / URP）补建一个与图中现有 Target 同形态的 Target 与 SubTarget：
+    /// 为 <paramref name="pipeline"/>（BuiltIn / URP）补建一个与图中现有 Target 同形态的 Target 与 SubTarget：
     /// 引用插到 <c>m_ActiveTargets</c> 开头，两个对象追加到文本末尾。
     /// 管线不受支持、已存在该管线的 Target、找不到可参照的 Target 或 SubTarget 时返回 <c>null</c>。
     /// </summary>
-    public string? AddActiveTarget(RenderPipelineKind x)
+    public string? AddActiveTarget(RenderPipelineKind pipeline)
     {
         // Picks the pattern to copy from. It prefers the other one of BuiltIn/URP and falls back
         // to the first HDRP target. If the requested pipeline already has a target, the result is
         // null rather than a duplicate.
-        if (x is not (RenderPipelineKind.BuiltIn or RenderPipelineKind.Urp)
-            || ActiveTargets.Any(y => y.Pipeline == x)
-            || (ActiveTargets.FirstOrDefault(y => y.Pipeline is RenderPipelineKind.BuiltIn or RenderPipelineKind.Urp && y.Pipeline != x)
-                ?? ActiveTargets.FirstOrDefault(static y => y.Pipeline == RenderPipelineKind.Hdrp))
+        if (pipeline is not (RenderPipelineKind.BuiltIn or RenderPipelineKind.Urp)
+            || ActiveTargets.Any(existing => existing.Pipeline == pipeline)
+            || (ActiveTargets.FirstOrDefault(candidate => candidate.Pipeline is RenderPipelineKind.BuiltIn or RenderPipelineKind.Urp && candidate.Pipeline != pipeline)
+                ?? ActiveTargets.FirstOrDefault(static candidate => candidate.Pipeline == RenderPipelineKind.Hdrp))
                is not { } source
             || SubTargetKind(source) is not { } kind)
         {
@@ -216,12 +216,12 @@ internal sealed class GraphDocument
         // 沿用样本自己的换行符。
         var newline = _text.Contains("\r\n", System.StringComparison.Ordinal) ? "\r\n" : "\n";
         // The "N" format gives 32 lowercase hex digits without hyphens.
-        var targetId = C();
-        var subId = C();
+        var targetId = NewObjectId();
+        var subId = NewObjectId();
 
         JsonObject sub;
         JsonObject target;
-        if (x == RenderPipelineKind.BuiltIn)
+        if (pipeline == RenderPipelineKind.BuiltIn)
         {
             sub = new JsonObject
             {
@@ -334,7 +334,7 @@ internal sealed class GraphDocument
     // ------------------------------------------------------------ 新节点
 
     /// <summary>SubTarget 的种类（Lit / Unlit）；不认识的 SubTarget 返回 <c>null</c>。</summary>
-    internal static SubTargetLighting? SubTargetKind(GraphTarget x) => x.SubTarget switch
+    internal static SubTargetLighting? SubTargetKind(GraphTarget target) => target.SubTarget switch
     {
         "UniversalLitSubTarget" or "BuiltInLitSubTarget" or "HDLitSubTarget" => SubTargetLighting.Lit,
         "UniversalUnlitSubTarget" or "BuiltInUnlitSubTarget" or "HDUnlitSubTarget" => SubTargetLighting.Unlit,
@@ -346,19 +346,19 @@ internal sealed class GraphDocument
     /// （<c>m_BlendMode</c>/<c>m_DoubleSidedMode</c>/<c>m_AlphaTest</c>）并换算。
     /// 找不到时回落默认值。
     /// </summary>
-    internal GraphSettings Settings(GraphTarget x)
+    internal GraphSettings Settings(GraphTarget target)
     {
-        if (x.Pipeline != RenderPipelineKind.Hdrp)
+        if (target.Pipeline != RenderPipelineKind.Hdrp)
         {
             // BuiltIn / URP 的设置直接存在 Target 上。
             return new GraphSettings(
-                Bool(x.Target, "m_AllowMaterialOverride", false),
-                Int(x.Target, "m_SurfaceType", 0),
-                Int(x.Target, "m_ZWriteControl", 0),
-                Int(x.Target, "m_ZTestMode", 4),
-                Int(x.Target, "m_AlphaMode", 0),
-                Int(x.Target, "m_RenderFace", 2),
-                Bool(x.Target, "m_AlphaClip", false)
+                Bool(target.Target, "m_AllowMaterialOverride", false),
+                Int(target.Target, "m_SurfaceType", 0),
+                Int(target.Target, "m_ZWriteControl", 0),
+                Int(target.Target, "m_ZTestMode", 4),
+                Int(target.Target, "m_AlphaMode", 0),
+                Int(target.Target, "m_RenderFace", 2),
+                Bool(target.Target, "m_AlphaClip", false)
             );
         }
 
@@ -366,11 +366,11 @@ internal sealed class GraphDocument
         // are skipped. If none is found, sys stays null and every read below returns its default:
         // SurfaceType 0, ZTest 4, AlphaMode 0, RenderFace 2.
         JsonObject? sys = null;
-        if (x.Target["m_Datas"] is JsonArray datas)
+        if (target.Target["m_Datas"] is JsonArray datas)
         {
-            foreach (JsonNode? d in datas)
+            foreach (JsonNode? entry in datas)
             {
-                if (d is not JsonObject item || Str(item, "m_Id") is not { } did || !_byId.TryGetValue(did, out JsonObject? node))
+                if (entry is not JsonObject item || Str(item, "m_Id") is not { } dataId || !_byId.TryGetValue(dataId, out JsonObject? node))
                 {
                     continue;
                 }
@@ -422,12 +422,12 @@ internal sealed class GraphDocument
             {
                 continue;
             }
-            if (Str(map, "m_Id") is not { } id || !_byId.TryGetValue(id, out JsonObject? t))
+            if (Str(map, "m_Id") is not { } id || !_byId.TryGetValue(id, out JsonObject? target))
             {
                 // 找不到的引用跳过。
                 continue;
             }
-            var typeName = Str(t, "m_Type") ?? "";
+            var typeName = Str(target, "m_Type") ?? "";
             RenderPipelineKind kind = typeName switch
             {
                 _ when typeName.EndsWith(".BuiltInTarget", System.StringComparison.Ordinal) => RenderPipelineKind.BuiltIn,
@@ -441,7 +441,7 @@ internal sealed class GraphDocument
             }
 
             JsonObject? sub = null;
-            if (t["m_ActiveSubTarget"] is JsonObject asRef && Str(asRef, "m_Id") is { } sid)
+            if (target["m_ActiveSubTarget"] is JsonObject asRef && Str(asRef, "m_Id") is { } sid)
             {
                 _byId.TryGetValue(sid, out sub);
             }
@@ -449,7 +449,7 @@ internal sealed class GraphDocument
             // A missing SubTarget gives an empty name, and SubTargetKind maps that to null.
             var subName = sub == null ? "" : (Str(sub, "m_Type") ?? "");
             // When the name has no '.', LastIndexOf returns -1, so the whole name is kept.
-            list.Add(new GraphTarget(kind, subName[(subName.LastIndexOf('.') + 1) ..], t, sub));
+            list.Add(new GraphTarget(kind, subName[(subName.LastIndexOf('.') + 1) ..], target, sub));
         }
 
         return list;
@@ -457,15 +457,15 @@ internal sealed class GraphDocument
 
     // --------------------------------------------------------- 顶层扫描
 
-    private static List<(int Start, int End)> ScanTopLevel(string x)
+    private static List<(int Start, int End)> ScanTopLevel(string text)
     {
         var list = new List<(int, int)>();
         var depth = 0;
         var start = -1;
         var inString = false;
-        for (var i = 0; i < x.Length; i++)
+        for (var i = 0; i < text.Length; i++)
         {
-            char c = x[i];
+            char c = text[i];
             if (inString)
             {
                 // Skipping the escaped character keeps \" from ending the string. If the backslash
@@ -524,22 +524,22 @@ internal sealed class GraphDocument
         return list;
     }
 
-    /// <summary>包含 <paramref name="y"/> 的那一行的行首缩进（原文切片）。</summary>
-    private static string Indent(string x, int y)
+    /// <summary>包含 <paramref name="offset"/> 的那一行的行首缩进（原文切片）。</summary>
+    private static string Indent(string text, int offset)
     {
         // On the first line LastIndexOf returns -1, and the start becomes 0.
-        var start0 = x.LastIndexOf('\n', y) + 1;
-        var index = start0;
-        while (index < x.Length && (x[index] is '\t' or ' '))
+        var lineStart = text.LastIndexOf('\n', offset) + 1;
+        var index = lineStart;
+        while (index < text.Length && (text[index] is '\t' or ' '))
         {
             index++;
         }
-        return x[start0..index];
+        return text[lineStart..index];
     }
 
-    private static string Reindent(JsonObject x, string y)
+    private static string Reindent(JsonObject node, string newline)
     {
-        var items = x.ToJsonString(new JsonSerializerOptions
+        var items = node.ToJsonString(new JsonSerializerOptions
         {
             WriteIndented = true,
             // 与 Unity 一样不转义非 ASCII 文字。
@@ -553,18 +553,18 @@ internal sealed class GraphDocument
             // System.Text.Json 每层缩进 2 空格，Unity 用 4 空格。
             return new string(' ', inset * 2) + value.TrimStart(' ');
         });
-        return string.Join(y, enumerable);
+        return string.Join(newline, enumerable);
     }
 
     // ------------------------------------------------------------ 局部工具
 
-    private static string C() => System.Guid.NewGuid().ToString("N");
+    private static string NewObjectId() => System.Guid.NewGuid().ToString("N");
     /// <summary>键取字符串值；取不到返回 <c>null</c>。</summary>
-    internal static string? Str(JsonObject? x, string key) => x?[key] is JsonValue v && v.TryGetValue<string>(out string? z) ? z : null;
+    internal static string? Str(JsonObject? node, string key) => node?[key] is JsonValue v && v.TryGetValue<string>(out string? value) ? value : null;
 
-    /// <summary>键取值；取不到回退 <paramref name="y"/>。</summary>
-    private static int Int(JsonObject? node, string x, int y) => node?[x] is JsonValue v && v.TryGetValue<int>(out int z) ? z : y;
-    private static bool Bool(JsonObject? node, string x, bool y) => node?[x] is JsonValue v && v.TryGetValue<bool>(out bool z) ? z : y;
+    /// <summary>键取值；取不到回退 <paramref name="fallback"/>。</summary>
+    private static int Int(JsonObject? node, string key, int fallback) => node?[key] is JsonValue v && v.TryGetValue<int>(out int value) ? value : fallback;
+    private static bool Bool(JsonObject? node, string key, bool fallback) => node?[key] is JsonValue v && v.TryGetValue<bool>(out bool value) ? value : fallback;
 }
 
 /// <summary>图里的一个 Target：所属管线、SubTarget 类型短名，以及两者的 JSON 对象。</summary>
