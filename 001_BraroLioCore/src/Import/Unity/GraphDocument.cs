@@ -545,15 +545,14 @@ internal sealed class GraphDocument
             // 与 Unity 一样不转义非 ASCII 文字。
             Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
         }).Replace("\r\n", "\n").Split('\n');
-        IEnumerable<string> enumerable = items.Select(value =>
+        return string.Join(newline, items.Select(value =>
         {
             // Only leading spaces are counted and then doubled. Example: 6 spaces at level 3
             // become 12.
             var inset = value.Length - value.TrimStart(' ').Length;
             // System.Text.Json 每层缩进 2 空格，Unity 用 4 空格。
             return new string(' ', inset * 2) + value.TrimStart(' ');
-        });
-        return string.Join(newline, enumerable);
+        }));
     }
 
     // ------------------------------------------------------------ 局部工具
