@@ -159,7 +159,7 @@ public static class LegacyDataService
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             if (File.Exists(targetDatabase))
             {
-                WalCheckpoint.A(targetDatabase);
+                WalCheckpoint.FoldIntoMainFile(targetDatabase);
 
                 var backupDirectory = Path.Combine(
                     targetFull,

@@ -6,6 +6,6 @@ namespace BraroLio.Core.Data;
 /// </summary>
 internal static class WalCheckpoint
 {
-    internal static void A(string databasePath) =>
+    internal static void FoldIntoMainFile(string databasePath) =>
         DataRestoreTransaction.CheckpointSqlite(databasePath);
 }

@@ -274,7 +274,7 @@ public static class UnityImportChecker
     /// <summary>材质引用的着色器属于哪条管线；认不出、而且包里和项目里都没有这个着色器时 shaderMissing 为 true。</summary>
     private static RenderPipelineKind ShaderPipelineOf(MaterialShaderReference reference, UnityPackageScan scan, UnityAssetIndex index, out bool shaderMissing)
     {
-        var pipeline = MaterialShaderPipeline.A(reference.Guid, reference.FileId, scan.PackageShaders, out bool unresolved);
+        var pipeline = MaterialShaderPipeline.Resolve(reference.Guid, reference.FileId, scan.PackageShaders, out bool unresolved);
         // A shader counts as missing only when it is unresolved and its GUID is in neither the
         // project index nor the package entries. A shader that exists but is not recognised is not
         // reported as missing.
@@ -539,10 +539,10 @@ public static class UnityImportChecker
         var missing = new List<(KnownPackage Package, List<string> Files)>();
         foreach (var pkg in KnownPackages.All)
         {
-            var files = KnownPackages.a(pkg, scan);
+            var files = KnownPackages.FilesUsing(pkg, scan);
             // A package is listed only when at least one package file uses it and both the
             // package-side and project-side checks fail.
-            if (files.Count == 0 || KnownPackages.A(pkg, scan) || pkg.A(project)) continue;
+            if (files.Count == 0 || KnownPackages.IsBundled(pkg, scan) || pkg.IsInstalled(project)) continue;
             missing.Add((pkg, files));
         }
 
@@ -550,7 +550,7 @@ public static class UnityImportChecker
         // decides whether a package is installed, and names already in missing are dropped.
         var unknown = scan.ManifestDependencies.Keys
             .Where(name => KnownPackages.All.Any(p => p.PackageName.Equals(name, StringComparison.OrdinalIgnoreCase)))
-            .Where(name => !KnownPackages.All.First(p => p.PackageName.Equals(name, StringComparison.OrdinalIgnoreCase)).A(project))
+            .Where(name => !KnownPackages.All.First(p => p.PackageName.Equals(name, StringComparison.OrdinalIgnoreCase)).IsInstalled(project))
             .Where(name => missing.All(m => m.Package.PackageName != name))
             .ToList();
 
@@ -642,7 +642,7 @@ public static class UnityImportChecker
                 "U-IMP-13", "old-input");
 
         // First requires com.unity.inputsystem to be in the catalogue and throws otherwise.
-        var newInputUsers = KnownPackages.a(KnownPackages.All.First(p => p.PackageName == "com.unity.inputsystem"), scan);
+        var newInputUsers = KnownPackages.FilesUsing(KnownPackages.All.First(p => p.PackageName == "com.unity.inputsystem"), scan);
         // Requires the Input System package to be installed in the project as well as the handler
         // being old-only.
         if (newInputUsers.Count > 0 && project.ActiveInputHandler == oldInput && project.HasPackage("com.unity.inputsystem"))
@@ -722,7 +722,7 @@ public static class UnityImportChecker
         // ReferencedAssemblies is not consulted.
         if ((scan.UsedNamespaces.TryGetValue("Cinemachine", out var isHits) ||
              scan.ReferencedAssemblies.TryGetValue("Cinemachine", out isHits)) &&
-            PackageVersion.a(project.PackageVersionOf("com.unity.cinemachine")) >= 3)
+            PackageVersion.Major(project.PackageVersionOf("com.unity.cinemachine")) >= 3)
             list.Add(new ImportFinding(
                 RuleId: "cinemachine3", Level: FindingLevel.Warning,
                 Title: "素材按 Cinemachine 2 写的，项目装的是 Cinemachine 3",

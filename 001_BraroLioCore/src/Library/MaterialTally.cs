@@ -39,7 +39,7 @@ public static class MaterialTally
             // Unity's built-in shaders and those that ship with URP and HDRP are known without a
             // file; the neutral built-ins (sprites, UI, unlit, skybox) name no pipeline.
             shaderGuid = reference.Guid;
-            var kind = MaterialShaderPipeline.A(reference.Guid, reference.FileId, shaders, out _);
+            var kind = MaterialShaderPipeline.Resolve(reference.Guid, reference.FileId, shaders, out _);
             if (kind != RenderPipelineKind.Unknown)
             {
                 return kind;

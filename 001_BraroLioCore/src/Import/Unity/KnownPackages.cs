@@ -7,7 +7,7 @@ namespace BraroLio.Core.Import.Unity;
 internal sealed record KnownPackage(string PackageName, string DisplayName, string? RuleId, IReadOnlyList<string> Namespaces, IReadOnlyList<string> Assemblies)
 {
     /// <summary>Whether the project has this package installed.</summary>
-    internal bool A(UnityProjectProfile profile) =>
+    internal bool IsInstalled(UnityProjectProfile profile) =>
         PackageName == "com.unity.textmeshpro" ? profile.HasTextMeshPro : profile.HasPackage(PackageName);
 }
 
@@ -34,7 +34,7 @@ internal static class KnownPackages
     ];
 
     /// <summary>Package files that use <paramref name="package"/>: scripts through a using, assembly definitions through a reference.</summary>
-    internal static List<string> a(KnownPackage package, UnityPackageScan scan)
+    internal static List<string> FilesUsing(KnownPackage package, UnityPackageScan scan)
     {
         var files = new List<string>();
         foreach (var (name, users) in scan.UsedNamespaces)
@@ -57,7 +57,7 @@ internal static class KnownPackages
     }
 
     /// <summary>Whether the package brings the code itself: its scripts declare one of the namespaces.</summary>
-    internal static bool A(KnownPackage package, UnityPackageScan scan) =>
+    internal static bool IsBundled(KnownPackage package, UnityPackageScan scan) =>
         scan.DeclaredNamespaces.Any(declared => package.Namespaces.Any(ns => declared == ns || declared.StartsWith(ns + ".", StringComparison.Ordinal)));
 }
 
@@ -65,7 +65,7 @@ internal static class KnownPackages
 internal static class PackageVersion
 {
     /// <summary>The major number of a package version such as "3.1.0" or "2.10.1-pre.2"; 0 when missing or unreadable.</summary>
-    internal static int a(string? version)
+    internal static int Major(string? version)
     {
         if (string.IsNullOrWhiteSpace(version))
         {

@@ -8,7 +8,7 @@ internal static class MaterialShaderPipeline
     /// package's own shaders. A shader found in neither sets <paramref name="unresolved"/>. Neutral
     /// shaders, and shaders that fit more than one pipeline, give Unknown.
     /// </summary>
-    internal static RenderPipelineKind A(string guid, long fileId, IReadOnlyDictionary<string, ShaderPipeline> packageShaders, out bool unresolved)
+    internal static RenderPipelineKind Resolve(string guid, long fileId, IReadOnlyDictionary<string, ShaderPipeline> packageShaders, out bool unresolved)
     {
         unresolved = false;
         if (MaterialShader.TryRead(guid, fileId, out var known))
