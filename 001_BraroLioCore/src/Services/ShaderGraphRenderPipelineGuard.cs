@@ -61,7 +61,7 @@ internal static class ShaderGraphRenderPipelineGuard
 
         // One active target with a portable subtarget is enough to continue.
         if (document.ActiveTargets.All(t => !GraphDocument.SubTargetKind(t).HasValue))
-            return $"是{FunctionFireName(other.SubTarget)}类型的图，{PipelineLabel(target)}里没有对应的";
+            return $"是{SubTargetLabel(other.SubTarget)}类型的图，{PipelineLabel(target)}里没有对应的";
 
         return Mismatch(document, target, readByGuid, 0);
     }
@@ -128,11 +128,11 @@ internal static class ShaderGraphRenderPipelineGuard
     /// <summary>
     /// First match wins and the match is case-sensitive, so "SpriteCanvas" is labelled sprite.
     /// </summary>
-    private static string FunctionFireName(string hlsl) =>
-        hlsl.Contains("Sprite", StringComparison.Ordinal) ? "精灵"
-        : hlsl.Contains("Decal", StringComparison.Ordinal) ? "贴花"
-        : hlsl.Contains("Fullscreen", StringComparison.Ordinal) ? "全屏效果"
-        : hlsl.Contains("Canvas", StringComparison.Ordinal) ? "界面"
-        : hlsl.Contains("Terrain", StringComparison.Ordinal) ? "地形"
+    private static string SubTargetLabel(string subTarget) =>
+        subTarget.Contains("Sprite", StringComparison.Ordinal) ? "精灵"
+        : subTarget.Contains("Decal", StringComparison.Ordinal) ? "贴花"
+        : subTarget.Contains("Fullscreen", StringComparison.Ordinal) ? "全屏效果"
+        : subTarget.Contains("Canvas", StringComparison.Ordinal) ? "界面"
+        : subTarget.Contains("Terrain", StringComparison.Ordinal) ? "地形"
         : "特殊";
 }
