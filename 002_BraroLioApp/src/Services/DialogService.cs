@@ -109,7 +109,7 @@ public sealed class DialogService : IDialogService
             Content = panel,
             PrimaryButtonText = primaryText,
             PrimaryButtonAppearance = ControlAppearance.Danger,
-            CloseButtonText = BraroLio.Core.Copy.S.Cancel,
+            CloseButtonText = BraroLio.Core.Copy.UiText.Cancel,
             Owner = Application.Current?.MainWindow,
         };
         if (box.Owner != null) box.WindowStartupLocation = WindowStartupLocation.CenterOwner;
@@ -226,7 +226,7 @@ public sealed class DialogService : IDialogService
             Content = panel,
             PrimaryButtonText = primaryText,
             PrimaryButtonAppearance = ControlAppearance.Primary,  // 主动作填色（D2）
-            CloseButtonText = BraroLio.Core.Copy.S.Cancel,
+            CloseButtonText = BraroLio.Core.Copy.UiText.Cancel,
             Owner = Application.Current?.MainWindow
         };
         if (box.Owner != null)
@@ -346,7 +346,7 @@ public sealed class DialogService : IDialogService
             string full = System.IO.Path.GetFullPath(path.Trim());
             if (!System.IO.Directory.Exists(full)) return false;
             using Process? process = Process.Start(new ProcessStartInfo(
-                BraroLio.Core.Copy.S.ExplorerExe)
+                BraroLio.Core.Copy.UiText.ExplorerExe)
             {
                 ArgumentList = { full },
                 UseShellExecute = false
@@ -431,9 +431,9 @@ public sealed class DialogService : IDialogService
     {
         MessageBox box = new()
         {
-            Title = BraroLio.Core.Copy.S.SquareCreditsTitlePrefix + credits.ListName + BraroLio.Core.Copy.S.SquareCreditsTitleSuffix,
+            Title = BraroLio.Core.Copy.UiText.SquareCreditsTitlePrefix + credits.ListName + BraroLio.Core.Copy.UiText.SquareCreditsTitleSuffix,
             Content = new Controls.CreditsView { DataContext = credits },
-            CloseButtonText = BraroLio.Core.Copy.S.GotIt,
+            CloseButtonText = BraroLio.Core.Copy.UiText.GotIt,
             Owner = Application.Current?.MainWindow
         };
         if (box.Owner != null)
@@ -468,9 +468,9 @@ public sealed class DialogService : IDialogService
     public void OpenRecycleBin()
     {
         using Process? process = Process.Start(new ProcessStartInfo(
-            BraroLio.Core.Copy.S.ExplorerExe)
+            BraroLio.Core.Copy.UiText.ExplorerExe)
         {
-            ArgumentList = { BraroLio.Core.Copy.S.RecycleBinExplorerArg },
+            ArgumentList = { BraroLio.Core.Copy.UiText.RecycleBinExplorerArg },
             UseShellExecute = false
         });
     }
@@ -484,7 +484,7 @@ public sealed class DialogService : IDialogService
         {
             Title = model.DialogTitle,
             Content = model,
-            CloseButtonText = BraroLio.Core.Copy.S.Later,
+            CloseButtonText = BraroLio.Core.Copy.UiText.Later,
             Owner = parent != null && parent.IsLoaded ? parent : null
         };
         if (model.ShowGoToStoreAction)
@@ -507,11 +507,11 @@ public sealed class DialogService : IDialogService
         Window? parent = Application.Current?.MainWindow;
         MessageBox box = new()
         {
-            Title = BraroLio.Core.Copy.S.AutoUpdateTitle,
+            Title = BraroLio.Core.Copy.UiText.AutoUpdateTitle,
             Content = model,
             PrimaryButtonText = AppLinks.UpdateActionButtonText,
             PrimaryButtonAppearance = ControlAppearance.Primary,  // 强制更新对话框的主按钮必须"前往商店"
-            CloseButtonText = BraroLio.Core.Copy.S.ForceUpdateExit,
+            CloseButtonText = BraroLio.Core.Copy.UiText.ForceUpdateExit,
             Owner = parent != null && parent.IsLoaded ? parent : null
         };
         if (box.Owner != null)
@@ -541,7 +541,7 @@ public sealed class DialogService : IDialogService
         // button. Minimize and maximize are hidden to match NoResize.
         TitleBar titleBar = new()
         {
-            Title = BraroLio.Core.Copy.S.FeedbackTitle,
+            Title = BraroLio.Core.Copy.UiText.FeedbackTitle,
             ShowMinimize = false,
             ShowMaximize = false,
             Height = 40,
@@ -560,7 +560,7 @@ public sealed class DialogService : IDialogService
 
         Wpf.Ui.Controls.FluentWindow window = new()
         {
-            Title = BraroLio.Core.Copy.S.FeedbackTitle,
+            Title = BraroLio.Core.Copy.UiText.FeedbackTitle,
             Content = content,
             SizeToContent = SizeToContent.WidthAndHeight,
             ResizeMode = ResizeMode.NoResize,
@@ -602,7 +602,7 @@ public sealed class DialogService : IDialogService
         bool openFeedbackAfterClose = false;
         MessageBox box = new()
         {
-            Title = string.IsNullOrWhiteSpace(title) ? BraroLio.Core.Copy.S.Notice : title,
+            Title = string.IsNullOrWhiteSpace(title) ? BraroLio.Core.Copy.UiText.Notice : title,
             CloseButtonText = closeText,
             CloseButtonAppearance = ControlAppearance.Primary,
             Owner = parent != null && parent.IsLoaded ? parent : null
@@ -623,7 +623,7 @@ public sealed class DialogService : IDialogService
 
         await ShowModalAsync(box);
         // The feedback draft uses the title as its subject and title plus detail as its body.
-        if (openFeedbackAfterClose) await AppFeedback.OpenAsync(BraroLio.Core.Copy.S.FeedbackLogDevice, BraroLio.Core.Copy.S.ComponentLog, title, $"{title}{BraroLio.Core.Copy.S.KODetailSeparator}{detail}");
+        if (openFeedbackAfterClose) await AppFeedback.OpenAsync(BraroLio.Core.Copy.UiText.FeedbackNoticeSource, BraroLio.Core.Copy.UiText.FeedbackTypeBug, title, $"{title}{BraroLio.Core.Copy.UiText.DetailSeparator}{detail}");
     }
 
     public static async Task ShowProblemAsync(EditorProblem problem, string closeText = "知道了")
@@ -632,7 +632,7 @@ public sealed class DialogService : IDialogService
         bool openFeedbackAfterClose = false;
         MessageBox box = new()
         {
-            Title = BraroLio.Core.Copy.S.ProblemTitle,
+            Title = BraroLio.Core.Copy.UiText.ProblemTitle,
             CloseButtonText = closeText,
             CloseButtonAppearance = ControlAppearance.Primary,
             Owner = parent != null && parent.IsLoaded ? parent : null
@@ -654,7 +654,7 @@ public sealed class DialogService : IDialogService
         await ShowModalAsync(box);
         // The feedback draft uses what happened as its subject and what happened plus why as its
         // body.
-        if (openFeedbackAfterClose) await AppFeedback.OpenAsync(BraroLio.Core.Copy.S.FeedbackProblemDevice, BraroLio.Core.Copy.S.ComponentLog, problem.WhatHappened, problem.WhatHappened + BraroLio.Core.Copy.S.KODetailSeparator + problem.Why);
+        if (openFeedbackAfterClose) await AppFeedback.OpenAsync(BraroLio.Core.Copy.UiText.FeedbackProblemSource, BraroLio.Core.Copy.UiText.FeedbackTypeBug, problem.WhatHappened, problem.WhatHappened + BraroLio.Core.Copy.UiText.DetailSeparator + problem.Why);
     }
 
     private static UIElement BuildNotice(string text, InfoBarSeverity severity, bool withFeedback = false, Action? onFeedbackClick = null)
@@ -732,7 +732,7 @@ public sealed class DialogService : IDialogService
             Margin = new Thickness(0, 12, 0, -4),  // 说明与按钮之间压紧
             HorizontalAlignment = HorizontalAlignment.Right,
             FontSize = 12,
-            Content = BraroLio.Core.Copy.S.ReportProblem,
+            Content = BraroLio.Core.Copy.UiText.ReportProblem,
             Cursor = Cursors.Hand
         };
         button.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "StatusInfoBrush");
