@@ -164,7 +164,7 @@ public static class PipelineScripts
         /// <summary>读取 ProjectSettings.asset 里 Standalone 平台的 scriptingDefineSymbols。</summary>
         private static IEnumerable<string> ReadSettingsDefines(string path)
         {
-            var text = UnityProjectProfile.A(path, 4 * 1024 * 1024);
+            var text = UnityProjectProfile.BoundedRead(path, 4 * 1024 * 1024);
             if (text == null)
                 return [];
 
@@ -199,7 +199,7 @@ public static class PipelineScripts
         /// <summary>csc.rsp 缺失是常态，不是错误。</summary>
         private static IEnumerable<string> ReadRspDefines(string path)
         {
-            var text = UnityProjectProfile.A(path, 256 * 1024);
+            var text = UnityProjectProfile.BoundedRead(path, 256 * 1024);
             if (text == null)
                 return [];
             // Picks up -define:, /define:, -d: and /d: options. Each value may hold several
@@ -263,7 +263,7 @@ public static class PipelineScripts
             if (model is { Compiles: false })
                 continue;
             permitted.Add((path, relative, model));
-            var raw = UnityProjectProfile.A(path, MaxScriptBytes);
+            var raw = UnityProjectProfile.BoundedRead(path, MaxScriptBytes);
             // This plain ordinal check comes first, so scripts that never mention a missing
             // namespace are not run through the symbol step below.
             if (raw == null || !packages.Any(_ => _.Namespaces.Any(ns => raw.Contains(ns, StringComparison.Ordinal))))
@@ -321,7 +321,7 @@ public static class PipelineScripts
                 // reported at most once.
                 if (enumeratedAssetFolders.Contains(relative))
                     continue;
-                var raw = UnityProjectProfile.A(path, MaxScriptBytes);
+                var raw = UnityProjectProfile.BoundedRead(path, MaxScriptBytes);
                 if (raw == null || !enumeratedTypes.Any(_ => raw.Contains(_.Name, StringComparison.Ordinal)))
                     continue;
                 var code = SpineScanner.Analysis.PreprocessorBranches.Prepare(raw, defines.SymbolsFor(model));
@@ -561,7 +561,7 @@ public static class PipelineScripts
             // references, so an .asmref never replaces an .asmdef's folder.
             byFolder.TryAdd(ParentDirectory(relative), model);
             byName.TryAdd(model.Name, model);
-            var guid = UnityAssetIndex.A(path + ".meta", buffer);
+            var guid = UnityAssetIndex.Guid(path + ".meta", buffer);
             if (guid != null)
                 byGuid.TryAdd(guid, model);
         }
@@ -598,7 +598,7 @@ public static class PipelineScripts
 
     private static JsonElement? ReadJson(string path)
     {
-        var text = UnityProjectProfile.A(path, 1024 * 1024);
+        var text = UnityProjectProfile.BoundedRead(path, 1024 * 1024);
         if (text == null)
             return null;
         try

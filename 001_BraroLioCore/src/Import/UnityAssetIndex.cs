@@ -131,9 +131,6 @@ public sealed class UnityAssetIndex
         return GuidIn(Encoding.UTF8.GetString(buffer, 0, read));
     }
 
-    /// <inheritdoc cref="Guid(string, byte[])"/>
-    public static string? A(string metaPath, byte[] buffer) => Guid(metaPath, buffer);
-
     /// <summary>一段 .meta 文字里的 guid：32 个十六进制字符。</summary>
     internal static string? GuidIn(string text)
     {

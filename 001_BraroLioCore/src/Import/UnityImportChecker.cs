@@ -24,7 +24,7 @@ public static class UnityImportChecker
             cancellationToken);
         // Called only after the index is fully built, since it receives it; the package scan below
         // also reads the same index.
-        project.A(index);
+        project.ResolveSettings(index);
 
         // Length is read once and each progress report scales it by the fraction f, so 200 MB at f
         // = 0.25 shows 50 MB of 200 MB. This call is outside the try, so a missing file surfaces

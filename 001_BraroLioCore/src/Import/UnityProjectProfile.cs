@@ -55,13 +55,13 @@ public sealed record UnityProjectProfile
     {
         var settings = Path.Combine(projectRoot, "ProjectSettings");
 
-        var versionText = A(Path.Combine(settings, "ProjectVersion.txt"), 64 * 1024);
+        var versionText = BoundedRead(Path.Combine(settings, "ProjectVersion.txt"), 64 * 1024);
         var rawVersion = versionText is null ? null : EditorVersionLine.Match(versionText) is { Success: true } m ? m.Groups[1].Value.Trim() : null;
 
         var packages = ReadPackages(Path.Combine(projectRoot, "Packages", "manifest.json"));
 
         int? inputHandler = null;
-        if (A(Path.Combine(settings, "ProjectSettings.asset"), 4 * 1024 * 1024) is { } playerSettings
+        if (BoundedRead(Path.Combine(settings, "ProjectSettings.asset"), 4 * 1024 * 1024) is { } playerSettings
             && InputHandler.Match(playerSettings) is { Success: true } input)
         {
             inputHandler = int.Parse(input.Groups[1].Value);
@@ -112,9 +112,6 @@ public sealed record UnityProjectProfile
         }
     }
 
-    /// <inheritdoc cref="ResolveSettings(UnityAssetIndex)"/>
-    public void A(UnityAssetIndex index) => ResolveSettings(index);
-
     /// <summary>整份读成文字；文件不在、读不了，或比 <paramref name="maxBytes"/> 大时是 null。</summary>
     public static string? BoundedRead(string path, int maxBytes)
     {
@@ -141,9 +138,6 @@ public sealed record UnityProjectProfile
         }
     }
 
-    /// <inheritdoc cref="BoundedRead(string, int)"/>
-    public static string? A(string path, int maxBytes) => BoundedRead(path, maxBytes);
-
     /// <summary>只读开头最多 <paramref name="maxBytes"/> 个字节；文件不在或读不了时是 null。</summary>
     public static string? ReadTextPrefix(string path, int maxBytes)
     {
@@ -164,7 +158,7 @@ public sealed record UnityProjectProfile
     private static Dictionary<string, string> ReadPackages(string manifestPath)
     {
         var packages = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        if (A(manifestPath, 4 * 1024 * 1024) is not { } text)
+        if (BoundedRead(manifestPath, 4 * 1024 * 1024) is not { } text)
         {
             return packages;
         }
@@ -184,7 +178,7 @@ public sealed record UnityProjectProfile
     /// </summary>
     private static (RenderPipelineKind Pipeline, string? AssetGuid) ReadPipeline(string settings, IReadOnlyDictionary<string, string> packages)
     {
-        var graphics = A(Path.Combine(settings, "GraphicsSettings.asset"), 4 * 1024 * 1024);
+        var graphics = BoundedRead(Path.Combine(settings, "GraphicsSettings.asset"), 4 * 1024 * 1024);
         if (graphics is null || !graphics.StartsWith("%YAML", StringComparison.Ordinal))
         {
             return (RenderPipelineKind.Unknown, null);
@@ -193,7 +187,7 @@ public sealed record UnityProjectProfile
         var guid = PipelineReference.Match(graphics) is { Success: true } match && match.Groups[2].Success && match.Groups[1].Value != "0"
             ? match.Groups[2].Value.ToLowerInvariant()
             : null;
-        guid = QualityPipeline(A(Path.Combine(settings, "QualitySettings.asset"), 4 * 1024 * 1024)) ?? guid;
+        guid = QualityPipeline(BoundedRead(Path.Combine(settings, "QualitySettings.asset"), 4 * 1024 * 1024)) ?? guid;
         if (guid is null)
         {
             return (RenderPipelineKind.BuiltIn, null);
