@@ -609,9 +609,9 @@ public static class UnityImportChecker
         {
             // Arguments go to ImportFinding by position, so their order must match its parameters.
             // Here alternative comes before code, which is the reverse of AddFeature's own
-            // parameter order. The paths and the count both come from the same scan.a(feature)
+            // parameter order. The paths and the count both come from the same scan.FilesUsing(feature)
             // result.
-            var paths = scan.a(feature);
+            var paths = scan.FilesUsing(feature);
             list.Add(new ImportFinding(ruleId, level, title, detail, steps, alternative, code, paths.ToList(), paths.Count));
         }
 
@@ -633,7 +633,7 @@ public static class UnityImportChecker
         const int oldInput = 0, newInput = 1;
         // Fires only for the exact value newInput; any other handler setting produces no warning
         // here.
-        if (scan.A("old-input") && project.ActiveInputHandler == newInput)
+        if (scan.Uses("old-input") && project.ActiveInputHandler == newInput)
             AddFeature("old-input", FindingLevel.Warning,
                 "素材用的是旧的 Input，项目只开了新的 Input System",
                 "运行时会报错 “You are trying to read Input using the UnityEngine.Input class…”，按键没反应。",
@@ -654,7 +654,7 @@ public static class UnityImportChecker
                 AffectedPaths: [.. newInputUsers.Take(200)],
                 AffectedCount: newInputUsers.Count));
 
-        if (scan.A("on-render-image") && renderPipelineAsset)
+        if (scan.Uses("on-render-image") && renderPipelineAsset)
             AddFeature("on-render-image", FindingLevel.Warning,
                 "屏幕特效脚本在 " + RenderPipelineNames.Of(project.Pipeline) + " 里没效果",
                 "这些脚本用 OnRenderImage 做屏幕特效，" + RenderPipelineNames.Of(project.Pipeline) + " 不会调用它，不报错但看不到效果。",
@@ -663,20 +663,20 @@ public static class UnityImportChecker
 
         // This is an else-if, so when the GUIText warning fires the Standard Assets note is
         // skipped; both use code U-IMP-06.
-        if (scan.A("gui-text") && AtLeast(2019, 1))
+        if (scan.Uses("gui-text") && AtLeast(2019, 1))
             AddFeature("gui-text", FindingLevel.Warning,
                 "素材用到了已经移除的 GUIText / GUITexture",
                 "新版本 Unity 已经移除了它们，这些脚本会编译出错。老的 Standard Assets 常见这个问题。",
                 ["删掉没用到的 Standard Assets 部分", "需要的话改用官方的 Starter Assets"],
                 "U-IMP-06", "gui-text");
-        else if (scan.A("cross-platform-input") && AtLeast(2019, 1))
+        else if (scan.Uses("cross-platform-input") && AtLeast(2019, 1))
             AddFeature("standard-assets", FindingLevel.Info,
                 "素材带着老的 Standard Assets",
                 "Standard Assets 已经不再维护，在新版本 Unity 里部分脚本可能编译出错。",
                 ["报错的话删掉没用到的 Standard Assets 部分"],
                 "U-IMP-06", "cross-platform-input");
 
-        if (scan.A("post-processing-v1"))
+        if (scan.Uses("post-processing-v1"))
             AddFeature("post-processing-v1", FindingLevel.Warning,
                 "素材带着已经废弃的后处理 v1",
                 "PostProcessingBehaviour 是很老的后处理版本，新版本 Unity 里会编译出错。",
@@ -685,14 +685,14 @@ public static class UnityImportChecker
                     : "删掉素材里的后处理 v1，改用管线自带的「Volume」"],
                 "U-IMP-07", "post-processing-v1");
         // v1 is reported for every pipeline. v2 is reported only for URP or HDRP projects.
-        if (scan.A("post-processing-v2") && renderPipelineAsset)
+        if (scan.Uses("post-processing-v2") && renderPipelineAsset)
             AddFeature("post-processing-v2", FindingLevel.Warning,
                 "素材的后处理在 " + RenderPipelineNames.Of(project.Pipeline) + " 里没效果",
                 "素材用的是 Post Processing Stack v2，它不支持 " + RenderPipelineNames.Of(project.Pipeline) + "：泛光、调色这些效果都会消失。",
                 ["导入后用管线自带的「Volume」重新设置后处理"],
                 "U-IMP-04", "post-processing-v2");
 
-        if (scan.A("navmesh-components") && project.HasPackage("com.unity.ai.navigation"))
+        if (scan.Uses("navmesh-components") && project.HasPackage("com.unity.ai.navigation"))
             AddFeature("navmesh", FindingLevel.Warning,
                 "素材自带的导航组件和项目里的 AI Navigation 包冲突",
                 "素材带着老的 GitHub 版 NavMeshComponents，项目装了官方的 AI Navigation 包，会报 CS0433 类型重复。",
@@ -731,34 +731,34 @@ public static class UnityImportChecker
                 AffectedPaths: [.. isHits],
                 AffectedCount: isHits.Count));
 
-        if (scan.A("splat-prototype") && AtLeast(2018, 3))
+        if (scan.Uses("splat-prototype") && AtLeast(2018, 3))
             AddFeature("splat-prototype", FindingLevel.Info,
                 "素材的地形脚本用了老接口 SplatPrototype",
                 "2018.3 起地形贴图改用 TerrainLayer；地形资源打开时会自动升级，脚本要改用 TerrainLayer 的接口。",
                 null, "U-IMP-15", "splat-prototype");
 
-        if (scan.A("old-render-feature") && project.Pipeline == RenderPipelineKind.Urp && AtLeast(6000, 0))
+        if (scan.Uses("old-render-feature") && project.Pipeline == RenderPipelineKind.Urp && AtLeast(6000, 0))
             AddFeature("render-graph", FindingLevel.Warning,
                 "素材的渲染特性是旧写法，Unity 6 默认不支持",
                 "Unity 6 的 URP 默认开着 Render Graph，这些 Renderer Feature 没有实现 RecordRenderGraph，会报错或没效果。",
                 ["临时办法：在「Project Settings」›「Graphics」›「URP」里打开「Compatibility Mode」"],
                 "U-IMP-21", "old-render-feature", "长期办法是按 Render Graph 的接口改写这些脚本。");
 
-        if (scan.A("probuilder2"))
+        if (scan.Uses("probuilder2"))
             AddFeature("probuilder2", FindingLevel.Warning,
                 "素材用的是老版 ProBuilder",
                 "ProBuilder 4 起命名空间改成了 UnityEngine.ProBuilder，ProBuilder2、ProCore 的脚本会编译出错。",
                 ["在「Package Manager」里安装新版 ProBuilder", "按提示升级旧网格"],
                 "U-IMP-23", "probuilder2");
 
-        if (scan.A("experimental-2d") && AtLeast(2021, 2))
+        if (scan.Uses("experimental-2d") && AtLeast(2021, 2))
             AddFeature("experimental-2d", FindingLevel.Warning,
                 "素材的 2D 灯光脚本用的是老命名空间",
                 "2D 灯光已经移出 Experimental 命名空间，UnityEngine.Experimental.Rendering.Universal 找不到。",
                 ["把脚本里的命名空间改成 UnityEngine.Rendering.Universal"],
                 "U-IMP-24", "experimental-2d");
 
-        if (scan.A("lwrp") && AtLeast(2019, 3))
+        if (scan.Uses("lwrp") && AtLeast(2019, 3))
             AddFeature("lwrp", FindingLevel.Warning,
                 "素材是给 LWRP 做的",
                 "LWRP 从 2019.3 起改名为 URP，素材里引用 Lightweight 的着色器和脚本会找不到。",
@@ -766,9 +766,9 @@ public static class UnityImportChecker
                 "U-IMP-03", "lwrp");
 
         // 项目装了官方的 Newtonsoft 包，或者已经有一份不是素材自带的 Newtonsoft.Json.dll 时才提示
-        if (scan.A("newtonsoft-dll"))
+        if (scan.Uses("newtonsoft-dll"))
         {
-            var packageDll = scan.a("newtonsoft-dll");
+            var packageDll = scan.FilesUsing("newtonsoft-dll");
             // The package's own DLL paths are excluded, so a copy left in the project at the same
             // path by an earlier import of this package does not trigger the warning.
             bool available = project.HasPackage("com.unity.nuget.newtonsoft-json")

@@ -55,8 +55,8 @@ public sealed class UnityPackageScan
     public IReadOnlyDictionary<string, List<string>> Features { get; init; } = new Dictionary<string, List<string>>();
 
     /// <summary>包里有没有文件用到这种写法。</summary>
-    public bool A(string feature) => Features.TryGetValue(feature, out var files) && files.Count > 0;
+    public bool Uses(string feature) => Features.TryGetValue(feature, out var files) && files.Count > 0;
 
     /// <summary>用到这种写法的文件。</summary>
-    public IReadOnlyList<string> a(string feature) => Features.TryGetValue(feature, out var files) ? files : [];
+    public IReadOnlyList<string> FilesUsing(string feature) => Features.TryGetValue(feature, out var files) ? files : [];
 }
