@@ -70,7 +70,7 @@ public sealed class AssetAnalyzer
     /// A file or folder path holding nothing to tag: system and VCS leftovers, engine caches and
     /// build output.
     /// </summary>
-    internal static bool ad(string path) => path
+    internal static bool IsNoisePath(string path) => path
         .Replace('\\', '/')
         .Split('/', StringSplitOptions.RemoveEmptyEntries)
         .Any(segment => NoiseSegments.Contains(segment) || segment.StartsWith('.'));

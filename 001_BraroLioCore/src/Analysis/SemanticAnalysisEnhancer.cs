@@ -419,7 +419,7 @@ public sealed class SemanticAnalysisEnhancer
                     .ToList();
     }
 
-    private static bool IsNoiseSegment(string normalized) => AssetAnalyzer.ad(normalized);
+    private static bool IsNoiseSegment(string normalized) => AssetAnalyzer.IsNoisePath(normalized);
 
     private static void AddDistinct(List<string> tags, string? tag)
     {

@@ -21,7 +21,7 @@ public static class PinkMaterialFindings
     };
 
     /// <summary>管线名换成句子里好用的形式（"内置"要带"管线"）。</summary>
-    private static string V(RenderPipelineKind kind) => kind == RenderPipelineKind.BuiltIn ? RenderPipelineNames.Of(kind) : " " + RenderPipelineNames.Of(kind) + " ";
+    private static string PipelineInSentence(RenderPipelineKind kind) => kind == RenderPipelineKind.BuiltIn ? RenderPipelineNames.Of(kind) : " " + RenderPipelineNames.Of(kind) + " ";
 
     /// <summary>
     /// Findings are added in a fixed order. The unknown-pipeline notice comes first.
@@ -63,9 +63,9 @@ public static class PinkMaterialFindings
             // Lists at most three names, for example five shaders give "a、b、c 等".
             string shaderList = string.Join("、", shaders.Take(3)) + (shaders.Count > 3 ? " 等" : "");
             findings.Add(new ImportFinding("pink-custom-shader", FindingLevel.Warning,
-                $"{custom.Count} 个材质用的着色器不支持{V(project).TrimEnd()}",
-                $"这些是素材自己写的着色器（{shaders.Count} 个：{shaderList}），没有{V(project)}的写法，Unity 的转换工具也转不了。",
-                new[] { "看看素材的说明文档或商店页面有没有" + V(project) + "版本、补丁包", "装好后回来点「重新检查」" },
+                $"{custom.Count} 个材质用的着色器不支持{PipelineInSentence(project).TrimEnd()}",
+                $"这些是素材自己写的着色器（{shaders.Count} 个：{shaderList}），没有{PipelineInSentence(project)}的写法，Unity 的转换工具也转不了。",
+                new[] { "看看素材的说明文档或商店页面有没有" + PipelineInSentence(project) + "版本、补丁包", "装好后回来点「重新检查」" },
                 $"不需要原来的特殊效果时，把材质的着色器换成「{standard}」，再重新指定贴图。",
                 "U-IMP-01",
                 MaterialPathsOf(custom), custom.Count));
@@ -209,7 +209,7 @@ public static class PinkMaterialFindings
         RenderPipelineKind project = report.ProjectPipeline;
         string projectName = RenderPipelineNames.Of(project);
         string pipelineName = RenderPipelineNames.Of(pipeline);
-        string title = $"{list.Count} 个材质用的是{V(pipeline)}的着色器";
+        string title = $"{list.Count} 个材质用的是{PipelineInSentence(pipeline)}的着色器";
         // Defaults to Warning and U-IMP-01. Only the default branch raises the level to Problem.
         FindingLevel level = FindingLevel.Warning; string description; List<string> steps; string? note = null; string error = "U-IMP-01";
 

@@ -281,7 +281,7 @@ public static class PipelineScripts
                     if (evidence.Value.Resolves)
                         depCandidates.Add((relative, code, model, pkg, evidence.Value.Namespace));
                     else
-                        broken.Add((new BrokenScript(relative, PipelineSupplements.c(relative), pkg.Pipeline,
+                        broken.Add((new BrokenScript(relative, PipelineSupplements.AssetFolderOf(relative), pkg.Pipeline,
                             evidence.Value.Namespace, null, null), code));
                     // A script is reported against the first missing package with evidence, and
                     // the universal pipeline is checked first.
@@ -299,7 +299,7 @@ public static class PipelineScripts
             if (!ownArtifacts.Any(_ => _ == evidenceNamespace
                                        || _.StartsWith(evidenceNamespace + ".", StringComparison.Ordinal))
                 || pkg.KnownTypes.IsMatch(code))
-                broken.Add((new BrokenScript(relative, PipelineSupplements.c(relative), pkg.Pipeline, evidenceNamespace, null, null), code));
+                broken.Add((new BrokenScript(relative, PipelineSupplements.AssetFolderOf(relative), pkg.Pipeline, evidenceNamespace, null, null), code));
         }
 
         if (broken.Count == 0)
@@ -325,7 +325,7 @@ public static class PipelineScripts
                 if (raw == null || !enumeratedTypes.Any(_ => raw.Contains(_.Name, StringComparison.Ordinal)))
                     continue;
                 var code = SpineScanner.Analysis.PreprocessorBranches.Prepare(raw, defines.SymbolsFor(model));
-                var folder = PipelineSupplements.c(relative);
+                var folder = PipelineSupplements.AssetFolderOf(relative);
                 var dependency = enumeratedTypes.FirstOrDefault(_ => ReferencesType(code, relative, folder, _));
                 if (dependency is not null)
                 {

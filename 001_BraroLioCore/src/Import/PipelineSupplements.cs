@@ -19,7 +19,7 @@ public static class PipelineSupplements
     /// 一个项目内路径所属的素材文件夹：Assets 下第一层（"Assets/Toon/Scripts/A.cs" → "Assets/Toon"），
     /// 直接放在根下的文件就是根本身（"Assets/A.cs" → "Assets"）。
     /// </summary>
-    public static string c(string path)
+    public static string AssetFolderOf(string path)
     {
         var parts = path.Replace('\\', '/').Split('/', StringSplitOptions.RemoveEmptyEntries);
         return parts.Length <= 2 ? parts.FirstOrDefault() ?? "" : parts[0] + "/" + parts[1];
@@ -48,10 +48,10 @@ public static class PipelineSupplements
         if (pipeline == RenderPipelineKind.BuiltIn) projectVersion = null;
 
         var groups = new List<SupplementGroup>();
-        foreach (var folder in candidates.Except(installed).GroupBy(c, StringComparer.OrdinalIgnoreCase))
+        foreach (var folder in candidates.Except(installed).GroupBy(AssetFolderOf, StringComparer.OrdinalIgnoreCase))
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var pink = report.Materials.Where(m => string.Equals(c(m.MaterialPath), folder.Key, StringComparison.OrdinalIgnoreCase))
+            var pink = report.Materials.Where(m => string.Equals(AssetFolderOf(m.MaterialPath), folder.Key, StringComparison.OrdinalIgnoreCase))
                 .Select(m => m.MaterialPath).ToList();
             if (pink.Count == 0)
                 continue;

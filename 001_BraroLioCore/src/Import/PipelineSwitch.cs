@@ -280,9 +280,9 @@ public static class PipelineSwitch
         var supplements = PipelineSupplements.Find(projectRoot, after, progress, cancellationToken);
         var plan = PinkMaterialRepair.Plan(projectRoot, after.Without(supplements.WaitingMaterials), cancellationToken);
 
-        var folders = fixedMaterials.Select(p => (Folder: PipelineSupplements.c(p), Kind: 0))
-            .Concat(broken.Select(p => (Folder: PipelineSupplements.c(p), Kind: 1)))
-            .Concat(still.Select(p => (Folder: PipelineSupplements.c(p), Kind: 2)))
+        var folders = fixedMaterials.Select(p => (Folder: PipelineSupplements.AssetFolderOf(p), Kind: 0))
+            .Concat(broken.Select(p => (Folder: PipelineSupplements.AssetFolderOf(p), Kind: 1)))
+            .Concat(still.Select(p => (Folder: PipelineSupplements.AssetFolderOf(p), Kind: 2)))
             .GroupBy(x => x.Folder, StringComparer.OrdinalIgnoreCase)
             .Select(g => new PipelineSwitchFolder(g.Key, g.Count(x => x.Kind == 0), g.Count(x => x.Kind == 1), g.Count(x => x.Kind == 2)))
             .OrderByDescending(f => f.Fixed + f.Broken)
