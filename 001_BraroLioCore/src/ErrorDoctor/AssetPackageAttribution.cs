@@ -289,8 +289,7 @@ public static class AssetPackageAttribution
     {
         // Only trailing '.', ',' and ';' are trimmed. A leading slash stays so Unreal "/Game/" and
         // plugin paths remain recognizable.
-        var value = raw.Trim().Replace('\\', '/').TrimEnd('.', ',', ';');
-        return value;
+        return raw.Trim().Replace('\\', '/').TrimEnd('.', ',', ';');
     }
 
     /// <summary>

@@ -578,8 +578,7 @@ public sealed class IconGeneratorProcessor
         var maskedPreview = ApplyImageMask(background, 0.66666666666666663d);
         int foreground = (int)Math.Round(options.AndroidForegroundScalePercent * 1.5);
         var maskAsFg = RenderAndroidCore(source, size, foreground, maskedPreview, false);
-        var dest = ApplyAndroidVariantMask(maskAsFg, variant, false);
-        return dest;
+        return ApplyAndroidVariantMask(maskAsFg, variant, false);
     }
 
     private ImageBuffer RenderIosForPreview(ImageBuffer source, IconGeneratorOptions options, int size)

@@ -803,8 +803,7 @@ ORDER BY sort_order ASC;";
             // With nothing hidden, the same list instance is returned, not a copy.
             return previews;
         }
-        var list = previews.Where(p => !hidden.Contains(p.SourcePath, StringComparer.OrdinalIgnoreCase)).ToList();
-        return list;
+        return previews.Where(p => !hidden.Contains(p.SourcePath, StringComparer.OrdinalIgnoreCase)).ToList();
     }
 
     /// <summary>把 JSON 字符串数组读成列表；为空或解析失败时返回空列表。</summary>
