@@ -9,7 +9,7 @@ public sealed partial class AssetLibraryStore
     public async Task<AssetLibraryStats> GetStatsAsync()
     {
         await EnsureAsync();
-        await using var conn = await Database.a();
+        await using var conn = await Database.OpenAsync();
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = """
             SELECT (SELECT COUNT(1) FROM local_asset_cards),
@@ -36,7 +36,7 @@ public sealed partial class AssetLibraryStore
         }
 
         await EnsureAsync();
-        await using var conn = await Database.a();
+        await using var conn = await Database.OpenAsync();
         var namesByCardId = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         await using (var cmd = conn.CreateCommand())
         {
