@@ -46,7 +46,7 @@ internal static class ProjectWorkReservation
             await DialogService.ShowNoticeAsync(
                 Strings.ProjectWorkDuplicateTitle,
                 Strings.ProjectWorkDuplicateBody,
-                Strings.Restart,
+                Strings.RetryLater,
                 Wpf.Ui.Controls.InfoBarSeverity.Warning);
             return null;
         }
@@ -59,7 +59,7 @@ internal static class ProjectWorkReservation
             await DialogService.ShowNoticeAsync(
                 Strings.ProjectWorkStateChangedTitle,
                 Strings.ProjectWorkStateChangedBody,
-                Strings.Restart,
+                Strings.RetryLater,
                 Wpf.Ui.Controls.InfoBarSeverity.Warning);
             return null;
         }
