@@ -164,7 +164,7 @@ public static class PipelineScripts
         /// <summary>读取 ProjectSettings.asset 里 Standalone 平台的 scriptingDefineSymbols。</summary>
         private static IEnumerable<string> ReadSettingsDefines(string path)
         {
-            var text = UnityProjectProfile.A(path, 4 * 1024 * 1024);
+            var text = UnityProjectProfile.BoundedRead(path, 4 * 1024 * 1024);
             if (text == null)
                 return [];
 
@@ -199,7 +199,7 @@ public static class PipelineScripts
         /// <summary>csc.rsp 缺失是常态，不是错误。</summary>
         private static IEnumerable<string> ReadRspDefines(string path)
         {
-            var text = UnityProjectProfile.A(path, 256 * 1024);
+            var text = UnityProjectProfile.BoundedRead(path, 256 * 1024);
             if (text == null)
                 return [];
             // Picks up -define:, /define:, -d: and /d: options. Each value may hold several
@@ -263,7 +263,7 @@ public static class PipelineScripts
             if (model is { Compiles: false })
                 continue;
             permitted.Add((path, relative, model));
-            var raw = UnityProjectProfile.A(path, MaxScriptBytes);
+            var raw = UnityProjectProfile.BoundedRead(path, MaxScriptBytes);
             // This plain ordinal check comes first, so scripts that never mention a missing
             // namespace are not run through the symbol step below.
             if (raw == null || !packages.Any(_ => _.Namespaces.Any(ns => raw.Contains(ns, StringComparison.Ordinal))))
@@ -281,7 +281,7 @@ public static class PipelineScripts
                     if (evidence.Value.Resolves)
                         depCandidates.Add((relative, code, model, pkg, evidence.Value.Namespace));
                     else
-                        broken.Add((new BrokenScript(relative, PipelineSupplements.c(relative), pkg.Pipeline,
+                        broken.Add((new BrokenScript(relative, PipelineSupplements.AssetFolderOf(relative), pkg.Pipeline,
                             evidence.Value.Namespace, null, null), code));
                     // A script is reported against the first missing package with evidence, and
                     // the universal pipeline is checked first.
@@ -299,7 +299,7 @@ public static class PipelineScripts
             if (!ownArtifacts.Any(_ => _ == evidenceNamespace
                                        || _.StartsWith(evidenceNamespace + ".", StringComparison.Ordinal))
                 || pkg.KnownTypes.IsMatch(code))
-                broken.Add((new BrokenScript(relative, PipelineSupplements.c(relative), pkg.Pipeline, evidenceNamespace, null, null), code));
+                broken.Add((new BrokenScript(relative, PipelineSupplements.AssetFolderOf(relative), pkg.Pipeline, evidenceNamespace, null, null), code));
         }
 
         if (broken.Count == 0)
@@ -321,11 +321,11 @@ public static class PipelineScripts
                 // reported at most once.
                 if (enumeratedAssetFolders.Contains(relative))
                     continue;
-                var raw = UnityProjectProfile.A(path, MaxScriptBytes);
+                var raw = UnityProjectProfile.BoundedRead(path, MaxScriptBytes);
                 if (raw == null || !enumeratedTypes.Any(_ => raw.Contains(_.Name, StringComparison.Ordinal)))
                     continue;
                 var code = SpineScanner.Analysis.PreprocessorBranches.Prepare(raw, defines.SymbolsFor(model));
-                var folder = PipelineSupplements.c(relative);
+                var folder = PipelineSupplements.AssetFolderOf(relative);
                 var dependency = enumeratedTypes.FirstOrDefault(_ => ReferencesType(code, relative, folder, _));
                 if (dependency is not null)
                 {
@@ -561,7 +561,7 @@ public static class PipelineScripts
             // references, so an .asmref never replaces an .asmdef's folder.
             byFolder.TryAdd(ParentDirectory(relative), model);
             byName.TryAdd(model.Name, model);
-            var guid = UnityAssetIndex.A(path + ".meta", buffer);
+            var guid = UnityAssetIndex.Guid(path + ".meta", buffer);
             if (guid != null)
                 byGuid.TryAdd(guid, model);
         }
@@ -598,7 +598,7 @@ public static class PipelineScripts
 
     private static JsonElement? ReadJson(string path)
     {
-        var text = UnityProjectProfile.A(path, 1024 * 1024);
+        var text = UnityProjectProfile.BoundedRead(path, 1024 * 1024);
         if (text == null)
             return null;
         try
