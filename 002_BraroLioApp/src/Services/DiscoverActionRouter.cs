@@ -5,7 +5,7 @@ using Wpf.Ui;
 
 namespace BraroLio.App.Services;
 
-/// <summary>快速入口 actionTarget → 导航（规格 §4；service-contracts §16）。</summary>
+/// <summary>快速入口 actionTarget → 导航。</summary>
 public static class DiscoverActionRouter
 {
     /// <summary>

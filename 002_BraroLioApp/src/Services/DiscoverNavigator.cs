@@ -6,7 +6,7 @@ using Wpf.Ui;
 
 namespace BraroLio.App.Services;
 
-/// <summary>发现页导航与功能开关（规格 §4.1）。</summary>
+/// <summary>发现页导航与功能开关。</summary>
 public sealed partial class DiscoverNavigator : ObservableObject
 {
     private readonly INavigationService _navigation;

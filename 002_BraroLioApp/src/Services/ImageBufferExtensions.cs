@@ -5,7 +5,7 @@ using BraroLio.Core.Imaging;
 
 namespace BraroLio.App.Services;
 
-/// <summary>Core 层归一化图像缓冲 ↔ WPF BitmapSource 的桥接（规格 §3.1 / §6.1）。</summary>
+/// <summary>Core 层归一化图像缓冲 ↔ WPF BitmapSource 的桥接。</summary>
 public static class ImageBufferExtensions
 {
     /// <summary>

@@ -10,10 +10,10 @@ using Wpf.Ui.Controls;
 
 namespace BraroLio.App.ViewModels.Pages;
 
-/// <summary>列表里的一条（见 DIP.8b）。List 已经算好了这些展示字段，这里只换壳。</summary>
+/// <summary>列表里的一条。List 已经算好了这些展示字段，这里只换壳。</summary>
 public sealed partial class AssetItemViewModel : ObservableObject
 {
-    /// <summary>状态下拉里可选的值；没在其中的旧值也保留在列表里（DIP.28 之前的「常用」等）。</summary>
+    /// <summary>状态下拉里可选的值；没在其中的旧值也保留在列表里（以前的「常用」等）。</summary>
     public static IReadOnlyList<StatusOption> StatusOptions { get; } =
     [
         new("未测试", "还没试过"),
@@ -38,7 +38,7 @@ public sealed partial class AssetItemViewModel : ObservableObject
             ? StatusOptions
             : [.. StatusOptions, new StatusOption(Status, Status)];
 
-    // 第 12 轮建议：旧「v1 自动生成封面」的命名规则。只认命名，不依赖生成时间或任务状态。
+    // 旧「v1 自动生成封面」的命名规则。只认命名，不依赖生成时间或任务状态。
     // 用户自己放的图名字随意（cover.png / poster*.jpg / 1.png），正则一个都不匹配，不会被当作废图。
     private static readonly Regex V1GeneratedCover =
         new(@"[0-9a-f]{32}_cover\.png$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
@@ -55,7 +55,7 @@ public sealed partial class AssetItemViewModel : ObservableObject
         Entry = entry;
         _saveInfo = saveInfo;
         _saveLicense = saveLicense;
-        // 载入时也折算一遍：老数据里是「已分析/常用/不兼容」这类旧值（B034）
+        // 载入时也折算一遍：老数据里是「已分析/常用/不兼容」这类旧值
         _note = entry.Card.Note ?? "";
         // These fields and _note above are set directly, not through the properties. That keeps
         // OnNoteChanged and OnStatusChanged from running here, so loading saves nothing, and
@@ -113,9 +113,9 @@ public sealed partial class AssetItemViewModel : ObservableObject
 
     public bool HasMatchText => MatchText.Length > 0;
 
-    // ─────────── DIP.13：是否用得了（见 BRIEF.md 设计决策 #19） ───────────
+    // ─────────── 是否用得了 ───────────
 
-    /// <summary>按最近一次实测折算的兼容性（见 DIP.27）；没试过就是 null。</summary>
+    /// <summary>按最近一次实测折算的兼容性；没试过就是 null。</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasCompat), nameof(CompatBadge), nameof(HasCompatBadge),
         nameof(CompatTone), nameof(CompatHeadline), nameof(CompatDetail))]
@@ -124,7 +124,7 @@ public sealed partial class AssetItemViewModel : ObservableObject
     public bool HasCompat => Compat != null;
     public string CompatBadge => Compat?.Badge ?? "";
     public bool HasCompatBadge => CompatBadge.Length > 0;
-    /// <summary>「兼容提示」卡片的颜色：Good 绿 / Caution 橙 / Bad 红 / Neutral 灰（见 BRIEF.md 设计决策 #19.8）。</summary>
+    /// <summary>「兼容提示」卡片的颜色：Good 绿 / Caution 橙 / Bad 红 / Neutral 灰。</summary>
     public string CompatTone => Compat?.Level switch
     {
         CompatLevel.PipelineDiffers or CompatLevel.Incompatible or CompatLevel.TestedBad => "Bad",
@@ -135,7 +135,7 @@ public sealed partial class AssetItemViewModel : ObservableObject
 
     /// <summary>详情里「兼容提示」卡的标题（用户看得懂的大白话，不暴露引擎内部术语）。</summary>
     public string CompatHeadline => Compat?.Headline ?? "";
-    /// <summary>详情里「兼容提示」卡的正文——主语一律是「这个素材」（见 BRIEF.md 决策 #19.7）。</summary>
+    /// <summary>详情里「兼容提示」卡的正文——主语一律是「这个素材」。</summary>
     public string CompatDetail => Compat?.Detail ?? "";
 
     /// <summary>这个资源在哪些版本里试过、结果如何。</summary>
@@ -151,16 +151,16 @@ public sealed partial class AssetItemViewModel : ObservableObject
         ? $"它所在的合集压缩包“{SourcePath}”不在了：可能被移动、改名或删掉了，也可能在没插上的移动硬盘里。"
         : $"“{SourcePath}”不在了：可能被移动、改名或删掉了，也可能在没插上的移动硬盘里。";
 
-    // ─────────── 文件信息：在线商店字段 + 时间（DIP.14） ───────────
+    // ─────────── 文件信息：在线商店字段 + 时间 ───────────
 
-    /// <summary>跑得快字段里的大小优先用实际文件大小；旧业务数据没有时才回退到资料包大小（见 DIP.35）。
+    /// <summary>跑得快字段里的大小优先用实际文件大小；旧业务数据没有时才回退到资料包大小。
     /// 合集内素材例外：合集集中导入时会把已解压素材并入 TotalSize，并留下 PackageSize 作为合集压缩包大小。
-    /// 直接显示实际文件大小，让跑得快排序/筛选和卡片摘要读同一个值（B049）。</summary>
+    /// 直接显示实际文件大小，让跑得快排序/筛选和卡片摘要读同一个值。</summary>
     public long SourceSize => Extras.SourceSize > 0
         ? Extras.SourceSize
         : IsInsideContainer ? 0L : Extras.PackageSize;
 
-    /// <summary>这条素材属于哪个引擎环境。影响筛选、卡片摘要和详情标签（见 BRIEF.md 设计决策 #19.5）。</summary>
+    /// <summary>这条素材属于哪个引擎环境。影响筛选、卡片摘要和详情标签。</summary>
     public AssetEngineKind EngineKind { get; private set; }
 
     public bool HasEngineBadge => EngineBadge.Length > 0;
@@ -168,15 +168,15 @@ public sealed partial class AssetItemViewModel : ObservableObject
     /// <summary>后期方式（标准管线 / 通用管线 / 高清管线 / 未知），只对 Unity 资源有意义。</summary>
     public string? Pipeline => Card.SoftwareType == "Unity" ? Extras.RenderPipeline : null;
 
-    /// <summary>渲染管线有没有实锤。详情页把文案换成"根据名字猜的"，是靠这个标志（BRIEF 决策 #19.21）。</summary>
+    /// <summary>渲染管线有没有实锤。详情页把文案换成"根据名字猜的"，是靠这个标志。</summary>
     public bool PipelineIsGuess => Extras.PipelineSource is PipelineSource.NameGuess or PipelineSource.DirectoryHint;
 
     /// <summary>鼠标悬停时追加的说明。应用没出现过直接的悬停提示，这条只提供提示内容供各处绑定。</summary>
     public string? PipelineToolTipSuffix => PipelineIsGuess ? "（按文件名猜的）" : null;
 
     /// <summary>导入前的提示里要不要加一句"渲染管线是按文件名猜的"。
-    /// 猜错会被「导入到项目」这个动作核实（DIP.17.3），但提前说一声不吓人（决策 #19.21）。
-    /// 合集型包暂不核实（要先解到暂存目录），所以这条提示本来就跳过它们（B047）。</summary>
+    /// 猜错会被「导入到项目」这个动作核实，但提前说一声不吓人。
+    /// 合集型包暂不核实（要先解到暂存目录），所以这条提示本来就跳过它们。</summary>
     public bool ShowPipelineHint =>
         Card.SoftwareType == "Unity"
         && Extras.PipelineSource == PipelineSource.NameGuess
@@ -188,7 +188,7 @@ public sealed partial class AssetItemViewModel : ObservableObject
 
     public bool HasTypeText => TypeText.Length > 0;
 
-    /// <summary>跑得快字段里的文件大小；见 DIP.35 的数据口径说明。合集中的子素材没有自己的压缩包大小，只用 TotalSize。</summary>
+    /// <summary>跑得快字段里的文件大小。合集中的子素材没有自己的压缩包大小，只用 TotalSize。</summary>
     public long FileSize => !IsInsideContainer && Extras.PackageSize > 0 ? Extras.PackageSize
         : IsInsideContainer || Extras.SourceSize <= 0 ? Card.TotalSize : Extras.SourceSize;
 
@@ -198,14 +198,14 @@ public sealed partial class AssetItemViewModel : ObservableObject
 
     /// <summary>解压后（导入到工程里、真正占地方的）总大小，包含资料包里所有文件。
     /// 素材包文件常是解压后的数倍（压缩包，或 .unitypackage 这种"包里有包"的格式），
-    /// 「4 GB」不写清到底是下载多大的文件还是用了多少盘子，12 万的用户会主动问（BRIEF 第 7 轮修订 §5）。</summary>
+    /// 「4 GB」不写清到底是下载多大的文件还是用了多少盘子，12 万的用户会主动问。</summary>
     public string UnpackedText => HasUnpackedText ? $"解压后约 {AssetCard.FormatSize(Card.TotalSize)}" : "";
 
     /// <summary>解压后真的比素材包文件大得明显时才提示；差不多大（小文件、已解压素材）就不必添乱。</summary>
     public bool HasUnpackedText => FileSize > 0 && FileSize != Card.TotalSize
                                    && Card.TotalSize > FileSize * 1.15;
 
-    /// <summary>「4 GB」那一格的提示：不带括注就读成"这个素材有多大"了；再多塞几行技术细节也没用（D5.29）。</summary>
+    /// <summary>「4 GB」那一格的提示：不带括注就读成"这个素材有多大"了；再多塞几行技术细节也没用。</summary>
     public string SizeToolTip => HasUnpackedText
         ? $"素材包文件 {SizeText}；里面的文件解压（导入到项目）后一共约 {AssetCard.FormatSize(Card.TotalSize)}"
         : "素材包文件的大小";
@@ -214,8 +214,8 @@ public sealed partial class AssetItemViewModel : ObservableObject
     public string FileCountText => Card.FileCount > 0 ? $"{Card.FileCount:N0} 个文件" : "";
     public bool HasFileCountText => Card.FileCount > 0;
 
-    // ─────────── 预览图：独立状态机（见 BRIEF.md 设计决策 #19.10、#19.19） ───────────
-    // 主按钮永远是「识别」，不把"拖入素材预览图"单列一个平级入口（D1.1）——
+    // ─────────── 预览图：独立状态机 ───────────
+    // 主按钮永远是「识别」，不把"拖入素材预览图"单列一个平级入口——
     // 图是识别连带产出的，那张可视化卡本来就承担了引导拖入的职责。
 
     /// <summary>没图 / 只有一张 / 四张拼网格 / 商店主图。</summary>
@@ -223,7 +223,7 @@ public sealed partial class AssetItemViewModel : ObservableObject
     public bool HasPreview => PreviewLayout != PreviewLayout.None;
     public bool IsMosaic => PreviewLayout == PreviewLayout.Mosaic;
     public bool IsSinglePreview => PreviewLayout == PreviewLayout.Single;
-    /// <summary>Unity 商店主图：单独显示，不拼网格（B031）。</summary>
+    /// <summary>Unity 商店主图：单独显示，不拼网格。</summary>
     public bool IsIconPreview => PreviewLayout == PreviewLayout.Icon;
 
     /// <summary>是否 Unity 商店主图行（iconIsPreview=1，analyzer 把它写成 .icon.png）。</summary>
@@ -240,7 +240,7 @@ public sealed partial class AssetItemViewModel : ObservableObject
     public string LocationText { get; private set; } = "";
     public bool NeedsPreviewRefresh { get; private set; }
 
-    // ─────────── 第 11/12 轮：商店补丁字段的只读分组（见 DIP.16，守则 6① 由卡片事件层专门兜底） ───────────
+    // ─────────── 商店补丁字段的只读分组（由卡片事件层专门兜底） ───────────
 
     /// <summary>发行者（UnityPackage 头里的 publisherName）。读 Extras——List.BuildExtras 已经填好。</summary>
     public string? Publisher => Extras.Publisher;
@@ -252,10 +252,10 @@ public sealed partial class AssetItemViewModel : ObservableObject
 
     /// <summary>这个包是从一个合集压缩包里拆出来的（散包记录 packageId 指向合集）。
     /// 一键导入要的是素材包（.unitypackage 文件）本身：合集压缩包常常含着下载器临时文件（多点下载的分片 .dat），
-    /// 喂给引擎会被当成素材包报「这个文件不是素材包」（B047）。</summary>
+    /// 喂给引擎会被当成素材包报「这个文件不是素材包」。</summary>
     public bool IsInsideContainer => !string.IsNullOrWhiteSpace(Extras.ContainerPath);
 
-    /// <summary>「打开所在位置」指向哪：拆出来的散包没有自己的文件，指向它来自的合集压缩包（B047）。</summary>
+    /// <summary>「打开所在位置」指向哪：拆出来的散包没有自己的文件，指向它来自的合集压缩包。</summary>
     public string RevealPath => IsInsideContainer ? Extras.ContainerPath! : Card.LocalPath;
 
     /// <summary>备注（插图）右侧的记录行——「2025-09-18 加入我的素材」那行提到它（Home.2）。日期取料箱里的加入时间。</summary>
@@ -289,7 +289,7 @@ public sealed partial class AssetItemViewModel : ObservableObject
             return null;
         }
 
-        // 素材被拆出来跟着合集一起放（集中导入 DIP.25，或旧版手动拖进「我的素材」）时，
+        // 素材被拆出来跟着合集一起放（集中导入，或旧版手动拖进「我的素材」）时，
         // 这条物理记录指着合集压缩包，不是它自己：导入要用的素材包还在里头没解出来。
         if (IsInsideContainer)
         {
@@ -347,7 +347,7 @@ public sealed partial class AssetItemViewModel : ObservableObject
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(HasGuide), nameof(ShowContentsSection))]
     private PackageGuideViewModel? _guide;
     public bool HasGuide => Guide != null;
-    /// <summary>用过「浏览内容」（单项读取核对，DIP.19）就不再跑整表的合集型查询——
+    /// <summary>用过「浏览内容」（单项读取核对）就不再跑整表的合集型查询——
     /// 那条查询对 .unitypackage 压到几乎总是「识别到 0 项」，只会在用户点过「这是合集压缩包」后混进来覆盖真结果。</summary>
     public bool GuideLoaded { get; set; }
 
@@ -385,7 +385,7 @@ public sealed partial class AssetItemViewModel : ObservableObject
         OnPropertyChanged(string.Empty);
     }
 
-    // ─────────── 自动识别之后自己改过的内容（BRIEF R24.19） ───────────
+    // ─────────── 自动识别之后自己改过的内容 ───────────
 
     public bool HasManualOverrides => Extras.ManualOverrides.Count > 0;
 
@@ -407,7 +407,7 @@ public sealed partial class AssetItemViewModel : ObservableObject
         OnPropertyChanged(string.Empty);
     }
 
-    /// <summary>R24.9：备注编辑用 600 ms 防抖批量写，未 flush 会读旧值给只读 fallback（B070）。</summary>
+    /// <summary>备注编辑用 600 ms 防抖批量写，未 flush 会读旧值给只读 fallback。</summary>
     public async Task FlushNoteAsync()
     {
         // Any pending licence edit is written first, so one flush before leaving the item saves
@@ -462,7 +462,7 @@ public sealed partial class AssetItemViewModel : ObservableObject
 
     private readonly Func<AssetItemViewModel, Task>? _saveLicense;
 
-    /// <summary>最后归属的授权：手填 > 商店授权；连商店授权也没有时按素材名字推断（BRIEF · 授权页）。</summary>
+    /// <summary>最后归属的授权：手填 > 商店授权；连商店授权也没有时按素材名字推断。</summary>
     public LicenseKind? EffectiveLicense => AssetLicenses.Effective(Extras);
 
     public static IReadOnlyList<LicenseOption> LicenseChoices { get; }
@@ -475,7 +475,7 @@ public sealed partial class AssetItemViewModel : ObservableObject
         set
         {
             // 选项一律存 LicenseKind.Code（中文），不存键位里的英文别名。
-            // 下拉列出的是每档的第一个名字（商店名），但按显示名或键位一律认得——老存档里的显示名照样升级（DIP.28）。
+            // 下拉列出的是每档的第一个名字（商店名），但按显示名或键位一律认得——老存档里的显示名照样升级。
             // AssetLicenses.Find 连备用键位一起收，写之前把旧存法折成现在这一种。
             var code = AssetLicenses.Find(value)?.Code;
             // When Find matches nothing, code is null. That clears License, unless License is
@@ -640,10 +640,10 @@ public sealed partial class AssetItemViewModel : ObservableObject
         Subtitle = string.Join(" · ", new[] { TypeText, SizeText }.Where(s => s.Length > 0));
         PlaceholderSymbol = SymbolForType(TypeText, card);
 
-        // 详情里显示的值用 SourcePath（库里已经是规范化以后的，跳过空文件夹/纯路径等等也在里面，见 DIP.24）。
+        // 详情里显示的值用 SourcePath（库里已经是规范化以后的，跳过空文件夹/纯路径等等也在里面）。
         SourcePath = AssetRelocation.SourceOf(card, Extras);
         // This is reset on every refresh because CanImport depends on Card and Extras.
-        _canImport = null; // 能不能导入按当前数据重新算（见 DIP.13/17）
+        _canImport = null; // 能不能导入按当前数据重新算
 
         StoreLine = string.Join(" · ", new[] { Extras.Publisher, Extras.StoreCategory }
             .Where(s => !string.IsNullOrWhiteSpace(s)));
@@ -731,8 +731,8 @@ public sealed partial class AssetItemViewModel : ObservableObject
                 or ".max" or ".glb" or ".dae" or ".3ds" or ".blend" or ".gltf"
         || !Regex.IsMatch(sourcePath, @"(cover|preview|screen|key|promo|thumb|banner|showcase|poster|overview)", RegexOptions.IgnoreCase);
 
-    /// <summary>卡片上显示的标题：只去首尾空白，不再删 [作者]/(版本) 等包装（见 DIP.24）。
-    /// 早期版本（DIP.9）为了压缩卡片空间删过包装，用户判断那是判断错了的延伸——展示就原样，
+    /// <summary>卡片上显示的标题：只去首尾空白，不再删 [作者]/(版本) 等包装。
+    /// 早期版本为了压缩卡片空间删过包装，用户判断那是判断错了的延伸——展示就原样，
     /// 要短一点让用户改名；标题真瞎了（空的、全是随机串）的情形由识别阶段处理（AssetIntakeService.CleanTitle）。</summary>
     public static string DisplayTitle(AssetCard card) =>
         AssetIntakeService.CleanTitle(card.Title, card.LocalPath);

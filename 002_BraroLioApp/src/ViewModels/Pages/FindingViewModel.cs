@@ -12,8 +12,8 @@ using System.Windows.Documents;
 namespace BraroLio.App.ViewModels.Pages;
 
 //==================================================================
-// 【5.5c】"问题"屏——会走到下一步的那一项，是一整张发现卡片
-// （claude-design README §3 · 三）：严重度 + 标题 + 为什么 + 步骤
+// "问题"屏——会走到下一步的那一项，是一整张发现卡片：
+// 严重度 + 标题 + 为什么 + 步骤
 // + 备用办法 + 涉及文件。 一个结果里同一类的项目还是折叠成一组（可能有几百项）， 但只折"依赖""缺文件"。
 //==================================================================
 /// <summary>一张发现卡片（会走到下一步）。 `Findings` 可能有几百张（可疑文件、缺依赖），分组折叠仍然把这两类留成一整张卡；
@@ -99,7 +99,7 @@ public sealed partial class FindingViewModel : ObservableObject
     public string Alternative => Finding.Alternative ?? "";
     public bool HasAlternative => !string.IsNullOrWhiteSpace(Finding.Alternative);
 
-    /// <summary>「另一种办法：」用粗体强调标签，后面接说明——跟 claude-design README 里那个**实心块** 的两种颜色不是一回事，那不是这一屏的写法，这里是 Figma 里的文字样式 （只有 apply-ready 那块绿色区域才是绿字，README §3 表格里标了）。 拼出一句用 XAML 的 <see cref="FindingAlternativeText"/> 附加属性画——属性值里 不能嵌 Run，所以这一屏在自己的文法里拼不上。</summary>
+    /// <summary>「另一种办法：」用粗体强调标签，后面接说明——跟设计稿里那个**实心块** 的两种颜色不是一回事，那不是这一屏的写法，这里是 Figma 里的文字样式 （只有 apply-ready 那块绿色区域才是绿字）。 拼出一句用 XAML 的 <see cref="FindingAlternativeText"/> 附加属性画——属性值里 不能嵌 Run，所以这一屏在自己的文法里拼不上。</summary>
     public string AlternativeMarkup => HasAlternative ? $"「另一种办法：」{Finding.Alternative}" : "";
 
     /// <summary>规则 id（整张卡会走到下一步的项目都有；显示在"涉及文件"上面，小字样式）。</summary>

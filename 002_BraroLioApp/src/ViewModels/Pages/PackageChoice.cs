@@ -10,7 +10,7 @@ using Wpf.Ui.Controls;
 
 namespace BraroLio.App.ViewModels.Pages;
 
-/// <summary>「想知道已经导入的素材里有没有它」的选择框里，可以勾的一个包。 这是唯一一个进「来源」的口子——拖一个还没来得及管起来的包进来也是一样的 （claude-design README §4：来源是"披露扩展"，不是主理由）。</summary>
+/// <summary>「想知道已经导入的素材里有没有它」的选择框里，可以勾的一个包。 这是唯一一个进「来源」的口子——拖一个还没来得及管起来的包进来也是一样的 （来源是"披露扩展"，不是主理由）。</summary>
 public sealed partial class PackageChoice : ObservableObject
 {
     public PackageChoice(string path, string title, long size, string engine)
@@ -86,7 +86,7 @@ public sealed partial class PackageChoice : ObservableObject
     /// <summary>格式化好的大小；没查到就是空的。</summary>
     public string SizeText => _size > 0 ? AssetCard.FormatSize(_size) : "";
 
-    /// <summary>光文件名，不带前面的目录——给导入结果卡那一行用（claude-design README §1：该 monospace 显示原文件名）。</summary>
+    /// <summary>光文件名，不带前面的目录——给导入结果卡那一行用（该 monospace 显示原文件名）。</summary>
     public string FileName => System.IO.Path.GetFileName(Path.TrimEnd('\\', '/'));
 
     /// <summary>它为什么会在这里（那张素材"从哪个压缩包解出来的"），而不是它在盘上的哪儿。 只有组完才知道，所以不放在构造里；为空就不显示第二行。</summary>
