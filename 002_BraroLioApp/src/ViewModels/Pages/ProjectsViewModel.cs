@@ -126,7 +126,7 @@ public sealed partial class ProjectsViewModel : ObservableObject, INavigationAwa
     /// <summary>
     /// Starts at 5 until UpdateDiscoverStripWidth reports a real width.
     /// </summary>
-    private int _discoverMaxSlots = 5;
+    private int _discoverMaxSlots = StripMaxCards;
 
     public ObservableCollection<object> DiscoverStripItems { get; } = [];
 

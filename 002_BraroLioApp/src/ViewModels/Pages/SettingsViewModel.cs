@@ -347,7 +347,7 @@ public sealed partial class SettingsViewModel : ObservableObject, INavigationAwa
     /// <summary>设置页上给用户看的说明：不只说「导入」，要把各项操作留底都讲清楚。</summary>
     public string ImportBackupHint =>
         $"导入素材、修复粉色材质、切换渲染管线、报错医生修复或覆盖原图前自动保存的旧文件，方便随时还原。" +
-        $"每项保留最近 {3} 次，超过 {(int)ImportBackupStore.MaxAge.TotalDays} 天自动清理。";
+        $"每项保留最近 {ImportBackupStore.KeepPerProject} 次，超过 {(int)ImportBackupStore.MaxAge.TotalDays} 天自动清理。";
 
     public async Task OnNavigatedToAsync()
     {

@@ -582,7 +582,7 @@ public sealed partial class TextureBatchViewModel : ToolStepViewModelBase, INavi
             // invalid, maxEdge falls back to null and the error is returned to the caller.
             if (!int.TryParse(CustomMaxEdgeText.Trim(), out var parsed) || parsed < 16 || parsed > 16384)
             {
-                customMaxEdgeError = $"请输入 16 到 {16384} 之间的整数像素值。";
+                customMaxEdgeError = "请输入 16 到 16384 之间的整数像素值。";
                 maxEdge = null;
             }
             else
