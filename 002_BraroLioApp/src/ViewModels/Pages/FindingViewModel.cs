@@ -92,7 +92,7 @@ public sealed partial class FindingViewModel : ObservableObject
     public string Why => Finding.Why ?? "";
     public bool HasWhy => !string.IsNullOrWhiteSpace(Finding.Why);
 
-    /// <summary>带编号的步骤（claude-design 的编号圆圈 + 两步之间的竖线， 见 <see cref="ProblemStepListControl"/> 的模板）。</summary>
+    /// <summary>带编号的步骤（编号圆圈 + 两步之间的竖线， 见 <see cref="ProblemStepListControl"/> 的模板）。</summary>
     public IReadOnlyList<ProblemStep> Steps { get; }
     public bool HasSteps => Steps.Count > 0;
 

@@ -21,7 +21,7 @@ public sealed partial class ProjectChoice : ObservableObject
     /// <summary>背后那条工程库记录。 新发现的项目，这里用的是库里现成的那一行，不是另外拼一份。</summary>
     public GameProject Project { get; }
 
-    /// <summary>固定排最前（跟 claude-design：没有"清掉"，取消固定就是删掉这一条）。</summary>
+    /// <summary>固定排最前（没有"清掉"，取消固定就是删掉这一条）。</summary>
     public bool IsPinned => Project.IsPinned;
 
     private readonly DateTime? _folderCreated;
