@@ -678,12 +678,12 @@ public sealed partial class MaterialRepairViewModel(
 
         HasSupplements = SupplementGroups.Count > 0;
 
-        string b = PipelineWord(supplements.Pipeline);
+        string pipelineWord = PipelineWord(supplements.Pipeline);
         // The number is shown only when there is more than one package.
         SupplementTitle = supplements.PackageCount > 1
-            ? $"先导入作者带的 {supplements.PackageCount} 个{b}补充包"
-            : $"先导入作者带的{b}补充包";
-        SupplementText = $"补充包是素材作者专门给{b}做的版本，效果比换成标准着色器好。\n导入完回到这里会重新检查，还粉的再修。";
+            ? $"先导入作者带的 {supplements.PackageCount} 个{pipelineWord}补充包"
+            : $"先导入作者带的{pipelineWord}补充包";
+        SupplementText = $"补充包是素材作者专门给{pipelineWord}做的版本，效果比换成标准着色器好。\n导入完回到这里会重新检查，还粉的再修。";
     }
 
     /// <summary>补充包有好几个版本时，说明这次选的是哪一个。</summary>
