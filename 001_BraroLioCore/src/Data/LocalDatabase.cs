@@ -204,7 +204,7 @@ public sealed partial class LocalDatabase
     }
 
     /// <summary>
-    /// The v1 tables (LocalDatabase.2.cs) and the current table each one's rows go to. A column
+    /// The v1 tables (LocalDatabase.LegacySchema.cs) and the current table each one's rows go to. A column
     /// listed here takes the given SQL over the v1 table; any other current column takes the v1
     /// column of the same name where there is one, else its default.
     /// </summary>
