@@ -113,7 +113,7 @@ public sealed class WindowsRecycleBin : IRecycleBin
             wFunc = FO_DELETE,
             // 双 \0 结尾 —— 这是 API 要求的写法，改掉会读出来脏数据
             pFrom = full + "\0\0",
-            fFlags = (ushort)(FOF_ALLOWUNDO | FOF_NOCONFIRMATION | FOF_NOERRORUI | FOF_SILENT | FOF_WANTNUKEWARNING),
+            fFlags = FOF_ALLOWUNDO | FOF_NOCONFIRMATION | FOF_NOERRORUI | FOF_SILENT | FOF_WANTNUKEWARNING,
         };
 
         var result = NativeMethods.SHFileOperation(ref op);

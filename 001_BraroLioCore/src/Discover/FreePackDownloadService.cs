@@ -141,7 +141,7 @@ public sealed class FreePackDownloadService
         lock (_sync)
         {
             foreach (var run in _running.Values) run.Cancellation.Cancel();
-            waits = _running.Values.Select(run => (Task)run.Done.Task).ToList();
+            waits = _running.Values.Select(run => run.Done.Task).ToList();
         }
 
         if (waits.Count > 0)

@@ -424,7 +424,7 @@ public static class WicImageCodec
                 frame.WritePixels(
                     (uint)stripRowCount,
                     rowStride,
-                    checked((uint)(stripRowCount * (long)rowStride)),
+                    checked((uint)(stripRowCount * rowStride)),
                     ptr);
 
                 // On the final strip y overshoots h, which only ends the loop.
@@ -493,7 +493,7 @@ public static class WicImageCodec
                     frame.WritePixels(
                         (uint)stripRowCount,
                         rowStride,
-                        checked((uint)(stripRowCount * (long)rowStride)),
+                        checked((uint)(stripRowCount * rowStride)),
                         ptr);
 
                     y += stripRows;
@@ -635,7 +635,7 @@ public static class WicImageCodec
                 frame.WritePixels(
                     (uint)stripRowCount,
                     opaqueStride,
-                    checked((uint)(stripRowCount * (long)opaqueStride)),
+                    checked((uint)(stripRowCount * opaqueStride)),
                     ptr);
 
                 y += opaqueStripRows;
