@@ -57,6 +57,11 @@ public sealed class LibraryTests : IDisposable
         Assert.Equal("urp", entry.Extras.RenderPipeline);
         Assert.Equal(PipelineSource.Materials, entry.Extras.PipelineSource);
         Assert.True(entry.Card.HasModel);
+
+        var unity6 = UnityFolder("Rocks 100");
+        File.WriteAllText(Path.Combine(unity6, "ProjectSettings", "ProjectVersion.txt"), "m_EditorVersion: 6000.0.100f1\n");
+        var card = (await IntakeAsync(store, unity6)).Card;
+        Assert.Equal(("6000.0.100f1", "Rocks 100"), (card.SoftwareVersion, card.Title));
     }
 
     [Fact]

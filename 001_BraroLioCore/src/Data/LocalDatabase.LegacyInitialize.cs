@@ -61,7 +61,9 @@ public sealed partial class LocalDatabase
 		await AddColumnIfMissingAsync(connection, "local_asset_cards", "software_version", "TEXT");
 		await AddColumnIfMissingAsync(connection, "local_asset_cards", "note", "TEXT");
 		await EnsureOwnerAccountAsync(connection, null);
-		await UpsertSettingAsync("analytics_enabled", "true");
+		// Only a first start sets the default, so a user's stored choice survives later starts.
+		if (!(await GetAppSettingsAsync()).ContainsKey("analytics_enabled"))
+			await UpsertSettingAsync("analytics_enabled", "true");
 		// Upserts overwrite the stored paths with the current ones on every initialization.
 		await UpsertSettingAsync("database_path", DatabasePath);
 		await UpsertSettingAsync("images_path", ImagesDirectory);

@@ -24,19 +24,6 @@ public static class TextCleaner
         // Backslashes become forward slashes so paths compare the same.
         cleaned = cleaned.Replace("\\", "/");
 
-        // Repeats until neither pattern remains, e.g. "name00.png" becomes "name.png" and "1.500"
-        // becomes "1.5". It ends because each pass shortens the string.
-        while (cleaned.Contains("00.", System.StringComparison.Ordinal)
-               || cleaned.EndsWith("00", System.StringComparison.Ordinal))
-        {
-            cleaned = cleaned.Replace("00.", ".", System.StringComparison.Ordinal);
-
-            if (cleaned.EndsWith("00", System.StringComparison.Ordinal))
-            {
-                cleaned = cleaned[..^2];
-            }
-        }
-
         return cleaned.Trim();
     }
 
